@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+namespace RenmeVik.Desktop.Views;
+public partial class InvoiceDocumentView:UserControl
+{
+ /// <summary>
+ /// Only loads the XAML content; no logic of its own here.
+ /// </summary>
+ public InvoiceDocumentView()
+ {
+  InitializeComponent();
+ }
+}

@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace RenmeVik.Desktop.Views;
+public partial class PartnersView : UserControl
+{
+ /// <summary>
+ /// Only loads the XAML content; no logic of its own here.
+ /// </summary>
+ public PartnersView() { InitializeComponent(); }
+}

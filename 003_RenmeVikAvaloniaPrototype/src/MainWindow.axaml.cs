@@ -1,0 +1,153 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Input;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using RenmeVik.Application.Bookings;
+using RenmeVik.Application.EInvoices;
+using RenmeVik.Application.Exports;
+using RenmeVik.Application.Partners;
+using RenmeVik.Application.Receipts;
+using RenmeVik.Application.Updates;
+using RenmeVik.Application.MasterData;
+using RenmeVik.Application.Workspace;
+using RenmeVik.Domain.MasterData;
+using RenmeVik.Domain.Receipts;
+using RenmeVik.Infrastructure.Receipts;
+using RenmeVik.Infrastructure.Security;
+using RenmeVik.Infrastructure.DataFiles;
+using RenmeVik.Application.Documents;
+using RenmeVik.Application.Assets;
+using RenmeVik.Domain.Documents;
+using System.Security.Cryptography;
+
+namespace RenmeVik.AvaloniaPrototype;
+
+public partial class MainWindow : Window {
+    private const string BusyMessage = "Vorgang läuft …";
+    private readonly LedgerFileManager files;
+    private LedgerFileSession? session;
+    private bool busy, closingAfterDraftSave;
+    private string? defaultBookingDate;
+    private Guid? bookingOriginalId;
+    private ReceiptDraftRow? activeBatchDraft;
+    private IReadOnlyList<OcrBookingDraftLine>? splitLines;
+    private IReadOnlyList<JournalInfo> journalEntries = [];
+    private DateOnly? defaultJournalDate;
+    private readonly Dictionary<TabItem, CheckBox> visibilityChoices = [];
+    private WorkspacePreferences preferences;
+    private Control[] settingsPages = [];
+    private bool preferencesReady;
+
+    public MainWindow() {
+        ILocalKeyStore keyStore = OperatingSystem.IsLinux() ? new LinuxLedgerKeyStore() : new PortableKeyOnly();
+        files = new(keyStore);
+        preferences = WorkspacePreferences.Load();
+        InitializeComponent();
+        BatchTab.IsVisible = OperatingSystem.IsLinux();
+        (OpenKeyCatalogButton.IsVisible, DesktopKeyActions.IsVisible) = (OperatingSystem.IsLinux(), OperatingSystem.IsLinux());
+        DocumentArchive.SetActions(RunAsync, SetStatus, HasBookingDraft, ApplyBookingSuggestion, QueueOriginals);
+        ReceiptBatch.SetActions(RunAsync, DocumentArchive.RefreshAsync,
+            () => activeBatchDraft is null && HasBookingDraft(), OpenBatchDraft, DiscardBatchDraft, PrepareReceiptInvoiceAsync);
+        MasterData.SetActions(RunAsync, CreateCompanyAsync, () => LoadCompanyAsync(), SetStatus);
+        AccountsData.SetActions(RunAsync, CreateCompanyAsync, () => LoadCompanyAsync(), SetStatus);
+        ChartConfiguration.SetActions(RunAsync, () => LoadCompanyAsync(), SetStatus);
+        Partners.SetActions(RunAsync, () => LoadCompanyAsync(), SetStatus);
+        Invoices.SetActions(RunAsync, () => LoadCompanyAsync(), SetStatus, DocumentArchive.PreviewOriginalAsync);
+        Bank.SetActions(RunAsync, SetStatus);
+        Business.SetActions(RunAsync, () => LoadCompanyAsync(), ReadBookingTemplate, SetStatus);
+        EInvoices.SetActions(RunAsync, DocumentArchive.RefreshAsync, async detail => {
+            BusinessSections.SelectedItem = BillingSection; SelectWorkspaceTab(BusinessTab);
+            await Business.OpenIncomingAsync(detail);
+        }, SetStatus);
+        Dunning.SetActions(RunAsync, SetStatus);
+        Assets.SetActions(RunAsync, ApplyAssetDraftAsync, DocumentArchive.PreviewOriginalAsync, SetStatus);
+        DatevWorkspace.SetActions(RunAsync);
+        VatWorkspace.SetActions(RunAsync);
+        foreach (var view in ReportViews)
+            view.SetActions(RunAsync, () => LoadCompanyAsync(), SetStatus);
+        Reports.DatevRequested += () => SelectWorkspaceTab(DatevTab);
+        Reports.VatRequested += () => SelectWorkspaceTab(VatTab);
+        InitializeSettings();
+        Opened += ReopenLastLedger;
+        Closing += CloseWindow;
+        Closed += (_, _) => session?.Dispose();
+        // Opening is blocked entirely on Linux x64 CPUs without SSE4.1.
+        if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 && !System.Runtime.Intrinsics.X86.Sse41.IsSupported) {
+            OpenPane.IsEnabled = false;
+            SetStatus("Die mitgelieferte Verschlüsselungsbibliothek benötigt unter Linux x64 SSE4.1.");
+        }
+    }
+
+    private async void ReopenLastLedger(object? sender, EventArgs e) {
+        string? path = LedgerPath.Text?.Trim(), key = KeyPath.Text?.Trim();
+        // On Linux a missing or mistyped path falls back to the stored active ledger. The key is
+        // cleared, so files.Open gets no key file path in that case.
+        if (OperatingSystem.IsLinux() && !File.Exists(path)) {
+            path = files.Settings.ActiveDatabasePath; key = null;
+        }
+        // Returns without any status message when the file is missing, not protected, or encrypted
+        // with no existing key file.
+        if (!File.Exists(path) || !ProtectedDatabase.IsProtected(path) || (EncryptedLedgerFormat.IsEncrypted(path) && !File.Exists(key)))
+            return;
+        // Disabled so a second open cannot start. On success it stays disabled; only the
+        // restore-key branch and the catch enable it again.
+        OpenPane.IsEnabled = false;
+        SetStatus("Geöffnetes RenmeVik wird rückgesichert und aktualisiert …");
+        try {
+            // File work runs on the thread pool. The await resumes on the UI thread for the
+            // control updates below.
+            var preparation = await Task.Run(() => files.Open(path, key));
+            // Returns before the current session is touched, so an already open ledger stays
+            // active.
+            if (preparation.RequiresRestoreKey) {
+                OpenPane.IsEnabled = true;
+                SetStatus("Zugriffsdatei erforderlich.");
+                return;
+            }
+            // The old session is disposed before the new one is assigned, so two sessions never
+            // stay open together from here.
+            session?.Dispose();
+            session = await Task.Run(preparation.Complete);
+            files.Settings.MarkOpen(session);
+            LedgerPath.Text = session.DatabasePath;
+            UpdateActiveLedger();
+            UpdateOverview();
+            await LoadCompanyAsync();
+            AddSelectedTab(null);
+            SetStatus("RenmeVik bereit.");
+            UpdatePermissions();
+            ImportUpgradeData();
+            // Not awaited, so the ledger is ready while the check runs. Its exceptions do not
+            // reach the catch below.
+            _ = CheckForUpdatesAsync(true, OperatingSystem.IsLinux());
+        } catch (Exception exception) { OpenPane.IsEnabled = true; SetStatus(exception.Message); }
+    }
+
+    private async void ChooseLedger(object? sender, RoutedEventArgs e) =>
+        await ChooseFileAsync(LedgerPath, "Buchhaltungsdatei auswählen", "*.ledger");
+    private async void OpenHelp(object? sender, RoutedEventArgs e) => await ShowHelpAsync();
+
+    private async void RefreshWorkspace(object? sender, RoutedEventArgs e) => await RunAsync(async () => {
+        // Saves the draft before the company data is reloaded.
+        await SaveActiveDraftAsync();
+        await LoadCompanyAsync();
+        SetStatus("Buchhaltung aktualisiert.");
+    });
+    /// <summary>
+    /// Builds a new array on every access.
+    /// </summary>
+    private ReportsView[] ReportViews => [Reports, BalanceReports, StatementReports];
+
+    private async void OpenHelpShortcut(object? sender, KeyEventArgs e) {
+        // Only a plain F1 opens help; F1 with any modifier is ignored.
+        if (e.Key != Key.F1 || e.KeyModifiers != KeyModifiers.None) return;
+        e.Handled = true; await ShowHelpAsync();
+    }
+}

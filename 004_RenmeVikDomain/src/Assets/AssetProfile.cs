@@ -1,0 +1,2 @@
+namespace RenmeVik.Domain.Assets;
+public sealed record AssetProfile(string Name,string Location,string Serial);

@@ -1,0 +1,6 @@
+namespace RenmeVik.Domain.Elster;
+
+/// <summary>
+/// Positional record: two fields are equal when code, value and flag all match.
+/// </summary>
+public sealed record ElsterField(string Code, string Value, bool WholeEuros);
