@@ -1,4 +1,3 @@
-using RenmeVik.Domain.Companies;
 
 namespace RenmeVik.Application.Bookings;
 

@@ -38,7 +38,7 @@ public static class BusinessReports
             // before being counted as inflow or outflow.
             var liquid = entries.Select(x => x.Journal.Lines.Where(l => data.Finance.LiquidAccounts.Contains(l.AccountId)).Sum(l => l.Debit - l.Credit)).ToArray();
             decimal Sum(AccountType type, bool debit) => entries.SelectMany(x => x.Journal.Lines).Where(x => data.Invoices.Accounts.Single(c => c.Id == x.AccountId).Type == type).Sum(x => debit ? x.Debit - x.Credit : x.Credit - x.Debit);
-            monthly.Add(new(month, liquid.Where(x => x > 0).Sum(), -liquid.Where(x => x < 0).Sum(), Sum(AccountType.Expense, false), Sum(AccountType.Income, true)));
+            monthly.Add(new(month, liquid.Where(x => x > 0).Sum(), -liquid.Where(x => x < 0).Sum(), Sum(AccountType.Expense, false), Sum(AccountType.Revenue, true)));
         }
 
         // Voided invoices and invoices not yet booked count toward neither open receivables nor
@@ -58,23 +58,23 @@ public static class BusinessReports
             var sign = i.IsDebit ? 1m : -1m;
             var value = e.Action switch
             {
-                InvoiceAction.Created => sign * i.Gross,
-                InvoiceAction.Voided => -sign * i.Gross,
-                InvoiceAction.Payment or InvoiceAction.Discount or InvoiceAction.Credit => -sign * e.Amount,
-                InvoiceAction.ReverseCreditSettlement => 0,
+                InvoiceAction.Registered => sign * i.Gross,
+                InvoiceAction.Void => -sign * i.Gross,
+                InvoiceAction.Payment or InvoiceAction.Discount or InvoiceAction.CreditOffset => -sign * e.Amount,
+                InvoiceAction.Undo => 0,
                 _ => throw new DomainValidationException("Unbekannter Kontokorrentvorgang.")
             };
             var label = e.Action switch
             {
-                InvoiceAction.Created => "Rechnung erfasst", InvoiceAction.Payment => "Zahlung",
-                InvoiceAction.Discount => "Skonto", InvoiceAction.Credit => "Gutschriftverrechnung",
-                InvoiceAction.ReverseCreditSettlement => "Aufhebung", InvoiceAction.Voided => "Rechnung aufgehoben",
+                InvoiceAction.Registered => "Rechnung erfasst", InvoiceAction.Payment => "Zahlung",
+                InvoiceAction.Discount => "Skonto", InvoiceAction.CreditOffset => "Gutschriftverrechnung",
+                InvoiceAction.Undo => "Aufhebung", InvoiceAction.Void => "Rechnung aufgehoben",
                 _ => throw new DomainValidationException("Unbekannter Kontokorrentvorgang.")
             };
             // Reversing a credit settlement restores the original amount on this invoice. It adds
             // the opposite row on the credit invoice only when that invoice belongs to the same
             // partner.
-            if (e.Action == InvoiceAction.ReverseCreditSettlement)
+            if (e.Action == InvoiceAction.Undo)
             {
                 var original = data.Invoices.Events.Single(x => x.Id == e.ReversesEventId);
                 value = sign * original.Amount;
@@ -83,7 +83,7 @@ public static class BusinessReports
             }
             movements.Add((e.Date, e.Sequence, i.Number, label + " · " + e.Note, value));
             // A credit settlement also moves the partner's credit invoice, with the opposite sign.
-            if (e.Action == InvoiceAction.Credit && e.CreditInvoiceId is { } crid && invoices.TryGetValue(crid, out var cd))
+            if (e.Action == InvoiceAction.CreditOffset && e.CreditInvoiceId is { } crid && invoices.TryGetValue(crid, out var cd))
                 movements.Add((e.Date, e.Sequence, cd.Number, "Gutschriftverrechnung", (cd.IsDebit ? -1m : 1m) * e.Amount));
         }
         // Everything before the start date folds into the opening balance. Events after the end
@@ -168,8 +168,8 @@ public static class BusinessReports
                 if (!mappings.TryGetValue(part.Account, out var mapping)) { issues.Add($"{entry.DocumentNumber}: Konto {data.Invoices.Accounts.Single(a => a.Id == part.Account).Number} ohne bestätigte EÜR-Zuordnung {year}."); continue; }
                 if (mapping.Treatment == EuerTreatment.Neutral) continue;
                 rows.Add((mapping.Position, mapping.Description, entry.DocumentNumber + (timing is null ? "" : " · Jahresabgrenzung: " + timing.Evidence), entry.Journal.Date,
-                    mapping.Treatment == EuerTreatment.IncreasesProfit ? part.Credit - part.Debit : 0m,
-                    mapping.Treatment == EuerTreatment.DecreasesProfit ? part.Debit - part.Credit : 0m));
+                    mapping.Treatment == EuerTreatment.Receipt ? part.Credit - part.Debit : 0m,
+                    mapping.Treatment == EuerTreatment.Expense ? part.Debit - part.Credit : 0m));
             }
         }
 
@@ -177,8 +177,8 @@ public static class BusinessReports
         // payments.
         foreach (var adjustment in data.Latest<EuerAdjustment>("euer-adjustment").Where(x => x.Year == year))
             rows.Add((adjustment.Position, adjustment.Description, "Ergänzung: " + adjustment.Evidence, new DateOnly(year, 12, 31),
-                adjustment.Treatment == EuerTreatment.IncreasesProfit ? adjustment.Amount : 0,
-                adjustment.Treatment == EuerTreatment.DecreasesProfit ? adjustment.Amount : 0));
+                adjustment.Treatment == EuerTreatment.Receipt ? adjustment.Amount : 0,
+                adjustment.Treatment == EuerTreatment.Expense ? adjustment.Amount : 0));
 
         var resultRows = rows.OrderBy(x => x.Position).ThenBy(x => x.Date).Select(x => (IReadOnlyList<object?>)new object?[] { x.Position, x.Description, x.Date, x.Document, x.Revenue, x.Expense, x.Revenue - x.Expense }).ToList();
         resultRows.Add(new object?[] { "SUMME", "Zahlungsbezogene Auswertung einschließlich bestätigter Ergänzungen", null, "", rows.Sum(x => x.Revenue), rows.Sum(x => x.Expense), rows.Sum(x => x.Revenue - x.Expense) });

@@ -14,8 +14,8 @@ public static class EuerHistory
   // A payment dated after 31 December moves the cutoff to that date.
   var cutoff=paymentDate>normalCut?paymentDate:normalCut;
   var active=InvoiceRules.Active(data.Invoices.Events,cutoff);
-  var related=active.Where(x=>x.JournalEntryId==journal&&x.Action==InvoiceAction.Allocated).Select(x=>x.InvoiceId).ToHashSet();
-  var ids=active.Where(x=>related.Contains(x.InvoiceId)&&x.Action==InvoiceAction.Allocated).Select(x=>x.Id).ToHashSet();
+  var related=active.Where(x=>x.JournalEntryId==journal&&InvoiceRules.IsAllocation(x.Action)).Select(x=>x.InvoiceId).ToHashSet();
+  var ids=active.Where(x=>related.Contains(x.InvoiceId)&&InvoiceRules.IsAllocation(x.Action)).Select(x=>x.Id).ToHashSet();
   unresolved=null;
   var firstLaterUndo=data.Invoices.Events.Where(
    x=>x.Action==InvoiceAction.Undo&&x.Date>cutoff&&

@@ -29,7 +29,7 @@ public static class InvoicePreflight
         catch (DomainValidationException e) { Block("Mandant", e.Message); }
         // This relies on the declared order of SalesKind. Reordering the enum changes which kinds
         // get the checks below.
-        if (d.Kind is not (>= SalesKind.Invoice and <= SalesKind.PurchaseInvoice))
+        if (d.Kind is not (>= SalesKind.Invoice and <= SalesKind.Incoming))
             return results;
         var assurance = d.Assurance;
         if (assurance is null)
@@ -43,27 +43,27 @@ public static class InvoicePreflight
             Block("Mandant", "Unternehmensstammdaten wurden geändert. Aktuellen Stand erneut prüfen.");
         if (!assurance.RecipientChecked || !assurance.AccountsChecked)
             Block("Prüfung", "Empfänger und Kontierung ausdrücklich prüfen.");
-        if (d.Kind == SalesKind.PurchaseInvoice && !assurance.OriginalChecked)
+        if (d.Kind == SalesKind.Incoming && !assurance.OriginalChecked)
             Block("Original", "Originalbeleg und Mandanten-/Lieferantenangaben ausdrücklich abgleichen.");
         // ReceivedOn must be set and not default. The tax date may precede neither receipt nor
         // service end.
-        if (d.Kind == SalesKind.PurchaseInvoice && (!assurance.ReceivedOn.HasValue ||
+        if (d.Kind == SalesKind.Incoming && (!assurance.ReceivedOn.HasValue ||
             assurance.ReceivedOn == default || assurance.TaxDate < assurance.ReceivedOn ||
             assurance.TaxDate < d.ServiceEnd))
             Block("Vorsteuerzeitpunkt", "Tatsächlichen Rechnungseingang angeben; im unterstützten Regelfall darf der Vorsteuerzeitpunkt nicht vor Rechnungseingang und Leistung liegen.");
         var tax = data.Tax;
         if (tax?.Configuration.Approved != true || assurance.TaxVersion != tax.Version)
             Block("Steuer", "Aktueller freigegebener Steuerstand unter Kontenplan & Steuern fehlt oder wurde geändert.");
-        if (d.Kind == SalesKind.PurchaseInvoice && company.VatStatus == CompanyVatStatus.SmallBusiness
+        if (d.Kind == SalesKind.Incoming && company.VatStatus == CompanyVatStatus.SmallBusiness
             && d.Tax > 0 && !assurance.NonDeductibleInputTax)
             Block("Vorsteuer", "Kleinunternehmer: ausgewiesene Lieferantensteuer als Bestandteil des Aufwands/Anschaffungswerts behandeln; kein Vorsteuerabzug.");
         // Each taxed line needs an account assignment and an input-tax key, both valid at the
         // service end, with the same rate and tax account.
-        if (d.Kind == SalesKind.PurchaseInvoice && !assurance.NonDeductibleInputTax && tax is not null)
+        if (d.Kind == SalesKind.Incoming && !assurance.NonDeductibleInputTax && tax is not null)
             foreach (var line in d.Lines.Where(x => x.Tax > 0))
                 if (!tax.Configuration.Assignments.Any(x => x.AccountId == line.AccountId &&
                     x.From <= d.ServiceEnd && x.Until >= d.ServiceEnd && tax.Configuration.Keys.Any(k =>
-                    k.Code == x.Code && k.Category == TaxCategory.InputTax && k.RateBasisPoints == line.RateBasisPoints &&
+                    k.Code == x.Code && k.Category == TaxCategory.InputVat && k.RateBasisPoints == line.RateBasisPoints &&
                     k.TaxAccountId == line.TaxAccountId && k.From <= d.ServiceEnd && k.Until >= d.ServiceEnd)))
                     Block("Vorsteuer", "Vorsteuerposition passt nicht zur gültigen freigegebenen Konten-/Steuerzuordnung.");
         if (assurance.TaxDate == default || string.IsNullOrWhiteSpace(assurance.TaxEvidence))
@@ -75,7 +75,7 @@ public static class InvoicePreflight
         else if (new[] { partner.Profile.Street, partner.Profile.PostalCode, partner.Profile.City,
             partner.Profile.Country }.Any(string.IsNullOrWhiteSpace))
             Block("Partner", "Vollständige Anschrift fehlt.");
-        if (d.Kind != SalesKind.PurchaseInvoice)
+        if (d.Kind != SalesKind.Incoming)
         {
             if (data.PaymentQr.Enabled && PaymentQrRules.Supports(d.Kind))
             {
@@ -90,7 +90,7 @@ public static class InvoicePreflight
             }
             // Advance invoices are judged at their document date, all others at the service end.
             // Without a profile at that date the current company is used.
-            var basis = (d.Kind == SalesKind.AdvanceInvoice ? d.Date : d.ServiceEnd);
+            var basis = (d.Kind == SalesKind.Advance ? d.Date : d.ServiceEnd);
             var taxCompany = data.ProfileOn(basis) ?? company;
             // A differing status only blocks until the assurance records that profile version.
             if (taxCompany.Version != company.Version && assurance.TaxCompanyVersion != taxCompany.Version)
@@ -107,20 +107,20 @@ public static class InvoicePreflight
                         !l.TaxNote.Contains("§ 19", StringComparison.Ordinal))
                         Block("Kleinunternehmer", "Steuerfreie Position ohne Umsatzsteuerausweis und mit Hinweis auf § 19 UStG erforderlich.");
                 }
-                if (taxCompany.VatStatus == CompanyVatStatus.Standard && l.TaxNote.Contains("§ 19", StringComparison.Ordinal))
+                if (taxCompany.VatStatus == CompanyVatStatus.Regular && l.TaxNote.Contains("§ 19", StringComparison.Ordinal))
                     Block("Steuertext", "Kleinunternehmerhinweis widerspricht dem bestätigten Steuerstatus.");
-                if (l.Category is TaxCategory.Exempt or TaxCategory.NotTaxable &&
+                if (l.Category is TaxCategory.Exempt or TaxCategory.OutsideScope &&
                     string.IsNullOrWhiteSpace(l.TaxNote))
                     Block("Steuertext", "Befreiungs-/Nichtsteuerbarkeitsgrund fehlt.");
-                if (taxCompany.VatStatus == CompanyVatStatus.Standard &&
-                    l.Category == TaxCategory.Standard && tax is not null)
+                if (taxCompany.VatStatus == CompanyVatStatus.Regular &&
+                    l.Category == TaxCategory.OutputVat && tax is not null)
                 {
                     var valid = tax.Configuration.Assignments.Where(x =>
                         x.AccountId == l.AccountId &&
                         x.From <= d.ServiceEnd && x.Until >= d.ServiceEnd).ToArray();
                     // Advance invoices skip this match. A null tax account on the key must pair
                     // with a null tax account on the line.
-                    if (d.Kind != SalesKind.AdvanceInvoice && !valid.Any(x =>
+                    if (d.Kind != SalesKind.Advance && !valid.Any(x =>
                         tax.Configuration.Keys.Any(k =>
                             k.Code == x.Code && k.From <= d.ServiceEnd && k.Until >= d.ServiceEnd &&
                             k.Category == l.Category && k.RateBasisPoints == l.RateBasisPoints &&
@@ -132,19 +132,19 @@ public static class InvoicePreflight
             // SingleOrDefault throws if tax periods overlap at the basis date, instead of adding a
             // finding. The same holds for duplicate partner or document ids above.
             var taxPeriod = tax?.Configuration.Periods.SingleOrDefault(x =>
-                x.From <= (d.Kind == SalesKind.AdvanceInvoice ? d.Date : d.ServiceEnd) &&
-                x.Until >= (d.Kind == SalesKind.AdvanceInvoice ? d.Date : d.ServiceEnd));
+                x.From <= (d.Kind == SalesKind.Advance ? d.Date : d.ServiceEnd) &&
+                x.Until >= (d.Kind == SalesKind.Advance ? d.Date : d.ServiceEnd));
             if (taxPeriod is null)
                 Block("Steuerzeitpunkt", "Soll-/Ist-Zeitraum für Leistung/Anforderung fehlt.");
-            if (d.Kind != SalesKind.AdvanceInvoice && taxPeriod?.Method == TaxationMethod.Agreed && assurance.TaxDate != d.ServiceEnd)
+            if (d.Kind != SalesKind.Advance && taxPeriod?.Method == TaxationMethod.Agreed && assurance.TaxDate != d.ServiceEnd)
                 Block("Steuerzeitpunkt", "Im unterstützten Soll-Regelfall muss das steuerliche Datum dem Leistungsdatum entsprechen.");
-            if (d.Kind != SalesKind.AdvanceInvoice && taxPeriod?.Method == TaxationMethod.Actual &&
+            if (d.Kind != SalesKind.Advance && taxPeriod?.Method == TaxationMethod.Received &&
                 assurance.TaxDate != d.ServiceEnd)
                 Block("Steuerzeitpunkt", "Bei Ist-Versteuerung hier das Leistungsdatum als Bezug angeben; tatsächliche Steuerzeitpunkte entstehen aus den bestätigten Zahlungszuordnungen.");
             // Separate liability posting is needed when tax arises apart from posting, either by
             // actual-basis taxation or because the service end differs from the posting date.
-            if (d.Kind != SalesKind.AdvanceInvoice &&
-                (taxPeriod?.Method == TaxationMethod.Actual || d.ServiceEnd != d.EffectivePostingDate) &&
+            if (d.Kind != SalesKind.Advance &&
+                (taxPeriod?.Method == TaxationMethod.Received || d.ServiceEnd != d.EffectivePostingDate) &&
                 d.Tax > 0 && assurance.DeferredTaxAccount is null)
                 Block("Steuerkonto", "Für noch nicht fällige/zeitlich getrennte Umsatzsteuer ein gesondertes Verbindlichkeitskonto wählen; Zahlung/Leistung später nachweisen.");
             // The deferred account must be an active liability that is not a partner account and
@@ -170,7 +170,7 @@ public static class InvoicePreflight
             // This is the later of the document year and the issue year. A document dated 2026 and
             // issued in 2027 gives 2027.
             var obligationYear = Math.Max(d.Date.Year, (issuedOn ?? d.Date).Year);
-            var applicationYear = d.Kind == SalesKind.AdvanceInvoice ? obligationYear : d.ServiceEnd.Year;
+            var applicationYear = d.Kind == SalesKind.Advance ? obligationYear : d.ServiceEnd.Year;
             // True means the transitional relief applies. && binds tighter than ||. With
             // application and obligation year 2027, a turnover of 800000 gets relief but 800001
             // does not. From 2028 there is never relief, and a null turnover in 2027 gets none.
@@ -179,18 +179,18 @@ public static class InvoicePreflight
                 applicationYear == 2027 && obligationYear <= 2027 &&
                 assurance.PreviousYearTurnover is >= 0 and <= 800000m;
             var mandatory = assurance.DomesticB2B && !simplified && !threshold &&
-                assurance.Output != InvoiceOutput.Structured;
+                assurance.Output != InvoiceOutput.Zugferd;
             if (mandatory)
                 Block("E-Rechnung", "Für diesen bestätigten B2B-Fall ist ein strukturiertes Endformat erforderlich.");
-            if (assurance.Output == InvoiceOutput.StructuredPdf && !assurance.RecipientConsent)
+            if (assurance.Output == InvoiceOutput.Pdf && !assurance.RecipientConsent)
                 Block("Ausgabe", "Zustimmung des Empfängers zum sonstigen elektronischen PDF-Format bestätigen.");
-            if (assurance.Output == InvoiceOutput.Structured &&
+            if (assurance.Output == InvoiceOutput.Zugferd &&
                 (!assurance.DomesticB2B || simplified) && !assurance.RecipientConsent)
                 Block("Ausgabe", "Bei freiwilliger strukturierter elektronischer Rechnung außerhalb der gesetzlichen B2B-Pflicht die Empfängerzustimmung bestätigen.");
             // A null turnover passes this check.
             if (assurance.PreviousYearTurnover is < 0)
                 Block("Ausgabe", "Vorjahresumsatz darf nicht negativ sein.");
-            if (assurance.Output == InvoiceOutput.Structured)
+            if (assurance.Output == InvoiceOutput.Zugferd)
             {
                 foreach (var l in d.Lines)
                     if (!new[] { "C62", "HUR", "DAY", "KGM", "LTR", "MTR", "MTK", "MTQ", "MON", "ANN", "SET" }.Contains(AssuranceRules.Unit(l.Unit)))

@@ -44,7 +44,7 @@ public static class StoredReceiptBatchRules
                 // Once an item has an original, every update must carry the same DocumentId, and a
                 // different id or null is rejected.
                 if (previous.DocumentId is Guid prior && prior != update.DocumentId) throw new DomainValidationException("Archiviertes Stapeloriginal darf nicht ersetzt werden.");
-                if (update.State is ReceiptBatchState.Ready or ReceiptBatchState.Committed or ReceiptBatchState.Transferred && update.DocumentId is null) throw new DomainValidationException("Stapelzustand benötigt ein Original.");
+                if (update.State is ReceiptBatchState.Ready or ReceiptBatchState.Completed or ReceiptBatchState.Transferred && update.DocumentId is null) throw new DomainValidationException("Stapelzustand benötigt ein Original.");
                 Text(update.Message);
                 // Importing and Reading drop any stored suggestions, while other states keep the
                 // previous receipt unless a new one is supplied.

@@ -95,7 +95,7 @@ public sealed class ReceiptBatchService(
                 // get no update.
                 if (ct.IsCancellationRequested)
                 {
-                    await notify(new ReceiptBatchUpdate(item.Id, ReceiptBatchState.NotStarted, null, false,
+                    await notify(new ReceiptBatchUpdate(item.Id, ReceiptBatchState.Cancelled, null, false,
                         "Auslesung abgebrochen")).ConfigureAwait(false);
                     return new ReceiptBatchRun(attempted, true);
                 }
@@ -120,49 +120,49 @@ public sealed class ReceiptBatchService(
                             throw new InvalidOperationException("Die Datei konnte nicht importiert werden.");
                         }
                         var imported = await import(item, ct).ConfigureAwait(false);
-                        document = imported.Document.Id;
+                        document = imported.DocumentId;
                         existed = imported.AlreadyExists;
                         // A second file that resolves to a handled document is marked for review
                         // and is not read again.
                         if (!handled.Add(document.Value))
                         {
-                            await Notify(ReceiptBatchState.NeedsReview,
+                            await Notify(ReceiptBatchState.Duplicate,
                                 "Die Datei entspricht einem bereits bearbeiteten Beleg.").ConfigureAwait(false);
                             if (ct.IsCancellationRequested)
                             {
-                                await Notify(ReceiptBatchState.NotStarted, "Auslesung abgebrochen").ConfigureAwait(false);
+                                await Notify(ReceiptBatchState.Cancelled, "Auslesung abgebrochen").ConfigureAwait(false);
                                 return new ReceiptBatchRun(attempted, true);
                             }
                             continue;
                         }
                         await Notify(
-                            existed ? ReceiptBatchState.AlreadyPresent : ReceiptBatchState.Imported,
+                            ReceiptBatchState.Importing,
                             existed ? "Bereits vorhanden – wird verwendet" : "Importiert").ConfigureAwait(false);
                         // Cancellation is checked after each finished step. The item is then
                         // reported as NotStarted even if its import already happened.
                         if (ct.IsCancellationRequested)
                         {
-                            await Notify(ReceiptBatchState.NotStarted, "Auslesung abgebrochen").ConfigureAwait(false);
+                            await Notify(ReceiptBatchState.Cancelled, "Auslesung abgebrochen").ConfigureAwait(false);
                             return new ReceiptBatchRun(attempted, true);
                         }
                     }
                     await Notify(ReceiptBatchState.Reading, existed
                         ? "Bereits vorhanden – wird gelesen"
                         : "Wird gelesen").ConfigureAwait(false);
-                    var receipt = await recognition.SuggestAsync(company, document.Value, clockwiseRotation, forceOcr, ct)
+                    var receipt = await recognition.ReadAsync(company, document.Value, forceOcr, clockwiseRotation, ct)
                         .ConfigureAwait(false);
-                    await Notify(ReceiptBatchState.NeedsReview,
+                    await Notify(ReceiptBatchState.Ready,
                         existed ? "Bereits vorhanden – gelesen, bitte prüfen" : "Gelesen, bitte prüfen",
                         receipt).ConfigureAwait(false);
                     if (ct.IsCancellationRequested)
                     {
-                        await Notify(ReceiptBatchState.NotStarted, "Auslesung abgebrochen").ConfigureAwait(false);
+                        await Notify(ReceiptBatchState.Cancelled, "Auslesung abgebrochen").ConfigureAwait(false);
                         return new ReceiptBatchRun(attempted, true);
                     }
                 }
                 catch (OperationCanceledException)
                 {
-                    await Notify(ReceiptBatchState.NotStarted, "Auslesung abgebrochen").ConfigureAwait(false);
+                    await Notify(ReceiptBatchState.Cancelled, "Auslesung abgebrochen").ConfigureAwait(false);
                     return new ReceiptBatchRun(attempted, true);
                 }
                 catch (Exception exception)
@@ -175,7 +175,7 @@ public sealed class ReceiptBatchService(
                             : exception.Message).ConfigureAwait(false);
                     if (ct.IsCancellationRequested)
                     {
-                        await Notify(ReceiptBatchState.NotStarted, "Auslesung abgebrochen").ConfigureAwait(false);
+                        await Notify(ReceiptBatchState.Cancelled, "Auslesung abgebrochen").ConfigureAwait(false);
                         return new ReceiptBatchRun(attempted, true);
                     }
                 }

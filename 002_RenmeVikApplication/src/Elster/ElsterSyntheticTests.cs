@@ -40,7 +40,7 @@ public static class ElsterSyntheticTests
                 var passed = result.Payable == expected
                     && preparation.Fields.Single(x => x.Code == "83").Value == expectedValue
                     && preparation.Amendment == (scenario == "Berichtigung")
-                    && (scenario != "Quartal" || (preparation.Frequency == VatFrequency.Quarter
+                    && (scenario != "Quartal" || (preparation.Frequency == VatFrequency.Quarterly
                         && result.From == new DateOnly(2026, 10, 1)
                         && result.Until == new DateOnly(2026, 12, 31)))
                     && (scenario != "Rundungsabweichung"
@@ -94,7 +94,7 @@ public static class ElsterSyntheticTests
             };
         return new(company, "SYNTHETISCHER Selbsttest – kein echter Mandant",
             new(Guid.Parse("00000000-0000-0000-0000-000000000006"), 1, 2026,
-                scenario == "Quartal" ? VatFrequency.Quarter : VatFrequency.Month, 1, "SYNTHETISCHE Einstellung"),
+                scenario == "Quartal" ? VatFrequency.Quarterly : VatFrequency.Monthly, 1, "SYNTHETISCHE Einstellung"),
             new(1, true, "SYNTHETISCHE Freigabe", new[] { new VatMethod(new(2026, 1, 1),
                 new(2026, 12, 31), TaxationMethod.Agreed, "SYNTHETISCHER Methodennachweis") }),
             new[] { new VatJournal(journal, company, date, "SYNTH-15", "SYNTHETISCHE Testquelle", null, false, lines, Array.Empty<VatDocument>()) },

@@ -84,5 +84,5 @@ public sealed class InvoiceDocumentService(InvoiceService invoices, IOfficeDocum
     /// <summary>
     /// Any category outside the three mapped ones aborts the whole document.
     /// </summary>
-    private static string Category(TaxCategory category) => category switch { TaxCategory.Standard => "Umsatzsteuer", TaxCategory.TaxFree => "Steuerfrei", TaxCategory.NotTaxable => "Nicht steuerbar", _ => throw new DomainValidationException("Steuerart der Ausgangsrechnung ist ungültig.") };
+    private static string Category(TaxCategory category) => category switch { TaxCategory.OutputVat => "Umsatzsteuer", TaxCategory.Exempt => "Steuerfrei", TaxCategory.OutsideScope => "Nicht steuerbar", _ => throw new DomainValidationException("Steuerart der Ausgangsrechnung ist ungültig.") };
 }

@@ -59,8 +59,8 @@ public sealed class ZugferdInvoiceService
         Required(options.SellerStreet, 240, "Absenderstraße");
         Required(options.SellerPostalCode, 20, "Absender-PLZ");
         Required(options.SellerCity, 120, "Absenderort");
-        foreach (var code in new[] { options.SellerCountry, options.BuyerCountry })
-            if (!System.Text.RegularExpressions.Regex.IsMatch(code ?? "", "^[A-Z]{2}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new DomainValidationException("Ländercodes zweistellig gemäß ISO 3166-1 eingeben, zum Beispiel DE.");
+        foreach (var country in new[] { options.SellerCountry, options.BuyerCountry })
+            if (!System.Text.RegularExpressions.Regex.IsMatch(country ?? "", "^[A-Z]{2}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new DomainValidationException("Ländercodes zweistellig gemäß ISO 3166-1 eingeben, zum Beispiel DE.");
         var recipient = invoice.Partner.Profile;
         Required(recipient.Street, 240, "Historische Empfängerstraße");
         Required(recipient.PostalCode, 20, "Historische Empfänger-PLZ");
@@ -84,9 +84,9 @@ public sealed class ZugferdInvoiceService
             if (ui.Quantity <= 0 || ui.Quantity > 1_000_000_000 || ui.Quantity != decimal.Round(ui.Quantity, 6) || ui.UnitPrice <= 0 || ui.UnitPrice > 1_000_000_000_000 || ui.UnitPrice != decimal.Round(ui.UnitPrice, 6) || !Array.Exists(supportedUnits, x => x == ui.UnitCode) || decimal.Round(ui.Quantity * ui.UnitPrice, 2, MidpointRounding.AwayFromZero) != line.Net) throw new DomainValidationException($"Position {index + 1}: positive Menge/Einzelpreis mit höchstens sechs Nachkommastellen und unterstützte Einheit laut Original eingeben; gerundetes Produkt muss dem gespeicherten Nettobetrag entsprechen.");
             switch (line.Category)
             {
-                case TaxCategory.Standard: break;
+                case TaxCategory.OutputVat: break;
                 case TaxCategory.Exempt: break;
-                case TaxCategory.NotTaxable: break;
+                case TaxCategory.OutsideScope: break;
                 default: throw new DomainValidationException("Steuerart dieser Ausgangsrechnung wird nicht unterstützt.");
             }
         }
@@ -101,9 +101,9 @@ public sealed class ZugferdInvoiceService
         }
         // Not-taxable lines are accepted only on an invoice made up of nothing else and carrying
         // no VAT ID on either side.
-        if (invoice.Lines.Any(x => x.Category == TaxCategory.NotTaxable) && (invoice.Lines.Any(x => x.Category != TaxCategory.NotTaxable) || !string.IsNullOrEmpty(document.SenderVatId) || !string.IsNullOrEmpty(recipient.VatId)))
+        if (invoice.Lines.Any(x => x.Category == TaxCategory.OutsideScope) && (invoice.Lines.Any(x => x.Category != TaxCategory.OutsideScope) || !string.IsNullOrEmpty(document.SenderVatId) || !string.IsNullOrEmpty(recipient.VatId)))
             throw new DomainValidationException("Nicht steuerbare Rechnungen sind hier nur ohne Mischung anderer Steuerarten und ohne USt-IdNr. in der XML abbildbar.");
-        if (invoice.Lines.Any(x => x.Category != TaxCategory.NotTaxable) && string.IsNullOrWhiteSpace(document.SenderVatId) && string.IsNullOrWhiteSpace(options.SellerTaxNumber)) throw new DomainValidationException("Absender-USt-IdNr. oder Steuernummer laut Original erforderlich.");
+        if (invoice.Lines.Any(x => x.Category != TaxCategory.OutsideScope) && string.IsNullOrWhiteSpace(document.SenderVatId) && string.IsNullOrWhiteSpace(options.SellerTaxNumber)) throw new DomainValidationException("Absender-USt-IdNr. oder Steuernummer laut Original erforderlich.");
         var code = options.PaymentCode;
         if (code is not ("1" or "10" or "58")) throw new DomainValidationException("Unterstützte Zahlungsart auswählen.");
         // Spaces are removed and letters upper-cased; this normalized form is written back below,

@@ -66,7 +66,8 @@ public sealed class PartnerService(IPartnerStore store)
     {
         Require(companyId, partnerId);
         RequireVersion(expectedVersion);
-        var account = new Account(Guid.NewGuid(), companyId, number, name);
+        // Only number and name are read here; the store gives the account the type of the partner's role.
+        var account = new Account(Guid.NewGuid(), companyId, number, name, AccountType.Asset);
         // The 240-character limit applies to the name as the Account holds it.
         if (account.Name.Length > 240)
             throw new RenmeVik.Domain.DomainValidationException("Die Kontobezeichnung darf höchstens 240 Zeichen haben.");

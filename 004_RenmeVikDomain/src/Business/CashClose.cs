@@ -1,8 +1,5 @@
 namespace RenmeVik.Domain.Business;
 
-/// <summary>Stückelung eines Zählwerts: Nennwert (z.B. 0.50) mal Anzahl.</summary>
-public sealed record CashCount(decimal Denomination, int Count);
-
 /// <summary>Festgeschriebener Kassenabschluss (GoBD: append-only, nie geändert).</summary>
 public sealed record CashClose(Guid Id, Guid AccountId, DateOnly Date, decimal Counted,
     decimal Expected, string Reason, IReadOnlyList<CashCount> Counts, long JournalRevision,

@@ -1,5 +1,3 @@
-using RenmeVik.Domain.Common;
-
 namespace RenmeVik.Domain.Business;
 
 /// <summary>

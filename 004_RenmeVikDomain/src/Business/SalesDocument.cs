@@ -1,6 +1,3 @@
-using RenmeVik.Domain.Finance;
-using RenmeVik.Domain.Persistence;
-
 namespace RenmeVik.Domain.Business;
 
 public sealed record SalesDocument(Guid Id, SalesKind Kind, DocumentState State, string Number, Guid PartnerId,

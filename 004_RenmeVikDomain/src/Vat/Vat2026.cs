@@ -5,7 +5,7 @@ namespace RenmeVik.Domain.Vat;
 /// 19 % and 700 is 7 %. The default 0 is also used for the 0 % line. Effect is +1, 0 or -1 here,
 /// and every Information line carries 0.
 /// </summary>
-public sealed record VatField(string Code,string Label,bool WholeEuros,int Effect,bool DebitPositive,int RateBasisPoints=0,bool OutputTiming=false,bool Information=false);
+public sealed record VatField(string Code,string Label,bool WholeEuros,int Effect,bool DebitPositive=false,int RateBasisPoints=0,bool OutputTiming=false,bool Information=false);
 public static class Vat2026
 {
  public const string Rules="USt1A-2026 / BMF 29.12.2025 / RenmeVik Vorbereitung 1";
