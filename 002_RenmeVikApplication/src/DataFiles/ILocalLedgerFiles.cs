@@ -7,6 +7,6 @@ public interface ILocalLedgerFiles
 }
 
 /// <summary>
-/// Chooses between an existing ledger, a new one, or ConvertLegacy.
+/// Chooses between an existing ledger, a new one, or ConvertLegacyDatabase.
 /// </summary>
-public enum LedgerOpenMode { Open, Create, ConvertLegacy }
+public enum LedgerOpenMode { OpenExisting, CreateNew, ConvertLegacyDatabase }

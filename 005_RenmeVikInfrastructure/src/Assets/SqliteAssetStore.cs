@@ -1,5 +1,5 @@
 using System.IO; using System.Security.Cryptography; using System.Text; using System.Text.Json;
-using RenmeVik.Application.Assets; using RenmeVik.Application.Invoices; using RenmeVik.Domain; using RenmeVik.Domain.Assets; using RenmeVik.Domain.Accounts;
+using RenmeVik.Application.Assets; using RenmeVik.Application.Invoices; using RenmeVik.Application.Workspace; using RenmeVik.Domain; using RenmeVik.Domain.Assets; using RenmeVik.Domain.Accounts;
 using RenmeVik.Infrastructure.Invoices; using RenmeVik.Infrastructure.Persistence; using Microsoft.Data.Sqlite; using Microsoft.EntityFrameworkCore;
 namespace RenmeVik.Infrastructure.Assets;
 /// <summary>Company-scoped asset register; every change is appended as a hash-chained event sealed to the asset definition.</summary>
@@ -19,9 +19,9 @@ public sealed class SqliteAssetStore : IAssetStore {
         if (data.Assets.Any(x => x.Definition.Number.ToUpperInvariant() == asset.Number.ToUpperInvariant())) throw new DomainValidationException("Anlagennummer ist für diesen Mandanten bereits vergeben, auch bei aufgehobener Erfassung.");
         var payload = Bytes(asset); db.Assets.Add(new AssetRow { Id = id, CompanyId = company, NumberKey = asset.Number.ToUpperInvariant(), AssetAccountId = asset.AssetAccountId, ExpenseAccountId = asset.ExpenseAccountId, AcquisitionJournalId = asset.AcquisitionJournalId, SourcePosition = asset.SourcePosition, DocumentId = asset.DocumentId, CostCents = MoneyCents.FromDecimal(asset.Cost), ResidualCents = MoneyCents.FromDecimal(asset.Residual), Payload = payload, Sha256 = Hash(payload) });
         // Save first: Append queries the asset row from the database and would not find an unsaved
-        // one. The opening event is version 1, Acquired, with the review note that the read-back
+        // one. The opening event is version 1, Created, with the review note that the read-back
         // check expects.
-        await db.SaveChangesAsync(ct); await Append(db, asset, new(Guid.NewGuid(), id, 1, AssetAction.Acquired, asset.Acquired, 0, null, null, null, null, null, asset.ReviewNote), ct); return id;
+        await db.SaveChangesAsync(ct); await Append(db, asset, new(Guid.NewGuid(), id, 1, AssetAction.Created, asset.Acquired, 0, null, null, null, null, null, asset.ReviewNote), ct); return id;
     }, ct);
     public async Task ChangeAsync(Guid company, long revision, AssetChange change, CancellationToken ct) => _ = await Transaction(true, async db => {
         var data = await ReadAsync(db, company, ct); Revision(data, revision);
@@ -30,7 +30,7 @@ public sealed class SqliteAssetStore : IAssetStore {
         if (change.JournalId is { } journalLoaded && UsedJournal(data, journalLoaded)) throw new DomainValidationException("Journalbuchung ist bereits einer aktiven Anlagenbewegung zugeordnet.");
         // A removal with a positive amount requires the asset's account to still be an Asset-type
         // account.
-        if (change.Action == AssetAction.Removed && change.Amount > 0) AssetRules.RequireAccount(company, entry.Definition.AssetAccountId, AccountType.Asset, data.Accounts, false);
+        if (change.Action == AssetAction.Retired && change.Amount > 0) AssetRules.RequireAccount(company, entry.Definition.AssetAccountId, AccountType.Asset, data.Accounts, false);
         await Append(db, entry.Definition, change, ct); return true;
     }, ct);
     public Task<AssetProposal> ProposeAsync(Guid company, Guid asset, DateOnly date, bool retirement, bool? include, Guid? contra, CancellationToken ct) => Transaction<AssetProposal>(false, async db => {
@@ -58,10 +58,10 @@ public sealed class SqliteAssetStore : IAssetStore {
     }, ct);
     static bool Matches(AssetDefinition a, AssetJournal j, DateOnly date, decimal amount, Guid debit) { try { AssetRules.MatchJournal(a, j, date, amount, debit, false); return true; } catch (DomainValidationException) { return false; } }
     /// <summary>
-    /// A journal stays bound only while a Booked or Removed change points at it and no change
+    /// A journal stays bound only while a Depreciation or Retired change points at it and no change
     /// reverses that change. Reversing frees it.
     /// </summary>
-    static bool UsedJournal(AssetCatalog data, Guid id) => data.Assets.Any(a => a.Changes.Any(x => x.JournalId == id && x.Action is AssetAction.Booked or AssetAction.Removed && !a.Changes.Any(u => u.ReversesId == x.Id)));
+    static bool UsedJournal(AssetCatalog data, Guid id) => data.Assets.Any(a => a.Changes.Any(x => x.JournalId == id && x.Action is AssetAction.Depreciation or AssetAction.Retired && !a.Changes.Any(u => u.ReversesId == x.Id)));
     static void Revision(AssetCatalog data, long expected) { if (data.Revision != expected) throw new DomainValidationException("Anlagenstand wurde geändert. Neu laden und prüfen."); }
     /// The acquisition cost must be covered by an unreversed positive asset debit line of the acquisition journal, and the document must belong to the same company.
     static void Source(AssetDefinition a, AssetCatalog data, bool historical) { var j = data.Journals.SingleOrDefault(x => x.Id == a.AcquisitionJournalId && x.CompanyId == a.CompanyId) ?? throw new DomainValidationException("Anschaffungsjournal fehlt.");
@@ -100,7 +100,7 @@ public sealed class SqliteAssetStore : IAssetStore {
             }
             // EventCount catches a dropped trailing event, which the chain alone cannot reveal.
             // The first event must be the acquisition carrying the review note.
-            if (row.EventCount != history.Count || history.Count == 0 || history[0].Change.Action != AssetAction.Acquired || history[0].Change.Note != asset.ReviewNote) throw new InvalidDataException("Anlagenhistorie unvollständig."); assets.Add(new(asset, history, row.Sha256));
+            if (row.EventCount != history.Count || history.Count == 0 || history[0].Change.Action != AssetAction.Created || history[0].Change.Note != asset.ReviewNote) throw new InvalidDataException("Anlagenhistorie unvollständig."); assets.Add(new(asset, history, row.Sha256));
         }
         // The revision is the highest event sequence, or 0 with no events. Every register or
         // change appends an event, so a caller holding revision 4 is rejected once sequence 5
@@ -108,10 +108,10 @@ public sealed class SqliteAssetStore : IAssetStore {
         var data = new AssetCatalog(eventRows.LastOrDefault()?.Sequence ?? 0, assets, accounts, journals, invoices.Documents, periods);
         foreach (var a in assets) {
             Source(a.Definition, data, AssetRules.Voided(a.Changes));
-            foreach (var change in a.Changes.Where(x => x.JournalId is not null && x.Action is AssetAction.Booked or AssetAction.Removed && !a.Changes.Any(u => u.ReversesId == x.Id))) {
+            foreach (var change in a.Changes.Where(x => x.JournalId is not null && x.Action is AssetAction.Depreciation or AssetAction.Retired && !a.Changes.Any(u => u.ReversesId == x.Id))) {
                 // Each active journal link must point to an unreversed entry and be the only
                 // active use across the company's assets.
-                if (journals.Single(x => x.Id == change.JournalId).Reversed || assets.SelectMany(other => other.Changes.Where(x => x.JournalId == change.JournalId && x.Action is AssetAction.Booked or AssetAction.Removed && !other.Changes.Any(u => u.ReversesId == x.Id))).Count() != 1) throw new InvalidDataException("Aktive Anlagen-Journalzuordnung ist storniert oder mehrfach verwendet.");
+                if (journals.Single(x => x.Id == change.JournalId).Reversed || assets.SelectMany(other => other.Changes.Where(x => x.JournalId == change.JournalId && x.Action is AssetAction.Depreciation or AssetAction.Retired && !other.Changes.Any(u => u.ReversesId == x.Id))).Count() != 1) throw new InvalidDataException("Aktive Anlagen-Journalzuordnung ist storniert oder mehrfach verwendet.");
             }
         }
         return data;

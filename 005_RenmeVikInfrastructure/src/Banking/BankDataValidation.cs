@@ -86,7 +86,7 @@ internal static class BankDataValidation
                         var account = data.Invoices.Accounts.Single(x => x.Id == entry.AccountId);
                         // The account is treated as active because it may have been deactivated
                         // after the match.
-                        var active = account with { Active = true };
+                        var active = new Account(account.Id, account.CompanyId, account.Number, account.Name, account.Type, true);
                         // A payment this match created did not exist yet at its revision, so it is
                         // passed as null.
                         BankRules.ValidateMatch(company, entry.Id, entry.Movement, active, journal, match.Amount, match.Note, replayed, InvoiceRules.Active(invoiceEvents, DateOnly.MaxValue), match.CreatedPayment ? null : match.PaymentId);

@@ -191,7 +191,7 @@ public sealed class SqliteBankStore : IBankStore
                     CompanyId = company,
                     InvoiceId = invoice!.Id,
                     Version = data.Invoices.Events.Count(x => x.InvoiceId == invoice.Id) + 1,
-                    Action = (int)InvoiceAction.Unmatch,
+                    Action = (int)InvoiceAction.Undo,
                     EffectiveDate = date,
                     ReversesEventId = payment.Id,
                     Note = note.Trim(),

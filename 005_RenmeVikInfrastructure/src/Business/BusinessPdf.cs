@@ -1,8 +1,9 @@
 using System.Globalization;
 using RenmeVik.Application.Reports;
 using RenmeVik.Domain.Business;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.Rendering;
 
 namespace RenmeVik.Infrastructure.Business;
 
@@ -15,8 +16,8 @@ public static class BusinessPdf
     /// </summary>
     public static string Kind(SalesKind kind) => kind switch
     {
-        SalesKind.Offer => "Angebot", SalesKind.OrderConfirmation => "Auftragsbestätigung", SalesKind.DeliveryNote => "Lieferschein",
-        SalesKind.AdvanceOrPaymentRequest => "Abschlagsrechnung / Zahlungsanforderung", SalesKind.FinalInvoice => "Schlussrechnung", SalesKind.ReceivedInvoiceDetection => "Erfassungsnachweis Eingangsrechnung", _ => "Rechnung"
+        SalesKind.Offer => "Angebot", SalesKind.Order => "Auftragsbestätigung", SalesKind.Delivery => "Lieferschein",
+        SalesKind.Advance => "Abschlagsrechnung / Zahlungsanforderung", SalesKind.FinalInvoice => "Schlussrechnung", SalesKind.Incoming => "Erfassungsnachweis Eingangsrechnung", _ => "Rechnung"
     };
 
     public static byte[] RenderDocument(SalesDocument d, IReadOnlyList<SalesDocument> advances)
@@ -29,14 +30,14 @@ public static class BusinessPdf
         // when at least one advance exists.
         if (advances.Count > 0) rows.Add(new object?[] { "", "Noch zu zahlen", null, null, d.Net - advances.Sum(x => x.Net), d.Tax - advances.Sum(x => x.Tax), d.Gross - advances.Sum(x => x.Gross) });
         var taxNote = string.Join("\n", d.Lines.Select(x => x.TaxNote).Distinct());
-        var header = $"{d.Sender}\n\n{d.Recipient}\n\nAusgestellt: {d.Date:dd.MM.yyyy} · Leistung: {d.ServiceLabel}\n{(d.Kind == SalesKind.DeliveryNote ? "" : d.Kind == SalesKind.Offer ? $"Gültig bis: {d.DueDate:dd.MM.yyyy}" : $"Fällig: {d.DueDate:dd.MM.yyyy}")}\n{(d.CustomerOrderNumber.Length > 0 ? "Bestellnummer des Kunden: " + d.CustomerOrderNumber + "\n" : "")}{d.Description}";
+        var header = $"{d.Sender}\n\n{d.Recipient}\n\nAusgestellt: {d.Date:dd.MM.yyyy} · Leistung: {d.ServiceLabel}\n{(d.Kind == SalesKind.Delivery ? "" : d.Kind == SalesKind.Offer ? $"Gültig bis: {d.DueDate:dd.MM.yyyy}" : $"Fällig: {d.DueDate:dd.MM.yyyy}")}\n{(d.CustomerOrderNumber.Length > 0 ? "Bestellnummer des Kunden: " + d.CustomerOrderNumber + "\n" : "")}{d.Description}";
         var footer = taxNote + "\n\n" + d.PaymentText + (d.PublicNote.Length > 0 ? "\n\nBemerkung: " + d.PublicNote : "");
-        if (d.Kind == SalesKind.AdvanceOrPaymentRequest) footer += "\nZahlungsanforderung für eine noch nicht abgeschlossene Leistung. Zahlungseingänge und spätere Schlussrechnung werden getrennt nachgewiesen.";
-        if (d.Kind == SalesKind.ReceivedInvoiceDetection) footer += "\nLokaler Erfassungsnachweis. Maßgeblich bleibt der archivierte Originalbeleg.";
+        if (d.Kind == SalesKind.Advance) footer += "\nZahlungsanforderung für eine noch nicht abgeschlossene Leistung. Zahlungseingänge und spätere Schlussrechnung werden getrennt nachgewiesen.";
+        if (d.Kind == SalesKind.Incoming) footer += "\nLokaler Erfassungsnachweis. Maßgeblich bleibt der archivierte Originalbeleg.";
         // This is prepended last so the draft marker is the first header line.
         if (d.State == DocumentState.Draft) header = "ENTWURF – nicht ausgestellt\n" + header;
         // Delivery notes list quantities only, with no prices, tax note, payment text or QR.
-        if (d.Kind == SalesKind.DeliveryNote) return Render(new(Kind(d.Kind) + " " + d.Number + (d.Title.Length > 0 ? " · " + d.Title : ""), "", header, new[] { "Pos.", "Beschreibung", "Menge", "Einheit" }, d.Lines.Select((l, i) => (IReadOnlyList<object?>)new object?[] { i + 1, l.Description, l.Quantity, l.Unit }).ToArray()), "Liefernachweis – kein Zahlungsbeleg." + (d.PublicNote.Length > 0 ? "\n\nBemerkung: " + d.PublicNote : ""));
+        if (d.Kind == SalesKind.Delivery) return Render(new(Kind(d.Kind) + " " + d.Number + (d.Title.Length > 0 ? " · " + d.Title : ""), "", header, new[] { "Pos.", "Beschreibung", "Menge", "Einheit" }, d.Lines.Select((l, i) => (IReadOnlyList<object?>)new object?[] { i + 1, l.Description, l.Quantity, l.Unit }).ToArray()), "Liefernachweis – kein Zahlungsbeleg." + (d.PublicNote.Length > 0 ? "\n\nBemerkung: " + d.PublicNote : ""));
         // Only issued documents carry the payment QR, so drafts never show one.
         return Render(new($"{Kind(d.Kind)} {d.Number}{(d.Title.Length > 0 ? " · " + d.Title : "")}", "", header,
             new[] { "Pos.", "Beschreibung", "Menge / Einheit", "Preis netto", "Netto", "USt % / Betrag", "Brutto" }, rows), footer,
@@ -82,7 +83,7 @@ public static class BusinessPdf
         if (payment is not null)
         {
             var block = section.AddTable(); block.Borders.Width = 0; block.AddColumn(Unit.FromMillimeter(38)); block.AddColumn(Unit.FromMillimeter(contentWidth - 38));
-            var r = block.AddRow(); var img = r.Cells[0].AddImage("base64:" + Convert.ToBase64String(PaymentQrImage.Png(payment))); img.Width = Unit.FromMillimeter(32); img.Height = Unit.FromMillimeter(32); img.Interpolate = false;
+            var r = block.AddRow(); var png = PaymentQrImage.Png(payment); var img = r.Cells[0].AddImage(ImageSource.FromBinary("Zahlungs-QR.png", () => png)); img.Width = Unit.FromMillimeter(32); img.Height = Unit.FromMillimeter(32);
             r.Cells[1].AddParagraph("Zahlungs-QR · SEPA-Überweisung").Format.Font.Bold = true;
             foreach (var line in new[] { payment.Name, "IBAN: " + payment.Iban, payment.Bic.Length > 0 ? "BIC: " + payment.Bic : "", $"Betrag: {payment.Amount:N2} EUR", "Verwendungszweck: " + payment.Reference, "Mit Ihrer Banking-App scannen und Zahlungsdaten prüfen." }.Where(x => x.Length > 0)) r.Cells[1].AddParagraph(line);
         }

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using RenmeVik.Domain;
 using RenmeVik.Domain.Banking;
 using RenmeVik.Domain.Business;
-using PdfSharp.Drawing;
+using PdfSharpCore.Drawing;
 using QRCoder;
 namespace RenmeVik.Infrastructure.Business;
 
@@ -110,6 +110,6 @@ public static class PaymentQrImage
         using var gen = new QRCodeGenerator(); using var data = gen.CreateQrCode(payment.Payload, QRCodeGenerator.ECCLevel.M, forceUtf8: true); if (data.Version > 13) throw new DomainValidationException("Zahlungs-QR überschreitet die unterstützte EPC-Codegröße.");
         // The PNG is loaded back through PdfSharp so that an image that cannot be embedded fails
         // here, not during PDF output.
-        using var code = new PngByteQRCode(data); var bytes = code.GetGraphic(8, new byte[] { 0, 0, 0 }, new byte[] { 255, 255, 255 }, drawQuietZones: true); using var ms = new MemoryStream(bytes); using var image = XImage.FromStream(ms); if (image.PixelWidth != image.PixelHeight || image.PixelWidth < 21) throw new InvalidDataException("Zahlungs-QR kann nicht als PDF-Bild eingebettet werden."); return bytes;
+        using var code = new PngByteQRCode(data); var bytes = code.GetGraphic(8, new byte[] { 0, 0, 0 }, new byte[] { 255, 255, 255 }, drawQuietZones: true); using var image = XImage.FromStream(() => new MemoryStream(bytes)); if (image.PixelWidth != image.PixelHeight || image.PixelWidth < 21) throw new InvalidDataException("Zahlungs-QR kann nicht als PDF-Bild eingebettet werden."); return bytes;
     }
 }

@@ -11,7 +11,7 @@ public static class EInvoiceDraftReader
     public static ReceivedInvoiceDraft Read(EInvoiceAssessment assessment)
     {
         assessment.Validate();
-        var r=assessment.Reading; if(assessment.Status!=EInvoiceStatus.ExtractionComplete||r is null||r.Currency!="EUR"||r.TypeCode!="380") throw new DomainValidationException("Nur technisch bestandene EUR-Rechnungen mit Typ 380 übernehmen. Andere Dokumentarten zuerst getrennt fachlich prüfen.");
+        var r=assessment.Reading; if(assessment.Status!=EInvoiceStatus.Passed||r is null||r.Currency!="EUR"||r.TypeCode!="380") throw new DomainValidationException("Nur technisch bestandene EUR-Rechnungen mit Typ 380 übernehmen. Andere Dokumentarten zuerst getrennt fachlich prüfen.");
         // DTDs are refused, external entities are not resolved, and the document is capped at 20
         // million characters.
         using var s=new MemoryStream(assessment.Xml);using var xr=XmlReader.Create(s,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=20*1024*1024});
@@ -22,8 +22,8 @@ public static class EInvoiceDraftReader
         var party=ubl?Child(Child(root,"AccountingSupplierParty"),"Party"):root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="SellerTradeParty");
         var address=ubl?Child(party,"PostalAddress"):Child(party,"PostalTradeAddress");
         var name=ubl?Find(Child(party,"PartyLegalEntity"),"RegistrationName"):Child(party,"Name")?.Value.Trim()??"";if(name.Length==0)name=Find(Child(party,"PartyName"),"Name");
-        var tax=ubl?party?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="PartyTaxScheme"&&Find(x,"ID")=="VAT")?.Elements().FirstOrDefault(x=>x.Name.LocalName=="CompanyID")?.Value:party?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ID"&&(string?)x.Attribute("schemeID")=="VA")?.Value;
-        var profile=new PartnerProfile(name,"",ubl?string.Join(" ",new[]{Find(address,"StreetName"),Find(address,"AdditionalStreetName"),Find(address,"BuildingNumber")}.Where(x=>x.Length>0)):Find(address,"LineOne"),Find(address,ubl?"PostalZone":"PostcodeCode"),Find(address,"CityName"),ubl?Find(Child(address,"Country"),"IdentificationCode"):Find(address,"CountryID"),"","",tax);
+        var vatId=ubl?party?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="PartyTaxScheme"&&Find(x,"ID")=="VAT")?.Elements().FirstOrDefault(x=>x.Name.LocalName=="CompanyID")?.Value:party?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ID"&&(string?)x.Attribute("schemeID")=="VA")?.Value;
+        var profile=new PartnerProfile(name,"",ubl?string.Join(" ",new[]{Find(address,"StreetName"),Find(address,"AdditionalStreetName"),Find(address,"BuildingNumber")}.Where(x=>x.Length>0)):Find(address,"LineOne"),Find(address,ubl?"PostalZone":"PostcodeCode"),Find(address,"CityName"),ubl?Find(Child(address,"Country"),"IdentificationCode"):Find(address,"CountryID"),"","",vatId);
         // When no due date is given, it defaults to the issue date.
         var issue=ParseDate(r.IssueDate);var dueText=ubl?Child(root,"DueDate")?.Value:root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="DueDateDateTime")?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="DateTimeString")?.Value;var due=string.IsNullOrWhiteSpace(dueText)?issue:ParseDate(dueText);
         var settlement=ubl?Child(root,"InvoicePeriod"):Child(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ApplicableHeaderTradeSettlement"),"BillingSpecifiedPeriod");
@@ -68,7 +68,7 @@ public static class EInvoiceDraftReader
             // 30 and 60 (sum 90) become 33.33 and 66.67. Tax 19.00 then splits into 6.33 and
             // 12.67.
             for(int i=0;i<parts.Length;i++){var p=parts[i];decimal net=i==parts.Length-1?group.Basis-rnet:BusinessRules.Round(p.Net*group.Basis/groupItemNet);decimal tax=i==parts.Length-1?group.Tax-rtax:BusinessRules.Round(net*group.Tax/group.Basis);rnet+=net;rtax+=tax;
-            TaxCategory fres=group.Category=="E"?TaxCategory.Exempt:group.Category=="O"?TaxCategory.OutsideScope:TaxCategory.StandardGerman;
+            TaxCategory fres=group.Category=="E"?TaxCategory.Exempt:group.Category=="O"?TaxCategory.OutsideScope:TaxCategory.InputVat;
             var note=$"XML-Original: Steuerkategorie {group.Category}, Satz {group.Rate/100m:0.##} %, Positionsnetto {p.Net:0.00}."+(groupItemNet!=group.Basis?" Kopfzu-/abschläge proportional der Steuergruppe zugeordnet.":"");
             lines.Add(new SalesLine(p.Name,p.Qty,p.Unit,decimal.Round(p.Net/p.Qty,6,MidpointRounding.AwayFromZero),group.Rate,fres,note,Guid.Empty,null,null,net,tax));}}
         // A line whose rate and category match no group is left out of the lines list, and the

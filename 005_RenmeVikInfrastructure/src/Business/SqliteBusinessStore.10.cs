@@ -17,7 +17,7 @@ using RenmeVik.Domain.Business;
 using RenmeVik.Domain.Partners;
 using RenmeVik.Domain.Invoices;
 using RenmeVik.Domain.Vat;
-using PdfSharp.Pdf.IO;
+using PdfSharpCore.Pdf.IO;
 
 namespace RenmeVik.Infrastructure.Business;
 
@@ -29,7 +29,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         var profile = data.ProfileOn(d.Date);
         // Single throws unless the partner has exactly one personal account entry.
         var personal = data.Invoices.Partners.PersonalAccounts.Single(x => x.PartnerId == partner.Id).AccountId;
-        var invoice = new Invoice(Guid.NewGuid(), data.CompanyId, InvoiceKind.Invoice, InvoiceNature.Sale, d.Number,
+        var invoice = new Invoice(Guid.NewGuid(), data.CompanyId, InvoiceKind.Outgoing, InvoiceNature.Invoice, d.Number,
             partner.Snapshot(), personal, d.Date, d.EffectivePostingDate, d.DueDate, d.Description, d.ReviewNote,
             d.JournalId.Value, null, null,
             d.Lines.Select(l => new InvoiceLine(l.Description, l.Net, l.Tax, l.Category, l.RateBasisPoints, l.TaxNote)), 1, null);
@@ -51,9 +51,9 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         var zugferdData = ZugferdInvoiceService.Prepare(xi, data.CompanyId, invoice.Id, options, zo);
         // With no advances this is zero.
         var paid = advances.Sum(x => x.Gross);
-        var type = d.Kind is SalesKind.Credit ? 386 : 380;
+        var type = d.Kind is SalesKind.Advance ? 386 : 380;
         byte[] xml = ZugferdXml.Create(zugferdData, paid, type, advances);
-        var engine = _engine ?? new LocalEInvoiceEngine();
+        var engine = bfq ?? new LocalEInvoiceEngine();
         // The XML is validated before it is embedded. Any failure throws before a PDF is produced.
         var signature = await engine.RunAsync("zugferd", xml, ct);
         if (!signature.Completed || !signature.Accepted)

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace RenmeVik.Infrastructure.Business;
 
-public sealed partial class SqliteBusinessStore(DbContextFactory dbf) : IBusinessStore
+public sealed partial class SqliteBusinessStore : IBusinessStore
 {
     private async Task<T> MutateAsync<T>(
         Guid company,
@@ -16,7 +16,7 @@ public sealed partial class SqliteBusinessStore(DbContextFactory dbf) : IBusines
     {
         // Eine einzige serialisierte Transaktion (`BEGIN IMMEDIATE`) umfasst die Prüfung des
         // erwarteten Datenstands, die Änderung und die Speicherung.
-        await using var db = await dbf.CreateDbContextAsync(ct);
+        await using var db = await bfo.CreateDbContextAsync(ct);
         // The connection stays open so the context and the raw transaction share it throughout.
         await db.Database.OpenConnectionAsync(ct);
         await using SqliteTransaction transaction = ((SqliteConnection)db.Database.GetDbConnection()).BeginTransaction();

@@ -11,8 +11,10 @@ using RenmeVik.Domain.Business;
 using RenmeVik.Domain.Configuration;
 using RenmeVik.Domain.Invoices;
 using RenmeVik.Domain.Partners;
+using RenmeVik.Domain.Vat;
 using RenmeVik.Infrastructure.EInvoices;
 using RenmeVik.Infrastructure.Persistence;
+using RenmeVik.Infrastructure.Vat;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -61,10 +63,10 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
             return receipt;
         }, ct );
     static string Prefix( SalesKind kind ) => kind switch {
-        SalesKind.Quote => "AN-",
+        SalesKind.Offer => "AN-",
         SalesKind.Order => "AU-",
-        SalesKind.DeliveryNote => "LS-",
-        SalesKind.AdvanceInvoice => "AB-",
+        SalesKind.Delivery => "LS-",
+        SalesKind.Advance => "AB-",
         SalesKind.FinalInvoice => "SR-",
         _ => "RE-"
     };
@@ -92,11 +94,11 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         // Under IstVersteuerung only the paid share of each bucket is due, for example a bucket of
         // 190 with 595 paid on 1190 gross gives 95. Other methods take the full bucket. With no
         // invoice, paid counts as 0, so the target is 0.
-        var target = buckets.Select( x => assurance.Method != TaxationMethod.IstVersteuerung ? x.Item2 : BusinessRules.Round( x.Item2 * ( item?.Paid ?? 0m ) / ( item?.Invoice.Gross ?? 1m ) ) ).ToArray();
+        var target = buckets.Select( x => assurance.Method != TaxationMethod.Received ? x.Item2 : BusinessRules.Round( x.Item2 * ( item?.Paid ?? 0m ) / ( item?.Invoice.Gross ?? 1m ) ) ).ToArray();
         var previous = data.Latest<TaxSettlement>( "tax-settlement" ).SingleOrDefault( x => x.DocumentId == d.Id );
         // Under SollMethode the tax date applies. It must not be in the future, and it is never
         // earlier than the document's posting date.
-        if ( assurance.Method == TaxationMethod.SollMethode ) {
+        if ( assurance.Method == TaxationMethod.Agreed ) {
             date = assurance.TaxDate;
             if ( date > DateOnly.FromDateTime( time.GetLocalNow().DateTime ) ) throw new DomainValidationException( "Leistung/Steuerdatum liegt noch in der Zukunft. Später ausdrücklich steuerlich umbuchen." );
             if ( date < d.EffectivePostingDate ) date = d.EffectivePostingDate;
@@ -131,6 +133,32 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         // Documents settled against advances skip the standard invoice tax review.
         if ( advances.Length != 0 ) return;
         await ReviewStandardInvoiceTaxAsync( db, company, d, ct );
+    }
+    /// <summary>
+    /// Records the UStVA review of an issued invoice's journal entry when the approved tax policy
+    /// taxes its tax date by agreed amounts (Soll) and every line is a 19 % or 7 % sale: revenue
+    /// lines go to Kz81/Kz86 and their tax lines to the control values T81/T86. Any other invoice
+    /// is left to the manual review that the closing check asks for. The link event names the
+    /// review version written.
+    /// </summary>
+    async Task ReviewStandardInvoiceTaxAsync( LedgerDbContext db, Guid company, SalesDocument d, CancellationToken ct ) {
+        if ( d.JournalId is not Guid journal || d.Assurance is not { } assurance || !VatForm.Years.Contains( assurance.TaxDate.Year ) ) return;
+        var vat = await SqliteVatStore.ReadAsync( db, company, ct );
+        if ( vat.Policy is not { Approved: true } policy || policy.Methods.SingleOrDefault( x => x.From <= assurance.TaxDate && assurance.TaxDate <= x.Until )?.Method != TaxationMethod.Agreed ) return;
+        var codes = new Dictionary<Guid, string>();
+        foreach ( var line in d.Lines ) {
+            var code = line.Category != TaxCategory.OutputVat ? null : line.RateBasisPoints switch { 1900 => "81", 700 => "86", _ => null };
+            // One account must always lead to the same code.
+            if ( code is null || codes.GetValueOrDefault( line.AccountId, code ) != code || line.TaxAccountId is Guid t && codes.GetValueOrDefault( t, "T" + code ) != "T" + code ) return;
+            codes[line.AccountId] = code;
+            if ( line.TaxAccountId is Guid tax ) codes[tax] = "T" + code;
+        }
+        var source = vat.Journals.Single( x => x.Id == journal );
+        var evidence = $"Ausgestellte Rechnung {d.Number}, Steuerdatum {assurance.TaxDate:dd.MM.yyyy}, Sollversteuerung";
+        var rows = source.Lines.Where( x => codes.ContainsKey( x.AccountId ) ).Select( x => new VatAssignment( x.Position, codes[x.AccountId], assurance.TaxDate, x.Credit - x.Debit, null, evidence ) ).ToArray();
+        var year = assurance.TaxDate.Year;
+        var review = await new SqliteVatStore( bfo, Actor ).SaveReviewIntoAsync( db, company, year, journal, vat.ReviewHistory.LastOrDefault( x => x.JournalId == journal && x.Year == year )?.Version ?? 0, policy.Version, false, "Automatisch aus der ausgestellten Rechnung " + d.Number, rows, ct );
+        await AppendAsync( db, await ReadAsync( db, company, ct ), d.Id, "tax-review-link", new AutoTaxReview( journal, review.Version, year ), ct );
     }
     public SqliteBusinessStore( IDbContextFactory<LedgerDbContext> factory, string actor, TimeProvider? clock = null, ILocalEInvoiceEngine? invoiceEngine = null ) {
         bfo = factory;

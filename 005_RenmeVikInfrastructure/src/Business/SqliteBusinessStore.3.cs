@@ -54,19 +54,4 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         return new(company, events.LastOrDefault()?.Revision ?? 0, events, invoices)
         { Tax = tax is null ? null : new TaxRevision(tax.Version, SqliteConfigurationStore.ReadRevision(tax.Payload, tax.Sha256), new(tax.TimestampUtc), tax.Actor) };
     }
-    public Task SaveAsync<T>(Guid company, long revision, Guid id, string kind, T value, CancellationToken ct = default)
-        => WriteAsync(company, revision, async (db, data) =>
-        {
-            // Optimistic concurrency: a stale caller revision writes nothing and returns false.
-            if ((data.Events.LastOrDefault()?.Revision ?? 0) != revision) return false;
-            var locked = db.Entry(await db.Companies.FindAsync([company], ct)!);
-            locked.State = EntityState.Unchanged;
-            // The database assigns Revision, so a 64-zero placeholder hash is stored until the row
-            // can be read back.
-            await db.Database.ExecuteSqlInterpolatedAsync($"INSERT INTO BusinessEvents (CompanyId,EntityId,Kind,Json,PreviousHash,Hash,Timestamp,Actor) VALUES ({company},{id},{kind},{Json(value)},{(data.Events.LastOrDefault()?.Hash ?? "")},{new string('0', 64)},{clock.UtcNow.ToString("O")},{Actor})", ct);
-            // The new row is expected at revision + 1.
-            var e = (await db.BusinessEvents.ToListAsync(ct)).Single(x => x.CompanyId == company && x.Revision == revision + 1);
-            e.Hash = Hash(company, new(e.Revision, e.EntityId, e.Kind, e.Json, e.PreviousHash, "", DateTimeOffset.Parse(e.Timestamp), e.Actor));
-            return true;
-        }, ct);
 }

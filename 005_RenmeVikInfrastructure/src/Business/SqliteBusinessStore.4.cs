@@ -51,24 +51,24 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
             case "euer-payment-review" when value is EuerPaymentReview item:
                 BusinessRules.Text(item.Evidence, 1000, "Nachweis der Jahresentscheidung", false);
                 if (item.Fingerprint != EuerHistory.Fingerprint(data, item.JournalId)
-                    || !data.Invoices.Journal.Any(x => x.Journal.Id == item.JournalId && x.Editable)
+                    || !data.Invoices.Journal.Any(x => x.Journal.Id == item.JournalId && x.Journal.Posted && !x.Journal.Reversed)
                     || item.Year is < 2000 or > 9998)
                     throw new DomainValidationException("Zahlungs-/Historienstand wurde geändert. Jahresentscheidung neu prüfen.");
-                // Rejects an Id that is already among the latest reviews when no event exists
-                // under the id being saved. A re-save under the same entity id passes.
-                if (data.Latest<EuerPaymentReview>(kind).Any(x => x.Id == item.Id) && !data.Events.Any(x => x.EntityKind == kind && x.EntityId == id))
+                // Rejects a journal and year that already have a review when no event exists under
+                // the id being saved. A re-save under the same entity id passes.
+                if (data.Latest<EuerPaymentReview>(kind).Any(x => x.JournalId == item.JournalId && x.Year == item.Year) && !data.Events.Any(x => x.Kind == kind && x.EntityId == id))
                     throw new DomainValidationException("Vorhandene Jahresentscheidung bearbeiten statt duplizieren.");
                 break;
             case "euer-timing" when value is EuerTiming item:
                 if (item.TargetYear is < 2000 or > 9997)
                     throw new DomainValidationException("Gültiges EÜR-Zieljahr wählen.");
                 // SingleOrDefault also throws if more than one journal carries this id.
-                var paid = data.Invoices.Journal.SingleOrDefault(x => x.Journal.Id == item.PaymentJournalId)
+                var paid = data.Invoices.Journal.SingleOrDefault(x => x.Journal.Id == item.JournalId)
                     ?? throw new DomainValidationException("Gespeicherte Zahlung auf betrieblichem Bank-/Kassenkonto wählen.");
                 // An inactive deferral records a reversal, so only its evidence is required.
                 if (item.Active) AssuranceRules.ValidateTiming(item, paid.Journal.Date);
                 else BusinessRules.Text(item.Evidence, 1000, "Aufhebungsnachweis der Jahresabgrenzung", false);
-                if (data.Latest<EuerTiming>(kind).Any(x => x.Id == item.Id) && !data.Events.Any(x => x.EntityKind == kind && x.EntityId == id))
+                if (data.Latest<EuerTiming>(kind).Any(x => x.JournalId == item.JournalId) && !data.Events.Any(x => x.Kind == kind && x.EntityId == id))
                     throw new DomainValidationException("Vorhandene Jahresabgrenzung bearbeiten statt duplizieren.");
                 break;
             case "article" when value is Article item:
@@ -91,32 +91,32 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
                 BusinessRules.ValidateDocument(item);
                 if (item.Terms?.CustomerId is { } termsCustomer && termsCustomer != item.PartnerId)
                     throw new DomainValidationException("Zahlungsbedingungen gehören zu einem anderen Kunden. Bedingungen erneut übernehmen.");
-                // Only new open drafts pass. Every issue artifact must be empty, and the id must
-                // not be in data.Documents yet.
-                if (!(item.Id == id && item.State == DocumentState.Open && item.InvoiceId is null && item.JournalId is null && item.Pdf is null && item.EInvoiceXml is null && item.PaymentQr is null && item.TechnicalReport.Length == 0 && item.Recipient.Length == 0 && item.CancellationReason.Length == 0 && !data.Documents.Any(x => x.Id == id)))
+                // Only drafts pass. Every issue artifact must be empty, and the id must not belong
+                // to an issued or cancelled document.
+                if (!(item.Id == id && item.State == DocumentState.Draft && item.InvoiceId is null && item.JournalId is null && item.Pdf is null && item.EInvoiceXml is null && item.PaymentQr is null && item.TechnicalReport.Length == 0 && item.Recipient.Length == 0 && item.CancellationReason.Length == 0 && !data.Documents.Any(x => x.Id == id && x.State != DocumentState.Draft)))
                     throw new DomainValidationException("Nur einen offenen Entwurf bearbeiten. Ausgestellte Dokumente bleiben erhalten.");
-                // Numbers are assigned at issue time; only credit notes may arrive already
+                // Numbers are assigned at issue time; only incoming invoices arrive already
                 // numbered.
-                if (item.Kind is not SalesKind.CreditNote && item.Number.Length > 0)
+                if (item.Kind is not SalesKind.Incoming && item.Number.Length > 0)
                     throw new DomainValidationException("Ausgangsnummer wird erst beim endgültigen Ausstellen vergeben.");
                 Partner(data, item);
-                if (item.SourceId is { } sourceId && !data.Documents.Any(x => x.Id == sourceId && x.Kind is SalesKind.Offer or SalesKind.Order or SalesKind.DeliveryNote && x.PartnerId == item.PartnerId))
+                if (item.SourceId is { } sourceId && !data.Documents.Any(x => x.Id == sourceId && x.Kind is SalesKind.Offer or SalesKind.Order or SalesKind.Delivery && x.PartnerId == item.PartnerId))
                     throw new DomainValidationException("Ausgestelltes Angebot, Auftrag oder Lieferschein desselben Partners als Ursprung auswählen.");
-                if (item.Advances is { Count: > 0 } && item.Kind is not SalesKind.Final)
+                if (item.Advances is { Count: > 0 } && item.Kind is not SalesKind.FinalInvoice)
                     throw new DomainValidationException("Abschläge nur einer Schlussrechnung zuordnen.");
-                if (item.OriginalDocumentId is { } original && !data.Invoices.Documents.Any(x => x.Id == original && x.CompanyId == data.CompanyId))
+                if (item.OriginalDocumentId is { } original && !data.Invoices.Documents.Any(x => x.Id == original))
                     throw new DomainValidationException("Original fehlt oder gehört einem anderen Mandanten.");
-                CheckLineAccounts(data, item.Lines, item.Kind is SalesKind.CreditNote, item.Kind is SalesKind.SmallInvoice, item.Assurance?.NonDeductibleInputTax == true);
+                CheckLineAccounts(data, item.Lines, item.Kind is SalesKind.Incoming, item.Kind is SalesKind.Advance, item.Assurance?.NonDeductibleInputTax == true);
                 break;
             case "series" when value is NumberSeries item:
-                // Credit notes have no number series here. Next stays within 1 to 999,999.
-                if (!Enum.IsDefined(item.Kind) || item.Kind is SalesKind.CreditNote || item.Year is < 2000 or > 9998 || item.Next is < 1 or > 999_999)
+                // Incoming invoices have no number series here. Next stays within 1 to 999,999.
+                if (!Enum.IsDefined(item.Kind) || item.Kind is SalesKind.Incoming || item.Year is < 2000 or > 9998 || item.Next is < 1 or > 999_999)
                     throw new DomainValidationException("Gültigen Nummernkreis und nächste Nummer eingeben.");
                 BusinessRules.Text(item.Prefix, 35, "Präfix", false);
                 // Kind, year and prefix (ignoring case) identify a series. A match is allowed only
                 // when events already exist for this id.
                 if (data.Latest<NumberSeries>(kind).Any(x => x.Kind == item.Kind && x.Year == item.Year && string.Equals(x.Prefix, item.Prefix, StringComparison.OrdinalIgnoreCase))
-                    && !data.Events.Any(x => x.EntityKind == kind && x.EntityId == id))
+                    && !data.Events.Any(x => x.Kind == kind && x.EntityId == id))
                     throw new DomainValidationException("Nummernkreis besteht bereits.");
                 break;
             case "booking-template" when value is BookingTemplate item:
@@ -139,14 +139,14 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
                     throw new DomainValidationException("Neue wiederkehrende Vorlage erforderlich.");
                 BusinessRules.Next(item.NextDate, item.IntervalMonths, 0);
                 BusinessRules.Text(item.Name, 200, "Vorlage", false);
-                if (!data.Documents.Any(x => x.Id == item.SourceId && x.Kind == SalesKind.Invoice))
+                if (!data.Documents.Any(x => x.Id == item.SourceDraftId && x.Kind == SalesKind.Invoice))
                     throw new DomainValidationException("Rechnung als Vorlage auswählen.");
                 break;
             case "finance" when value is FinanceSettings item:
                 // Liquid accounts must be distinct, and every cash account must also be listed as
                 // liquid.
                 if (id != data.CompanyId || item.LiquidAccounts.Distinct().Count() != item.LiquidAccounts.Count || item.CashAccounts.Any(x => !item.LiquidAccounts.Contains(x))) throw new DomainValidationException("Kassen müssen zugleich liquide Konten sein.");
-                foreach (var accountId in item.LiquidAccounts) if (!data.Invoices.Accounts.Any(x => x.Id == accountId && x.Role == AccountRole.Asset && x.IsActive)) throw new DomainValidationException("Aktives separates Bank-/Kassen-Aktivkonto auswählen.");
+                foreach (var accountId in item.LiquidAccounts) if (!data.Invoices.Accounts.Any(x => IsFreeAssetAccount(x, accountId, data))) throw new DomainValidationException("Aktives separates Bank-/Kassen-Aktivkonto auswählen.");
                 break;
             case "opening" when value is CashOpening item:
                 BusinessRules.Money(item.Amount, false); BusinessRules.Text(item.Evidence, 1000, "Nachweis zum Anfangsbestand", false);
@@ -159,13 +159,13 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
                 CheckAccounts(data, [item.AccountId]);
                 BusinessRules.Text(item.Position, 40, "Formularposition", false);
                 BusinessRules.Text(item.Description, 240, "Zuordnungsbeschreibung", false);
-                // This check looks only at the latest event per entity of this kind, not at the
-                // mapping's account or year.
-                if (data.Events.Where(x => x.EntityKind == kind).GroupBy(x => x.EntityId).Select(x => x.Last()).Any(x => x.Type == BusinessEventTypes.Saved)) throw new DomainValidationException("Für dieses Konto/Jahr besteht bereits eine Zuordnung.");
+                // Only the latest event per entity of this kind counts; another entity holding the
+                // same account and year conflicts.
+                if (data.Events.Where(x => x.Kind == kind).GroupBy(x => x.EntityId).Select(x => x.Last()).Any(x => IsConflictingMapping(x, id, item))) throw new DomainValidationException("Für dieses Konto/Jahr besteht bereits eine Zuordnung.");
                 break;
             case "euer-adjustment" when value is EuerAdjustment item:
                 // Adjustments accept only business income or expense.
-                if (id != item.Id || item.Year is < 2000 or > 9998 || item.Treatment is not (EuerTreatment.BusinessIncome or EuerTreatment.BusinessExpense))
+                if (id != item.Id || item.Year is < 2000 or > 9998 || item.Treatment is not (EuerTreatment.Receipt or EuerTreatment.Expense))
                     throw new DomainValidationException("Jahr und Behandlung der Ergänzung prüfen.");
                 BusinessRules.Money(item.Amount, false); BusinessRules.Text(item.Position, 40, "Formularposition", false); BusinessRules.Text(item.Description, 240, "Beschreibung", false); BusinessRules.Text(item.Evidence, 1000, "Nachweis", false);
                 break;

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using RenmeVik.Application.Business;
-using RenmeVik.Application.Ports;
 using RenmeVik.Domain.Accounts;
 using RenmeVik.Domain.Bookings;
 using RenmeVik.Domain.Business;
@@ -17,42 +16,18 @@ namespace RenmeVik.Infrastructure.Business;
 
 public sealed partial class SqliteBusinessStore : IBusinessStore
 {
-    /// <summary>
-    /// Posts the template's journal lines with empty number and text, and reports success only when
-    /// a non-empty journal id comes back.
-    /// </summary>
     public Task RunBookingAsync(Guid company, long revision, Guid template, DateOnly due, bool reviewed, CancellationToken ct = default)
-        => WriteAsync(company, revision, async (db, data) => await PostIntoAsync(db, company, due, "", "", data.Automation.BookingLines(template, reviewed), Actor, ct) != Guid.Empty, ct);
+        => WriteAsync(company, revision, (db, data) => RunBookingTemplateAsync(db, data, company, template, due, reviewed, ct), ct);
 
     public Task GenerateRecurringAsync(Guid company, long revision, Guid template, DateOnly due, CancellationToken ct = default)
-        => WriteAsync(company, revision, async (db, data) =>
-        {
-            // A template yields at most one invoice per company and issue date; a second run for
-            // the same date is rejected.
-            if (data.Traded.Documents.Any(x => x.CompanyId == company && x.RecurringTemplateId == template && x.IssueDate == due)) throw new DomainValidationException("Rechnung für diesen Termin existiert bereits.");
-            var lines = data.Automation.SalesLines(template);
-            // The execution event is appended before the document events, inside the same write
-            // transaction.
-            await AppendAsync(db, data, template, "recurring.executed", new { template, due }, ct);
-            var id = Guid.NewGuid();
-            // Each line's gross is net plus tax, so net 100.00 with tax 19.00 is checked as
-            // 119.00.
-            var d = data.Automation.Draft(template, due, id, Assert.HasLines(lines, lines.Select(x => x.NetAmount + x.TaxAmount).ToArray()));
-            // Stamping the template id lets the duplicate check above match this document on a
-            // later run for the same date.
-            d = d with { RecurringTemplateId = template };
-            data.Request(d with { State = DocumentState.Draft }, Actor); ct.ThrowIfCancellationRequested();
-            await AppendAsync(db, data, id, "created", d, ct);
-            await AppendAsync(db, data, id, "issued", new { document = id, at = time.GetUtcNow() }, ct);
-            return true;
-        }, ct);
+        => WriteAsync(company, revision, (db, data) => RunRecurringInvoiceAsync(db, data, company, template, due, ct), ct);
 
     /// <summary>
     /// The snapshot is loaded at the caller's revision inside the write transaction, so the action
     /// reads and writes in one transaction.
     /// </summary>
     private Task<T> WriteAsync<T>(Guid company, long revision, Func<LedgerDbContext, BusinessCatalog, Task<T>> action, CancellationToken ct)
-        => SqliteStoreBase.WriteTransactionAsync(ct, async (db, transaction) => { var data = await Snapshot(db, company, revision, ct); var result = await action(db, data); return result; });
+        => MutateAsync(company, revision, action, ct);
 
     /// <summary>
     /// Line accounts must never be partner personal accounts, and a tax account must differ from
@@ -84,7 +59,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         // partner forces the draft to be re-checked.
         var partner = data.Invoices.Partners.Partners.SingleOrDefault(x => x.Id == d.PartnerId && x.Version == d.PartnerVersion && x.IsActive) ?? throw new DomainValidationException("Partner fehlt, ist inaktiv oder wurde geändert. Entwurf erneut prüfen und Partnerstand übernehmen.");
         // Incoming invoices need a supplier; every other kind needs a customer.
-        if (d.Kind == SalesKind.IncomingInvoice ? partner.Role != PartnerRole.Supplier : partner.Role != PartnerRole.Customer) throw new DomainValidationException("Passenden Kunden beziehungsweise Lieferanten wählen.");
+        if (d.Kind == SalesKind.Incoming ? partner.Role != PartnerRole.Supplier : partner.Role != PartnerRole.Customer) throw new DomainValidationException("Passenden Kunden beziehungsweise Lieferanten wählen.");
         return partner;
     }
 
@@ -110,37 +85,17 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
 
     internal static async Task<Guid> PostIntoAsync(LedgerDbContext db, Guid company, DateOnly date, string number, string text, IReadOnlyList<JournalLine> lines, string actor, CancellationToken ct, Guid? originalDocument = null, Guid? reversesId = null)
     {
-        // Guid.Empty stands in for the case where the fiscal year has no entries yet; it becomes a
-        // null PreviousId below.
-        Guid last = await Sql.GuidAsync(db, "SELECT COALESCE((SELECT Id FROM BookingJournalEntries WHERE CompanyId=@company AND FiscalYearId=@fy ORDER BY Number DESC LIMIT 1),@zero)", ("@company", company), ("@fy", (await Sql.FiscalYearAsync(db, company, date)).Id), ("@zero", Guid.Empty), ct);
-        var input = new InsertBookingJournalEntry(
-            company,
-            (await Sql.FiscalYearAsync(db, company, date)).Id,
-            date,
-            number,
-            text,
-            last == Guid.Empty? null : last);
-        var reversed = reversesId is null ? null : new ReversedJournalEntry(reversesId.Value);
-        var id = await Sql.ExecuteAddUpdateAsync(
-            db,
-            "INSERT INTO BookingJournalEntries(CompanyId,FiscalYearId,Date,Number,Text,PreviousId,CreatedAtUtc," +
-            "ReversesId) VALUES({0},{1},{2},{3},{4},{5},{6},{7}) RETURNING Id",
-            ct,
-            () => new BookingJournalEntry
-            {
-                CompanyId = input.CompanyId,
-                FiscalYearId = input.FiscalYearId,
-                Date = input.Date,
-                Number = input.Number,
-                Text = input.Text,
-                PreviousId = input.PreviousId,
-                CreatedAtUtc = input.CreatedAtUtc,
-                Reverses = reversed,
-            }.Id);
-        foreach (var l in lines) await Sql.ExecuteAddUpdateAsync(db, "INSERT INTO BookingJournalLines(JournalEntryId,AccountId,Debit,Credit,Currency,OriginalDebit,OriginalCredit) VALUES({0},{1},{2},{3},{4},{5},{6})", ct, () => new BookingJournalLine(id, l.AccountId, l.Debit, l.Credit, l.Currency, l.OriginalDebit, l.OriginalCredit));
-        await Sql.ExecuteAddUpdateAsync(db, "INSERT INTO BookingEvents(CompanyId,Kind,Json,Actor,Timestamp) VALUES({0},{1},{2},{3},{4})", ct, () => new BookingEvent(company, "journal.posted", JsonSerializer.Serialize(new { number, reversesId, originalDocument }), actor, Clock.System.GetCurrentInstant()));
+        // The entry goes through the journal rules and lies in the company's booking period for the
+        // date; the ledger guards then expect it staged unposted with its lines and one audit event,
+        // and only afterwards flagged as posted.
+        var entry = JournalEntry.Create(company, date, number, text, lines, reversesId);
+        var period = await db.AccountingPeriods.AsNoTracking().SingleOrDefaultAsync(x => x.CompanyId == company && x.StartsOn <= date && date <= x.EndsOn, ct) ?? throw new DomainValidationException("Für das Buchungsdatum besteht keine Buchungsperiode.");
+        db.JournalEntries.Add(new JournalEntryRow { Id = entry.Id, CompanyId = company, AccountingPeriodId = period.Id, BookingDate = date, DocumentNumber = entry.DocumentNumber, Description = entry.Description, ReversesEntryId = reversesId, Lines = entry.Lines.Select((l, n) => ToLineRow(entry, company, l, n)).ToList() });
+        db.AuditEvents.Add(new AuditEventRow { Id = Guid.NewGuid(), CompanyId = company, JournalEntryId = entry.Id, EventType = reversesId is null ? "JournalEntryPosted" : "JournalEntryReversed", ActorId = actor, TimestampUtc = DateTime.UtcNow, Details = JsonSerializer.Serialize(new { number, reversesId, originalDocument }) });
+        await db.SaveChangesAsync(ct);
+        await db.JournalEntries.Where(x => x.Id == entry.Id).ExecuteUpdateAsync(x => x.SetProperty(e => e.IsPosted, true), ct);
         // Clears tracked entities so that later work on this context starts without them.
-        db.ChangeTracker.Clear(); return id;
+        db.ChangeTracker.Clear(); return entry.Id;
     }
 
     public sealed record BusinessCancellation(Guid DocumentId, DateOnly Date, string Reason, Guid? JournalId, byte[]? Pdf);

@@ -17,6 +17,12 @@ namespace RenmeVik.Infrastructure.Business;
 
 public sealed partial class SqliteBusinessStore : IBusinessStore
 {
+    public Task CancelAsync(Guid company, long revision, Guid id, DateOnly date, string reason, bool reviewed, CancellationToken ct = default)
+        => WriteAsync(company, revision, (db, data) => CancelDocumentAsync(db, data, company, id, reviewed, date, reason, ct), ct);
+
+    public Task ResolveTaxAsync(Guid company, long revision, Guid document, bool keepDue, DateOnly date, string evidence, CancellationToken ct = default)
+        => WriteAsync(company, revision, (db, data) => SettleTaxDecisionAsync(db, data, company, document, keepDue, date, evidence, ct), ct);
+
     private async Task<bool> CancelDocumentAsync(LedgerDbContext db, BusinessCatalog data, Guid company, Guid id, bool reviewed, DateOnly date, string reason, CancellationToken ct)
     {
         SalesDocument d = data.Documents.SingleOrDefault(x => x.Id == id)

@@ -8,18 +8,16 @@ namespace RenmeVik.Infrastructure.Business;
 
 public sealed partial class SqliteBusinessStore : RenmeVik.Application.Business.IBusinessStore
 {
-    public async ValueTask<bool> VerifyCustomerCreditAsync(Guid document, Guid company, CancellationToken ct)
+    public Task RecognizeTaxAsync(Guid company, long revision, Guid document, CancellationToken ct = default) => WriteAsync(company, revision, async (db, data) =>
     {
-        using var db = dbFactory(); var data = (await LoadAsync(db, ct)).Data;
         var invoice = data.Documents.SingleOrDefault(x => x.Id == document && x.State == DocumentState.Issued && x.Assurance is not null) ?? throw new DomainValidationException("Ausgestellte Rechnung mit Prüfstand wählen.");
         // Only this taxation method reposts the deferred tax here.
-        if (invoice.Assurance!.Method != TaxationMethod.SurplusReversed) throw new DomainValidationException("Bei Ist-Versteuerung bestimmt die geprüfte Zahlungszuordnung die Steuerfälligkeit; keine Leistungsumbuchung ausführen.");
+        if (invoice.Assurance!.Method != TaxationMethod.Agreed) throw new DomainValidationException("Bei Ist-Versteuerung bestimmt die geprüfte Zahlungszuordnung die Steuerfälligkeit; keine Leistungsumbuchung ausführen.");
         await SyncDeferredTaxAsync(db, company, invoice.InvoiceId ?? Guid.Empty, invoice.Assurance.TaxDate, ct, invoice);
         return true;
-    }
-    public async ValueTask<bool> SaveAsync<T>(Guid company, Guid id, string kind, T value, CancellationToken ct)
+    }, ct);
+    public Task SaveAsync<T>(Guid company, long revision, Guid id, string kind, T value, CancellationToken ct = default) => WriteAsync(company, revision, async (db, data) =>
     {
-        using var db = dbFactory(); var data = (await LoadAsync(db, ct)).Data;
         if (id == Guid.Empty) throw new DomainValidationException("Datensatzidentität fehlt.");
         const string Required = "20261031200000_DocumentConvenience";
         ValidateSave(data, id, kind, value!);
@@ -50,5 +48,5 @@ public sealed partial class SqliteBusinessStore : RenmeVik.Application.Business.
                 throw new DomainValidationException("Ein betroffenes EÜR-Jahr ist gesperrt. Vor einer nachgewiesenen Berichtigung das Geschäftsjahr ausdrücklich wieder öffnen.");
         await AppendAsync(db, data, id, kind, value, ct);
         return true;
-    }
+    }, ct);
 }

@@ -10,6 +10,20 @@ using RenmeVik.Infrastructure.Persistence;
 namespace RenmeVik.Infrastructure.Business;
 
 public sealed partial class SqliteBusinessStore : IBusinessStore {
+    /// <summary>
+    /// Appends the latest article, booking template or recurring invoice again under its id and
+    /// kind, with only Active changed.
+    /// </summary>
+    public Task SetActiveAsync(Guid company, long revision, Guid id, string kind, bool active, CancellationToken ct = default) => WriteAsync(company, revision, async (db, data) => {
+        object item = kind switch {
+            "article" => (data.Articles.SingleOrDefault(x => x.Id == id) ?? throw new DomainValidationException("Artikel fehlt.")) with {Active = active},
+            "booking-template" => (data.BookingTemplates.SingleOrDefault(x => x.Id == id) ?? throw new DomainValidationException("Vorlage fehlt.")) with {Active = active},
+            "recurring" => (data.Recurring.SingleOrDefault(x => x.Id == id) ?? throw new DomainValidationException("Vorlage fehlt.")) with {Active = active},
+            _ => throw new DomainValidationException("Dieser Vorgang darf nicht direkt geschrieben werden.")};
+        await AppendAsync(db, data, id, kind, item, ct);
+        return true;
+    }, ct);
+
     async Task<bool> RunBookingTemplateAsync(LedgerDbContext db, BusinessCatalog data, Guid company, Guid template, DateOnly due, bool reviewed, CancellationToken ct) {
         var item = data.BookingTemplates.SingleOrDefault(x => x.Id == template) ?? throw new DomainValidationException("Vorlage fehlt.");
         // Due must equal NextDate, so each due date runs at most once, and never in the future.
@@ -30,7 +44,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         var document = original with {
             Id = Guid.NewGuid(), Date = due, PostingDate = null, ServiceDate = due,
             DueDate = due.AddDays(Math.Max(0, original.DueDate.DayNumber - original.Date.DayNumber)),
-            PartnerVersion = partner.Version, State = DocumentState.Ready, Number = "", Pdf = null, Recipient = "",
+            PartnerVersion = partner.Version, State = DocumentState.Draft, Number = "", Pdf = null, Recipient = "",
             InvoiceId = null, JournalId = null, SourceId = null, Advances = null, ReviewNote = "",
             ServiceUntil = original.ServiceUntil is null ? null : due.AddDays(original.ServiceEnd.DayNumber - original.ServiceDate.DayNumber),
             Assurance = null, EInvoiceXml = null, TechnicalReport = "", CustomerOrderNumber = "", PaymentQr = null};

@@ -16,20 +16,20 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 namespace RenmeVik.Infrastructure.Business;
 
-public sealed partial class SqliteBusinessStore(IDbContextFactory<LedgerDbContext> factory, string database, ILocalEInvoiceEngine engine, TimeProvider? time = null) : IBusinessStore
+public sealed partial class SqliteBusinessStore : IBusinessStore
 {
-    private IDbContextFactory<LedgerDbContext> factory = factory;
-    private string database = database;
-    private ILocalEInvoiceEngine engine = engine;
-    private readonly TimeProvider time = time ?? TimeProvider.System;
+    private IDbContextFactory<LedgerDbContext> bfo;
+    private string bfp;
+    private ILocalEInvoiceEngine? bfq;
+    private readonly TimeProvider time;
     internal async Task SyncAdvanceAsync(LedgerDbContext db, Guid company, Guid invoiceId, DateOnly date, CancellationToken ct)
     {
         var data = await ReadAsync(db, company, ct);
-        var advance = data.Documents.SingleOrDefault(x => x.InvoiceId == invoiceId && x.Kind == SalesKind.DownPayment && x.State == DocumentState.Posted);
+        var advance = data.Documents.SingleOrDefault(x => x.InvoiceId == invoiceId && x.Kind == SalesKind.Advance && x.State == DocumentState.Issued);
         if (advance is null) { await SyncDeferredTaxAsync(db, company, invoiceId, date, ct); return; }
         // A posted final invoice that lists this advance must be corrected first; changing the
         // advance tax underneath it would unbalance the settlement.
-        if (data.Documents.Any(x => x.State == DocumentState.Posted && x.Advances?.Contains(advance.Id) == true)) throw new DomainValidationException("Abschlag ist bereits in einer Schlussrechnung verrechnet. Zuerst deren Korrektur vornehmen.");
+        if (data.Documents.Any(x => x.State == DocumentState.Issued && x.Advances?.Contains(advance.Id) == true)) throw new DomainValidationException("Abschlag ist bereits in einer Schlussrechnung verrechnet. Zuerst deren Korrektur vornehmen.");
         var open = InvoiceRules.Project(data.Invoices.Invoices.Single(x => x.Id == invoiceId), data.Invoices.Events, DateOnly.MaxValue);
         // The proportional formula covers only plain payments; discounts and offsets need an
         // explicit correction.
@@ -62,7 +62,7 @@ public sealed partial class SqliteBusinessStore(IDbContextFactory<LedgerDbContex
     }
     public async Task<byte[]> AuditPackageAsync(Guid company, CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await bfo.CreateDbContextAsync(ct);
         await db.Database.OpenConnectionAsync(ct);
         // Every read below runs in this one transaction, so tables, originals, documents and
         // revision all come from the same state.
@@ -111,10 +111,10 @@ public sealed partial class SqliteBusinessStore(IDbContextFactory<LedgerDbContex
             var e = Path.GetExtension(d.FileName); if (e.Length > 12 || e.Any(c => !(char.IsLetterOrDigit(c) || c == '.' || c == '_' || c == '-'))) e = ".bin";
             payload[$"originale/{d.Id:N}{e}"] = d.Content;
         }
-        foreach (var s in data.Documents.Where(x => x.Pdf.Length > 0)) payload[$"dokumente/{s.Id:N}.pdf"] = s.Pdf;
-        foreach (var s in data.Documents.Where(x => x.EInvoiceXml.Length > 0))
+        foreach (var s in data.Documents.Where(x => x.Pdf?.Length > 0)) payload[$"dokumente/{s.Id:N}.pdf"] = s.Pdf!;
+        foreach (var s in data.Documents.Where(x => x.EInvoiceXml?.Length > 0))
         {
-            payload[$"dokumente/{s.Id:N}.xml"] = s.EInvoiceXml;
+            payload[$"dokumente/{s.Id:N}.xml"] = s.EInvoiceXml!;
             payload[$"dokumente/{s.Id:N}.pruefung.txt"] = Encoding.UTF8.GetBytes(s.TechnicalReport);
         }
         foreach (var c in data.Latest<BusinessCancellation>("cancellation")) payload[$"stornierungen/{c.DocumentId:N}.pdf"] = c.Pdf;
@@ -189,16 +189,5 @@ public sealed partial class SqliteBusinessStore(IDbContextFactory<LedgerDbContex
         // A cash-close event left without a lock row fails validation.
         if (closes.Count != 0) throw new InvalidDataException("Buchungssperre eines Kassenabschlusses fehlt.");
     }
-    public Task CloseCashAsync(Guid company, long revision, CashClose close, CancellationToken ct = default) => WriteAsync(company, revision, async (db, data) =>
-        {
-            // A reason must be present exactly when one is required, and absent otherwise.
-            if (close.AccountId == Guid.Empty || close.Date == default || close.CountedMinor is < decimal.MinValue or > decimal.MaxValue || !(close.ReasonRequired ? !string.IsNullOrWhiteSpace(close.Reason) : string.IsNullOrWhiteSpace(close.Reason))) throw new DomainValidationException("Kassenabschluss ist unvollständig.");
-            // Any earlier close for the same account and day blocks a permanent one.
-            if (close.State == Closing.Permanent && data.Latest<CashClose>("cash-close").Any(x => x.AccountId == close.AccountId && x.Date == close.Date)) throw new DomainValidationException("Tagesabschluss ist bereits dauerhaft gesperrt.");
-            // Only permanent closes create a lock row. The date is stored as ISO text
-            // (yyyy-MM-dd).
-            await db.Set<BusinessCashLockRow>().AddRangeAsync(close.State == Closing.Permanent ? [new BusinessCashLockRow { Id = Guid.NewGuid().ToString(), CompanyId = company.ToString(), AccountId = close.AccountId.ToString(), ClosedOn = close.Date.ToString("O", CultureInfo.InvariantCulture) }] : [], ct);
-            await AppendAsync(db, data, close.Id, "cash-close", close, ct);
-            return true;
-        }, ct);
+    public Task CloseCashAsync(Guid company, long revision, CashClose close, CancellationToken ct = default) => WriteAsync(company, revision, (db, data) => CloseCashAsync(db, data, company, close, ct), ct);
 }

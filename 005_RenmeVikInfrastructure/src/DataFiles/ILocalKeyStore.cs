@@ -6,7 +6,7 @@ namespace RenmeVik.Infrastructure.DataFiles;
 public interface ILocalKeyStore
 {
     bool Contains(string ledgerPath);
-    Task<LedgerKey> LoadAsync(string ledgerPath, CancellationToken ct = default);
+    Task<LedgerKey?> LoadAsync(string ledgerPath, CancellationToken ct = default);
     Task SaveAsync(string ledgerPath, LedgerKey key, CancellationToken ct = default);
     void Forget(string ledgerPath);
 }

@@ -93,8 +93,8 @@ public sealed class LedgerFileManager(ILocalKeyStore keyStore) : ILocalLedgerFil
         CancellationToken ct = default)
     {
         var path = LocalFilePaths.Normalize(request.LedgerPath, ".ledger");
-        var create = request.Mode is LedgerOpenMode.Create
-            or LedgerOpenMode.MigrateLegacy;
+        var create = request.Mode is LedgerOpenMode.CreateNew
+            or LedgerOpenMode.ConvertLegacyDatabase;
         if (!Enum.IsDefined(request.Mode))
             throw new ArgumentException("Unbekannter Dateivorgang.");
         // Runs before the lease is taken, so an unsuitable target fails without creating a lock
@@ -150,7 +150,7 @@ public sealed class LedgerFileManager(ILocalKeyStore keyStore) : ILocalLedgerFil
                 key,
                 !encrypted);
             string? possibleLegacy = null;
-            if (request.Mode == LedgerOpenMode.MigrateLegacy)
+            if (request.Mode == LedgerOpenMode.ConvertLegacyDatabase)
             {
                 possibleLegacy = LocalFilePaths.Normalize(
                     request.LegacyPath ?? "",
@@ -177,7 +177,7 @@ public sealed class LedgerFileManager(ILocalKeyStore keyStore) : ILocalLedgerFil
                         destinationAlreadyLeased: true);
                 }
             }
-            else if (request.Mode == LedgerOpenMode.Create)
+            else if (request.Mode == LedgerOpenMode.CreateNew)
             {
                 await database.InitializeAsync(ct);
             }

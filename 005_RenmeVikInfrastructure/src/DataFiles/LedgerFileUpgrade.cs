@@ -12,7 +12,7 @@ internal static class LedgerFileUpgrade
     public static async Task<string?> UpgradeAsync(
         LocalLedgerDatabase database, LedgerKey? key, CancellationToken ct)
     {
-        var currentMigration = await LedgerFileValidation.ValidateAsync(database, ct, suppressBackup: true);
+        var currentMigration = await LedgerFileValidation.ValidateAsync(database, ct, allowOlder: true);
         await using var probe = database.CreateDbContext();
         var targetMigration = probe.Database.GetMigrations().Last();
         if (currentMigration == targetMigration)
@@ -27,17 +27,17 @@ internal static class LedgerFileUpgrade
             ".vor-upgrade-" +
             DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" +
             Guid.NewGuid().ToString("N")[..8] + ".ledger");
-        await LedgerFileSession.CopyAsync(database, key, backup, ct, replaceExisting: false);
+        await LedgerFileSession.CopyAsync(database, key, backup, ct, destinationAlreadyLeased: false);
         var transaction = Path.Combine(
             directory, ".renmevik-upgrade-" + Guid.NewGuid().ToString("N") + ".ledger");
         try
         {
             using (var lockFile = LedgerFileManager.Acquire(transaction))
             {
-                await LedgerFileSession.CopyAsync(database, key, transaction, ct, replaceExisting: true);
+                await LedgerFileSession.CopyAsync(database, key, transaction, ct, destinationAlreadyLeased: true);
                 var upgraded = new LocalLedgerDatabase(transaction, key, key == null);
                 await upgraded.InitializeAsync(ct);
-                await LedgerFileValidation.ValidateAsync(upgraded, ct, suppressBackup: false);
+                await LedgerFileValidation.ValidateAsync(upgraded, ct, allowOlder: false);
                 await CheckpointAsync(upgraded, ct);
                 // The original is checkpointed too, so that no leftover WAL of the old file is
                 // applied to the upgraded file that replaces it.

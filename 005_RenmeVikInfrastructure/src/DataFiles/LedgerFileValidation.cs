@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using RenmeVik.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Security.Cryptography;
 
 namespace RenmeVik.Infrastructure.DataFiles;

@@ -4,7 +4,7 @@ namespace RenmeVik.Infrastructure.DataFiles;
 
 internal static class LedgerOpeningBackup
 {
-    public static async Task<string> CreateAsync(LocalLedgerDatabase database, LedgerKey key, CancellationToken ct)
+    public static async Task<string> CreateAsync(LocalLedgerDatabase database, LedgerKey? key, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         string directory = Path.Combine(Path.GetDirectoryName(database.FilePath)!,

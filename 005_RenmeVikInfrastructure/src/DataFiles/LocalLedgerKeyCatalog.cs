@@ -29,7 +29,7 @@ public sealed class LocalLedgerKeyCatalog(WindowsKeyStore store, string? activeF
             ct.ThrowIfCancellationRequested();
             try
             {
-                var (metadata, key) = await ManagedLedgerKeys.ReadFileAsync(store.DirectoryPath, file, ct: ct);
+                var (metadata, key) = await ManagedLedgerKeys.ReadFileAsync(store.DirectoryPath, file, null, ct);
                 using (key)
                     entries.Add(new LedgerKeyEntry(metadata.LedgerPath, metadata.DisplayName, metadata.Fingerprint, metadata.VerifiedUtc, File.Exists(metadata.LedgerPath)));
             }
@@ -60,7 +60,7 @@ public sealed class LocalLedgerKeyCatalog(WindowsKeyStore store, string? activeF
         using FileStream? lease = path.Equals(active, StringComparison.OrdinalIgnoreCase) ? null : LedgerFileManager.Acquire(path);
         // Opening the database with the key proves they match. On SqliteException nothing has been
         // stored yet.
-        try { await LedgerFileValidation.ValidateAsync(new LocalLedgerDatabase(path, key, false), ct, migrateLegacy: true); }
+        try { await LedgerFileValidation.ValidateAsync(new LocalLedgerDatabase(path, key, false), ct, allowOlder: true); }
         catch (SqliteException) { throw new InvalidDataException("Schlüssel und Datei passen nicht zusammen oder die Datei ist beschädigt. Es wurde keine Zuordnung gespeichert."); }
         using var old = await store.LoadAsync(path, ct);
         // A different stored key is never overwritten; it has to be forgotten first.

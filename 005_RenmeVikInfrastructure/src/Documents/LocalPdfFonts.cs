@@ -6,7 +6,7 @@ namespace RenmeVik.Infrastructure.Documents;
 /// Maps family names to TrueType files in the system font folder on Windows or in fixed directories
 /// on Linux. Families that are not supported throw instead of silently falling back.
 /// </summary>
-internal sealed class LocalPdfFonts : PdfSharp.Fonts.IFontResolver
+internal sealed class LocalPdfFonts : PdfSharpCore.Fonts.IFontResolver
 {
     internal static readonly object Sync = new();
     private static readonly string[] LinuxDirectories =
@@ -27,9 +27,12 @@ internal sealed class LocalPdfFonts : PdfSharp.Fonts.IFontResolver
         ["DejaVuSansMono.ttf", "DejaVuSansMono-Bold.ttf", "DejaVuSansMono-Oblique.ttf", "DejaVuSansMono-BoldOblique.ttf"];
     internal static void Initialize()
     {
-        // The resolver is process-wide, so a resolver that is already installed is kept.
-        if (PdfSharp.Fonts.GlobalFontSettings.FontResolver is null)
-            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new LocalPdfFonts();
+        // The resolver is process-wide, so a resolver that is already installed is kept. PdfSharpCore's
+        // getter puts in its own default resolver when none is set, so that one counts as none.
+        if (PdfSharpCore.Fonts.GlobalFontSettings.FontResolver is PdfSharpCore.Utils.FontResolver)
+            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new LocalPdfFonts();
+        // MigraDocCore and PdfSharpCore read images through this process-wide back end.
+        MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
     }
 
     internal static void EnsureAvailable(string family, bool bold, bool italic)
@@ -41,7 +44,9 @@ internal sealed class LocalPdfFonts : PdfSharp.Fonts.IFontResolver
             throw new InvalidDataException("Lokale Schrift fehlt: " + family + ". Eine verfügbare unterstützte Schrift in der Vorlage wählen.");
     }
 
-    public PdfSharp.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
+    public string DefaultFontName => "Arial";
+
+    public PdfSharpCore.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
     {
         var name = familyName.Trim().ToLowerInvariant();
         // On Linux each candidate is checked on disk, so a missing font already fails during
@@ -63,7 +68,7 @@ internal sealed class LocalPdfFonts : PdfSharp.Fonts.IFontResolver
         return new(faces[StyleIndex(bold, italic)], false, italic && familyName.Equals("Tahoma", StringComparison.OrdinalIgnoreCase));
     }
 
-    private static PdfSharp.Fonts.FontResolverInfo ResolveLinuxTypeface(string family, string originalName, bool bold, bool italic)
+    private static PdfSharpCore.Fonts.FontResolverInfo ResolveLinuxTypeface(string family, string originalName, bool bold, bool italic)
     {
         var faces = family switch
         {

@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using RenmeVik.Application;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
 
 namespace RenmeVik.Infrastructure.Documents;
 
@@ -115,7 +115,7 @@ public static class OfficePdfRenderer
         {
             ct.ThrowIfCancellationRequested();
             LocalPdfFonts.Initialize();
-            var document = new MigraDoc.DocumentObjectModel.Document();
+            var document = new MigraDocCore.DocumentObjectModel.Document();
             document.Info.Title = title;
             document.Info.Author = author;
             document.Info.Subject = "Vorhandene Ausgangsrechnung · direkter lokaler PDF-Export";
@@ -161,7 +161,8 @@ public static class OfficePdfRenderer
                 p.Format.Font.Size = Unit.FromPoint(style.Size);
                 p.Format.Font.Bold = style.Bold;
                 p.Format.Font.Italic = style.Italic;
-                p.Format.Font.Color = Color.Parse("#" + style.Color);
+                // MigraDocCore reads "#RRGGBB" as an error, so the colour goes in as opaque 0xFFRRGGBB.
+                p.Format.Font.Color = Color.Parse("0xFF" + style.Color);
                 p.Format.Alignment = Align(style.Align);
                 p.Format.SpaceBefore = Unit.FromPoint(style.Before);
                 p.Format.SpaceAfter = Unit.FromPoint(style.After);
@@ -203,7 +204,9 @@ public static class OfficePdfRenderer
                 }
                 else RenderOdt(block, style, p, (name, basis) => Resolve(name, basis));
             }
-            var render = new MigraDoc.Rendering.PdfDocumentRenderer { Document = document };
+            // True writes all text as Unicode, so characters outside WinAnsi and the zero-width
+            // spaces from BreakLongTokens keep their own glyphs.
+            var render = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = document };
             render.RenderDocument();
             // Marked PDF/A after layout and before saving.
             render.PdfDocument.SetPdfA();
@@ -279,12 +282,12 @@ public static class OfficePdfRenderer
         };
     }
 
-    private static MigraDoc.DocumentObjectModel.ParagraphAlignment Align(string value) => value switch
+    private static MigraDocCore.DocumentObjectModel.ParagraphAlignment Align(string value) => value switch
     {
-        "left" or "start" => MigraDoc.DocumentObjectModel.ParagraphAlignment.Left,
-        "right" or "end" => MigraDoc.DocumentObjectModel.ParagraphAlignment.Right,
-        "center" => MigraDoc.DocumentObjectModel.ParagraphAlignment.Center,
-        "both" or "justify" => MigraDoc.DocumentObjectModel.ParagraphAlignment.Justify,
+        "left" or "start" => MigraDocCore.DocumentObjectModel.ParagraphAlignment.Left,
+        "right" or "end" => MigraDocCore.DocumentObjectModel.ParagraphAlignment.Right,
+        "center" => MigraDocCore.DocumentObjectModel.ParagraphAlignment.Center,
+        "both" or "justify" => MigraDocCore.DocumentObjectModel.ParagraphAlignment.Justify,
         _ => throw Unsupported("Textausrichtung " + value),
     };
 
@@ -315,7 +318,7 @@ public static class OfficePdfRenderer
         if (!Regex.IsMatch(value, @"^[0-9A-Fa-f]{6}$")) throw Unsupported("Nicht unterstützte Schriftfarbe");
     }
 
-    private static void AddText(string text, Format style, MigraDoc.DocumentObjectModel.Paragraph p)
+    private static void AddText(string text, Format style, MigraDocCore.DocumentObjectModel.Paragraph p)
     {
         if (text.Length == 0) return;
         LocalPdfFonts.EnsureAvailable(style.Font, style.Bold, style.Italic);
@@ -332,7 +335,7 @@ public static class OfficePdfRenderer
             formatted.Font.Size = Unit.FromPoint(style.Size);
             formatted.Font.Bold = style.Bold;
             formatted.Font.Italic = style.Italic;
-            formatted.Font.Color = Color.Parse("#" + style.Color);
+            formatted.Font.Color = Color.Parse("0xFF" + style.Color);
         }
     }
 
@@ -342,7 +345,7 @@ public static class OfficePdfRenderer
     /// </summary>
     private static string BreakLongTokens(string text) => Regex.Replace(text, @"(\S{32})(?=\S)", "$1\u200b");
 
-    private static void RenderOdt(XElement parent, Format style, MigraDoc.DocumentObjectModel.Paragraph p, Func<string?, Format, Format> resolve)
+    private static void RenderOdt(XElement parent, Format style, MigraDocCore.DocumentObjectModel.Paragraph p, Func<string?, Format, Format> resolve)
     {
         foreach (var child in parent.Nodes())
         {

@@ -40,13 +40,13 @@ public sealed class SqliteReceiptBatchStore : IReceiptBatchStore, IReceiptBatchI
         await RequireCompany(db,company,ct);
         var state=await ReadAsync((SqliteConnection)db.Database.GetDbConnection(),tx,company,ct);
         var documents=new List<ReceiptBatchDocument>();
-        // Only the latest revision of each document entity counts. Of those, only credits that
+        // Only the latest revision of each document entity counts. Of those, only incoming invoices that
         // reference an original and are not cancelled are returned.
         await using var cmd=Command((SqliteConnection)db.Database.GetDbConnection(),tx,"SELECT Json FROM BusinessEvents e WHERE CompanyId=$c AND Kind='document' AND Revision=(SELECT max(Revision) FROM BusinessEvents x WHERE x.CompanyId=e.CompanyId AND x.EntityId=e.EntityId AND x.Kind='document')",("$c",company));
         await using(var reader=await cmd.ExecuteReaderAsync(ct))
         {
             while(await reader.ReadAsync(ct))
-            {var m=JsonSerializer.Deserialize<SalesDocument>(reader.GetString(0))??throw new InvalidDataException("Rechnungsstand fehlt.");if(m.Kind==SalesKind.Credit&&m.OriginalDocumentId is {} original&&m.State!=DocumentState.Storniert)documents.Add(new ReceiptBatchDocument(m.Id,original,m.State==DocumentState.Festgeschrieben));}
+            {var m=JsonSerializer.Deserialize<SalesDocument>(reader.GetString(0))??throw new InvalidDataException("Rechnungsstand fehlt.");if(m.Kind==SalesKind.Incoming&&m.OriginalDocumentId is {} original&&m.State!=DocumentState.Cancelled)documents.Add(new ReceiptBatchDocument(m.Id,original,m.State==DocumentState.Issued));}
         }
         await tx.CommitAsync(ct);
         return state with{Documents=documents};
@@ -92,7 +92,7 @@ public sealed class SqliteReceiptBatchStore : IReceiptBatchStore, IReceiptBatchI
         var state=await ReadAsync((SqliteConnection)db.Database.GetDbConnection(),tx,company,ct);
         if(state.Revision!=revision)throw new RenmeVik.Domain.DomainValidationException("Stapel wurde inzwischen geändert. Neu laden.");
         var result=await new SqliteDocumentStore(factory,actor,clock).AddIntoAsync(db,original,ct);
-        var update=new ReceiptBatchUpdate(item.Id,ReceiptBatchState.Archiviert,result.DocumentId,result.AlreadyExists,"Original und Stapelbezug gemeinsam archiviert; Einlesen fortsetzen.");
+        var update=new ReceiptBatchUpdate(item.Id,ReceiptBatchState.Importing,result.DocumentId,result.AlreadyExists,"Original und Stapelbezug gemeinsam archiviert; Einlesen fortsetzen.");
         var append=new ReceiptBatchChange("update",null,update);
         // The original and the update event are written in one transaction, so either both are
         // committed or neither is.

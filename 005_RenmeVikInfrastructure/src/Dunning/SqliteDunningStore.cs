@@ -108,7 +108,7 @@ public sealed class SqliteDunningStore : IDunningStore
     /// This is a write transaction because a document without an archived PDF gets one created
     /// here.
     /// </summary>
-    public Task<DunningPdf> ReadPdfAsync(Guid company, Guid id, CancellationToken ct) => Transaction(true, async db =>
+    public Task<DunningPdf> ReadPdfAsync(Guid company, Guid id, CancellationToken ct) => Transaction<DunningPdf>(true, async db =>
     {
         await ReadAsync(db, company, DateOnly.FromDateTime(DateTime.Today), ct);
         var pdf = await db.DunningPdfs.AsNoTracking().SingleOrDefaultAsync(x => x.CompanyId == company && x.DocumentId == id, ct)
@@ -187,16 +187,16 @@ public sealed class SqliteDunningStore : IDunningStore
     }
     internal static IReadOnlyList<DunningItem> BuildItems(Application.Invoices.InvoiceCatalog inv, DateOnly date)
     {
-        var registered = inv.Events.Where(x => x.Action == Domain.Invoices.InvoiceAction.Register).Select(x => x.InvoiceId).ToHashSet();
-        return inv.Invoices.Where(x => registered.Contains(x.Id) && x.Kind == Domain.Invoices.InvoiceKind.Sales && x.Nature == Domain.Invoices.InvoiceNature.Invoice)
+        var registered = inv.Events.Where(x => x.Action == Domain.Invoices.InvoiceAction.Registered).Select(x => x.InvoiceId).ToHashSet();
+        return inv.Invoices.Where(x => registered.Contains(x.Id) && x.Kind == Domain.Invoices.InvoiceKind.Outgoing && x.Nature == Domain.Invoices.InvoiceNature.Invoice)
             .OrderBy(x => x.NumberKey).ThenBy(x => x.Id).Select(i =>
         {
             var op = Domain.Invoices.InvoiceRules.Project(i, inv.Events, date);
             var partner = inv.Partners.Partners.Single(x => x.Id == i.Partner.PartnerId);
-            var related = inv.Invoices.Where(x => x.Partner.PartnerId == partner.Id && x.Kind == Domain.Invoices.InvoiceKind.Sales).Select(x => x.Id).ToHashSet();
+            var related = inv.Invoices.Where(x => x.Partner.PartnerId == partner.Id && x.Kind == Domain.Invoices.InvoiceKind.Outgoing).Select(x => x.Id).ToHashSet();
             // Credit is the summed open remainder of all registered credit notes for the same
             // customer at the reference date.
-            decimal credit = inv.Invoices.Where(x => registered.Contains(x.Id) && x.Partner.PartnerId == partner.Id && x.Kind == Domain.Invoices.InvoiceKind.Sales && x.Nature == Domain.Invoices.InvoiceNature.CreditNote)
+            decimal credit = inv.Invoices.Where(x => registered.Contains(x.Id) && x.Partner.PartnerId == partner.Id && x.Kind == Domain.Invoices.InvoiceKind.Outgoing && x.Nature == Domain.Invoices.InvoiceNature.Credit)
                 .Sum(x => Domain.Invoices.InvoiceRules.Project(x, inv.Events, date).Remaining);
             return new DunningItem(i.Id, i.CompanyId, partner.Id, i.Number, i.InvoiceDate, i.BookingDate, i.DueDate, i.Gross, op.Paid, op.Discount,
                 op.Offset, op.Remaining, credit, op.Voided, op.NotYetBooked || i.InvoiceDate > date, inv.Events.Any(e => related.Contains(e.InvoiceId) && e.Date > date),

@@ -24,7 +24,7 @@ public sealed class LocalEInvoiceProcessor:IEInvoiceProcessor
   byte[] xml=pdf?[]:content.ToArray(); string embedded="";
   var checks=new List<EInvoiceCheck>();EInvoiceReading? reading=null;
   // Cancellation requested through ct is rethrown; any other OperationCanceledException is
-  // reported as ToolUnavailable.
+  // reported as ToolError.
   try
   {
    if(pdf)
@@ -60,22 +60,22 @@ public sealed class LocalEInvoiceProcessor:IEInvoiceProcessor
    var payload=xrechnung?xml:System.Text.Encoding.UTF8.GetBytes(SafeInvoiceXml.Read(xml,8_388_608,false).ToString(SaveOptions.DisableFormatting));
    var x=await engine.RunAsync(xrechnung?"xrechnung":"zugferd",payload,ct);
    checks.Add(new(xrechnung?"KoSIT 1.6.3 / XRechnung 3.0.2, Bundle 31.08.2026":"Mustang 2.26.0 / ZUGFeRD 2.5.2",x.Completed,x.Completed && x.Accepted,System.Text.Encoding.UTF8.GetString(x.Report)));
-   if(!x.Completed) return Fail(EInvoiceStatus.ToolUnavailable,"Prüfwerkzeug konnte die Prüfung nicht vollständig abschließen. Keine positive oder fachlich negative Validierung.");
+   if(!x.Completed) return Fail(EInvoiceStatus.ToolError,"Prüfwerkzeug konnte die Prüfung nicht vollständig abschließen. Keine positive oder fachlich negative Validierung.");
   }
    // Fail builds every result, including the valid one; all checks, the PDF/A check too, must
    // pass.
-   return checks.All(x=>x.Accepted)?Fail(EInvoiceStatus.CompleteValid,"Technische Prüfung mit dem angegebenen lokalen Regelstand bestanden. Empfänger, Absender, Inhalt und Zahlungsdaten selbst prüfen; keine automatische Buchung."):Fail(EInvoiceStatus.CompleteInvalid,"Technische Prüfung nicht bestanden. Original und vollständige Prüfmeldungen können mit negativem Status archiviert werden.");
+   return checks.All(x=>x.Accepted)?Fail(EInvoiceStatus.Passed,"Technische Prüfung mit dem angegebenen lokalen Regelstand bestanden. Empfänger, Absender, Inhalt und Zahlungsdaten selbst prüfen; keine automatische Buchung."):Fail(EInvoiceStatus.Rejected,"Technische Prüfung nicht bestanden. Original und vollständige Prüfmeldungen können mit negativem Status archiviert werden.");
   }
   catch(OperationCanceledException) when (ct.IsCancellationRequested) {throw;}
   catch(DomainValidationException) {throw;}
   catch(Exception e) when(e is IOException or InvalidOperationException or Win32Exception or XmlException or System.Text.Json.JsonException or OperationCanceledException)
-  {checks.Add(new("Lokaler Prüflauf",false,false,"Prüfwerkzeug fehlt, ist verändert, wurde beendet oder hat kein vollständiges Ergebnis geliefert. Keine positive Validierung; nach Fehlerbehebung erneut prüfen."));return Fail(EInvoiceStatus.ToolUnavailable,"Technische Prüfung nicht abgeschlossen. Das ist keine Aussage zur Gültigkeit der Rechnung.");}
+  {checks.Add(new("Lokaler Prüflauf",false,false,"Prüfwerkzeug fehlt, ist verändert, wurde beendet oder hat kein vollständiges Ergebnis geliefert. Keine positive Validierung; nach Fehlerbehebung erneut prüfen."));return Fail(EInvoiceStatus.ToolError,"Technische Prüfung nicht abgeschlossen. Das ist keine Aussage zur Gültigkeit der Rechnung.");}
   // Version is always 1 here.
   EInvoiceAssessment Fail(EInvoiceStatus status,string reason)=>new(1,status,reason,engine.Rules,engine.RuleSetHash,SafeInvoiceXml.Hash(content),xml.Length==0?"":SafeInvoiceXml.Hash(xml),embedded,xml,reading,checks.ToArray());
  }
  /// <summary>
  /// Reports over 32 MiB (33_554_432 bytes) or otherwise rejected become IOException, which
- /// InspectAsync maps to ToolUnavailable.
+ /// InspectAsync maps to ToolError.
  /// </summary>
  internal static XDocument ReadEngineXml(byte[] bytes)
  {try{return SafeInvoiceXml.Read(bytes,33_554_432,false);}catch(DomainValidationException e){throw new IOException("Prüfwerkzeug lieferte keinen sicheren vollständigen XML-Bericht.",e);}}

@@ -220,7 +220,7 @@ public sealed class SqliteElsterStore : IElsterStore
     private static void Revision(ElsterWorkspace data, int expected) { if (data.Revision != expected) throw new DomainValidationException("Vorbereitungsstand wurde geändert. Neu laden."); }
     private static async Task<(VatReportPayload Payload, string Sha256)> Source(LedgerDbContext db, Guid company, Guid id, CancellationToken ct)
     {
-        var r = await db.VatRecords.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id && x.CompanyId == company && x.Kind == VatRecordRow.Report, ct) ?? throw new DomainValidationException("Gespeicherter UStVA-Auswertungsstand fehlt oder gehört einem anderen Mandanten.");
+        var r = await db.VatRecords.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id && x.CompanyId == company && x.Kind == 3, ct) ?? throw new DomainValidationException("Gespeicherter UStVA-Auswertungsstand fehlt oder gehört einem anderen Mandanten.");
         return (Decode<VatReportPayload>(r.Payload), r.Sha256);
     }
     private async Task<T> Transaction<T>(bool write, Func<LedgerDbContext, Task<T>> action, CancellationToken ct)

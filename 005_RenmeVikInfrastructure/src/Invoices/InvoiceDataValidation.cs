@@ -31,7 +31,7 @@ internal static class InvoiceDataValidation
                 // current active flag cannot fail a historical allocation.
                 Account[] invoiceCreditAccounts = [.. data.Accounts
                     .Where(x => !data.Partners.PersonalAccounts.Any(p => p.AccountId == x.Id))
-                    .Select(x => x with { IsActive = true })];
+                    .Select(x => new Account(x.Id, x.CompanyId, x.Number, x.Name, x.Type, true))];
                 foreach (InvoiceEvent entry in data.Events)
                 {
                     Invoice invoice = data.Invoices.Single(x => x.Id == entry.InvoiceId);
@@ -44,13 +44,13 @@ internal static class InvoiceDataValidation
                         data.Journal.Single(x => x.Journal.Id == entry.JournalEntryId).Journal with { Reversed = false };
                     switch (entry.Action)
                     {
-                        case InvoiceAction.Register:
+                        case InvoiceAction.Registered:
                             Invoice? replaced = invoice.ReplacesInvoiceId is null ? null :
                                 registered.Single(x => x.Id == invoice.ReplacesInvoiceId);
                             // If booking is on 3 March and the replaced invoice's last date is 10
                             // March, registration must be dated 10 March.
                             DateOnly minimumDate = replaced is null ? invoice.BookingDate :
-                                new[] { invoice.BookingDate, InvoiceRules.Project(replaced, seen).LastDate }.Max();
+                                new[] { invoice.BookingDate, InvoiceRules.Project(replaced, seen, DateOnly.MaxValue).LastDate }.Max();
                             if (entry.Date != minimumDate
                                 || registered.Any(x => x.Id == invoice.Id))
                                 throw new InvalidDataException("Ungültige Rechnungserfassungshistorie.");
@@ -59,9 +59,9 @@ internal static class InvoiceDataValidation
                                 data.Journal.Single(x => x.Journal.Id == invoice.JournalEntryId).Journal with { Reversed = false });
                             registered.Add(invoice);
                             break;
-                        case InvoiceAction.Pay:
-                        case InvoiceAction.CreditNote:
-                        case InvoiceAction.ClaimCredit:
+                        case InvoiceAction.Payment:
+                        case InvoiceAction.CreditOffset:
+                        case InvoiceAction.Discount:
                             // Payments, credit notes and claims need an earlier registration of
                             // the same invoice.
                             if (!registered.Any(x => x.Id == invoice.Id))
@@ -84,7 +84,7 @@ internal static class InvoiceDataValidation
                                 seen.Single(x => x.Id == entry.ReversesEventId),
                                 invoice, registered, seen, entry.Date, entry.Note);
                             break;
-                        case InvoiceAction.Cancel:
+                        case InvoiceAction.Void:
                             InvoiceRules.ValidateVoid(invoice, registered, seen, entry.Date, entry.Note);
                             break;
                         default:
@@ -101,10 +101,10 @@ internal static class InvoiceDataValidation
                 // Unlike the replay, these checks use the journal's current state, including
                 // reversals.
                 foreach (Invoice invoice in data.Invoices)
-                    if (!InvoiceRules.Project(invoice, data.Events).Voided)
+                    if (!InvoiceRules.Project(invoice, data.Events, DateOnly.MaxValue).Voided)
                         InvoiceRules.RequireJournal(companyId, data.Journal.Single(x =>
                             x.Journal.Id == invoice.JournalEntryId).Journal);
-                foreach (InvoiceEvent entry in InvoiceRules.Active(data.Events)
+                foreach (InvoiceEvent entry in InvoiceRules.Active(data.Events, DateOnly.MaxValue)
                              .Where(x => x.JournalEntryId is not null))
                     InvoiceRules.RequireJournal(companyId, data.Journal.Single(x =>
                         x.Journal.Id == entry.JournalEntryId).Journal);

@@ -44,7 +44,7 @@ public sealed class LocalZugferdInvoiceFiles : IZugferdInvoiceFiles
             throw new InvalidDataException("Eingebettete Rechnungs-XML weicht von der geprüften Quelle ab.");
         // Erst ein vollständig akzeptierter Prüfbericht erlaubt die Rückgabe.
         EInvoiceAssessment final = await new LocalEInvoiceProcessor(validator).InspectAsync("Rechnung.pdf", finalPdf, ct);
-        if (final.Status != EInvoiceStatus.Conformant)
+        if (final.Status != EInvoiceStatus.Passed)
             throw new InvalidDataException("Fertige ZUGFeRD-Datei hat die vollständige Prüfung nicht bestanden; keine Ausgabe." + "\n" +
                                            string.Join("\n", final.Checks.Select(x => x.Report)));
         return new ZugferdGenerated(finalPdf, xml, "ZUGFeRD 2.5.2 / Factur-X 1.09.2 · EN16931" + "\n" + "PDF/A-3b und CII-XML technisch geprüft. Eingebettete XML bytegleich." + "\n" +

@@ -52,7 +52,7 @@ public sealed class SqliteInvoiceStore : IInvoiceStore
         // Numbers are compared trimmed and upper-cased. Sales invoices share one company-wide
         // scope (Guid.Empty), while supplier numbers are scoped to the partner, so two suppliers
         // may use the same number.
-        var key = draft.Number?.Trim().ToUpperInvariant(); var scope = draft.Kind == InvoiceKind.SalesInvoice ? Guid.Empty : partner.Id;
+        var key = draft.Number?.Trim().ToUpperInvariant(); var scope = draft.Kind == InvoiceKind.Outgoing ? Guid.Empty : partner.Id;
         // Registering an existing number again creates a new record version. For example, with
         // versions 1 and 2 stored, the new row gets version 3 and replaces the version 2 row.
         var supersedes = data.Invoices.Where(x => x.Kind == draft.Kind && x.NumberScope == scope && x.NumberKey == key).OrderBy(x => x.RecordVersion).LastOrDefault();
@@ -101,7 +101,7 @@ public sealed class SqliteInvoiceStore : IInvoiceStore
     {
         var original = data.Events.SingleOrDefault(x => x.Id == eventId) ?? throw new DomainValidationException("Zuordnung fehlt oder gehört einem anderen Mandanten.");
         var invoice = FindInvoice(data, original.InvoiceId); InvoiceRules.ValidateUndo(original, invoice, data.Invoices, data.Events, date, note);
-        var undo = Event(data, invoice.Id, InvoiceAction.Undone, date, 0, note); undo.ReversesEventId = original.Id; db.InvoiceEvents.Add(undo); await db.SaveChangesAsync(ct);
+        var undo = Event(data, invoice.Id, InvoiceAction.Undo, date, 0, note); undo.ReversesEventId = original.Id; db.InvoiceEvents.Add(undo); await db.SaveChangesAsync(ct);
         await new SqliteBusinessStore(factory, actor, clock).SyncAdvanceAsync(db, companyId, invoice.Id, date, ct);
         return true;
     }, ct);
@@ -117,7 +117,7 @@ public sealed class SqliteInvoiceStore : IInvoiceStore
     {
         var invoice = FindInvoice(data, invoiceId);
         InvoiceRules.ValidateVoid(invoice, data.Invoices, data.Events, date, note);
-        db.InvoiceEvents.Add(Event(data, invoice.Id, InvoiceAction.Voided, date, 0, note));
+        db.InvoiceEvents.Add(Event(data, invoice.Id, InvoiceAction.Void, date, 0, note));
         await db.SaveChangesAsync(ct);
     }
     /// <summary>

@@ -39,19 +39,19 @@ public static class ZugferdXml
     /// </summary>
     public static string Category(InvoiceLine line) => line.Category switch
     {
-        TaxCategory.ReverseCharge => "E",
-        TaxCategory.TaxFree => "O",
+        TaxCategory.Exempt => "E",
+        TaxCategory.OutsideScope => "O",
         _ => line.RateBasisPoints == 0 ? "Z" : "S"
     };
 
     /// <summary>
-    /// Tax-free lines carry no rate percent. Other lines convert basis points to percent: 1900
+    /// Lines outside the scope of VAT carry no rate percent. Other lines convert basis points to percent: 1900
     /// gives "19.00".
     /// </summary>
     private static XElement Tax(InvoiceLine line) => E("ApplicableTradeTax",
         E("TypeCode", "VAT"),
         E("CategoryCode", Category(line)),
-        line.Category == TaxCategory.TaxFree ? null : E("RateApplicablePercent", N(line.RateBasisPoints / 100m)));
+        line.Category == TaxCategory.OutsideScope ? null : E("RateApplicablePercent", N(line.RateBasisPoints / 100m)));
 
     private static XElement Address(string street, string postal, string city, string country) => E("PostalTradeAddress",
         E("PostcodeCode", postal), E("LineOne", street), E("CityName", city), E("CountryID", country));
@@ -90,10 +90,10 @@ public static class ZugferdXml
         var taxes = invoice.Lines.GroupBy(x => (x.Category, x.RateBasisPoints)).Select(group => E("ApplicableTradeTax",
             E("CalculatedAmount", M(group.Sum(x => x.Tax))),
             E("TypeCode", "VAT"),
-            group.Key.Category is TaxCategory.TaxFree or TaxCategory.ReverseCharge ? E("ExemptionReason", group.First().TaxNote) : null,
+            group.Key.Category is TaxCategory.OutsideScope or TaxCategory.Exempt ? E("ExemptionReason", group.First().TaxNote) : null,
             E("BasisAmount", M(group.Sum(x => x.Net))),
             E("CategoryCode", Category(group.First())),
-            group.Key.Category == TaxCategory.TaxFree ? null : E("RateApplicablePercent", N(group.Key.RateBasisPoints / 100m))));
+            group.Key.Category == TaxCategory.OutsideScope ? null : E("RateApplicablePercent", N(group.Key.RateBasisPoints / 100m))));
         // Currency is fixed to EUR. Account details are written only for payment code "58".
         var settlement = E("ApplicableHeaderTradeSettlement",
             E("InvoiceCurrencyCode", "EUR"),

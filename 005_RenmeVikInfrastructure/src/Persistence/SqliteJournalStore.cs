@@ -29,36 +29,29 @@ public sealed class SqliteJournalStore : IJournalStore
         await using var trx = await db.Database.BeginTransactionAsync(cancellationToken);
         // This throws if no period covers the booking date, or if more than one does.
         AccountingPeriodRow period = await db.AccountingPeriods.AsNoTracking().SingleAsync(x => x.CompanyId == entry.CompanyId && x.StartsOn <= entry.BookingDate && entry.BookingDate <= x.EndsOn, cancellationToken);
-        if (period.IsClosed && !period.IsOpeningBalancePeriod) throw new InvalidOperationException("Die Buchungsperiode ist festgeschrieben.");
-        // The next number is the highest posted sequence for the company and the booking year,
-        // plus one. With no entries yet, DefaultIfEmpty yields 0, so the first entry must carry 1.
-        // If the highest is 41, only 42 is accepted.
-        int next = await db.JournalEntries.AsNoTracking().Where(x => x.CompanyId == entry.CompanyId && x.FiscalYear == entry.BookingDate.Year && x.IsPosted).Select(x => x.Sequence).DefaultIfEmpty().MaxAsync(cancellationToken) + 1;
-        if (entry.Number.FiscalYear != entry.BookingDate.Year || entry.Number.Sequence != next) throw new InvalidOperationException("Die Belegnummer entspricht nicht der fortlaufenden Reihenfolge.");
+        if (period.IsClosed) throw new InvalidOperationException("Die Buchungsperiode ist festgeschrieben.");
         if (documentId.HasValue)
         {
             System.Guid selectedDocument = documentId.Value;
             System.Guid[] ids = entry.Lines.Select(x => x.AccountId).Distinct().ToArray();
-            int count = await db.Accounts.CountAsync(x => x.CompanyId == entry.CompanyId && (selectedDocument != System.Guid.Empty ? x.IsActive : x.ArchivedAt == null) && ids.Contains(x.Id), cancellationToken);
+            int count = await db.Accounts.CountAsync(x => x.CompanyId == entry.CompanyId && x.IsActive && ids.Contains(x.Id), cancellationToken);
             if (count != ids.Length) throw new InvalidOperationException("Ein verwendetes Konto ist nicht verfügbar.");
-            DocumentRow document = await db.Documents.SingleAsync(x => x.Id == selectedDocument && x.CompanyId == entry.CompanyId, cancellationToken);
-            // The document is linked to the entry in the same save, so a document that is already
-            // linked cannot be booked a second time.
-            if (document.ProcessingStatus != "Verarbeitet" || document.BookedEntryId != null) throw new InvalidOperationException("Der Beleg ist bereits verarbeitet oder nicht bearbeitbar.");
-            document.BookedEntryId = entry.Id; document.UpdatedAt = clock.GetUtcNow();
-        }
-        if (period.IsOpeningBalancePeriod)
-        {
-            // A stub row is attached and only three columns are marked modified, so the period is
-            // updated without loading it tracked. Clearing the opening-balance flag means that
-            // once the period is closed, the check above rejects any later posting into it.
-            EntityEntry<AccountingPeriodRow> locked = db.AccountingPeriods.Attach(new() { Id = period.Id, CompanyId = period.CompanyId, Year = period.Year, StartsOn = period.StartsOn, EndsOn = period.EndsOn, IsClosed = period.IsClosed, IsOpeningBalancePeriod = false, LockVersion = System.Guid.NewGuid() });
-            locked.Property(x => x.IsClosed).IsModified = true; locked.Property(x => x.IsOpeningBalancePeriod).IsModified = true; locked.Property(x => x.LockVersion).IsModified = true;
+            DocumentRow document = await db.Documents.AsNoTracking().SingleAsync(x => x.Id == selectedDocument && x.CompanyId == entry.CompanyId, cancellationToken);
+            // The document is linked to the entry in the same save, so a document whose latest
+            // event for some entry is still Assigned cannot be booked a second time.
+            List<DocumentEventRow> links = await db.DocumentEvents.AsNoTracking().Where(x => x.DocumentId == document.Id && x.JournalEntryId != null).OrderBy(x => x.Sequence).ToListAsync(cancellationToken);
+            if (links.GroupBy(x => x.JournalEntryId).Any(x => x.Last().EventType == "Assigned")) throw new InvalidOperationException("Der Beleg ist bereits verarbeitet oder nicht bearbeitbar.");
+            db.DocumentEvents.Add(new() { CompanyId = entry.CompanyId, DocumentId = document.Id, JournalEntryId = entry.Id, EventType = "Assigned", TimestampUtc = clock.GetUtcNow().UtcDateTime, Actor = actorId });
+            // The OCR draft that proposed this booking is removed in the same transaction.
+            if (draftVersion is { } version) await RenmeVik.Infrastructure.Documents.SqliteOcrBookingDraftStore.ConsumeAsync(db, entry.CompanyId, document.Id, version, cancellationToken);
         }
         // Position follows the order of the domain lines, and LoadAsync restores that order by
         // sorting on it.
         List<JournalLineRow> lines = entry.Lines.Select((x, position) => new JournalLineRow { JournalEntryId = entry.Id, CompanyId = entry.CompanyId, Position = position, AccountId = x.AccountId, DebitCents = MoneyCents.FromDecimal(x.Debit), CreditCents = MoneyCents.FromDecimal(x.Credit) }).ToList();
-        db.JournalEntries.Add(new() { Id = entry.Id, CompanyId = entry.CompanyId, Sequence = entry.Number.Sequence, FiscalYear = entry.Number.FiscalYear, DocumentNumber = entry.Number.Value, BookingDate = entry.BookingDate, Description = entry.Description, ReversesEntryId = entry.ReversesEntryId, IsPosted = true, Lines = lines });
+        // The ledger guards expect the entry staged unposted with its lines and its one audit
+        // event; it is flagged as posted only after that save.
+        db.JournalEntries.Add(new() { Id = entry.Id, CompanyId = entry.CompanyId, AccountingPeriodId = period.Id, DocumentNumber = entry.DocumentNumber, BookingDate = entry.BookingDate, Description = entry.Description, ReversesEntryId = entry.ReversesEntryId, IsPosted = false, Lines = lines });
+        db.AuditEvents.Add(new() { Id = System.Guid.NewGuid(), CompanyId = entry.CompanyId, JournalEntryId = entry.Id, EventType = entry.ReversesEntryId is null ? "JournalEntryPosted" : "JournalEntryReversed", ActorId = actorId, TimestampUtc = clock.GetUtcNow().UtcDateTime, Details = System.Text.Json.JsonSerializer.Serialize(new { entry.DocumentNumber, entry.ReversesEntryId, documentId }) });
         if (entry.ReversesEntryId is { } originalId)
         {
             JournalEntry? original = await LoadAsync(db, originalId, cancellationToken);
@@ -73,6 +66,7 @@ public sealed class SqliteJournalStore : IJournalStore
         try
         {
             await db.SaveChangesAsync(cancellationToken);
+            await db.JournalEntries.Where(x => x.Id == entry.Id).ExecuteUpdateAsync(x => x.SetProperty(e => e.IsPosted, true), cancellationToken);
             await trx.CommitAsync(cancellationToken);
             if (transaction is not null) await transaction.CommitAsync(cancellationToken);
         }

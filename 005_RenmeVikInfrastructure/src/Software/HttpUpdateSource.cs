@@ -50,6 +50,7 @@ public sealed class HttpUpdateSource:IUpdateSource, IDisposable
             publicKey,
             handler ?? new HttpClientHandler(),
             new Uri("https://updates.example/updates/"),
+            access: null,
             publicDirectory: true,
             PackageFeed.Deb);
 
@@ -60,6 +61,7 @@ public sealed class HttpUpdateSource:IUpdateSource, IDisposable
             publicKey,
             handler ?? new HttpClientHandler(),
             new Uri("https://updates.example/updates/"),
+            access: null,
             publicDirectory: true,
             PackageFeed.Rpm);
 

@@ -291,7 +291,7 @@ public sealed class SqliteVatStore : IVatStore
                 .Select(d => new VatDocument(d.Id, d.FileName, d.Sha256))])).ToArray();
         // Sorting by event id keeps the fingerprint independent of event order.
         var payments = RenmeVik.Domain.Invoices.InvoiceRules.Active(inv.Events, DateOnly.MaxValue).Where(x =>
-            x.Action is RenmeVik.Domain.Invoices.InvoiceAction.Paid)
+            x.Action is RenmeVik.Domain.Invoices.InvoiceAction.Payment)
             .Select(x => new VatPaymentProof(x.Id, inv.Invoices.Single(i => i.Id == x.InvoiceId).JournalEntryId,
                 (Guid)x.JournalEntryId!, x.Amount)).OrderBy(x => x.EventId).ToArray();
         var revisions = await db.TaxRevisions.AsNoTracking().Where(x => x.CompanyId == company).OrderBy(x => x.Version).ToArrayAsync(ct);
@@ -381,10 +381,10 @@ public sealed class SqliteVatStore : IVatStore
                             j.Documents.Any(d => inv.Documents.All(x => x.Id != d.Id || x.Sha256 != d.Sha256));
                     }))
                     throw new InvalidDataException("UStVA-Journalnachweis beschädigt.");
-                // Each payment proof must still match a Paid event by id, payment journal, amount
+                // Each payment proof must still match a Payment event by id, payment journal, amount
                 // and invoice journal.
                 if (p.Input.Payments.Any(x => inv.Events.All(e =>
-                        e.Id != x.EventId || e.Action != RenmeVik.Domain.Invoices.InvoiceAction.Paid ||
+                        e.Id != x.EventId || e.Action != RenmeVik.Domain.Invoices.InvoiceAction.Payment ||
                         e.JournalEntryId != x.PaymentJournalId || e.Amount != x.Amount ||
                         inv.Invoices.All(i => i.Id != e.InvoiceId || i.JournalEntryId != x.InvoiceJournalId))))
                     throw new InvalidDataException("UStVA-Zahlungsnachweis beschädigt.");

@@ -9,8 +9,268 @@ using System;
 namespace RenmeVik.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(LedgerDbContext))]
+    [Migration("20261022100000_InitialLocalLedger")]
     public partial class InitialLocalLedger : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "Companies",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", maxLength: 240, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Companies", x => x.Id);
+                    table.CheckConstraint("CK_Company_Name", "length(trim(Name)) BETWEEN 1 AND 240");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Accounts",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", maxLength: 240, nullable: false),
+                    Number = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    Type = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Accounts", x => x.Id);
+                    table.UniqueConstraint("AK_Accounts_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_Account_Active", "IsActive IN (0, 1)");
+                    table.CheckConstraint("CK_Account_Text", "length(trim(Number)) BETWEEN 1 AND 20 AND length(trim(Name)) BETWEEN 1 AND 240");
+                    table.CheckConstraint("CK_Account_Type", "Type BETWEEN 0 AND 4");
+                    table.ForeignKey(
+                        name: "FK_Accounts_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "FiscalYears",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EndsOn = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    IsClosed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    StartsOn = table.Column<DateOnly>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_FiscalYears", x => x.Id);
+                    table.UniqueConstraint("AK_FiscalYears_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_FiscalYear_Closed", "IsClosed IN (0, 1)");
+                    table.CheckConstraint("CK_FiscalYear_Range", "StartsOn > '0001-01-01' AND EndsOn >= StartsOn");
+                    table.ForeignKey(
+                        name: "FK_FiscalYears_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AccountingPeriods",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EndsOn = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    FiscalYearId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    IsClosed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    StartsOn = table.Column<DateOnly>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AccountingPeriods", x => x.Id);
+                    table.UniqueConstraint("AK_AccountingPeriods_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_Period_Closed", "IsClosed IN (0, 1)");
+                    table.CheckConstraint("CK_Period_Range", "StartsOn > '0001-01-01' AND EndsOn >= StartsOn");
+                    table.ForeignKey(
+                        name: "FK_AccountingPeriods_FiscalYears_FiscalYearId_CompanyId",
+                        columns: x => new { x.FiscalYearId, x.CompanyId },
+                        principalTable: "FiscalYears",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "JournalEntries",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountingPeriodId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    BookingDate = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Description = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
+                    DocumentNumber = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    IsPosted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ReversesEntryId = table.Column<Guid>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_JournalEntries", x => x.Id);
+                    table.UniqueConstraint("AK_JournalEntries_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_Entry_Posted", "IsPosted IN (0, 1)");
+                    table.CheckConstraint("CK_Entry_Reversal", "ReversesEntryId IS NULL OR ReversesEntryId <> Id");
+                    table.CheckConstraint("CK_Entry_Text", "length(trim(DocumentNumber)) BETWEEN 1 AND 100 AND length(trim(Description)) BETWEEN 1 AND 500");
+                    table.ForeignKey(
+                        name: "FK_JournalEntries_AccountingPeriods_AccountingPeriodId_CompanyId",
+                        columns: x => new { x.AccountingPeriodId, x.CompanyId },
+                        principalTable: "AccountingPeriods",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_JournalEntries_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_JournalEntries_JournalEntries_ReversesEntryId_CompanyId",
+                        columns: x => new { x.ReversesEntryId, x.CompanyId },
+                        principalTable: "JournalEntries",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AuditEvents",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ActorId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Details = table.Column<string>(type: "TEXT", nullable: false),
+                    EventType = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    JournalEntryId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TimestampUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AuditEvents", x => x.Id);
+                    table.CheckConstraint("CK_Audit_Text", "length(trim(ActorId)) BETWEEN 1 AND 200 AND EventType IN ('JournalEntryPosted', 'JournalEntryReversed') AND length(trim(Details)) > 0");
+                    table.ForeignKey(
+                        name: "FK_AuditEvents_JournalEntries_JournalEntryId_CompanyId",
+                        columns: x => new { x.JournalEntryId, x.CompanyId },
+                        principalTable: "JournalEntries",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "JournalLines",
+                columns: table => new
+                {
+                    JournalEntryId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Position = table.Column<int>(type: "INTEGER", nullable: false),
+                    AccountId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CreditCents = table.Column<long>(type: "INTEGER", nullable: false),
+                    DebitCents = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_JournalLines", x => new { x.JournalEntryId, x.Position });
+                    table.CheckConstraint("CK_Line_Cents", "typeof(DebitCents) = 'integer' AND typeof(CreditCents) = 'integer' AND ((DebitCents > 0 AND CreditCents = 0) OR (CreditCents > 0 AND DebitCents = 0))");
+                    table.CheckConstraint("CK_Line_Position", "Position >= 0");
+                    table.ForeignKey(
+                        name: "FK_JournalLines_Accounts_AccountId_CompanyId",
+                        columns: x => new { x.AccountId, x.CompanyId },
+                        principalTable: "Accounts",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_JournalLines_JournalEntries_JournalEntryId_CompanyId",
+                        columns: x => new { x.JournalEntryId, x.CompanyId },
+                        principalTable: "JournalEntries",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountingPeriods_CompanyId_StartsOn",
+                table: "AccountingPeriods",
+                columns: new[] { "CompanyId", "StartsOn" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountingPeriods_FiscalYearId_CompanyId",
+                table: "AccountingPeriods",
+                columns: new[] { "FiscalYearId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_CompanyId_Number",
+                table: "Accounts",
+                columns: new[] { "CompanyId", "Number" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AuditEvents_CompanyId_TimestampUtc",
+                table: "AuditEvents",
+                columns: new[] { "CompanyId", "TimestampUtc" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AuditEvents_JournalEntryId",
+                table: "AuditEvents",
+                column: "JournalEntryId",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AuditEvents_JournalEntryId_CompanyId",
+                table: "AuditEvents",
+                columns: new[] { "JournalEntryId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_FiscalYears_CompanyId_StartsOn",
+                table: "FiscalYears",
+                columns: new[] { "CompanyId", "StartsOn" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalEntries_AccountingPeriodId_CompanyId",
+                table: "JournalEntries",
+                columns: new[] { "AccountingPeriodId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalEntries_CompanyId_BookingDate",
+                table: "JournalEntries",
+                columns: new[] { "CompanyId", "BookingDate" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalEntries_ReversesEntryId",
+                table: "JournalEntries",
+                column: "ReversesEntryId",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalEntries_ReversesEntryId_CompanyId",
+                table: "JournalEntries",
+                columns: new[] { "ReversesEntryId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalLines_AccountId_CompanyId",
+                table: "JournalLines",
+                columns: new[] { "AccountId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JournalLines_JournalEntryId_CompanyId",
+                table: "JournalLines",
+                columns: new[] { "JournalEntryId", "CompanyId" });
+
+            InstallGuards(migrationBuilder);
+        }
+
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

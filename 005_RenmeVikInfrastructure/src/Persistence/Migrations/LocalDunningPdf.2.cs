@@ -12,6 +12,25 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
         { }
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.CreateTable(
+                name: "DunningPdfStates",
+                columns: table => new
+                {
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Count = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DunningPdfStates", x => x.CompanyId);
+                    table.CheckConstraint("CK_DunningPdfState", "Count>=0");
+                    table.ForeignKey(
+                        name: "FK_DunningPdfStates_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
             // One row per dunning record. DocumentId is both the key and the link to
             // DunningRecords.Id, so a record can have at most one stored PDF.
             migrationBuilder.CreateTable("DunningPdfs", table => new
@@ -24,7 +43,7 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
                 ByteCount = table.Column<int>(type: "INTEGER", nullable: false),
                 Sha256 = table.Column<string>(type: "TEXT", nullable: false),
                 SourceSha256 = table.Column<string>(type: "TEXT", nullable: false),
-                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                TimestampUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 Actor = table.Column<string>(type: "TEXT", nullable: false)
             },
             constraints: table =>
@@ -47,6 +66,25 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
                     principalSchema: null,
                     onDelete: ReferentialAction.Restrict);
             });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DunningPdfs_CompanyId_Sequence",
+                table: "DunningPdfs",
+                columns: new[] { "CompanyId", "Sequence" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DunningPdfs_DocumentId_CompanyId",
+                table: "DunningPdfs",
+                columns: new[] { "DocumentId", "CompanyId" });
+
+            InstallPdfGuards(migrationBuilder);
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "DunningPdfs");
+            migrationBuilder.DropTable(name: "DunningPdfStates");
         }
     }
 }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace RenmeVik.Infrastructure.Persistence.Migrations
 {
-    [DbContext(typeof(LedgerDbContext))]
-    [Migration("20261022190421_LocalDunningPdf")]
     public partial class LocalDunningPdf : Migration
     {
         /// <summary>

@@ -1,9 +1,142 @@
 using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 namespace RenmeVik.Infrastructure.Persistence.Migrations
 {
+    [DbContext(typeof(LedgerDbContext))]
+    [Migration("20261022170000_LocalElsterPreparation")]
     public partial class LocalElsterPreparation : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "ElsterStates",
+                columns: table => new
+                {
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Count = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ElsterStates", x => x.CompanyId);
+                    table.CheckConstraint("CK_ElsterState", "Count BETWEEN 0 AND 2147483647");
+                    table.ForeignKey(
+                        name: "FK_ElsterStates_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ElsterRecords",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Actor = table.Column<string>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Kind = table.Column<string>(type: "TEXT", nullable: false),
+                    Payload = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    PreviousHash = table.Column<string>(type: "TEXT", nullable: false),
+                    ProfileRecordId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Sequence = table.Column<int>(type: "INTEGER", nullable: false),
+                    Sha256 = table.Column<string>(type: "TEXT", nullable: false),
+                    SubjectId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TimestampUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    VatRecordId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Version = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ElsterRecords", x => x.Id);
+                    table.UniqueConstraint("AK_ElsterRecords_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_ElsterRecord", "Sequence>=1 AND Version>=1 AND Kind IN ('Profil','Vorbereitung','Selbsttest') AND typeof(Payload)='blob' AND length(Payload) BETWEEN 1 AND 10485760 AND length(Sha256)=64 AND Sha256 NOT GLOB '*[^0-9A-F]*' AND (PreviousHash='' OR length(PreviousHash)=64) AND length(trim(Actor)) BETWEEN 1 AND 200 AND ((Kind='Vorbereitung' AND VatRecordId IS NOT NULL AND ProfileRecordId IS NOT NULL) OR (Kind='Profil' AND VatRecordId IS NULL AND ProfileRecordId IS NULL) OR (Kind='Selbsttest' AND VatRecordId IS NULL))");
+                    table.ForeignKey(
+                        name: "FK_ElsterRecords_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_ElsterRecords_ElsterRecords_ProfileRecordId_CompanyId",
+                        columns: x => new { x.ProfileRecordId, x.CompanyId },
+                        principalTable: "ElsterRecords",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_ElsterRecords_VatRecords_VatRecordId_CompanyId",
+                        columns: x => new { x.VatRecordId, x.CompanyId },
+                        principalTable: "VatRecords",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ElsterAmounts",
+                columns: table => new
+                {
+                    RecordId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Position = table.Column<int>(type: "INTEGER", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ValueCents = table.Column<long>(type: "INTEGER", nullable: false),
+                    WholeEuros = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ElsterAmounts", x => new { x.RecordId, x.Position });
+                    table.CheckConstraint("CK_ElsterAmount", "Position BETWEEN 0 AND 70 AND length(Code)=2 AND typeof(ValueCents)='integer' AND WholeEuros IN (0,1) AND (WholeEuros=0 OR ValueCents%100=0)");
+                    table.ForeignKey(
+                        name: "FK_ElsterAmounts_ElsterRecords_RecordId_CompanyId",
+                        columns: x => new { x.RecordId, x.CompanyId },
+                        principalTable: "ElsterRecords",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterAmounts_RecordId_Code",
+                table: "ElsterAmounts",
+                columns: new[] { "RecordId", "Code" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterAmounts_RecordId_CompanyId",
+                table: "ElsterAmounts",
+                columns: new[] { "RecordId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterRecords_CompanyId_Kind_SubjectId_Version",
+                table: "ElsterRecords",
+                columns: new[] { "CompanyId", "Kind", "SubjectId", "Version" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterRecords_CompanyId_Sequence",
+                table: "ElsterRecords",
+                columns: new[] { "CompanyId", "Sequence" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterRecords_ProfileRecordId_CompanyId",
+                table: "ElsterRecords",
+                columns: new[] { "ProfileRecordId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ElsterRecords_VatRecordId_CompanyId",
+                table: "ElsterRecords",
+                columns: new[] { "VatRecordId", "CompanyId" });
+
+            InstallElsterGuards(migrationBuilder);
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "ElsterAmounts");
+            migrationBuilder.DropTable(name: "ElsterRecords");
+            migrationBuilder.DropTable(name: "ElsterStates");
+        }
+
         private static void InstallElsterGuards(MigrationBuilder m)
         {
             // Both tables abort every UPDATE and DELETE, so rows can only be added.

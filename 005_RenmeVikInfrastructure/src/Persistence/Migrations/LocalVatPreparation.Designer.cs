@@ -481,20 +481,74 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
+                name: "VatStates",
+                columns: table => new
+                {
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Count = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_VatStates", x => x.CompanyId);
+                    table.CheckConstraint("CK_VatState", "Count>=0 AND Count<=2147483647");
+                    table.ForeignKey(
+                        name: "FK_VatStates_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "VatRecords",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Actor = table.Column<string>(type: "TEXT", nullable: false),
+                    CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Kind = table.Column<int>(type: "INTEGER", nullable: false),
+                    PayableCents = table.Column<long>(type: "INTEGER", nullable: false),
+                    Payload = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    PreviousHash = table.Column<string>(type: "TEXT", nullable: false),
+                    Sequence = table.Column<int>(type: "INTEGER", nullable: false),
+                    Sha256 = table.Column<string>(type: "TEXT", nullable: false),
+                    SubjectId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TaxRevisionId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TimestampUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Version = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_VatRecords", x => x.Id);
+                    table.UniqueConstraint("AK_VatRecords_Id_CompanyId", x => new { x.Id, x.CompanyId });
+                    table.CheckConstraint("CK_VatRecord", "Kind IN (1,2,3) AND Sequence>=1 AND Version>=1 AND typeof(Payload)='blob' AND length(Payload) BETWEEN 1 AND 52428800 AND length(Sha256)=64 AND Sha256 NOT GLOB '*[^0-9A-F]*' AND (PreviousHash='' OR length(PreviousHash)=64) AND typeof(PayableCents)='integer' AND length(trim(Actor)) BETWEEN 1 AND 200");
+                    table.ForeignKey(
+                        name: "FK_VatRecords_Companies_CompanyId",
+                        column: x => x.CompanyId,
+                        principalTable: "Companies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_VatRecords_TaxRevisions_TaxRevisionId_CompanyId",
+                        columns: x => new { x.TaxRevisionId, x.CompanyId },
+                        principalTable: "TaxRevisions",
+                        principalColumns: new[] { "Id", "CompanyId" },
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
                 name: "VatAmounts",
                 columns: table => new
                 {
                     RecordId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    Position = table.Column<int>(type: "INTEGER", nullable: false, comment: "RecordId içinde korunan KDV tutar sırası."),
+                    Position = table.Column<int>(type: "INTEGER", nullable: false),
+                    AmountCents = table.Column<long>(type: "INTEGER", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: false),
                     CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
                     JournalId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    SourcePosition = table.Column<int>(type: "INTEGER", nullable: false, comment: "Kaynak yevmiye satırının sıfır tabanlı konumu."),
-                    Code = table.Column<string>(type: "TEXT", maxLength: 3, nullable: false, comment: "Hazır 2-3 karakterli KDV kalem kodu."),
-                    AmountCents = table.Column<long>(type: "INTEGER", nullable: false, comment: "KBMHARIC veya KBMNORMAL; sıfır hariç, karşı işaret maks. 1 kuruş toleranslı."),
-                    TaxDate = table.Column<DateOnly>(type: "TEXT", nullable: true, comment: "Yalnız KBMHARIC için 2026 VAT aralığında zorunlu KDV tarihi."),
-                    PaymentJournalId = table.Column<Guid>(type: "TEXT", nullable: true, comment: "KBMHARIC içindeki yalnız 2026 banka ödeme bacağı; commit eşleşmesi geldiğinde dolar."),
-                    PaymentJournalMatched = table.Column<bool>(type: "INTEGER", nullable: false, comment: "Ödeme bacağının CB-03 eşleşmesi SRC-02 geldiğinde set edilir."),
-                    CreatedAt = table.Column<DateTimeOffset>(type: "TEXT", precision: 3, nullable: false)
+                    PaymentJournalId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SourcePosition = table.Column<int>(type: "INTEGER", nullable: false),
+                    TaxDate = table.Column<DateOnly>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -505,30 +559,65 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
                         columns: x => new { x.JournalId, x.CompanyId },
                         principalTable: "JournalEntries",
                         principalColumns: new[] { "Id", "CompanyId" },
-                        principalSchema: null,
                         onDelete: ReferentialAction.Restrict);
                     table.ForeignKey(
                         name: "FK_VatAmounts_JournalEntries_PaymentJournalId_CompanyId",
                         columns: x => new { x.PaymentJournalId, x.CompanyId },
                         principalTable: "JournalEntries",
                         principalColumns: new[] { "Id", "CompanyId" },
-                        principalSchema: null,
                         onDelete: ReferentialAction.Restrict);
                     table.ForeignKey(
                         name: "FK_VatAmounts_JournalLines_JournalId_SourcePosition",
                         columns: x => new { x.JournalId, x.SourcePosition },
                         principalTable: "JournalLines",
                         principalColumns: new[] { "JournalEntryId", "Position" },
-                        principalSchema: null,
                         onDelete: ReferentialAction.Restrict);
                     table.ForeignKey(
                         name: "FK_VatAmounts_VatRecords_RecordId_CompanyId",
                         columns: x => new { x.RecordId, x.CompanyId },
                         principalTable: "VatRecords",
                         principalColumns: new[] { "Id", "CompanyId" },
-                        principalSchema: null,
                         onDelete: ReferentialAction.Restrict);
                 });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatAmounts_JournalId_CompanyId",
+                table: "VatAmounts",
+                columns: new[] { "JournalId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatAmounts_JournalId_SourcePosition",
+                table: "VatAmounts",
+                columns: new[] { "JournalId", "SourcePosition" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatAmounts_PaymentJournalId_CompanyId",
+                table: "VatAmounts",
+                columns: new[] { "PaymentJournalId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatAmounts_RecordId_CompanyId",
+                table: "VatAmounts",
+                columns: new[] { "RecordId", "CompanyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatRecords_CompanyId_Kind_SubjectId_Version",
+                table: "VatRecords",
+                columns: new[] { "CompanyId", "Kind", "SubjectId", "Version" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatRecords_CompanyId_Sequence",
+                table: "VatRecords",
+                columns: new[] { "CompanyId", "Sequence" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_VatRecords_TaxRevisionId_CompanyId",
+                table: "VatRecords",
+                columns: new[] { "TaxRevisionId", "CompanyId" });
+
+            InstallVatGuards(migrationBuilder);
         }
 
         /// <inheritdoc />
@@ -536,6 +625,12 @@ namespace RenmeVik.Infrastructure.Persistence.Migrations
         {
             migrationBuilder.DropTable(
                 name: "VatAmounts");
+
+            migrationBuilder.DropTable(
+                name: "VatRecords");
+
+            migrationBuilder.DropTable(
+                name: "VatStates");
         }
     }
 }
