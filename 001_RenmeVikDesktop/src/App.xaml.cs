@@ -13,6 +13,7 @@ using RenmeVik.Infrastructure.Dunning;
 using RenmeVik.Infrastructure.Datev;
 using RenmeVik.Infrastructure.Documents;
 using RenmeVik.Infrastructure.EInvoices;
+using RenmeVik.Infrastructure.Elster;
 using RenmeVik.Infrastructure.Invoices;
 using RenmeVik.Infrastructure.Partners;
 using RenmeVik.Infrastructure.Persistence;
@@ -150,11 +151,11 @@ public partial class App
             documentTemplates = new LocalDocumentTemplates(
                 preferences,
                 Path.Combine(AppContext.BaseDirectory, "DocumentTemplates"),
-                Application.Documents.DocumentTemplatePurpose.DunningLetter);
+                Application.Documents.DocumentTemplatePurpose.Dunning);
             invoiceTemplates = new LocalDocumentTemplates(
                 preferences,
                 Path.Combine(AppContext.BaseDirectory, "DocumentTemplates"),
-                Application.Documents.DocumentTemplatePurpose.InvoiceLetter);
+                Application.Documents.DocumentTemplatePurpose.Invoice);
 
             var keys = new WindowsKeyStore(Path.Combine(preferences, "keys"));
             files = new LedgerFileManager(keys);
@@ -180,7 +181,7 @@ public partial class App
                 {
                     // Opening, including the opening backup, runs off the UI thread.
                     session = await Task.Run(() => files.OpenAsync(
-                        new LedgerOpenRequest(LedgerOpenMode.Open, path, keyFile, CreateOpeningBackup: true)));
+                        new LedgerOpenRequest(LedgerOpenMode.OpenExisting, path, keyFile ?? "")));
                 }
                 catch (Exception exception)
                 {
@@ -212,8 +213,8 @@ public partial class App
         // Legacy files migrate into a .ledger file of the same name, for example "Buch.db" into
         // "Buch.ledger". The legacy path is passed as the source. An existing path opens, and a
         // missing one is created encrypted.
-        var mode = legacy ? LedgerOpenMode.MigrateLegacy
-            : File.Exists(path) ? LedgerOpenMode.Open : LedgerOpenMode.CreateEncrypted;
+        var mode = legacy ? LedgerOpenMode.ConvertLegacyDatabase
+            : File.Exists(path) ? LedgerOpenMode.OpenExisting : LedgerOpenMode.CreateNew;
         var startup = new StartupViewModel(files, dialogs, interaction,
             legacy ? Path.ChangeExtension(path, ".ledger") : path,
             mode,
@@ -267,9 +268,10 @@ public partial class App
             var datev = new RenmeVik.Application.Datev.DatevService(new SqliteDatevStore(database, actor), new LocalDatevFiles());
             var datevDialogs = new DatevDialogs();
             var eInvoiceStore = new SqliteEInvoiceStore(database, actor);
+            var elsterInspector = new LocalEricPackageInspector();
             var model = new MainWindowViewModel(workspace, postings, interaction, () => Task.CompletedTask,
                 session.FilePath, trialBalance, financialStatements, session, dialogs,
-                chooseFile: async () =>
+                switchFile: async () =>
                 {
                     // A file chosen here replaces the current window through the same path, with
                     // this window as the previous one.
@@ -279,14 +281,17 @@ public partial class App
                 documents: documents, documentDialogs: documentDialogs, partners: partners,
                 configuration: configuration, configurationDialogs: configurationDialogs, invoices: invoices,
                 datev: datev, datevDialogs: datevDialogs,
-                einvoices: new RenmeVik.Application.EInvoices.EInvoiceService(eInvoiceStore,
+                eInvoices: new RenmeVik.Application.EInvoices.EInvoiceService(eInvoiceStore,
                     new LocalEInvoiceProcessor(new LocalEInvoiceEngine()), new SqliteDocumentStore(database, actor), new LocalDocumentFiles()),
-                einvoiceDialogs: new EInvoiceDialogs(),
+                eInvoiceDialogs: new EInvoiceDialogs(),
                 banking: new RenmeVik.Application.Banking.BankService(
                     new SqliteBankStore(database, actor), new LocalBankParser(), new LocalBankFiles()),
                 bankDialogs: new BankDialogs(),
                 vat: new RenmeVik.Application.Vat.VatService(new SqliteVatStore(database, actor), new LocalVatFiles(), new LocalVatXmlFiles()),
                 vatDialogs: new VatDialogs(),
+                elster: new RenmeVik.Application.Elster.ElsterService(
+                    new SqliteElsterStore(database, actor, elsterInspector), elsterInspector, new LocalElsterFiles()),
+                elsterDialogs: new ElsterDialogs(),
                 assets: new RenmeVik.Application.Assets.AssetService(new SqliteAssetStore(database, actor), new LocalAssetFiles()),
                 assetDialogs: new AssetDialogs(),
                 dunning: new RenmeVik.Application.Dunning.DunningService(new SqliteDunningStore(database, actor), new LocalDunningFiles(), new OfficeDocumentFiles()),

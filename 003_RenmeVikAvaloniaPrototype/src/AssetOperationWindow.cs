@@ -2,6 +2,8 @@ using Avalonia.Controls; using Avalonia.Interactivity; using RenmeVik.Applicatio
 using RenmeVik.Domain; using RenmeVik.Domain.Accounts; using RenmeVik.Domain.Assets; using RenmeVik.Infrastructure.Persistence; using System;
 using System.Linq; using System.Threading.Tasks;
 namespace RenmeVik.AvaloniaPrototype;
+/// <summary>What the asset dialog returns: a saved change (Transfer null) or a proposal to hand on as a journal draft.</summary>
+internal sealed record AssetOperationResult(AssetProposal? Transfer);
 public partial class AssetOperationWindow:LedgerOperationWindow{AssetService? service;AssetCatalog? catalog;RegisteredAsset? asset;AssetChange? undo;bool voiding,preparing;AssetProposal? proposal;bool IsRetirement=>(Mode.SelectedItem as FormChoice<bool>)?.Value==true;
  public AssetOperationWindow()
  {
@@ -74,8 +76,8 @@ public partial class AssetOperationWindow:LedgerOperationWindow{AssetService? se
    var item=selected.Definition;var note=Note.Text?.Trim()??"";AssetChange change;
    // An undo keeps the reversed change's date, carries amount zero and points back to that change
    // by its id.
-   if(undo is {} prior){var action=prior.Action==AssetAction.Retirement?AssetAction.UndoRetirement:AssetAction.UndoDepreciation;change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,action,prior.Date,0m,null,prior.Id,null,null,null,note);}
-   else if(voiding){change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,AssetAction.Void,Today(),0m,null,null,null,null,null,note);}
+   if(undo is {} prior){var action=prior.Action==AssetAction.Retired?AssetAction.UndoRetirement:AssetAction.UndoDepreciation;change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,action,prior.Date,0m,null,prior.Id,null,null,null,note);}
+   else if(voiding){change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,AssetAction.Voided,Today(),0m,null,null,null,null,null,note);}
    else
    {
     var ready=proposal??throw new DomainValidationException("Bitte zuerst den Vorschlag berechnen.");
@@ -83,7 +85,7 @@ public partial class AssetOperationWindow:LedgerOperationWindow{AssetService? se
     if(ready.Amount>0&&journal is null)throw new DomainValidationException("Bitte die festgeschriebene Buchung wählen.");
     // The expected next version is current plus one. The residual-value account is passed only for
     // retirements with an amount.
-    change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,ready.Retirement?AssetAction.Retirement:AssetAction.Depreciation,ready.Date,ready.Amount,journal,null,null,ready.IncludeRetirementMonth,ready.Retirement&&ready.Amount>0?(Guid?)ready.DebitAccountId:null,note);
+    change=new AssetChange(Guid.NewGuid(),item.Id,selected.Version+1,ready.Retirement?AssetAction.Retired:AssetAction.Depreciation,ready.Date,ready.Amount,journal,null,null,ready.IncludeRetirementMonth,ready.Retirement&&ready.Amount>0?(Guid?)ready.DebitAccountId:null,note);
    }
    await Task.Run(()=>current.ChangeAsync(item.CompanyId,data.Revision,change));
    return new AssetOperationResult(null);

@@ -41,7 +41,7 @@ public partial class AssetRegistrationWindow : LedgerOperationWindow
             // Shows the profile from the latest Update in the history, falling back to the profile
             // the asset was registered with.
             var profile = existing.History.LastOrDefault(row
-                    => row.Change.Action == AssetAction.Update)?.Change.Profile
+                    => row.Change.Action == AssetAction.Metadata)?.Change.Profile
                 ?? existing.Definition.Profile;
             AssetName.Text = profile.Name;
             Location.Text = profile.Location;
@@ -134,7 +134,7 @@ public partial class AssetRegistrationWindow : LedgerOperationWindow
                 // An edit keeps the acquisition date, passes zero and nulls for the amounts, and
                 // expects the next version number.
                 var change = new AssetChange(Guid.NewGuid(), id, existing.Version + 1,
-                    AssetAction.Update, existing.Definition.Acquired, 0,
+                    AssetAction.Metadata, existing.Definition.Acquired, 0,
                     null, null, profile, null, null, note);
                 await Task.Run(() => current.ChangeAsync(companyId, data.Revision,
                     change, CancellationToken.None));

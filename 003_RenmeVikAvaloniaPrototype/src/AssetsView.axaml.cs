@@ -238,12 +238,12 @@ public partial class AssetsView : UserControl
 
     private static string ActionLabel(AssetAction action) => action switch
     {
-        AssetAction.Registered => "Erfasst",
-        AssetAction.ProfileChanged => "Stammdaten geändert",
+        AssetAction.Created => "Erfasst",
+        AssetAction.Metadata => "Stammdaten geändert",
         AssetAction.Depreciation => "AfA zugeordnet",
-        AssetAction.DepreciationVoided => "AfA-Zuordnung aufgehoben",
+        AssetAction.UndoDepreciation => "AfA-Zuordnung aufgehoben",
         AssetAction.Retired => "Abgang erfasst",
-        AssetAction.RetirementVoided => "Abgang aufgehoben",
+        AssetAction.UndoRetirement => "Abgang aufgehoben",
         _ => "Erfassung aufgehoben"
     };
 }

@@ -52,7 +52,7 @@ public partial class BusinessArticleWindow : LedgerOperationWindow
     {
         if (catalog is null)
             return;
-        var result = await new BusinessLineWindow(catalog, SalesKind.Article, false, line, true)
+        var result = await new BusinessLineWindow(catalog, SalesKind.Invoice, false, line, true)
             .ShowDialog<SalesLine?>(this);
         // A null result means the sub-editor was cancelled, so the previous line stays.
         if (result is null)

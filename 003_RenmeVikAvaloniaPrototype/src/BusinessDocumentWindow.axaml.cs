@@ -125,7 +125,7 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
         try
         {
             var incoming = DocumentKind == SalesKind.Incoming;
-            var role = incoming ? PartnerRole.Vendor : PartnerRole.Customer;
+            var role = incoming ? PartnerRole.Supplier : PartnerRole.Customer;
             var partners = catalog.Invoices.Partners.Partners
                 .Where(partner => partner.IsActive && partner.Role == role)
                 .Select(partner => new FormChoice<BusinessPartner>(partner,
@@ -157,7 +157,7 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
         // Advances this draft already holds stay listed even if they no longer qualify, so
         // reopening a saved draft shows and keeps its selection.
         var choices = catalog.Documents.Where(document =>
-                document.Kind == SalesKind.Downpayment &&
+                document.Kind == SalesKind.Advance &&
                 document.State == DocumentState.Issued &&
                 document.PartnerId == SelectedPartner?.Id &&
                 document.InvoiceId != null).Where(document =>
@@ -348,7 +348,7 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
     private void InvalidateChecks()
     {
         if (assurance != null)
-            assurance = assurance.Value with
+            assurance = assurance with
             {
                 RecipientChecked = false,
                 AccountsChecked = false,
@@ -463,7 +463,7 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
     }
 
     internal static bool IsFiscal(SalesKind kind) => kind is SalesKind.Invoice or
-        SalesKind.Downpayment or SalesKind.FinalInvoice or SalesKind.Incoming;
+        SalesKind.Advance or SalesKind.FinalInvoice or SalesKind.Incoming;
 
     private static FormChoice<SalesLine> LineRow(SalesLine line) => new(line,
         $"{line.Description} · {line.Quantity:0.######} {line.Unit} · {line.Gross:N2} EUR brutto");

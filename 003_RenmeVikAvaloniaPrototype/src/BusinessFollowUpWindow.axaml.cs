@@ -17,13 +17,13 @@ namespace RenmeVik.AvaloniaPrototype
         internal BusinessFollowUpWindow(SalesDocument original) : this()
         {
             Source.Text = original.KindLabel + " " + original.Number;
-            FormChoice<SalesKind>[] choices = Enum.GetValues<SalesKind>().Where(kind => kind != SalesKind.Rechnungskorrektur).Select(kind => new FormChoice<SalesKind>(kind, BusinessPdf.Kind(kind))).ToArray();
-            // Auftrag proposes Lieferschein, Lieferschein proposes Rechnung, and every other kind
-            // proposes Gutschrift.
-            SalesKind proposed = original.Kind == SalesKind.Auftrag ? SalesKind.Lieferschein : original.Kind == SalesKind.Lieferschein ? SalesKind.Rechnung : SalesKind.Gutschrift;
+            FormChoice<SalesKind>[] choices = Enum.GetValues<SalesKind>().Where(kind => kind != SalesKind.Incoming).Select(kind => new FormChoice<SalesKind>(kind, BusinessPdf.Kind(kind))).ToArray();
+            // An order proposes a delivery note, a delivery note proposes an invoice, and every
+            // other kind (an offer) proposes an order.
+            SalesKind proposed = original.Kind == SalesKind.Order ? SalesKind.Delivery : original.Kind == SalesKind.Delivery ? SalesKind.Invoice : SalesKind.Order;
             Kind.ItemsSource = choices;
             // Single throws if the proposal is missing from the choices. The proposal is never
-            // Rechnungskorrektur, the only kind excluded.
+            // Incoming, the only kind excluded.
             Kind.SelectedItem = choices.Single(choice => choice.Value == proposed);
         }
 

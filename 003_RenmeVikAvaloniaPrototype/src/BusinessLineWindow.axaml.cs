@@ -38,7 +38,7 @@ public partial class BusinessLineWindow : LedgerOperationWindow
             .Where(row => row.IsActive && !personal.Contains(row.Id))
             .ToArray();
         PostingAccount.ItemsSource = accounts
-            .Where(row => kind == SalesKind.ProFormaConversion
+            .Where(row => kind == SalesKind.Advance
                 ? row.Type == Domain.Accounts.AccountType.Liability
                 : incoming
                     ? row.Type is Domain.Accounts.AccountType.Expense or Domain.Accounts.AccountType.Asset
@@ -55,16 +55,16 @@ public partial class BusinessLineWindow : LedgerOperationWindow
         Category.ItemsSource = new[]
         {
             incoming
-                ? new FormChoice<TaxCategory>(TaxCategory.InputTax, "Vorsteuer")
-                : new FormChoice<TaxCategory>(TaxCategory.OutputTax, "Umsatzsteuer"),
+                ? new FormChoice<TaxCategory>(TaxCategory.InputVat, "Vorsteuer")
+                : new FormChoice<TaxCategory>(TaxCategory.OutputVat, "Umsatzsteuer"),
             new FormChoice<TaxCategory>(TaxCategory.Exempt, "Steuerfrei"),
-            new FormChoice<TaxCategory>(TaxCategory.NotTaxable, "Nicht steuerbar")
+            new FormChoice<TaxCategory>(TaxCategory.OutsideScope, "Nicht steuerbar")
         };
         // Active articles are offered only for outgoing documents that are not pro-forma
         // conversions. The existing line's article is always kept, even if inactive, so its
         // selection can be shown.
         var articles = catalog.Articles
-            .Where(row => (row.Active && !incoming && kind != SalesKind.ProFormaConversion)
+            .Where(row => (row.Active && !incoming && kind != SalesKind.Advance)
                 || row.Id == existing?.ArticleId)
             .Select(row => new FormChoice<Article?>(row, row.Number + " · " + row.Description))
             .Prepend(new FormChoice<Article?>(null, "Freie Position"))

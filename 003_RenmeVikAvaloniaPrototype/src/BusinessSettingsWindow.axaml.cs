@@ -48,9 +48,9 @@ public partial class BusinessSettingsWindow : LedgerOperationWindow
         QrAccount.Text = profile?.Iban is { Length: > 0 } iban
             ? "Bankverbindung aus den Unternehmensstammdaten · " + profile.AccountHolder
             : "Die Bankverbindung für den QR-Code wird in den Unternehmensstammdaten erfasst.";
-        // Recurring invoices get no number series of their own here.
+        // Incoming invoices get no number series of their own here.
         var kinds = Enum.GetValues<SalesKind>()
-            .Where(kind => kind != SalesKind.RecurringInvoice)
+            .Where(kind => kind != SalesKind.Incoming)
             .Select(kind => new FormChoice<SalesKind>(kind, BusinessPdf.Kind(kind)))
             .ToArray();
         SeriesKind.ItemsSource = kinds;

@@ -107,9 +107,9 @@ public partial class BusinessView : UserControl
         if (document.InvoiceId is { } invoiceId && data.Invoices.Invoices.FirstOrDefault(item => item.Id == invoiceId) is { } invoice)
         { var open = InvoiceRules.Project(invoice, data.Invoices.Events, DateOnly.FromDateTime(DateTime.Today)); Summary.Text += $"\n{open.Status} · Offen {open.Remaining:N2} EUR"; }
         EditButton.IsVisible = IssueButton.IsVisible = draft;
-        // Follow-up documents are offered only for issued invoices, tax-free invoices and credit
-        // notes.
-        FollowUpButton.IsVisible = issued && document.Kind is SalesKind.Invoice or SalesKind.TaxFreeInvoice or SalesKind.CreditNote;
+        // Follow-up documents are offered only for issued offers, orders and delivery notes, the
+        // only sources the business store accepts for a follow-up.
+        FollowUpButton.IsVisible = issued && document.Kind is SalesKind.Offer or SalesKind.Order or SalesKind.Delivery;
         CancelButton.IsVisible = issued; CopyButton.IsVisible = cancelled; ExportXmlButton.IsVisible = document.EInvoiceXml is { Length: > 0 };
         CancelPdfButton.IsVisible = ExportCancelButton.IsVisible = cancelled;
         // SingleOrDefault throws if the latest settlements hold more than one entry for this
@@ -118,7 +118,7 @@ public partial class BusinessView : UserControl
         // Deferred VAT can be booked only once per issued document. It needs positive tax,
         // cash-basis taxation with a deferred tax account, and a tax date later than the effective
         // posting date.
-        RecognizeTaxButton.IsVisible = issued && settlement is null && document.Tax > 0 && document.Assurance is { Method: TaxationMethod.CashBasis, DeferredTaxAccount: not null } facts && facts.TaxDate > document.EffectivePostingDate;
+        RecognizeTaxButton.IsVisible = issued && settlement is null && document.Tax > 0 && document.Assurance is { Method: TaxationMethod.Received, DeferredTaxAccount: not null } facts && facts.TaxDate > document.EffectivePostingDate;
         ResolveTaxButton.IsVisible = issued && settlement?.NeedsReview == true;
         var original = data.Documents.FirstOrDefault(item => item.Id == document.SourceId);
         var originalFile = data.Invoices.Documents.FirstOrDefault(item => item.Id == document.OriginalDocumentId);
@@ -157,7 +157,7 @@ public partial class BusinessView : UserControl
         var supplier = data.Invoices.Partners.Partners.Where(row => row.IsActive && row.Role == PartnerRole.Supplier && (source.Supplier.VatId is not null ? row.Profile.VatId == source.Supplier.VatId : row.Profile.Name.Equals(source.Supplier.Name, StringComparison.CurrentCultureIgnoreCase))).Take(2).ToArray();
         var partner = supplier.Length == 1 ? supplier[0] : null;
         var recipient = string.Join("\n", new[] { source.Supplier.Name, source.Supplier.Street, $"{source.Supplier.PostalCode} {source.Supplier.City}".Trim(), source.Supplier.Country, VatIdentity.Line(source.Supplier.VatId) }.Where(value => !string.IsNullOrWhiteSpace(value)));
-        var document = new SalesDocument(Guid.NewGuid(), SalesKind.ReceivedSalesInvoice, DocumentState.Draft, source.Number, partner?.Id ?? Guid.Empty, partner?.Version ?? 0, source.Date, source.DueDate, source.ServiceDate ?? default, "Übernahme E-Rechnung " + source.Number, recipient, "", "", source.Lines, null, null, detail.Info.DocumentId, null, null, "", null, "", null, null, null, "", source.CustomerOrderNumber, source.ServiceUntil, null, null, "", "", "");
+        var document = new SalesDocument(Guid.NewGuid(), SalesKind.Incoming, DocumentState.Draft, source.Number, partner?.Id ?? Guid.Empty, partner?.Version ?? 0, source.Date, source.DueDate, source.ServiceDate ?? default, "Übernahme E-Rechnung " + source.Number, recipient, "", "", source.Lines, null, null, detail.Info.DocumentId, null, null, "", null, "", null, null, null, "", source.CustomerOrderNumber, source.ServiceUntil, null, null, "", "", "");
         await EditDocumentAsync(document, source.Notes);
     }
 
@@ -175,7 +175,7 @@ public partial class BusinessView : UserControl
         var partner = supplier.Length == 1 ? supplier[0] : null;
         // A missing or unreadable "until" value becomes default and is then stored as null.
         var serviceDate = ReadDate(reading?.Value("until"));
-        var document = new SalesDocument(Guid.NewGuid(), SalesKind.ReceivedSalesInvoice, DocumentState.Draft, fields.Number?.Trim() ?? "", partner?.Id ?? Guid.Empty, partner?.Version ?? 0, ReadDate(fields.Date), ReadDate(reading?.Value("due")), ReadDate(reading?.Value("from")), "Belegerfassung " + file.FileName, supplierName ?? "", "", "", [], null, null, id, null, null, "", null, "", null, null, null, "", reading?.Value("order") ?? "", serviceDate == default ? null : serviceDate, null, null, "", "", "");
+        var document = new SalesDocument(Guid.NewGuid(), SalesKind.Incoming, DocumentState.Draft, fields.Number?.Trim() ?? "", partner?.Id ?? Guid.Empty, partner?.Version ?? 0, ReadDate(fields.Date), ReadDate(reading?.Value("due")), ReadDate(reading?.Value("from")), "Belegerfassung " + file.FileName, supplierName ?? "", "", "", [], null, null, id, null, null, "", null, "", null, null, null, "", reading?.Value("order") ?? "", serviceDate == default ? null : serviceDate, null, null, "", "", "");
         // Shows the recognised net, tax and gross totals when available, otherwise the amount
         // suggestion or "offen".
         var by = reading is null ? "Betragsvorschlag " + (fields.Amount ?? "offen") : $"Netto {reading.Value("net")} · Steuer {reading.Value("tax")} · Brutto {reading.Value("gross")}\n{reading.TotalsStatus}";
@@ -260,15 +260,15 @@ public partial class BusinessView : UserControl
     private SalesDocument NewFrom(SalesDocument original, SalesKind kind, Guid? source)
     {
         var today = DateOnly.FromDateTime(DateTime.Today);
-        return original with { Id = Guid.NewGuid(), Kind = kind, State = DocumentState.Draft, Number = kind == SalesKind.ReceivedSalesInvoice ? original.Number : "",
-            Date = kind == SalesKind.ReceivedSalesInvoice ? original.Date : today,
-            DueDate = kind == SalesKind.ReceivedSalesInvoice ? original.DueDate : today.AddDays(14), PostingDate = null, SourceId = source,
-            OriginalDocumentId = kind == SalesKind.ReceivedSalesInvoice ? original.OriginalDocumentId : null,
+        return original with { Id = Guid.NewGuid(), Kind = kind, State = DocumentState.Draft, Number = kind == SalesKind.Incoming ? original.Number : "",
+            Date = kind == SalesKind.Incoming ? original.Date : today,
+            DueDate = kind == SalesKind.Incoming ? original.DueDate : today.AddDays(14), PostingDate = null, SourceId = source,
+            OriginalDocumentId = kind == SalesKind.Incoming ? original.OriginalDocumentId : null,
             Advances = kind == SalesKind.FinalInvoice ? original.Advances : null,
             InvoiceId = null, JournalId = null, Assurance = null, Pdf = null, EInvoiceXml = null, PaymentQr = null, TechnicalReport = "",
             Recipient = "", ReviewNote = "", CancellationReason = "", Terms = null,
             AlternateRecipient = DocumentConvenienceRules.SupportsAlternateRecipient(kind) ? original.AlternateRecipient : "",
-            Sender = kind == SalesKind.ReceivedSalesInvoice ? original.Sender : catalog?.ProfileOn(today)?.Sender ?? original.Sender };
+            Sender = kind == SalesKind.Incoming ? original.Sender : catalog?.ProfileOn(today)?.Sender ?? original.Sender };
     }
     private async void CancelDocument(object? sender, RoutedEventArgs e) => await run(async () =>
     {

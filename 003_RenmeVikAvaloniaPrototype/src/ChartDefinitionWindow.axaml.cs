@@ -2,8 +2,6 @@ using System.Linq;
 
 namespace RenmeVik.AvaloniaPrototype;
 
-internal sealed record ChartPreviewItem(string Number, string Name, string Type, string Status);
-
 internal sealed record AccountTypeChoice(RenmeVik.Domain.Accounts.AccountType Value, string Label)
 {
     internal static string LabelFor(RenmeVik.Domain.Accounts.AccountType value) => value switch

@@ -10,6 +10,7 @@ using RenmeVik.Application.Workspace;
 using RenmeVik.Domain;
 using RenmeVik.Domain.Business;
 using RenmeVik.Domain.Periods;
+using RenmeVik.Infrastructure.Persistence;
 namespace RenmeVik.AvaloniaPrototype;
 public partial class ClosingWindow : Window
 {
@@ -62,7 +63,7 @@ public partial class ClosingWindow : Window
         // checked, along with the report fingerprint, rather than re-reading the form.
         var result = await Task.Run(() => service.PreviewClosingAsync(company.Id, request)); prepared = (request, result); var issues = result.Findings.Count(finding => finding.Blocking);
         Summary.Text = issues == 0 ? "Abschlussprüfung bestanden." : $"{issues} sperrende Prüfpunkte.";
-        Findings.ItemsSource = result.Balances.Select(row => $"{row.AccountNumber} · Buchbestand {row.BookBalance:N2} EUR").Concat(result.Findings.Select(row => $"{(row.Blocking ? "Sperre" : "Hinweis")} · {row.Area} · {row.Message}")).ToArray();
+        Findings.ItemsSource = result.Balances.Select(row => $"{row.Name} · Buchbestand {row.Balance:N2} EUR").Concat(result.Findings.Select(row => $"{(row.Blocking ? "Sperre" : "Hinweis")} · {row.Area} · {row.Message}")).ToArray();
         Editor.SelectedItem = ResultsTab;
     });
     private async void Complete(object? sender, RoutedEventArgs args) => await RunAsync(async () =>
@@ -82,8 +83,8 @@ public partial class ClosingWindow : Window
     private async void ExportFindings(object? sender, RoutedEventArgs args) => await RunAsync(async () =>
     {
         if (company is null || prepared is not { } check) return;
-        var table = new ExportTable("Abschlussprüfung", company.Name, $"{check.Request.From:dd.MM.yyyy} bis {check.Request.Until:dd.MM.yyyy} · {Summary.Text}", ["Bereich", "Prüfpunkt", "Sperre"], check.Report.Findings.Select(row => (IReadOnlyList<object?>)[row.Area, row.Message, row.Blocking]).ToArray(), "Abschlusspruefung");
-        await new ReportOutputWindow(table).ShowDialog(this);
+        var table = new ExportTable("Abschlussprüfung", company.Name, $"{check.Request.From:dd.MM.yyyy} bis {check.Request.Until:dd.MM.yyyy} · {Summary.Text}", ["Bereich", "Prüfpunkt", "Sperre"], check.Report.Findings.Select(row => (IReadOnlyList<object?>)[row.Area, row.Message, row.Blocking]).ToArray());
+        await new ReportOutputWindow(table, "Abschlusspruefung").ShowDialog(this);
     });
     private async void Receipt(object? sender, RoutedEventArgs args) => await RunAsync(async () =>
     {
@@ -94,9 +95,18 @@ public partial class ClosingWindow : Window
     {
         busy = true; SetBusy(Editor, Status, DoneButton, CheckButton, ClosePeriodButton); try { await action(); }
         catch (OperationCanceledException) { Status.Text = "Vorgang abgebrochen."; }
-        catch (LedgerException error) { Status.Text = error.Message; }
-        catch (Exception error) { Status.Text = BusinessService.Friendly(error); }
+        catch (RenmeVik.Infrastructure.DataFiles.LedgerFileException error) { Status.Text = error.Message; }
+        catch (Exception error) { Status.Text = LocalStorageErrors.Describe(error); }
         finally { busy = false; SetBusy(Editor, Status, DoneButton, CheckButton, ClosePeriodButton); }
+    }
+    /// <summary>
+    /// While busy the editor and the buttons are disabled and the status is cleared. Afterwards
+    /// closing needs a check whose report allows it, and exporting the findings needs a check.
+    /// </summary>
+    void SetBusy(Control editor, TextBlock status, params Button[] buttons)
+    {
+        editor.IsEnabled = !busy; if (busy) status.Text = ""; foreach (var button in buttons) button.IsEnabled = !busy;
+        ClosePeriodButton.IsEnabled = !busy && prepared is { Report.CanClose: true }; FindingsButton.IsEnabled = !busy && prepared is not null;
     }
     /// <summary>
     /// The dialog result tells the caller whether a period was closed.

@@ -38,11 +38,11 @@ public partial class CompanyProfileWindow : LedgerOperationWindow
         TaxNumber.Text = current?.TaxNumber; VatId.Text = current?.VatId;
         Contact.Text = current?.Contact; Iban.Text = current?.Iban; AccountHolder.Text = current?.AccountHolder;
         PaymentTerms.Text = current?.PaymentTerms;
-        SetChoices(LegalForm, current?.LegalForm, (CompanyLegalForm.SoleProprietorship, "Einzelunternehmen"),
-            (CompanyLegalForm.CivilPartnership, "GbR"), (CompanyLegalForm.PrivateLimitedCompany, "GmbH"),
-            (CompanyLegalForm.EntrepreneurCompany, "UG (haftungsbeschränkt)"), (CompanyLegalForm.OtherLegalForm, "Sonstige Rechtsform"));
-        SetChoices(VatStatus, current?.VatStatus, (CompanyVatStatus.Regular, "Regelbesteuerung"), (CompanyVatStatus.SmallEnterpriseExemption, "Kleinunternehmer"));
-        SetChoices(ProfitMode, current?.ProfitMethod, (ProfitMethod.SurplusOfEarnings, "EÜR"), (ProfitMethod.BalanceSheet, "Bilanzierung"));
+        SetChoices(LegalForm, current?.LegalForm, (CompanyLegalForm.SoleTrader, "Einzelunternehmen"),
+            (CompanyLegalForm.GbR, "GbR"), (CompanyLegalForm.GmbH, "GmbH"),
+            (CompanyLegalForm.UG, "UG (haftungsbeschränkt)"), (CompanyLegalForm.Other, "Sonstige Rechtsform"));
+        SetChoices(VatStatus, current?.VatStatus, (CompanyVatStatus.Regular, "Regelbesteuerung"), (CompanyVatStatus.SmallBusiness, "Kleinunternehmer"));
+        SetChoices(ProfitMode, current?.ProfitMethod, (ProfitMethod.Euer, "EÜR"), (ProfitMethod.Balance, "Bilanzierung"));
     }
     private static void SetChoices<T>(ComboBox box, T? current, params (T Value, string Label)[] values) where T : struct, System.Enum
     {

@@ -13,6 +13,9 @@ using RenmeVik.Infrastructure.Persistence;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>A journal entry offered for linking an archived original, with its display label.</summary>
+internal sealed record ReceiptBookingChoice(Guid Id, string Label);
+
 /// <summary>Archiviert Originalbelege und verknüpft sie mit Buchungen.</summary>
 public partial class DocumentArchiveView : UserControl
 {
@@ -286,6 +289,39 @@ public partial class DocumentArchiveView : UserControl
     }
 
     private void UpdateSelection(object? sender, SelectionChangedEventArgs e) => ShowSelection();
+
+    /// <summary>
+    /// Shows the single selected document with its revision and linked bookings. The assignment
+    /// button toggles the link of the chosen booking, so its label follows assignedBookings.
+    /// </summary>
+    private void ShowSelection()
+    {
+        var document = SelectedDocument;
+        BatchAddButton.IsEnabled = GetArchiveSelection().Length > 0;
+        Details.IsVisible = document is not null;
+        ArchiveHint.IsVisible = document is null;
+        // Same rule as LinkedOriginals: the last event per booking decides whether it is linked.
+        assignedBookings = document is null || catalog is null ? [] : catalog.Events
+            .Where(item => item.DocumentId == document.Id && item.JournalEntryId is not null)
+            .GroupBy(item => item.JournalEntryId!.Value)
+            .Where(group => group.Last().EventType == "Assigned")
+            .Select(group => group.Key)
+            .ToHashSet();
+        var links = bookings.Where(booking => assignedBookings.Contains(booking.Id)).ToArray();
+        Links.ItemsSource = links;
+        NoLinks.IsVisible = links.Length == 0;
+        var booking = BookingChoice.SelectedItem as ReceiptBookingChoice;
+        AssignmentButton.IsEnabled = document is not null && booking is not null;
+        AssignmentButton.Content = booking is not null && assignedBookings.Contains(booking.Id) ? "Zuordnung aufheben" : "Zuordnen";
+        if (document is null) return;
+        SelectedName.Text = document.FileName;
+        var previous = catalog?.Documents.FirstOrDefault(item => item.Id == document.PreviousDocumentId);
+        RevisionInfo.IsVisible = document.PreviousDocumentId is not null;
+        RevisionInfo.Text = "Überarbeitete Fassung von " + (previous?.FileName ?? "einem früheren Beleg");
+        PreviewButton.IsEnabled = DocumentPreviewRenderer.Supports(document.MediaType);
+        OcrButton.IsVisible = OperatingSystem.IsLinux();
+        OcrButton.IsEnabled = DocumentPreviewRenderer.Supports(document.MediaType);
+    }
 
     private async void AddSelectionToBatch(object? sender, RoutedEventArgs e) => await run(() =>
     {

@@ -171,7 +171,7 @@ internal static class DocumentPreviewRenderer
         using var source = new SKBitmap(sourceInfo);
         // A zero pointer means the pixel memory could not be allocated.
         if (source.GetPixels() == nint.Zero
-            || codec.GetPixels(sourceInfo, source.GetPixels(), source.RowBytes) != SKCodecResult.Success)
+            || codec.GetPixels(sourceInfo, source.GetPixels(), source.RowBytes, SKCodecOptions.Default) != SKCodecResult.Success)
         {
             throw new InvalidDataException("Das Bild konnte nicht vollständig gelesen werden.");
         }

@@ -198,7 +198,7 @@ public partial class DunningView : UserControl
     {
         if (store == null || company == null || Selected is not { } document || TopLevel.GetTopLevel(this) is not Window owner)
             return;
-        var pdf = await Task.Run(() => store.ReadPdfAsync(company.Id, document.Id));
+        var pdf = await Task.Run(() => store.ReadPdfAsync(company.Id, document.Id, CancellationToken.None));
         await new DocumentPreviewWindow(FileName(document, ".pdf"), "application/pdf", pdf.Content).ShowDialog(owner);
     });
     async void Export(object? sender, RoutedEventArgs e) => await run!(async () =>

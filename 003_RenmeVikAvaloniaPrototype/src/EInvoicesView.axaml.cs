@@ -141,7 +141,7 @@ public partial class EInvoicesView : UserControl
         var latest = result.History.Last().Assessment;
         // Transfer is offered only when the latest check is valid, the currency is "EUR" and the
         // type code is "380".
-        TransferButton.IsEnabled = latest.Status == RenmeVik.Domain.EInvoices.EInvoiceStatus.Valid
+        TransferButton.IsEnabled = latest.Status == RenmeVik.Domain.EInvoices.EInvoiceStatus.Passed
             && latest.Reading is { Currency: "EUR", TypeCode: "380" };
         // Newest first, so index 0 selects the latest check.
         var choices = result.History.Reverse().Select(version => new FormChoice<EInvoiceValidationInfo>(version,

@@ -30,8 +30,8 @@ public partial class EuerSettingsWindow : LedgerOperationWindow
         YearLabel.Text = $"Kalenderjahr {year}";
         var treatments = new[]
         {
-            new FormChoice<EuerTreatment>(EuerTreatment.OperatingIncome, "Betriebseinnahme"),
-            new FormChoice<EuerTreatment>(EuerTreatment.OperatingExpense, "Betriebsausgabe"),
+            new FormChoice<EuerTreatment>(EuerTreatment.Receipt, "Betriebseinnahme"),
+            new FormChoice<EuerTreatment>(EuerTreatment.Expense, "Betriebsausgabe"),
             new FormChoice<EuerTreatment>(EuerTreatment.Neutral, "Ergebnisneutral")
         };
         Treatment.ItemsSource = treatments;

@@ -31,7 +31,7 @@ public partial class InvoiceAssuranceWindow : LedgerOperationWindow
         DateOnly serviceEnd,
         InvoiceAssurance? existing) : this()
     {
-        incoming = kind is SalesKind.IncomingInvoice;
+        incoming = kind is SalesKind.Incoming;
         OutgoingPane.IsVisible = DeferredPane.IsVisible = !incoming;
         IncomingPane.IsVisible = incoming;
         // Zero marks missing company data or tax settings. The summary line then reports it as
@@ -52,7 +52,7 @@ public partial class InvoiceAssuranceWindow : LedgerOperationWindow
         {
             new FormChoice<InvoiceOutput>(InvoiceOutput.Paper, "Papier"),
             new FormChoice<InvoiceOutput>(InvoiceOutput.Pdf, "PDF"),
-            new FormChoice<InvoiceOutput>(InvoiceOutput.ZugFerd, "ZUGFeRD")
+            new FormChoice<InvoiceOutput>(InvoiceOutput.Zugferd, "ZUGFeRD")
         };
         Output.ItemsSource = outputs;
         Output.SelectedItem = outputs.FirstOrDefault(choice => choice.Value == existing?.Output);
@@ -75,7 +75,7 @@ public partial class InvoiceAssuranceWindow : LedgerOperationWindow
         // Only active expense or asset accounts qualify, minus those linked as personal partner
         // accounts.
         var accounts = catalog.Invoices.Accounts.Where(account => account.IsActive &&
-                account.Type == AccountType.ExpenseOrAsset && !personal.Contains(account.Id))
+                account.Type is AccountType.Expense or AccountType.Asset && !personal.Contains(account.Id))
             .Select(account => new FormChoice<Guid?>(account.Id, $"{account.Number} · {account.Name}"))
             .Prepend(new FormChoice<Guid?>(null, "Kein separates Konto gewählt")).ToArray();
         DeferredAccount.ItemsSource = accounts;

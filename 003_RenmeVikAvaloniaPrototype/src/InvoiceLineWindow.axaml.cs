@@ -10,18 +10,18 @@ namespace RenmeVik.AvaloniaPrototype;
 
 public partial class InvoiceLineWindow : LedgerOperationWindow
 {
-    public InvoiceLineWindow() : this(InvoiceKind.Customer, null) { }
+    public InvoiceLineWindow() : this(InvoiceKind.Outgoing, null) { }
 
     internal InvoiceLineWindow(InvoiceKind kind, InvoiceLine? line)
     {
         InitializeComponent();
         var categories = new[]
         {
-            kind == InvoiceKind.Customer
-                ? new FormChoice<TaxCategory>(TaxCategory.SalesTax, "Umsatzsteuer")
-                : new FormChoice<TaxCategory>(TaxCategory.InputTax, "Vorsteuer"),
-            new FormChoice<TaxCategory>(TaxCategory.TaxExempt, "Steuerfrei"),
-            new FormChoice<TaxCategory>(TaxCategory.NotTaxable, "Nicht steuerbar")
+            kind == InvoiceKind.Outgoing
+                ? new FormChoice<TaxCategory>(TaxCategory.OutputVat, "Umsatzsteuer")
+                : new FormChoice<TaxCategory>(TaxCategory.InputVat, "Vorsteuer"),
+            new FormChoice<TaxCategory>(TaxCategory.Exempt, "Steuerfrei"),
+            new FormChoice<TaxCategory>(TaxCategory.OutsideScope, "Nicht steuerbar")
         };
         Category.ItemsSource = categories;
         // A new line starts with blank fields and no category selected.

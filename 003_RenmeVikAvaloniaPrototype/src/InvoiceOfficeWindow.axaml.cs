@@ -35,7 +35,7 @@ public partial class InvoiceOfficeWindow : LedgerOperationWindow
     {
         this.service = service;
         this.invoice = invoice;
-        templates = OfficeTemplatesWindow.For(DocumentTemplatePurpose.InvoiceDocument);
+        templates = OfficeTemplatesWindow.For(DocumentTemplatePurpose.Invoice);
         Heading.Text = $"{invoice.Number} · {invoice.Partner.Profile.Name} · {invoice.Gross:N2} EUR";
         Sender.Text = profile?.LegalName ?? companyName;
         Address.Text = profile?.Address;
@@ -83,7 +83,7 @@ public partial class InvoiceOfficeWindow : LedgerOperationWindow
     private async void ManageTemplates(object? sender, RoutedEventArgs e)
     {
         if (templates is null) return;
-        await new OfficeTemplatesWindow(templates, DocumentTemplatePurpose.InvoiceDocument).ShowDialog(this);
+        await new OfficeTemplatesWindow(templates, DocumentTemplatePurpose.Invoice).ShowDialog(this);
         Invalidate();
         ReloadTemplates();
     }

@@ -50,7 +50,7 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         Nature.ItemsSource = new FormChoice<InvoiceNature>[]
         {
             new(InvoiceNature.Invoice, "Rechnung"),
-            new(InvoiceNature.Correction, "Rechnungskorrektur")
+            new(InvoiceNature.Credit, "Rechnungskorrektur")
         };
         Lines.ItemsSource = lines;
         InvoiceDate.Text = DueDate.Text = DateTime.Today.ToString(
@@ -109,7 +109,7 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         // Outgoing invoice is debit on the personal account, outgoing correction is credit,
         // incoming invoice is credit, and incoming correction is debit.
         bool debit = (Direction == InvoiceKind.Outgoing)
-            ^ (InvoiceType == InvoiceNature.Correction);
+            ^ (InvoiceType == InvoiceNature.Credit);
         // An entry qualifies only if it posts to the partner's account on the expected side and
         // has no amount on the opposite side of that account.
         FormChoice<Guid>[] candidates = personalAccount is null ? []
@@ -126,7 +126,7 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         Guid?   journalId = (Journal.SelectedItem as FormChoice<Guid>)?.Value;
         Journal.ItemsSource = candidates;
         Journal.SelectedItem = candidates.FirstOrDefault(choice => choice.Value == journalId);
-        OriginalPane.IsVisible = InvoiceType == InvoiceNature.Correction;
+        OriginalPane.IsVisible = InvoiceType == InvoiceNature.Credit;
         var selectedOriginal = (Original.SelectedItem as FormChoice<Guid>)?.Value;
         // A correction can refer only to a normal invoice of the same direction and partner that
         // is not voided.
@@ -214,7 +214,7 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
                 ?? throw new RenmeVik.Domain.DomainValidationException(
                     "Bitte die festgeschriebene Rechnungsbuchung wählen.");
             Guid? source = (Original.SelectedItem as FormChoice<Guid>)?.Value;
-            if (InvoiceType == InvoiceNature.Correction && source is null)
+            if (InvoiceType == InvoiceNature.Credit && source is null)
                 throw new RenmeVik.Domain.DomainValidationException(
                     "Bitte die korrigierte Rechnung wählen.");
             if (lines.Count is 0)
@@ -230,7 +230,7 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
                 ServiceDescription.Text ?? "", ReviewNote.Text ?? "",
                 journalId,
                 (Document.SelectedItem as FormChoice<Guid?>)?.Value,
-                InvoiceType == InvoiceNature.Correction ? source : null,
+                InvoiceType == InvoiceNature.Credit ? source : null,
                 [.. lines.Select(choice => choice.Value)]);
             // Registration runs off the UI thread so the window stays responsive.
             return await Task.Run(() => service.RegisterAsync(

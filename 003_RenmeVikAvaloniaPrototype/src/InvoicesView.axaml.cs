@@ -153,13 +153,13 @@ public partial class InvoicesView : UserControl
         await OperateAsync(null);
 
     private async void Void(object sender, RoutedEventArgs e) =>
-        await OperateAsync(InvoiceAction.VoidEntry);
+        await OperateAsync(InvoiceAction.Void);
 
     private async void Undo(object sender, RoutedEventArgs e)
     {
         if (History.SelectedItem is FormChoice<InvoiceEvent> choice)
         {
-            await OperateAsync(InvoiceAction.UndoEntry, choice.Value.Id);
+            await OperateAsync(InvoiceAction.Undo, choice.Value.Id);
         }
     }
 
@@ -191,8 +191,8 @@ public partial class InvoicesView : UserControl
             await ActivateAsync();
             report(action switch
             {
-                InvoiceAction.UndoEntry => "Zuordnung aufgehoben.",
-                InvoiceAction.VoidEntry => "Rechnungserfassung aufgehoben.",
+                InvoiceAction.Undo => "Zuordnung aufgehoben.",
+                InvoiceAction.Void => "Rechnungserfassung aufgehoben.",
                 _ => "OP-Zuordnung gespeichert.",
             });
         });
@@ -341,9 +341,8 @@ public partial class InvoicesView : UserControl
                     row.Item.Offset,
                     row.Item.Remaining,
                     row.Item.Status,
-                ]).ToArray(),
-                $"Offene-Posten-{date:yyyy-MM-dd}");
-            await new ReportOutputWindow(table).ShowDialog(owner);
+                ]).ToArray());
+            await new ReportOutputWindow(table, $"Offene-Posten-{date:yyyy-MM-dd}").ShowDialog(owner);
         });
     }
 
@@ -444,7 +443,7 @@ public partial class InvoicesView : UserControl
             entry.InvoiceId == invoice.Id || entry.CreditInvoiceId == invoice.Id)
             && !data.Invoices.Any(row => row.OriginalInvoiceId == invoice.Id
                 && !data.Events.Any(entry => entry.InvoiceId == row.Id
-                    && entry.Action == InvoiceAction.VoidEntry));
+                    && entry.Action == InvoiceAction.Void));
         InvoiceDetails.Text = Describe(invoice, data, selectedDocument);
 
         // These are events where this invoice is the credit invoice. They are shown here together
@@ -509,7 +508,7 @@ public partial class InvoicesView : UserControl
     private static string Describe(Invoice invoice, InvoiceCatalog data, DocumentInfo document)
     {
         var kind = invoice.Kind == InvoiceKind.Outgoing ? "Ausgang" : "Eingang";
-        var nature = invoice.Nature == InvoiceNature.Correction
+        var nature = invoice.Nature == InvoiceNature.Credit
             ? "Rechnungskorrektur" : "Rechnung";
         var journal = data.Journal.FirstOrDefault(row =>
             row.Journal.Id == invoice.JournalEntryId)?.Label;
@@ -554,12 +553,12 @@ public partial class InvoicesView : UserControl
 
     private static string ActionLabel(InvoiceAction action) => action switch
     {
-        InvoiceAction.Register => "Erfasst",
+        InvoiceAction.Registered => "Erfasst",
         InvoiceAction.Payment => "Zahlung / Erstattung",
         InvoiceAction.Discount => "Skonto",
-        InvoiceAction.Offset => "Korrekturverrechnung",
-        InvoiceAction.UndoEntry => "Zuordnung aufgehoben",
-        InvoiceAction.VoidEntry => "Erfassung aufgehoben",
+        InvoiceAction.CreditOffset => "Korrekturverrechnung",
+        InvoiceAction.Undo => "Zuordnung aufgehoben",
+        InvoiceAction.Void => "Erfassung aufgehoben",
         _ => action.ToString(),
     };
 }

@@ -13,6 +13,9 @@ using System.Threading.Tasks;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>What a LedgerFileDialog asks for: the file operation it selects paths for.</summary>
+internal enum LedgerFileAction { Create, Restore, ConvertLegacy, Switch, Backup, ExportKey }
+
 /// <summary>Fixed-mode Avalonia Dateidialog for create, restore, switch, backup, legacy conversion, and key export.</summary>
 public partial class LedgerFileDialog : Window
 {

@@ -52,8 +52,15 @@ public partial class LinuxUpdatesWindow : Window
             var installed = installation;
             if (installed is null)
                 return;
-            var source = new HttpUpdateSource();
-            var release = await source.LatestAsync(LinuxPackageUpdates.Manifest(installed));
+            // The publisher's public key is the trust anchor of the signed feed, shipped as an
+            // embedded resource like the desktop program's.
+            using var key = typeof(LinuxUpdatesWindow).Assembly.GetManifestResourceStream("RenmeVik.UpdatePublicKey")
+                ?? throw new InvalidDataException("Update-Vertrauensanker fehlt.");
+            var publicKey = await new StreamReader(key).ReadToEndAsync();
+            var source = installed.IsRpm ? HttpUpdateSource.CreatePublicLinuxRpm(publicKey) : HttpUpdateSource.CreatePublicLinux(publicKey);
+            var latest = await source.ReadAsync(CancellationToken.None);
+            // Only an available release newer than the installed package is offered.
+            var release = latest.Available && await LinuxPackageUpdates.IsNewerAsync(latest, installed) ? latest : null;
             if (release is null)
                 OnlineStatus.Text = "Die gewählte Version ist bereits installiert.";
             else
@@ -147,8 +154,8 @@ public partial class LinuxUpdatesWindow : Window
                 return;
             InvalidateCheck();
             package = await LinuxPackageUpdates.PrepareAsync(source, ExpectedHash.Text?.Trim() ?? "");
-            // Any manager other than Dpkg gets the message that names the RPM signature.
-            UpdateStatus.Text = package.Manager == PackageManager.Dpkg
+            // Any manager other than Apt (dpkg) gets the message that names the RPM signature.
+            UpdateStatus.Text = package.Manager == LinuxPackageManager.Apt
                 ? $"Update {package.Version} · SHA-256 stimmt überein."
                 : $"Update {package.Version} · SHA-256 und RPM-Signatur geprüft.";
             InstallActions.IsVisible = true;

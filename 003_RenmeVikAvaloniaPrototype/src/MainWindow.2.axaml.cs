@@ -445,19 +445,19 @@ public partial class MainWindow : Window
         Company.ItemsSource = null;
         MasterData.SetWorkspace(null, default);
         AccountsData.SetWorkspace(null, default);
-        ChartConfiguration.SetWorkspace(null);
-        Partners.SetWorkspace(null);
-        Invoices.SetWorkspace(null);
-        Bank.SetWorkspace(null, null);
-        Business.SetWorkspace(null);
-        EInvoices.SetWorkspace(null);
-        Dunning.SetWorkspace(null);
-        Assets.SetWorkspace(null);
-        DatevWorkspace.SetWorkspace(null);
-        VatWorkspace.SetWorkspace(null);
+        ChartConfiguration.SetWorkspace(null, null);
+        Partners.SetWorkspace(null, null);
+        Invoices.SetWorkspace(null, null);
+        Bank.SetWorkspace(null, null, false);
+        Business.SetWorkspace(null, null);
+        EInvoices.SetWorkspace(null, null);
+        Dunning.SetWorkspace(null, null);
+        Assets.SetWorkspace(null, null);
+        DatevWorkspace.SetWorkspace(null, null);
+        VatWorkspace.SetWorkspace(null, null);
         foreach (var report in ReportViews)
         {
-            report.SetWorkspace(null);
+            report.SetWorkspace(null, null);
         }
         UpdateOverview(null);
         ClearJournal();

@@ -9,9 +9,7 @@ using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Styling;
-using RenmeVik.Application.Reporting;
 using RenmeVik.Domain.Accounts;
-using RenmeVik.Domain.Journals;
 
 namespace RenmeVik.AvaloniaPrototype;
 
@@ -150,14 +148,6 @@ public partial class MainWindow : Window
     private readonly ReceiptBatchView ReceiptBatch = new() { Name = "ReceiptBatch" };
     private readonly TextBlock StatusLine = new() { Name = "StatusLine", TextWrapping = TextWrapping.Wrap };
 
-    /// <summary>
-    /// The whole window tree is built in code by InitializeLayout.
-    /// </summary>
-    public MainWindow()
-    {
-        InitializeLayout();
-    }
-
     private void InitializeLayout()
     {
         Title = "GDesk · lokale Buchhaltung";
@@ -204,7 +194,10 @@ public partial class MainWindow : Window
         // unregistered.
         foreach (var element in this.GetLogicalDescendants().OfType<StyledElement>())
         {
-            if (element.Name is { } name)
+            // Names inside a view loaded from XAML belong to that view's own name scope, so the
+            // walk registers a view itself but nothing below it.
+            if (element.Name is { } name && element.GetLogicalAncestors().TakeWhile(ancestor => ancestor != this)
+                    .All(ancestor => ancestor is not StyledElement owner || NameScope.GetNameScope(owner) is null))
             {
                 // Register rejects a second, different element under a name already taken, so
                 // every Name set in this window has to be unique.

@@ -9,24 +9,17 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
-using RenmeVik.Application.Accounting.Reports;
-using RenmeVik.Application.Accounting.Export;
 using RenmeVik.Application.Banking;
 using RenmeVik.Application.Bookings;
 using RenmeVik.Application.Business;
 using RenmeVik.Application.DataFiles;
 using RenmeVik.Application.Documents;
-using RenmeVik.Application.ElectronicInvoices;
 using RenmeVik.Application.Invoices;
 using RenmeVik.Application.Partners;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Domain.Accounts;
-using RenmeVik.Domain.Master;
-using RenmeVik.Domain.Money;
 using RenmeVik.Infrastructure.DataFiles;
 using RenmeVik.Infrastructure.Persistence;
-using RenmeVik.Infrastructure.Pdf;
-using RenmeVik.Infrastructure.Receipts;
 using Microsoft.EntityFrameworkCore;
 using PDFiumCore;
 using SkiaSharp;
@@ -56,6 +49,10 @@ public partial class MainWindow : Window
         TextTrimming = TextTrimming.CharacterEllipsis,
     });
 
+    private static FuncDataTemplate<CompanyInfo> CreateCompanyTemplate() => CompanyItemTemplate;
+    private static FuncDataTemplate<Account> CreateAccountTemplate() => new((_, _) => (Control)TemplateBuilders.BuildAccountLabel(null!));
+    private static FuncDataTemplate<JournalInfo> CreateJournalTemplate() => new((_, _) => (Control)TemplateBuilders.BuildJournalRow(null!));
+
     private async Task OpenSplitDialogAsync()
     {
         var accounts = Debit.ItemsSource?.OfType<Account>().ToArray() ?? Array.Empty<Account>();
@@ -77,13 +74,14 @@ public partial class MainWindow : Window
     {
         var normalized = LocalFilePaths.Normalize(savedPath, ".ledger");
         LedgerPath.Text = normalized;
-        // Clears any key file path so the reopen relies on UseSystemKey.
+        // Clears any key file path so the reopen relies on the key remembered for this file.
         KeyPath.Text = null;
-        await OpenFileAsync(new LedgerOpenRequest(LedgerOpenMode.OpenLedger, normalized, null, false, null, UseSystemKey: true));
+        await OpenFileAsync(new LedgerOpenRequest(LedgerOpenMode.OpenExisting, normalized, null, false, null, true));
     }
 
-    private async Task UpdateCompanyBookingStateAsync(Guid? postedDocumentId = null, bool activateSelected = false)
+    private async Task LoadCompanyAsync(Guid? postedDocumentId = null, bool activateSelected = true, bool saveBookingBeforeNavigation = false)
     {
+        if (saveBookingBeforeNavigation) await SaveActiveDraftAsync();
         // Stays disabled on the no-company path and is re-enabled below only when at least two
         // active accounts exist.
         BookingPane.IsEnabled = false;

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 
             var dateText = new TextBlock();
             // With no Grid.SetColumn call, the date stays in column 0.
-            dateText.Bind(TextBlock.TextProperty, new Binding(nameof(JournalInfo.Date)) { StringFormat = "{0:dd.MM.yyyy}" });
+            dateText.Bind(TextBlock.TextProperty, new Binding(nameof(JournalInfo.BookingDate)) { StringFormat = "{0:dd.MM.yyyy}" });
             grid.Children.Add(dateText);
 
             var documentText = new TextBlock
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(amountText, 3);
             // N2 follows the current culture, so 1234.5 shows as "1,234.50" under en-US; right
             // alignment keeps decimals lined up across rows.
-            amountText.Bind(TextBlock.TextProperty, new Binding(nameof(JournalInfo.Amount)) { StringFormat = "{0:N2}" });
+            amountText.Bind(TextBlock.TextProperty, new Binding(nameof(JournalInfo.Total)) { StringFormat = "{0:N2}" });
             grid.Children.Add(amountText);
 
             var statusText = new TextBlock();

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         }
         // Storage work runs off the UI thread. If the archive reload fails afterwards, the
         // assignment is still reported as saved.
-        await Task.Run(() => documents.SetAssignmentAsync(company.Id, original, entry.Id));
+        await Task.Run(() => documents.SetAssignmentAsync(company.Id, original, entry.Id, true));
         try { await DocumentArchive.RefreshAsync(); SetStatus("Belegzuordnung gespeichert."); }
         catch (Exception exception) when (LocalStorageErrors.IsExpected(exception))
         {

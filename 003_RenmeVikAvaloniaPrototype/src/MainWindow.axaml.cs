@@ -11,16 +11,9 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using RenmeVik.Application.Bookings;
 using RenmeVik.Application.EInvoices;
-using RenmeVik.Application.Exports;
 using RenmeVik.Application.Partners;
-using RenmeVik.Application.Receipts;
-using RenmeVik.Application.Updates;
-using RenmeVik.Application.MasterData;
 using RenmeVik.Application.Workspace;
-using RenmeVik.Domain.MasterData;
-using RenmeVik.Domain.Receipts;
-using RenmeVik.Infrastructure.Receipts;
-using RenmeVik.Infrastructure.Security;
+using RenmeVik.Application.DataFiles;
 using RenmeVik.Infrastructure.DataFiles;
 using RenmeVik.Application.Documents;
 using RenmeVik.Application.Assets;
@@ -45,11 +38,14 @@ public partial class MainWindow : Window {
     private Control[] settingsPages = [];
     private bool preferencesReady;
 
+    /// <summary>
+    /// The whole window tree is built in code by InitializeLayout.
+    /// </summary>
     public MainWindow() {
         ILocalKeyStore keyStore = OperatingSystem.IsLinux() ? new LinuxLedgerKeyStore() : new PortableKeyOnly();
         files = new(keyStore);
         preferences = WorkspacePreferences.Load();
-        InitializeComponent();
+        InitializeLayout();
         BatchTab.IsVisible = OperatingSystem.IsLinux();
         (OpenKeyCatalogButton.IsVisible, DesktopKeyActions.IsVisible) = (OperatingSystem.IsLinux(), OperatingSystem.IsLinux());
         DocumentArchive.SetActions(RunAsync, SetStatus, HasBookingDraft, ApplyBookingSuggestion, QueueOriginals);
@@ -87,46 +83,21 @@ public partial class MainWindow : Window {
 
     private async void ReopenLastLedger(object? sender, EventArgs e) {
         string? path = LedgerPath.Text?.Trim(), key = KeyPath.Text?.Trim();
-        // On Linux a missing or mistyped path falls back to the stored active ledger. The key is
-        // cleared, so files.Open gets no key file path in that case.
+        // On Linux a missing or mistyped path falls back to the last opened ledger. The key is
+        // cleared, so the open relies on the key remembered for that file.
         if (OperatingSystem.IsLinux() && !File.Exists(path)) {
-            path = files.Settings.ActiveDatabasePath; key = null;
+            path = preferences.LastLedgerPath; key = null;
         }
-        // Returns without any status message when the file is missing, not protected, or encrypted
-        // with no existing key file.
-        if (!File.Exists(path) || !ProtectedDatabase.IsProtected(path) || (EncryptedLedgerFormat.IsEncrypted(path) && !File.Exists(key)))
+        // Returns without any status message when there is no such file.
+        if (!File.Exists(path))
             return;
-        // Disabled so a second open cannot start. On success it stays disabled; only the
-        // restore-key branch and the catch enable it again.
-        OpenPane.IsEnabled = false;
-        SetStatus("Geöffnetes RenmeVik wird rückgesichert und aktualisiert …");
         try {
-            // File work runs on the thread pool. The await resumes on the UI thread for the
-            // control updates below.
-            var preparation = await Task.Run(() => files.Open(path, key));
-            // Returns before the current session is touched, so an already open ledger stays
-            // active.
-            if (preparation.RequiresRestoreKey) {
-                OpenPane.IsEnabled = true;
-                SetStatus("Zugriffsdatei erforderlich.");
-                return;
-            }
-            // The old session is disposed before the new one is assigned, so two sessions never
-            // stay open together from here.
-            session?.Dispose();
-            session = await Task.Run(preparation.Complete);
-            files.Settings.MarkOpen(session);
-            LedgerPath.Text = session.DatabasePath;
-            UpdateActiveLedger();
-            UpdateOverview();
-            await LoadCompanyAsync();
-            AddSelectedTab(null);
-            SetStatus("RenmeVik bereit.");
-            UpdatePermissions();
-            ImportUpgradeData();
-            // Not awaited, so the ledger is ready while the check runs. Its exceptions do not
-            // reach the catch below.
-            _ = CheckForUpdatesAsync(true, OperatingSystem.IsLinux());
+            // RunAsync disables the open pane so a second open cannot start, and OpenFileAsync
+            // keeps an already open ledger active when this open fails. The file work runs on
+            // the thread pool; the await resumes on the UI thread for the control updates.
+            await RunAsync(() => string.IsNullOrEmpty(key)
+                ? ReopenSavedFileAsync(path)
+                : OpenFileAsync(new LedgerOpenRequest(LedgerOpenMode.OpenExisting, path, key, false, null, true)));
         } catch (Exception exception) { OpenPane.IsEnabled = true; SetStatus(exception.Message); }
     }
 

@@ -2,24 +2,13 @@ using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using RenmeVik.Application.Archives;
 
 namespace RenmeVik.AvaloniaPrototype;
 
 public partial class MainWindow
 {
     private async void EditBookingLines(object? sender, RoutedEventArgs e) =>
-        await RunAsync(async () =>
-        {
-            var window = new SplitBookingWindow(
-                ParseDate(BookingDate.Text),
-                Amount.Text,
-                (Debit.SelectedItem as RenmeVik.Domain.Accounts.Account)?.Id,
-                (Credit.SelectedItem as RenmeVik.Domain.Accounts.Account)?.Id,
-                splitLines);
-            var result = await window.ShowDialog<SplitBookingResult?>(this);
-            if (result != null) SetSplitLines(result.Lines);
-        });
+        await RunAsync(OpenSplitDialogAsync);
 
     private void ResetSplitBooking(object? sender, RoutedEventArgs e) => SetSplitLines(null);
 

@@ -8,6 +8,9 @@ using RenmeVik.Domain.Periods;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>Which part of the master data a MasterDataView shows.</summary>
+public enum MasterDataSection { Periods, Accounts }
+
 public partial class MasterDataView : UserControl
 {
     Application.Workspace.WorkspaceService? workspace;

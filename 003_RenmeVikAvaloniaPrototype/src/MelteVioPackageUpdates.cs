@@ -6,6 +6,9 @@ using RenmeVik.Infrastructure.Software;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>Package tool of the installation: Apt for .deb, Dnf and Zypper for .rpm.</summary>
+internal enum LinuxPackageManager { Apt, Dnf, Zypper }
+
 internal sealed record LinuxInstallation(
  string Version,
  string? Release,

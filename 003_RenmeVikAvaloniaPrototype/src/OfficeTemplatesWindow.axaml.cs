@@ -32,7 +32,7 @@ public partial class OfficeTemplatesWindow : Window {
         Opened += async (_, _) => await RunAsync(() => ReloadAsync());
     }
     internal static IDocumentTemplates For(DocumentTemplatePurpose purpose) =>
-        new LocalDocumentTemplates(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelteVio"), Path.Combine(AppContext.BaseDirectory, "DocumentTemplates"), purpose);
+        new LocalDocumentTemplates(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "MelteVio"), Path.Combine(AppContext.BaseDirectory, "DocumentTemplates"), purpose);
     private async Task ReloadAsync(string? id = null) {
         if (templates is not { } library) return;
         // Reloading keeps the current selection by Id. If that template is gone, for example after

@@ -137,11 +137,11 @@ public partial class ReceiptBatchView : UserControl
             var catalog = await service.LoadAsync(companyId);
             return (queue, catalog);
         });
-        // Only items that have a recognized receipt and are Ready or Archived qualify. An item is
+        // Only items that have a recognized receipt and are Ready or Importing qualify. An item is
         // skipped once any stored document names it as OriginalId. DistinctBy keeps the first item
         // per document.
         var scanned = stored.Items.Where(item => item.Receipt is not null
-            && item.State is ReceiptBatchState.Ready or ReceiptBatchState.Archived)
+            && item.State is ReceiptBatchState.Ready or ReceiptBatchState.Importing)
             .Where(item => !(stored.Documents ?? []).Any(record => record.OriginalId == item.DocumentId))
             .DistinctBy(item => item.DocumentId).ToArray();
         if (scanned.Length == 0)
@@ -240,9 +240,9 @@ public partial class ReceiptBatchView : UserControl
         if (pending.Length == 0) return;
         var company = companyId;
         var work = pending.Select(row => row.Work).ToArray();
-        // Document ids of rows that are already Ready or Booked are handed to the batch service as
+        // Document ids of rows that are already Ready or Completed are handed to the batch service as
         // processed.
-        var processed = entries.Where(row => row.State is ReceiptBatchState.Ready or ReceiptBatchState.Booked)
+        var processed = entries.Where(row => row.State is ReceiptBatchState.Ready or ReceiptBatchState.Completed)
             .Select(row => row.Work.DocumentId).OfType<Guid>().ToArray();
         var batch = new ReceiptBatchService(documents, new ReceiptRecognitionService(documents, new BatchTextEngine()));
         var progress = new ReceiptBatchProgressWindow();
@@ -251,7 +251,7 @@ public partial class ReceiptBatchView : UserControl
             // The progress window's token goes only to ReadAsync. Task.Run itself is started with
             // CancellationToken.None.
             await progress.RunAsync(parent, token => Task.Run(async () => await batch.ReadAsync(company, work, processed,
-                true, updateAsync: async update =>
+                true, 0, notify: async update =>
                 {
                     var index = Array.FindIndex(work, item => item.Id == update.ItemId);
                     var row = pending[index];
@@ -267,17 +267,17 @@ public partial class ReceiptBatchView : UserControl
                         row.Apply(update, draft);
                         if (draft is not null && version is { } saved)
                             row.MarkSaved(draft, saved);
-                        if (update.State is ReceiptBatchState.Preparing or ReceiptBatchState.Reading)
+                        if (update.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading)
                             progress.Report($"Beleg {index + 1} von {pending.Length} · {row.FileName} · {row.Status}");
                         Refresh();
                     });
-                }, cancellation: token), CancellationToken.None));
+                }, ct: token), CancellationToken.None));
         }
         catch (Exception expected) when (LocalStorageErrors.IsExpected(expected))
         {
             // Vor dem ersten Schreibzeitpunkt ist eine begonnene Zeile nicht gruen.
-            var reading = pending.FirstOrDefault(row => row.State is ReceiptBatchState.Preparing or ReceiptBatchState.Reading);
-            // Only the first row still Preparing or Reading is marked Failed, with no draft. The
+            var reading = pending.FirstOrDefault(row => row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading);
+            // Only the first row still Importing or Reading is marked Failed, with no draft. The
             // error is rethrown so run handles it.
             reading?.Apply(new(reading.Work.Id, ReceiptBatchState.Failed, reading.Work.DocumentId,
                 reading.Work.AlreadyExists, "Stapel unterbrochen. Offene Belege können erneut eingelesen werden."), null);
@@ -299,7 +299,7 @@ public partial class ReceiptBatchView : UserControl
         public async Task<IReadOnlyList<ReceiptPage>> ReadAsync(
             OriginalDocument document, bool forceOcr, int clockwiseRotation, CancellationToken ct)
         {
-            try { return await LocalDocumentOcr.ReadAsync(document, cancellation: ct); }
+            try { return await LocalDocumentOcr.ReadAsync(document, null, ct); }
             catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException
                 or BadImageFormatException or IndexOutOfRangeException or OverflowException)
             {
@@ -313,18 +313,18 @@ public partial class ReceiptBatchView : UserControl
         try { return FromSuggestion(ReceiptReader.ReadBookingSuggestion(receipt.Reading.Pages)); }
         // Ein pathologisch behaelterter PDF-Text darf den bereits gespeicherten
         // Textlauf nicht rueckwirkend scheitern lassen; das Entwurfsfeld bleibt leer.
-        catch (System.Text.RegularExpressions.RegexMatchTimeoutException) { return new OcrBookingDraft(null, null, null, null); }
+        catch (System.Text.RegularExpressions.RegexMatchTimeoutException) { return new OcrBookingDraft(null, null, null, null, null, null); }
     }
 
     /// <summary>
-    /// Supplier is always null here. The amount uses "0.00" in Program.German; under a German
+    /// The description and both accounts are always null here. The amount uses "0.00" in Program.German; under a German
     /// culture 1234.5 becomes "1234,50".
     /// </summary>
     internal static OcrBookingDraft FromSuggestion(ReceiptBookingSuggestion suggestion) => new(
         suggestion.Date?.ToString("dd.MM.yyyy", Program.German),
         suggestion.Number,
-        Supplier: null,
-        suggestion.Amount?.ToString("0.00", Program.German));
+        Description: null,
+        suggestion.Amount?.ToString("0.00", Program.German), null, null);
 
     internal void Refresh()
     {

@@ -26,20 +26,20 @@ sealed class ReceiptDraftRow : INotifyPropertyChanged
     /// <summary>
     /// Failed and cancelled rows can be read again.
     /// </summary>
-    internal bool CanRead => State is (ReceiptBatchState.Queued or ReceiptBatchState.Failed or ReceiptBatchState.Cancelled);
-    internal bool IsFinished => State is ReceiptBatchState.Duplicate or ReceiptBatchState.Assigned;
+    internal bool CanRead => State is (ReceiptBatchState.Waiting or ReceiptBatchState.Failed or ReceiptBatchState.Cancelled);
+    internal bool IsFinished => State is ReceiptBatchState.Duplicate or ReceiptBatchState.Completed;
     /// <summary>
-    /// Queued and any unlisted state show the waiting text.
+    /// Waiting and any unlisted state show the waiting text.
     /// </summary>
     public string Status => State switch
     {
-        ReceiptBatchState.Accepted => "Original wird archiviert",
-        ReceiptBatchState.Recognizing => "Texterkennung läuft",
+        ReceiptBatchState.Importing => "Original wird archiviert",
+        ReceiptBatchState.Reading => "Texterkennung läuft",
         ReceiptBatchState.Ready => "Entwurf zur Prüfung",
         ReceiptBatchState.Failed => "Einlesen fehlgeschlagen",
         ReceiptBatchState.Cancelled => "OCR abgebrochen",
         ReceiptBatchState.Duplicate => "Doppelt im Stapel",
-        ReceiptBatchState.Assigned => "Buchung gespeichert",
+        ReceiptBatchState.Completed => "Buchung gespeichert",
         _ => "Wartet auf OCR"
     };
 
@@ -90,7 +90,7 @@ sealed class ReceiptDraftRow : INotifyPropertyChanged
     /// </summary>
     internal void Finish(string bookingNumber)
     {
-        State = ReceiptBatchState.Assigned;
+        State = ReceiptBatchState.Completed;
         Message = "Buchung " + bookingNumber + " gespeichert und Originalbeleg zugeordnet.";
         Draft = null;
         Receipt = null;

@@ -19,6 +19,9 @@ using RenmeVik.Infrastructure.Persistence;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>Which reports a ReportsView offers; All is the default.</summary>
+public enum ReportSection { All, TrialBalance, Statements }
+
 public partial class ReportsView : UserControl
 {
     private LocalLedgerDatabase? database;
@@ -183,7 +186,7 @@ public partial class ReportsView : UserControl
     {
         if (Section == ReportSection.All)
             return new ReportOutputWindow(table, fileName).ShowDialog(owner);
-        InlineTable.Content = new ReportOutputView(table, fileName, startInPreview: true);
+        InlineTable.Content = new ReportOutputView(table, fileName, inline: true);
         InlineTable.IsVisible = true;
         return Task.CompletedTask;
     }
@@ -310,7 +313,7 @@ public partial class ReportsView : UserControl
             await Task.Run(async () =>
             {
                 var files = new RenmeVik.Infrastructure.Documents.LocalDocumentFiles();
-                await files.ExportAsync(path, await service.AuditPackageAsync(selected.Id));
+                await files.ExportAsync(path, await service.AuditPackageAsync(selected.Id), CancellationToken.None);
             });
             report!.Invoke("Prüfpaket gespeichert · " + Path.GetFileName(path));
         });

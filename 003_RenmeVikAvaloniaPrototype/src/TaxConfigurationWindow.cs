@@ -183,18 +183,18 @@ public partial class TaxConfigurationWindow : LedgerOperationWindow
 	private string ShowAssignment(TaxAccountAssignment row) =>
 		$"{AccountName(row.AccountId)} → {row.Code} · {row.From:dd.MM.yyyy}–{row.Until:dd.MM.yyyy}";
 	/// <summary>
-	/// Every method other than AccruedIncome is shown as cash taxation.
+	/// Every method other than Agreed is shown as cash taxation.
 	/// </summary>
-	private static string ShowMethod(TaxationMethod method) => method == TaxationMethod.AccruedIncome
+	private static string ShowMethod(TaxationMethod method) => method == TaxationMethod.Agreed
 		? "Soll-Versteuerung" : "Ist-Versteuerung";
 	/// <summary>
 	/// Any category not listed falls into "Nicht steuerbar".
 	/// </summary>
 	private static string ShowCategory(TaxCategory category) => category switch
 	{
-		TaxCategory.OutputTax => "Umsatzsteuer",
-		TaxCategory.InputTax => "Vorsteuer",
-		TaxCategory.TaxExempt => "Steuerfrei",
+		TaxCategory.OutputVat => "Umsatzsteuer",
+		TaxCategory.InputVat => "Vorsteuer",
+		TaxCategory.Exempt => "Steuerfrei",
 		_ => "Nicht steuerbar",
 	};
 	private void Dismiss(object? sender, RoutedEventArgs e) => Close();

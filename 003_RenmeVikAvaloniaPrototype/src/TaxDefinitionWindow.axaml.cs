@@ -5,17 +5,20 @@ using RenmeVik.Domain.Configuration;
 
 namespace RenmeVik.AvaloniaPrototype;
 
+/// <summary>Which tax definition a TaxDefinitionWindow edits.</summary>
+internal enum TaxDefinitionKind { Policy, Key, Assignment }
+
 public partial class TaxDefinitionWindow : LedgerOperationWindow
 {
     private static readonly FormChoice<TaxationMethod>[] Methods =
     [
-        new(TaxationMethod.Accrual,"Soll-Versteuerung"),
-        new(TaxationMethod.Cash,"Ist-Versteuerung")
+        new(TaxationMethod.Agreed,"Soll-Versteuerung"),
+        new(TaxationMethod.Received,"Ist-Versteuerung")
     ];
     private static readonly FormChoice<TaxCategory>[] Categories =
     [
-        new(TaxCategory.VatOutput,"Umsatzsteuer"),new(TaxCategory.VatInput,"Vorsteuer"),
-        new(TaxCategory.ExemptOrZero,"Steuerfrei"),new(TaxCategory.NotTaxable,"Nicht steuerbar")
+        new(TaxCategory.OutputVat,"Umsatzsteuer"),new(TaxCategory.InputVat,"Vorsteuer"),
+        new(TaxCategory.Exempt,"Steuerfrei"),new(TaxCategory.OutsideScope,"Nicht steuerbar")
     ];
     private TaxDefinitionKind kind;
     private IReadOnlyList<Account> accounts = [];
@@ -104,8 +107,8 @@ public partial class TaxDefinitionWindow : LedgerOperationWindow
         // get no type, so only "Kein Steuerkonto" remains.
         var type = category switch
         {
-            TaxCategory.VatOutput => AccountType.Liability,
-            TaxCategory.VatInput => AccountType.Asset,
+            TaxCategory.OutputVat => AccountType.Liability,
+            TaxCategory.InputVat => AccountType.Asset,
             _ => (AccountType?)null
         };
         var choices = accounts.Where(account => account.IsActive && account.Type == type)

@@ -13,7 +13,7 @@ internal sealed record WorkspacePreferences(
     public string? LastLedgerPath { get; init; }
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "SelbenixDesk", "workspace.json");
 
     public static WorkspacePreferences Load()

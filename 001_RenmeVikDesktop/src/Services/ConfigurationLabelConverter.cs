@@ -16,12 +16,12 @@ public sealed class ConfigurationLabelConverter : IValueConverter
     public object Convert(object value, Type targetType, object? parameter, CultureInfo culture)
         => value switch
         {
-            TaxConfig.TaxationMethod.AgreedAmounts => "Soll",
-            TaxConfig.TaxationMethod.ReceivedAmounts => "Ist",
-            TaxConfig.TaxCategory.OutputTax => "Umsatzsteuer",
-            TaxConfig.TaxCategory.InputTax => "Vorsteuer",
-            TaxConfig.TaxCategory.TaxFree => "Steuerfrei",
-            TaxConfig.TaxCategory.NotTaxable => "Nicht steuerbar",
+            TaxConfig.TaxationMethod.Agreed => "Soll",
+            TaxConfig.TaxationMethod.Received => "Ist",
+            TaxConfig.TaxCategory.OutputVat => "Umsatzsteuer",
+            TaxConfig.TaxCategory.InputVat => "Vorsteuer",
+            TaxConfig.TaxCategory.Exempt => "Steuerfrei",
+            TaxConfig.TaxCategory.OutsideScope => "Nicht steuerbar",
             AccountType.Asset => "Aktiv",
             AccountType.Liability => "Passiv",
             AccountType.Equity => "Eigenkapital",

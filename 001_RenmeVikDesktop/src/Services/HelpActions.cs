@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using RenmeVik.Application.Accounting;
-using RenmeVik.Domain.Shared;
 using Microsoft.Win32;
 
 namespace RenmeVik.Desktop.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using RenmeVik.Application.Accounting;
 using RenmeVik.Infrastructure.Documents;
 using Microsoft.Win32;
 

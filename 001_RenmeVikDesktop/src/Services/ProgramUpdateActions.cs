@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RenmeVik.Application.DataFiles;
 using RenmeVik.Application.Software;
-using RenmeVik.Domain.Shared;
 using Microsoft.Win32;
 
 namespace RenmeVik.Desktop.Services;

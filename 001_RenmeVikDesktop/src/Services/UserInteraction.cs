@@ -1,7 +1,5 @@
 using System;
 using System.Windows;
-using RenmeVik.Application.Contacts;
-using RenmeVik.Domain.Shared;
 
 namespace RenmeVik.Desktop.Services;
 

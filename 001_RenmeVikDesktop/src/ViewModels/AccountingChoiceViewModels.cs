@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using RenmeVik.Application.Contracts;
 using RenmeVik.Domain;
 
 namespace RenmeVik.Desktop.ViewModels;

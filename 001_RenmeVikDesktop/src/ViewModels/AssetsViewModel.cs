@@ -124,11 +124,11 @@ public sealed class AssetsViewModel : ObservableObject
             () => Enabled() && proposal is { Amount: > 0, PeriodOpen: true, MatchingJournalIds.Count: 0 } && !formDirty);
         // Matching needs a chosen journal. The exception is a zero-amount retirement, which posts
         // nothing and so can be confirmed without one.
-        MatchCommand = new(() => ChangeAsync(proposal!.Retirement ? AssetAction.Retirement : AssetAction.Match), () => Enabled() && proposal != null && !formDirty && (proposal.Amount == 0 && proposal.Retirement || matchJournal != null));
+        MatchCommand = new(() => ChangeAsync(proposal!.Retirement ? AssetAction.Retired : AssetAction.Depreciation), () => Enabled() && proposal != null && !formDirty && (proposal.Amount == 0 && proposal.Retirement || matchJournal != null));
         // Only matches and retirements can be undone. A retirement is undone with its own reversal
         // action.
-        UndoCommand = new(() => ChangeAsync(history!.Change.Action == AssetAction.Retirement ? AssetAction.RetirementReversal : AssetAction.Reversal, reverse: history.Change), () => Enabled() && selected != null && !formDirty && history?.Change.Action is AssetAction.Match or AssetAction.Retirement);
-        VoidCommand = new(() => ChangeAsync(AssetAction.Void), () => Enabled() && selected != null && !formDirty);
+        UndoCommand = new(() => ChangeAsync(history!.Change.Action == AssetAction.Retired ? AssetAction.UndoRetirement : AssetAction.UndoDepreciation, reverse: history.Change), () => Enabled() && selected != null && !formDirty && history?.Change.Action is AssetAction.Depreciation or AssetAction.Retired);
+        VoidCommand = new(() => ChangeAsync(AssetAction.Voided), () => Enabled() && selected != null && !formDirty);
         ExportCommand = new(async () =>
         {
             if (!interaction.Confirm("Der Anlagen-Prüfnachweis wird als unverschlüsselte Textdatei unter einem neuen lokalen Dateinamen gespeichert. Exportieren?")) return;
@@ -395,10 +395,10 @@ public sealed class AssetsViewModel : ObservableObject
         // The version is one past the loaded row, so the event is built against the state the user
         // saw.
         var v = new AssetChange(Guid.NewGuid(), row.Definition.Id, row.Version + 1, action, d,
-            action is AssetAction.Match or AssetAction.Retirement ? p.Amount : 0,
-            action is AssetAction.Match or AssetAction.Retirement ? MatchJournal?.Id : null,
-            reverse?.Id, profile, action == AssetAction.Retirement ? p.IncludeRetirementMonth : null,
-            action == AssetAction.Retirement && p.Amount > 0 ? p.DebitAccountId : null, OperationNote);
+            action is AssetAction.Depreciation or AssetAction.Retired ? p.Amount : 0,
+            action is AssetAction.Depreciation or AssetAction.Retired ? MatchJournal?.Id : null,
+            reverse?.Id, profile, action == AssetAction.Retired ? p.IncludeRetirementMonth : null,
+            action == AssetAction.Retired && p.Amount > 0 ? p.DebitAccountId : null, OperationNote);
         await Task.Run(() => service.ChangeAsync(company!.Id, data!.Revision, v));
         formDirty = actionDirty = false;
         await ReloadAsync(row.Definition.Id);

@@ -132,7 +132,7 @@ public sealed class BankingViewModel : ObservableObject
         data = await Task.Run(() => service.LoadAsync(company.Id)); filling = true;
         CsvProfiles.Clear(); if (profileLoader is not null) foreach (var y in await profileLoader()) CsvProfiles.Add(y);
         // Bank accounts are active operating accounts not used as a partner's personal account.
-        foreach (var b in data.Invoices.Accounts.Where(a => a.IsActive && a.Type == RenmeVik.Domain.Accounts.AccountType.Operating && !data.Invoices.Partners.PersonalAccounts.Any(p => p.AccountId == a.Id))) Accounts.Add(new(b.Id, b.Number + " · " + b.Name));
+        foreach (var b in data.Invoices.Accounts.Where(a => a.IsActive && a.Type == RenmeVik.Domain.Accounts.AccountType.Asset && !data.Invoices.Partners.PersonalAccounts.Any(p => p.AccountId == a.Id))) Accounts.Add(new(b.Id, b.Number + " · " + b.Name));
         // Falls back to the first account if the previous one is gone. The default period spans
         // all entries of all accounts and applies only when both bounds are empty.
         account = Accounts.FirstOrDefault(x => x.Id == accountId) ?? Accounts.FirstOrDefault(); Changed(nameof(Account)); if (from.Length == 0 && to.Length == 0 && data.Entries.Count > 0) { from = data.Entries.Min(x => x.Movement.BookingDate).ToString("yyyy-MM-dd"); to = data.Entries.Max(x => x.Movement.BookingDate).ToString("yyyy-MM-dd"); Changed(nameof(From)); Changed(nameof(To)); }
@@ -193,7 +193,7 @@ public sealed class BankingViewModel : ObservableObject
         var active = BankRules.Active(data.History);
         // Offers existing open-item payments booked by the chosen journal entry to this bank
         // account that no active bank match already uses.
-        foreach (var x in InvoiceRules.Active(data.Invoices.Events, DateOnly.MaxValue).Where(x => x.Action == InvoiceAction.OpenItemPayment && x.JournalEntryId == journal.Id && x.CashAccountId == entry.Entry.AccountId && !active.Any(b => b.PaymentId == x.Id)))
+        foreach (var x in InvoiceRules.Active(data.Invoices.Events, DateOnly.MaxValue).Where(x => x.Action == InvoiceAction.Payment && x.JournalEntryId == journal.Id && x.CashAccountId == entry.Entry.AccountId && !active.Any(b => b.PaymentId == x.Id)))
             Payments.Add(new(x.Id, data.Invoices.Invoices.Single(i => i.Id == x.InvoiceId).Number + " · " + x.Amount.ToString("0.00") + " EUR · vorhandene OP-Zahlung"));
     }
     /// <summary>

@@ -1,5 +1,3 @@
-using RenmeVik.Application.Abstractions;
-using RenmeVik.Application.Accounting;
 using RenmeVik.Application.Banking;
 using RenmeVik.Domain.Banking;
 using RenmeVik.Domain.Partners;

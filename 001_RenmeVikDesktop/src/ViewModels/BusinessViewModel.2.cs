@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
-using RenmeVik.Application.ApplicationData;
 using RenmeVik.Application.Business;
 using RenmeVik.Application.Invoices;
-using RenmeVik.Application.Import;
 using RenmeVik.Application.Reports;
 using RenmeVik.Desktop.Services;
 using RenmeVik.Domain;
@@ -121,7 +119,7 @@ public sealed partial class BusinessViewModel : ObservableObject
             if (!ConfirmDiscard()) return Task.CompletedTask;
             // Single throws unless exactly one archived document has this id. Kind and originalId
             // are set after NewDraft so the fresh draft carries them.
-            var source = Data.Invoices.Documents.Single(x => x.Id == id); NewDraft(); Kind = SalesKind.InputCorrection; originalId = id;
+            var source = Data.Invoices.Documents.Single(x => x.Id == id); NewDraft(); Kind = SalesKind.Incoming; originalId = id;
             ImportNotes = $"Original: {source.FileName} · SHA-256 {source.Sha256}. Lieferant, Originalnummer, Datum, Positionen und Originalbeträge ausdrücklich ergänzen.";
             Changed(nameof(ImportNotes)); BusinessTab = 0; AssistanceStep = 2; return Task.CompletedTask;
         });
@@ -147,16 +145,16 @@ public sealed partial class BusinessViewModel : ObservableObject
         // For input corrections, small-business status only marks input tax as non-deductible. For
         // other kinds the exemption is forced using the profile valid on the service end date,
         // falling back to the document-date profile.
-        if (Kind == SalesKind.InputCorrection)
-            NonDeductibleInputTax = profile.VatStatus == CompanyVatStatus.SmallBusinessExempt;
+        if (Kind == SalesKind.Incoming)
+            NonDeductibleInputTax = profile.VatStatus == CompanyVatStatus.SmallBusiness;
         else if ((Data.ProfileOn(Date(ServiceUntil.Length == 0 ? ServiceDate : ServiceUntil)) ?? profile)
-            .VatStatus == CompanyVatStatus.SmallBusinessExempt)
+            .VatStatus == CompanyVatStatus.SmallBusiness)
         { Rate = "0"; Category = TaxCategory.Exempt;
           TaxNote = "Steuerbefreiung für Kleinunternehmer gemäß § 19 UStG"; TaxAccount = null; }
     }
     /// <summary>
     /// Two profile versions are recorded: one for the document date, and one chosen by kind
-    /// (document date for outgoing and cancellation, service date otherwise). Either is 0 when no
+    /// (document date for advance invoices, service end otherwise, as the preflight checks it). Either is 0 when no
     /// profile is valid then.
     /// </summary>
     private InvoiceAssurance Assurance() => new(
@@ -164,7 +162,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         PriorTurnover.Length == 0 ? null : Decimal(PriorTurnover), TaxDate.Length == 0 ? default : Date(TaxDate), TaxEvidence, DeferredTaxAccount,
         RecipientChecked, OriginalChecked, AccountsChecked, FormatEvidence, null, ExemptSection4No8To29,
         ReceivedOn.Length == 0 ? null : Date(ReceivedOn),
-        Data.ProfileOn(Kind is SalesKind.Outgoing or SalesKind.Cancellation
+        Data.ProfileOn(Kind is SalesKind.Advance
             ? Date(DocumentDate) : Date(ServiceUntil.Length == 0 ? ServiceDate : ServiceUntil))?.Version ?? 0,
         NonDeductibleInputTax);
     private void LoadAssistance()
@@ -214,14 +212,14 @@ public sealed partial class BusinessViewModel : ObservableObject
     {
         // Dropping closingPreview forces a new check before CompleteClosing can run.
         profileEdited = false; closingPreview = null; ClosingBalances.Clear(); PaymentChoices.Clear(); OriginalChoices.Clear(); ClosingReceipts.Clear(); SelectedClosingReceipt = null; Changed(nameof(SelectedClosingReceipt));
-        PreflightFindings.Clear(); ClosingFindings.Clear(); LegalForm = CompanyLegalForm.SoleTrader; VatStatus = CompanyVatStatus.Standard; ProfitMode = ProfitMethod.Euer; Output = InvoiceOutput.XrechnungUbl21;
+        PreflightFindings.Clear(); ClosingFindings.Clear(); LegalForm = CompanyLegalForm.SoleTrader; VatStatus = CompanyVatStatus.Regular; ProfitMode = ProfitMethod.Euer; Output = InvoiceOutput.Zugferd;
         DomesticB2B = true; KeepYearEnd = true; TimingActive = true; ProfileReviewed = false; KeepTaxDue = true;
         foreach (var property in new[] { nameof(PreflightStatus), nameof(ClosingStatus), nameof(SetupSummary) }) Changed(property);
     }
     private void EditAssurance(InvoiceAssurance? a)
     {
         NonDeductibleInputTax = a?.NonDeductibleInputTax ?? false;
-        Output = a?.Output ?? InvoiceOutput.XrechnungUbl21; RecipientConsent = a?.RecipientConsent ?? false; DomesticB2B = a?.DomesticB2B ?? true;
+        Output = a?.Output ?? InvoiceOutput.Zugferd; RecipientConsent = a?.RecipientConsent ?? false; DomesticB2B = a?.DomesticB2B ?? true;
         // Formatted with de-DE, so 22500.5 becomes "22500,5".
         PriorTurnover = a?.PreviousYearTurnover?.ToString(CultureInfo.GetCultureInfo("de-DE")) ?? "";
         TaxDate = a?.TaxDate.ToString("yyyy-MM-dd") ?? (ServiceUntil.Length == 0 ? ServiceDate : ServiceUntil);
@@ -229,7 +227,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         FormatEvidence = a?.FormatEvidence ?? ""; ExemptSection4No8To29 = a?.ExemptSection4No8To29 ?? false;
         ReceivedOn = a?.ReceivedOn?.ToString("yyyy-MM-dd") ?? "";
         // The three review ticks start set only when the draft has no source document.
-        RecipientChecked = sourceDocumentId is null; OriginalChecked = sourceDocumentId is null; AccountsChecked = sourceDocumentId is null;
+        RecipientChecked = originalId is null; OriginalChecked = originalId is null; AccountsChecked = originalId is null;
     }
     /// <summary>
     /// Balance rows with an empty actual amount are left out of the request entirely.

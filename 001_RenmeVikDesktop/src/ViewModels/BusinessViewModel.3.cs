@@ -1,7 +1,4 @@
 using RenmeVik.Application.Business;
-using RenmeVik.Application.Correction;
-using RenmeVik.Application.Ledger;
-using RenmeVik.Application.Statements;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Domain;
 using RenmeVik.Domain.Accounts;
@@ -91,9 +88,9 @@ public sealed partial class BusinessViewModel : ObservableObject
     public SalesKind Kind { get => kind; set { if (Set(ref kind, value)) { if (!filling) { documentTerms = null; automaticTerms = true; SuggestPaymentTerms(); } Touch(); } } }
     public TaxCategory Category { get => category; set { if (Set(ref category, value)) Touch(); } }
     public EuerTreatment Treatment { get => treatment; set { if (Set(ref treatment, value)) Touch(); } }
-    public IReadOnlyList<BusinessEnumChoice<SalesKind>> Kinds { get; } = [new(SalesKind.Quote,"Angebot"), new(SalesKind.Invoice,"Rechnung"), new(SalesKind.CreditNote,"Gutschrift"), new(SalesKind.Correction,"Nachfolgedokument/Korrektur")];
-    public IReadOnlyList<BusinessEnumChoice<TaxCategory>> Categories { get; } = Enum.GetValues<TaxCategory>().Select(x => new BusinessEnumChoice<TaxCategory>(x)).ToArray();
-    public IReadOnlyList<BusinessEnumChoice<EuerTreatment>> Treatments { get; } = Enum.GetValues<EuerTreatment>().Select(x => new BusinessEnumChoice<EuerTreatment>(x)).ToArray();
+    public IReadOnlyList<BusinessEnumChoice<SalesKind>> Kinds { get; } = [new(SalesKind.Offer,"Angebot"), new(SalesKind.Order,"Auftrag"), new(SalesKind.Delivery,"Lieferschein"), new(SalesKind.Invoice,"Rechnung"), new(SalesKind.Advance,"Abschlagsrechnung"), new(SalesKind.FinalInvoice,"Schlussrechnung"), new(SalesKind.Incoming,"Eingangsrechnung")];
+    public IReadOnlyList<BusinessEnumChoice<TaxCategory>> Categories { get; } = Enum.GetValues<TaxCategory>().Select(x => new BusinessEnumChoice<TaxCategory>(x, x.ToString())).ToArray();
+    public IReadOnlyList<BusinessEnumChoice<EuerTreatment>> Treatments { get; } = Enum.GetValues<EuerTreatment>().Select(x => new BusinessEnumChoice<EuerTreatment>(x, x.ToString())).ToArray();
     /// <summary>
     /// Choosing another document clears its review and cancellation confirmation but does not call
     /// Touch, because selecting changes no input.
@@ -165,7 +162,7 @@ public sealed partial class BusinessViewModel : ObservableObject
     /// notified. Filling stays on while the state is reset, so the Kind setter keeps its payment
     /// terms and Touch leaves the draft clean.
     /// </summary>
-    public void SetCompany(CompanyInfo? value) { if (company?.Id == value?.Id) return; var text = texts.Keys.Concat(ids.Keys).ToArray(); company = value; data = null; filling = true; Reviewed = false; BookingReviewed = false; CashReviewed = false; CancellationReviewed = false; texts.Clear(); ids.Clear(); selectedDocument = null; SelectedArticle = null; SelectedBookingTemplate = null; SelectedRecurring = null; SelectedCashClose = null; SelectedCsvProfile = null; SelectedLine = null; articleEditId = null; csvEditId = null; Kind = SalesKind.Correction; Category = TaxCategory.StandardGoods; Treatment = EuerTreatment.WarningAsBusinessMoney; FinanceSummary = ""; EuerStatus = ""; CashStatus = ""; ImportNotes = ""; ResetComfort(); ResetFinance(); CashMovements.Clear(); EuerRows.Clear(); ResetAssistance(); foreach (var x in text) Changed(x); foreach (var x in new[] { "SelectedDocument", "SelectedArticle", "SelectedRecurring", "SelectedCashClose", "SelectedCsvProfile", "SelectedLine", "FinanceSummary", "EuerStatus", "CashStatus", "ImportNotes", "DocumentDetails" }) Changed(x); Lines.Clear(); Documents.Clear(); Articles.Clear(); Accounts.Clear(); Partners.Clear(); StatementPartners.Clear(); AccountFlags.Clear(); BookingTemplates.Clear(); Recurring.Clear(); CashCloses.Clear(); CsvProfiles.Clear(); Mappings.Clear(); Months.Clear();
+    public void SetCompany(CompanyInfo? value) { if (company?.Id == value?.Id) return; var text = texts.Keys.Concat(ids.Keys).ToArray(); company = value; data = null; filling = true; Reviewed = false; BookingReviewed = false; CashReviewed = false; CancellationReviewed = false; texts.Clear(); ids.Clear(); selectedDocument = null; SelectedArticle = null; SelectedBookingTemplate = null; SelectedRecurring = null; SelectedCashClose = null; SelectedCsvProfile = null; SelectedLine = null; articleEditId = null; csvEditId = null; Kind = SalesKind.Invoice; Category = TaxCategory.OutputVat; Treatment = EuerTreatment.Receipt; FinanceSummary = ""; EuerStatus = ""; CashStatus = ""; ImportNotes = ""; ResetComfort(); ResetFinance(); CashMovements.Clear(); EuerRows.Clear(); ResetAssistance(); foreach (var x in text) Changed(x); foreach (var x in new[] { "SelectedDocument", "SelectedArticle", "SelectedRecurring", "SelectedCashClose", "SelectedCsvProfile", "SelectedLine", "FinanceSummary", "EuerStatus", "CashStatus", "ImportNotes", "DocumentDetails" }) Changed(x); Lines.Clear(); Documents.Clear(); Articles.Clear(); Accounts.Clear(); Partners.Clear(); StatementPartners.Clear(); AccountFlags.Clear(); BookingTemplates.Clear(); Recurring.Clear(); CashCloses.Clear(); CsvProfiles.Clear(); Mappings.Clear(); Months.Clear();
         // Year, From and Until are written straight into texts to bypass Put. The period runs from
         // January 1 of the current year to today.
         texts["Year"] = DateTime.Today.Year.ToString(); texts["From"] = $"{DateTime.Today.Year}-01-01"; texts["Until"] = DateTime.Today.ToString("yyyy-MM-dd"); Defaults(); filling = false; NewDraft(); Changed(nameof(CompanyName)); RefreshCommands(); }

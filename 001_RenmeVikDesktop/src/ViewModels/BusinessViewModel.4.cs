@@ -36,7 +36,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         Replace(CsvProfiles, Data.Latest<CsvProfile>("csv-profile"));
         // Single throws unless each mapping's account appears exactly once among the loaded
         // accounts.
-        Replace(Mappings, Data.Latest<EuerMapping>("euer-mapping").Select(m => new EuerMappingRow(Data.Invoices.Accounts.Single(a => a.Id == m.AccountId).Number + " · " + Data.Invoices.Accounts.Single(a => a.Id == m.AccountId).Name, m.Year, m.Position, m.Description, m.Treatment switch { EuerTreatment.Income => "Betriebseinnahme", EuerTreatment.Expense => "Betriebsausgabe", _ => "Ergebnisneutral" })));
+        Replace(Mappings, Data.Latest<EuerMapping>("euer-mapping").Select(m => new EuerMappingRow(Data.Invoices.Accounts.Single(a => a.Id == m.AccountId).Number + " · " + Data.Invoices.Accounts.Single(a => a.Id == m.AccountId).Name, m.Year, m.Position, m.Description, m.Treatment switch { EuerTreatment.Receipt => "Betriebseinnahme", EuerTreatment.Expense => "Betriebsausgabe", _ => "Ergebnisneutral" })));
         Replace(AdvanceChoices, Data.Documents.Where(x => x.Kind == SalesKind.Advance && x.State == DocumentState.Issued).Select(x => new BusinessChoice(x.Id, $"{x.Number} · {x.Gross:N2} EUR")));
         // The ids snapshot taken before the reload is written back, with a change notice per key.
         foreach (var id in keptIds) { ids[id.Key] = id.Value; Changed(id.Key); }
@@ -110,9 +110,9 @@ public sealed partial class BusinessViewModel : ObservableObject
     {
         // The rate is entered as a percentage and stored in basis points, and the cast truncates.
         // 19 becomes 1900, 7.5 becomes 750, 19.999 becomes 1999. Original net and tax are only
-        // taken for final invoices, and only when filled in.
-        var line = new SalesLine(LineDescription, Decimal(Quantity), Unit, Decimal(Price), (int)(Decimal(Rate) * 100), Category, TaxNote, LineAccount ?? Guid.Empty, TaxAccount, SelectedArticle?.Id, Kind == SalesKind.FinalInvoice && OriginalNet.Length > 0 ? Decimal(OriginalNet) : null, Kind == SalesKind.FinalInvoice && OriginalTax.Length > 0 ? Decimal(OriginalTax) : null);
-        BusinessRules.ValidateLine(line, Kind == SalesKind.FinalInvoice, NonDeductibleInputTax);
+        // taken for incoming invoices, and only when filled in.
+        var line = new SalesLine(LineDescription, Decimal(Quantity), Unit, Decimal(Price), (int)(Decimal(Rate) * 100), Category, TaxNote, LineAccount ?? Guid.Empty, TaxAccount, SelectedArticle?.Id, Kind == SalesKind.Incoming && OriginalNet.Length > 0 ? Decimal(OriginalNet) : null, Kind == SalesKind.Incoming && OriginalTax.Length > 0 ? Decimal(OriginalTax) : null);
+        BusinessRules.ValidateLine(line, Kind == SalesKind.Incoming, NonDeductibleInputTax);
         return line;
     }
 
@@ -125,8 +125,8 @@ public sealed partial class BusinessViewModel : ObservableObject
         // makes SingleOrDefault throw.
         foreach (var number in AdvanceNumbers.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             advances.Add((Data.Documents.SingleOrDefault(x => x.Number == number && x.Kind == SalesKind.Advance) ?? throw new DomainValidationException("Abschlagsnummer wurde nicht gefunden.")).Id);
-        // Only final invoices keep a typed number. Other kinds carry an empty one.
-        return new SalesDocument(draftId, Kind, DocumentState.Draft, Kind == SalesKind.FinalInvoice ? Number : "", partner.Id, partner.Version, Date(DocumentDate), Date(DueDate), Date(ServiceDate), Description, Sender, PaymentText, Review, Lines.ToArray(), sourceId, advances, originalId, Assurance: Assurance(),
+        // Only incoming invoices keep a typed number. Other kinds carry an empty one.
+        return new SalesDocument(draftId, Kind, DocumentState.Draft, Kind == SalesKind.Incoming ? Number : "", partner.Id, partner.Version, Date(DocumentDate), Date(DueDate), Date(ServiceDate), Description, Sender, PaymentText, Review, Lines.ToArray(), sourceId, advances, originalId, Assurance: Assurance(),
             PostingDate: PostingDate.Length > 0 ? Date(PostingDate) : null, Terms: documentTerms, ServiceUntil: ServiceUntil.Length > 0 ? Date(ServiceUntil) : null, CustomerOrderNumber: CustomerOrderNumber.Trim(), Title: DocumentTitle.Trim(), PublicNote: PublicNote.Trim(), AlternateRecipient: AlternateRecipient.Trim());
     }
 
@@ -141,7 +141,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         // stored draft.
         await service!.SaveAsync(Data, draft.Id, "document", draft);
         data = await service.LoadAsync(company!.Id);
-        var issued = await service.IssueAsync(Data, draft.Id, confirmInvoicePreflight: true);
+        var issued = await service.IssueAsync(Data, draft.Id, reviewed: true);
         await AfterMutation();
         // The issued document is selected after the reload, and then a blank draft replaces the
         // issued one in the editor.
@@ -167,7 +167,7 @@ public sealed partial class BusinessViewModel : ObservableObject
             BusinessRules.ValidateDocument(document);
             var partner = Data.Invoices.Partners.Partners.Single(x => x.Id == document.PartnerId);
             // A non-empty alternate recipient replaces the partner's address block.
-            pdf = BusinessPdf.RenderDocument(document with { Recipient = document.AlternateRecipient.Length > 0 ? document.AlternateRecipient : $"{partner.Profile.Name}\n{partner.Profile.Street}\n{partner.Profile.PostalCode} {partner.Profile.City}" });
+            pdf = BusinessPdf.RenderDocument(document with { Recipient = document.AlternateRecipient.Length > 0 ? document.AlternateRecipient : $"{partner.Profile.Name}\n{partner.Profile.Street}\n{partner.Profile.PostalCode} {partner.Profile.City}" }, Data.Documents.Where(x => (document.Advances ?? []).Contains(x.Id)).ToArray());
         }
         var path = SavePath(issued ? "Gespeichertes Dokument exportieren" : "Entwurf zur Prüfung ausgeben", "PDF (*.pdf)|*.pdf", DocumentConvenienceRules.PdfFileName(document, !issued));
         if (path is not null) await WriteNew(path, pdf);
@@ -177,9 +177,9 @@ public sealed partial class BusinessViewModel : ObservableObject
     {
         // Articles are validated as a single unit with no original amounts.
         var line = new SalesLine(LineDescription, 1m, Unit, Decimal(Price), (int)(Decimal(Rate) * 100), Category, TaxNote, LineAccount ?? Guid.Empty, TaxAccount);
-        BusinessRules.ValidateLine(line, allowOriginal: false);
+        BusinessRules.ValidateLine(line, incoming: false);
         var article = new Article(articleEditId ?? Guid.NewGuid(), ArticleNumber, line.Description, line.Unit, line.Price, line.RateBasisPoints, line.Category, line.TaxNote, line.AccountId, line.TaxAccountId, SupplierId, PurchasePrice.Length > 0 ? Decimal(PurchasePrice) : null,
-            ArticleCode: ArticleCode.Trim(), SupplierArticleNumber: SupplierArticleNumber.Trim());
+            Code: ArticleCode.Trim(), SupplierArticleNumber: SupplierArticleNumber.Trim());
         await Save(article.Id, "article", article);
         // Clearing the edit id makes the next save create a new article.
         articleEditId = null;

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using RenmeVik.Application.Business;
 using RenmeVik.Application.Bookings;
-using RenmeVik.Application.Layouts;
 using RenmeVik.Application.Reports;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Domain;
@@ -233,13 +232,13 @@ public sealed partial class BusinessViewModel : ObservableObject
     /// <summary>
     /// A draft id is returned only for an unsaved received invoice that already has an original id.
     /// </summary>
-    public Guid? CurrentReceiptDraft => HasChanges && Kind == SalesKind.ReceivedInvoice && originalId != null ? draftId : null;
+    public Guid? CurrentReceiptDraft => HasChanges && Kind == SalesKind.Incoming && originalId != null ? draftId : null;
     public async Task<bool> OpenReceiptDocumentAsync(Guid id)
     {
         // If the user keeps the current draft, nothing is loaded and false is returned.
         if (!ConfirmDiscard()) return false;
         await LoadAsync();
-        var document = Data.Documents.SingleOrDefault(d => d.Id == id && d.Kind == SalesKind.ReceivedInvoice)
+        var document = Data.Documents.SingleOrDefault(d => d.Id == id && d.Kind == SalesKind.Incoming)
             ?? throw new DomainValidationException("Gespeicherte Eingangsrechnung fehlt. Stapelstand neu laden.");
         NewDraft();
         SelectedDocument = document;

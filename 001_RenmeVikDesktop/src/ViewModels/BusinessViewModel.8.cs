@@ -11,7 +11,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         // Takes the latest event per series entity and reuses the id of the first whose payload
         // mentions this kind, so saving updates that series instead of adding a second one;
         // otherwise a new id is used.
-        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => x.PayloadJson.Contains(Kind.ToString(), StringComparison.Ordinal));
+        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => x.Json.Contains(Kind.ToString(), StringComparison.Ordinal));
         await Save(current?.EntityId ?? Guid.NewGuid(), "series", new NumberSeries(Kind, SeriesPrefix, Integer(Year), Integer(SeriesNext)));
     }
 

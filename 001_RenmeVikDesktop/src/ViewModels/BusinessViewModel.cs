@@ -1,11 +1,7 @@
 using System.Collections.ObjectModel;
-using RenmeVik.Application.Archive;
 using RenmeVik.Application.Bookings;
-using RenmeVik.Application.BankTransfers;
 using RenmeVik.Application.Business;
-using RenmeVik.Application.CashDesk;
 using RenmeVik.Application.Configuration;
-using RenmeVik.Application.Receipts;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Desktop.Services;
 using RenmeVik.Domain.Business;
@@ -82,6 +78,87 @@ public sealed partial class BusinessViewModel : ObservableObject
     private RenmeVik.Application.Partners.PartnerService? partnerService;
     private CompanyInfo? company;
 
+    public BusinessViewModel(BusinessService? service, IUserInteraction interaction, Func<Func<Task>, string, Task> run,
+        Func<bool> ready, Func<CreateBookingCommand?> bookingDraft, Func<Task> synchronize)
+    {
+        this.service = service; this.interaction = interaction; this.run = run; this.ready = ready;
+        this.bookingDraft = bookingDraft; this.synchronize = synchronize;
+        CashMovements = new();
+        LoadCommand = Cmd(ReloadAsync);
+        NewDocumentCommand = Cmd(() => { if (ConfirmDiscard()) NewDraft(); return Task.CompletedTask; });
+        EditDocumentCommand = Cmd(() =>
+        {
+            var d = SelectedDocument ?? throw new RenmeVik.Domain.DomainValidationException("Entwurf auswählen.");
+            if (d.State != DocumentState.Draft) throw new RenmeVik.Domain.DomainValidationException("Nur Entwürfe lassen sich bearbeiten; ausgestellte Dokumente über Nachfolgedokument oder Storno ändern.");
+            if (ConfirmDiscard()) Edit(d);
+            return Task.CompletedTask;
+        });
+        // The selected issued document becomes the source of a new draft of the chosen kind; the
+        // copy gets a new id, no number and today's dates.
+        ConvertDocumentCommand = Cmd(() =>
+        {
+            var source = SelectedDocument ?? throw new RenmeVik.Domain.DomainValidationException("Ausgestelltes Angebot, Auftrag oder Lieferschein wählen.");
+            var target = Kind;
+            if (!ConfirmDiscard()) return Task.CompletedTask;
+            Edit(source); filling = true;
+            draftId = Guid.NewGuid(); sourceId = source.Id; originalId = null; Kind = target; Number = ""; PostingDate = "";
+            DocumentDate = DateTime.Today.ToString("yyyy-MM-dd"); DueDate = DateTime.Today.AddDays(14).ToString("yyyy-MM-dd");
+            filling = false; Touch();
+            return Task.CompletedTask;
+        });
+        AddLineCommand = Cmd(() => { Lines.Add(Line()); Touch(); return Task.CompletedTask; });
+        RemoveLineCommand = Cmd(() => { if (SelectedLine is { } line) { Lines.Remove(line); Touch(); } return Task.CompletedTask; });
+        SaveDocumentCommand = Cmd(SaveDocumentAsync);
+        IssueCommand = Cmd(IssueAsync);
+        PreviewDocumentCommand = Cmd(() => ExportDocumentAsync(false));
+        ExportDocumentCommand = Cmd(() => ExportDocumentAsync(true));
+        SaveArticleCommand = Cmd(SaveArticleAsync);
+        EditArticleCommand = Cmd(() =>
+        {
+            var a = SelectedArticle ?? throw new RenmeVik.Domain.DomainValidationException("Artikel wählen.");
+            articleEditId = a.Id; ArticleNumber = a.Number; LineDescription = a.Description; Unit = a.Unit; Price = Money(a.Price);
+            Rate = Money(a.RateBasisPoints / 100m); Category = a.Category; TaxNote = a.TaxNote; LineAccount = a.AccountId; TaxAccount = a.TaxAccountId;
+            SupplierId = a.SupplierId; PurchasePrice = a.PurchasePrice is { } purchase ? Money(purchase) : ""; ArticleCode = a.Code; SupplierArticleNumber = a.SupplierArticleNumber;
+            return Task.CompletedTask;
+        });
+        ToggleArticleCommand = Cmd(ToggleArticleAsync);
+        ToggleBookingTemplateCommand = Cmd(ToggleBookingTemplateAsync);
+        ToggleRecurringCommand = Cmd(ToggleRecurringAsync);
+        CancelDocumentCommand = Cmd(RecordCancellationAsync);
+        ExportCancellationCommand = Cmd(ExportCancellationPdfAsync);
+        // Lines taken over from an original carry no accounts; the chosen line and tax account
+        // are set on every line of the draft.
+        ApplyImportAccountsCommand = Cmd(() =>
+        {
+            var account = LineAccount ?? throw new RenmeVik.Domain.DomainValidationException("Aufwands- oder Erlöskonto wählen.");
+            Replace(Lines, Lines.Select(x => x with { AccountId = account, TaxAccountId = TaxAccount }).ToArray()); Touch();
+            return Task.CompletedTask;
+        });
+        EditLineCommand = Cmd(() => { EditLine(); return Task.CompletedTask; });
+        CreateSupplierCommand = Cmd(CreateSupplierAsync);
+        UseArticleCommand = Cmd(() => { UseArticle(); return Task.CompletedTask; });
+        SaveFinanceCommand = Cmd(SaveFinanceSettingsAsync);
+        SaveBookingTemplateCommand = Cmd(SaveBookingTemplateAsync);
+        RunBookingTemplateCommand = Cmd(RunBookingAsync);
+        SaveRecurringCommand = Cmd(CreateRecurringAsync);
+        GenerateRecurringCommand = Cmd(GenerateRecurringAsync);
+        PartnerStatementCommand = Cmd(PartnerStatementAsync);
+        CashPreviewCommand = Cmd(() => { PreviewCash(); return Task.CompletedTask; });
+        CashCloseCommand = Cmd(CloseCashAsync);
+        CashExportCommand = Cmd(ExportCashAsync);
+        CashBookExportCommand = Cmd(ExportCashBookAsync);
+        SaveMappingCommand = Cmd(SaveMappingAsync);
+        SaveAdjustmentCommand = Cmd(AddEuerAdjustmentAsync);
+        EuerCommand = Cmd(() => { BuildEuer(); return Task.CompletedTask; });
+        EuerExportCommand = Cmd(ExportEuerAsync);
+        FinanceExportCommand = Cmd(ExportFinanceAsync);
+        AuditCommand = Cmd(ExportAuditPackageAsync);
+        SaveCsvProfileCommand = Cmd(SaveCsvProfileAsync);
+        EditCsvProfileCommand = Cmd(() => { EditCsvProfile(); return Task.CompletedTask; });
+        SaveSeriesCommand = Cmd(SaveSeriesAsync);
+        InitializeComfort(); InitializeAssistance(); InitializeFinance();
+    }
+
     public ObservableCollection<CheckFinding> PreflightFindings { get; } = new();
     public ObservableCollection<CheckFinding> ClosingFindings { get; } = new();
     public ObservableCollection<ClosingBalanceEditor> ClosingBalances { get; } = new();
@@ -126,27 +203,23 @@ public sealed partial class BusinessViewModel : ObservableObject
     public InvoiceOutput Output { get => output; set { if (Set(ref output, value)) Touch(); } }
     public IReadOnlyList<BusinessEnumChoice<CompanyLegalForm>> LegalForms { get; } = new[]
     {
-        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Einzelunternehmen, "Einzelunternehmen"), new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Gbr, "GbR"),
-        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Ug, "UG"), new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Gmbh, "GmbH"),
-        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Ag, "AG"), new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Sonstige, "Sonstige / prüfen")
+        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.SoleTrader, "Einzelunternehmen"), new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.GbR, "GbR"),
+        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.UG, "UG"), new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.GmbH, "GmbH"),
+        new BusinessEnumChoice<CompanyLegalForm>(CompanyLegalForm.Other, "Sonstige (z. B. AG) / prüfen")
     };
     public IReadOnlyList<BusinessEnumChoice<CompanyVatStatus>> VatStatuses { get; } = new[]
     {
-        new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.Standard, "Standardversteuert"), new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.KleinunternehmerRegelung, "Kleinunternehmer"),
-        new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.Optiert, "Nach § 19 Abs. 2 optiert"), new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.NichtErklaert, "USt nicht erklärt / prüfen")
+        new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.Regular, "Standardversteuert (auch nach § 19 Abs. 2 optiert)"), new BusinessEnumChoice<CompanyVatStatus>(CompanyVatStatus.SmallBusiness, "Kleinunternehmer")
     };
     public IReadOnlyList<BusinessEnumChoice<ProfitMethod>> ProfitMethods { get; } = new[]
     {
         new BusinessEnumChoice<ProfitMethod>(ProfitMethod.Euer, "Einnahmenüberschussrechnung"),
-        new BusinessEnumChoice<ProfitMethod>(ProfitMethod.BevorstehendeUmstellung, "Umstellung auf Bilanz beantragt / angezeigt"),
-        new BusinessEnumChoice<ProfitMethod>(ProfitMethod.Bilanzierend, "Bilanzierung zum Beginn des Geschäftsjahres"),
-        new BusinessEnumChoice<ProfitMethod>(ProfitMethod.NichtErklaert, "Gewinnermittlung nicht erklärt / prüfen")
+        new BusinessEnumChoice<ProfitMethod>(ProfitMethod.Balance, "Bilanzierung zum Beginn des Geschäftsjahres")
     };
     public IReadOnlyList<BusinessEnumChoice<InvoiceOutput>> Outputs { get; } = new[]
     {
-        new BusinessEnumChoice<InvoiceOutput>(InvoiceOutput.Both, "PDF und ZUGFeRD/XRechnung"),
-        new BusinessEnumChoice<InvoiceOutput>(InvoiceOutput.Pdf, "Nur PDF-Rechnung"),
-        new BusinessEnumChoice<InvoiceOutput>(InvoiceOutput.Zugferd, "Nur ZUGFeRD/XRechnung")
+        new BusinessEnumChoice<InvoiceOutput>(InvoiceOutput.Zugferd, "PDF und ZUGFeRD/XRechnung"),
+        new BusinessEnumChoice<InvoiceOutput>(InvoiceOutput.Pdf, "Nur PDF-Rechnung")
     };
     public string CompanyValidFrom { get => Get(); set => Put(value); }
     public string CompanyLegalName { get => Get(); set => Put(value); }

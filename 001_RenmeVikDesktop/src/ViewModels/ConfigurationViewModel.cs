@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using RenmeVik.Application.Configuration;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Desktop.Services;
-using RenmeVik.Desktop.Utilities;
 using RenmeVik.Domain;
 using RenmeVik.Domain.Accounts;
 using RenmeVik.Domain.Configuration;
@@ -136,8 +135,8 @@ public sealed class ConfigurationViewModel : ObservableObject
     public ObservableCollection<TaxKey> Keys { get; } = [];
     public ObservableCollection<TaxAccountAssignment> Assignments { get; } = [];
     public ObservableCollection<TaxRevision> Revisions { get; } = [];
-    public IReadOnlyList<MethodChoice> Methods { get; } = [new(TaxationMethod.Accrual, "Soll – vereinbarte Entgelte"), new(TaxationMethod.Cash, "Ist – vereinnahmte Entgelte")];
-    public IReadOnlyList<CategoryChoice> Categories { get; } = [new(TaxCategory.TaxableSales, "Umsatzsteuer"), new(TaxCategory.DeductibleInputTax, "Vorsteuer"), new(TaxCategory.TaxFree, "Steuerfrei"), new(TaxCategory.NonTaxable, "Nicht steuerbar")];
+    public IReadOnlyList<MethodChoice> Methods { get; } = [new(TaxationMethod.Agreed, "Soll – vereinbarte Entgelte"), new(TaxationMethod.Received, "Ist – vereinnahmte Entgelte")];
+    public IReadOnlyList<CategoryChoice> Categories { get; } = [new(TaxCategory.OutputVat, "Umsatzsteuer"), new(TaxCategory.InputVat, "Vorsteuer"), new(TaxCategory.Exempt, "Steuerfrei"), new(TaxCategory.OutsideScope, "Nicht steuerbar")];
     public IReadOnlyList<BasisChoice> Bases { get; } = [new(AmountBasis.Net, "Nettoeingabe"), new(AmountBasis.Gross, "Bruttoeingabe")];
     public string CompanyName { get { return company?.Name ?? "Kein Mandant ausgewählt"; } }
     public bool HasChanges { get { return chartDirty || taxDirty; } }
@@ -175,7 +174,7 @@ public sealed class ConfigurationViewModel : ObservableObject
             // An own plan has no source file, so its hash is empty until the plan is applied.
             return preview is null
                 ? "Noch keine Vorschau erstellt."
-                : $"{preview.Document.Definition.Name} · {preview.Document.Definition.Edition}\nQuelle: {preview.Document.Definition.Source}\nNutzung: {preview.Document.Definition.UsageNote}\nNeu: {preview.Rows.Count(x => x.Status == ChartRowStatus.New)}, identisch: {preview.Rows.Count(x => x.Status == ChartRowStatus.Identical)}, Konflikte: {preview.Rows.Count(x => x.Status == ChartRowStatus.Conflict)}\nSHA-256 Quelldatei: {(preview.Document.Sha256.Length == 0 ? "eigener Plan; Hash bei Übernahme" : preview.Document.Sha256)}";
+                : $"{preview.Document.Definition.Name} · {preview.Document.Definition.Edition}\nQuelle: {preview.Document.Definition.Source}\nNutzung: {preview.Document.Definition.UsageNote}\nNeu: {preview.Rows.Count(x => x.Status == ChartRowStatus.New)}, identisch: {preview.Rows.Count(x => x.Status == ChartRowStatus.Existing)}, Konflikte: {preview.Rows.Count(x => x.Status == ChartRowStatus.Conflict)}\nSHA-256 Quelldatei: {(preview.Document.Sha256.Length == 0 ? "eigener Plan; Hash bei Übernahme" : preview.Document.Sha256)}";
         }
     }
 
@@ -705,7 +704,7 @@ public sealed class ConfigurationViewModel : ObservableObject
             var accountId = CalculationAccount!.Account.Id;
             var inputBasis = Basis;
             var result = await Task.Run(() => service!.CalculateAsync(company!.Id, accountId, date, value, inputBasis, version));
-            Calculation = $"Rechenvorschau · gespeicherte Version {version} · {result.Code}\nNetto {result.Net:N2} EUR · Steuer {result.Tax:N2} EUR · Brutto {result.Gross:N2} EUR\n{Categories.First(c => c.Value == result.Category).Label} · {result.RateBasisPoints / 100m:N2} % · Steuerkonto: {AccountLabel(result.TaxAccountId)}\nModell: {(result.Method == TaxationMethod.Accrual ? "Soll" : "Ist")} · kein Steuerentstehungszeitpunkt oder Meldungsbetrag ermittelt.\nEinzelbetragsrundung: kaufmännisch auf 2 Nachkommastellen, bei negativen Beträgen symmetrisch.";
+            Calculation = $"Rechenvorschau · gespeicherte Version {version} · {result.Code}\nNetto {result.Net:N2} EUR · Steuer {result.Tax:N2} EUR · Brutto {result.Gross:N2} EUR\n{Categories.First(c => c.Value == result.Category).Label} · {result.RateBasisPoints / 100m:N2} % · Steuerkonto: {AccountLabel(result.TaxAccountId)}\nModell: {(result.Method == TaxationMethod.Agreed ? "Soll" : "Ist")} · kein Steuerentstehungszeitpunkt oder Meldungsbetrag ermittelt.\nEinzelbetragsrundung: kaufmännisch auf 2 Nachkommastellen, bei negativen Beträgen symmetrisch.";
         }, "Rechenvorschau erstellt; keine Buchung erzeugt.");
     }
 
@@ -896,7 +895,7 @@ public sealed class ConfigurationViewModel : ObservableObject
     public IReadOnlyList<AccountTypeChoice> FrameworkAccountTypes { get; } =
     [
         new(AccountType.Asset, "Aktivkonto"), new(AccountType.Liability, "Passivkonto"),
-        new(AccountType.Equity, "Eigenkapital"), new(AccountType.Income, "Ertrag"), new(AccountType.Expense, "Aufwand")
+        new(AccountType.Equity, "Eigenkapital"), new(AccountType.Revenue, "Ertrag"), new(AccountType.Expense, "Aufwand")
     ];
 
     public UiCommand ImportSkr03Command { get; private set; } = null!;

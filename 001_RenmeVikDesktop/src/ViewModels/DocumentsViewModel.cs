@@ -84,7 +84,7 @@ public sealed class DocumentsViewModel : ObservableObject
 	/// <summary>
 	/// Queued and interrupted rows are counted together as still to be read.
 	/// </summary>
-	public string BatchSummary => $"Dateien: {BatchItems.Count} · Einzeln prüfen: {BatchItems.Count(x => x.State == ReceiptBatchState.Review)} · Ungespeichert geöffnet: {BatchItems.Count(x => x.State == ReceiptBatchState.New)} · Entwurf gespeichert: {BatchItems.Count(x => x.State == ReceiptBatchState.Draft)} · Rechnung erfasst: {BatchItems.Count(x => x.State == ReceiptBatchState.Issued)} · Doppelt: {BatchItems.Count(x => x.State == ReceiptBatchState.Duplicate)} · Fehler: {BatchItems.Count(x => x.State == ReceiptBatchState.Failed)} · Noch einzulesen: {BatchItems.Count(x => x.State is ReceiptBatchState.Queued or ReceiptBatchState.Interrupted)} · Zurückgestellt: {BatchItems.Count(x => x.State == ReceiptBatchState.Skipped)}";
+	public string BatchSummary => $"Dateien: {BatchItems.Count} · Einzeln prüfen: {BatchItems.Count(x => x.State == ReceiptBatchState.Ready)} · Ungespeichert geöffnet: {BatchItems.Count(x => x.State == ReceiptBatchState.Transferred)} · Entwurf gespeichert: {BatchItems.Count(x => x.State == ReceiptBatchState.DraftSaved)} · Rechnung erfasst: {BatchItems.Count(x => x.State == ReceiptBatchState.Completed)} · Doppelt: {BatchItems.Count(x => x.State == ReceiptBatchState.Duplicate)} · Fehler: {BatchItems.Count(x => x.State == ReceiptBatchState.Failed)} · Noch einzulesen: {BatchItems.Count(x => x.State is ReceiptBatchState.Waiting or ReceiptBatchState.Cancelled)} · Zurückgestellt: {BatchItems.Count(x => x.State == ReceiptBatchState.Skipped)}";
 	public UiCommand ImportBatchCommand { get; private set; } = null!;
 	public UiCommand ResumeBatchCommand { get; private set; } = null!;
 	public UiCommand ShowBatchItemCommand { get; private set; } = null!;
@@ -171,7 +171,7 @@ public sealed class DocumentsViewModel : ObservableObject
 		NotifyBatch();
 		// Document IDs of rows that already have a reading, draft, conflict or skip, passed to the
 		// batch service with the work items. Rows without a document ID are left out.
-		var handled = BatchItems.Where(x => x.State is ReceiptBatchState.Review or ReceiptBatchState.New or ReceiptBatchState.Skipped or ReceiptBatchState.Draft or ReceiptBatchState.Issued or ReceiptBatchState.Conflict).Where(x => x.DocumentId is not null).Select(x => x.DocumentId!.Value).ToArray();
+		var handled = BatchItems.Where(x => x.State is ReceiptBatchState.Ready or ReceiptBatchState.Transferred or ReceiptBatchState.Skipped or ReceiptBatchState.DraftSaved or ReceiptBatchState.Completed or ReceiptBatchState.Conflict).Where(x => x.DocumentId is not null).Select(x => x.DocumentId!.Value).ToArray();
 		// Force and rotation are captured once, so changing them during the run does not affect
 		// items read later.
 		var force = ForceReceiptOcr;
@@ -228,7 +228,7 @@ public sealed class DocumentsViewModel : ObservableObject
 			{
 				// After a complete run, review starts at the first row in Review, otherwise at the
 				// first row that needs review at all.
-				var next = BatchItems.FirstOrDefault(x => x.State == ReceiptBatchState.Review) ?? BatchItems.FirstOrDefault(x => x.NeedsReview);
+				var next = BatchItems.FirstOrDefault(x => x.State == ReceiptBatchState.Ready) ?? BatchItems.FirstOrDefault(x => x.NeedsReview);
 				SelectedBatchRow = next;
 				await ShowBatchItemAsync();
 			}
@@ -302,14 +302,14 @@ public sealed class DocumentsViewModel : ObservableObject
 
 	private async Task RecordBatchTransferAsync(RecognizedReceipt value)
 	{
-		foreach (var row in BatchItems.Where(x => x.DocumentId == value.DocumentId && x.State == ReceiptBatchState.Review))
+		foreach (var row in BatchItems.Where(x => x.DocumentId == value.DocumentId && x.State == ReceiptBatchState.Ready))
 		{
 			var message = "Angaben im Rechnungsassistenten geöffnet; dieser Rechnungsentwurf ist noch nicht gespeichert. Dort fachlich prüfen und ausdrücklich speichern.";
 			// The ID of the draft now open in the invoice assistant, if any, is kept on the row.
 			var draft = currentReceiptDraft?.Invoke();
-			await PersistBatchChangeAsync(new("update", null, new(row.Id, ReceiptBatchState.New, row.DocumentId, row.AlreadyExists, message, null), null, draft, false, 0));
+			await PersistBatchChangeAsync(new("update", null, new(row.Id, ReceiptBatchState.Transferred, row.DocumentId, row.AlreadyExists, message, null), null, draft, false, 0));
 			row.DraftId = draft;
-			row.Mark(ReceiptBatchState.New, message);
+			row.Mark(ReceiptBatchState.Transferred, message);
 		}
 		await PersistBatchSelectionAsync();
 		NotifyBatch();
@@ -326,7 +326,7 @@ public sealed class DocumentsViewModel : ObservableObject
 				|| BatchResults.Any(x => x.DocumentId == receipt?.DocumentId && x.State != ReceiptBatchState.Duplicate))
 			&& !BatchItems.Any(x => x.DocumentId == receipt?.DocumentId
 					&& (x.DraftId is not null
-						|| x.State is ReceiptBatchState.New or ReceiptBatchState.Skipped or ReceiptBatchState.Issued or ReceiptBatchState.Conflict))
+						|| x.State is ReceiptBatchState.Transferred or ReceiptBatchState.Skipped or ReceiptBatchState.Completed or ReceiptBatchState.Conflict))
 			&& !(SelectedBatchRow?.DocumentId == receipt?.DocumentId
 					&& SelectedBatchRow?.State == ReceiptBatchState.Duplicate);
 	}
@@ -338,7 +338,7 @@ public sealed class DocumentsViewModel : ObservableObject
 		{
 			// A row already handed to an unsaved draft stays New; any other non-duplicate row
 			// returns to Review with the new reading.
-			var state = row.State == ReceiptBatchState.New ? row.State : ReceiptBatchState.Review;
+			var state = row.State == ReceiptBatchState.Transferred ? row.State : ReceiptBatchState.Ready;
 			await PersistBatchChangeAsync(new("update", null, new(row.Id, state, value.DocumentId, row.AlreadyExists, value.Reading.TotalsStatus, value), null, null, false, 0));
 			row.ReadAgain(value);
 		}
@@ -441,7 +441,7 @@ public sealed class DocumentsViewModel : ObservableObject
 			var row = SelectedBatchRow!;
 			// A row without a stored reading goes back to the read queue; one with a reading
 			// returns to review without new OCR.
-			var state = row.Receipt is null ? ReceiptBatchState.Queued : ReceiptBatchState.Review;
+			var state = row.Receipt is null ? ReceiptBatchState.Waiting : ReceiptBatchState.Ready;
 			var message = row.Receipt is null
 				? "Zur Bearbeitung wieder aufgenommen. Mit Offenen Rest einlesen fortsetzen; archiviertes Original wird wiederverwendet."
 				: "Zur Einzelprüfung wieder aufgenommen. Gespeicherte Lesevorschläge bleiben erhalten; keine erneute OCR.";
@@ -464,12 +464,12 @@ public sealed class DocumentsViewModel : ObservableObject
 			1 => row.NeedsReview || row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading,
 			2 => row.CanRead || row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading,
 			3 => row.State is ReceiptBatchState.Failed or ReceiptBatchState.Conflict,
-			4 => row.State == ReceiptBatchState.Draft,
-			5 => row.State == ReceiptBatchState.Issued,
+			4 => row.State == ReceiptBatchState.DraftSaved,
+			5 => row.State == ReceiptBatchState.Completed,
 			6 => row.State == ReceiptBatchState.Skipped,
 			7 => row.State == ReceiptBatchState.Duplicate,
-			8 => row.State == ReceiptBatchState.New,
-			9 => row.NeedsReview || row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading or ReceiptBatchState.New,
+			8 => row.State == ReceiptBatchState.Transferred,
+			9 => row.NeedsReview || row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading or ReceiptBatchState.Transferred,
 			_ => false
 		};
 		if (!matches) return false;
@@ -539,7 +539,7 @@ public sealed class DocumentsViewModel : ObservableObject
 				await openReceiptDraft(draft);
 		}, "Gespeicherte Erfassung geöffnet."), () => Enabled() && !ReceiptIsRunning && BatchHasVisibleSelection && openReceiptDraft is not null
 			&& SelectedBatchRow?.DraftId is not null
-			&& SelectedBatchRow.State is ReceiptBatchState.Draft or ReceiptBatchState.Issued);
+			&& SelectedBatchRow.State is ReceiptBatchState.DraftSaved or ReceiptBatchState.Completed);
 		Changed(nameof(LoadSavedBatchCommand));
 		Changed(nameof(OpenBatchDraftCommand));
 		NotifyBatch();
@@ -639,16 +639,16 @@ public sealed class DocumentsViewModel : ObservableObject
 						// A skipped row keeps its Skipped state but still gets the draft ID of its
 						// single saved capture.
 						if (row.State != ReceiptBatchState.Skipped)
-							row.Mark(drafts[0].Issued ? ReceiptBatchState.Issued : ReceiptBatchState.Draft, "Gespeicherte Erfassung vorhanden. Bestehenden Entwurf / Rechnung öffnen verwenden; keine zweite Übernahme.");
+							row.Mark(drafts[0].Issued ? ReceiptBatchState.Completed : ReceiptBatchState.DraftSaved, "Gespeicherte Erfassung vorhanden. Bestehenden Entwurf / Rechnung öffnen verwenden; keine zweite Übernahme.");
 					}
-					else if (row.State == ReceiptBatchState.New && (row.DraftId is null || row.DraftId != openDraft))
+					else if (row.State == ReceiptBatchState.Transferred && (row.DraftId is null || row.DraftId != openDraft))
 					{
 						row.DraftId = null;
-						row.Mark(row.Receipt is null ? ReceiptBatchState.Interrupted : ReceiptBatchState.Review, "Der frühere Rechnungsentwurf war nur geöffnet und wurde nicht gespeichert. Vorschläge prüfen und bei Bedarf erneut übernehmen.");
+						row.Mark(row.Receipt is null ? ReceiptBatchState.Cancelled : ReceiptBatchState.Ready, "Der frühere Rechnungsentwurf war nur geöffnet und wurde nicht gespeichert. Vorschläge prüfen und bei Bedarf erneut übernehmen.");
 					}
 					else if (row.State is ReceiptBatchState.Importing or ReceiptBatchState.Reading)
-						row.Mark(ReceiptBatchState.Interrupted, "Vorheriger Einleselauf wurde unterbrochen. Offenen Rest einlesen setzt ihn bewusst fort.");
-					else if (row.State != ReceiptBatchState.New)
+						row.Mark(ReceiptBatchState.Cancelled, "Vorheriger Einleselauf wurde unterbrochen. Offenen Rest einlesen setzt ihn bewusst fort.");
+					else if (row.State != ReceiptBatchState.Transferred)
 						row.DraftId = null;
 				}
 				BatchItems.Add(row);

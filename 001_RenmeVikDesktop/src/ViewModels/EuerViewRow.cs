@@ -1,4 +1,3 @@
-using RenmeVik.Domain.Enums;
 
 namespace RenmeVik.Desktop.ViewModels;
 

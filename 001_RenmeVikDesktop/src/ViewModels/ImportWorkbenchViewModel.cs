@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
-using RenmeVik.Application.Services;
 using RenmeVik.Desktop.Services;
-using RenmeVik.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace RenmeVik.Desktop.ViewModels;

@@ -1,5 +1,6 @@
 namespace RenmeVik.Desktop.ViewModels;
 
+using System.Collections.ObjectModel;
 using RenmeVik.Application.Invoices;
 using RenmeVik.Application.Partners;
 using RenmeVik.Application.Workspace;
@@ -29,7 +30,7 @@ public sealed class InvoicesViewModel : ObservableObject
     private string search = "";
     private string filter = "Alle";
     private string asOf = Today();
-    private InvoiceKind kind = InvoiceKind.Debit;
+    private InvoiceKind kind = InvoiceKind.Outgoing;
     private InvoiceNature nature = InvoiceNature.Invoice;
     private InvoicePartnerChoice? partner;
     private InvoiceJournalChoice? invoiceJournal;
@@ -86,14 +87,14 @@ public sealed class InvoicesViewModel : ObservableObject
     public ObservableCollection<AccountChoice> CashAccounts { get; } = [];
     public ObservableCollection<InvoiceLine> Lines { get; } = [];
     public ObservableCollection<InvoiceHistoryRow> History { get; } = [];
-    public IReadOnlyList<InvoiceKindChoice> Kinds { get; } = [new(InvoiceKind.Debit, "Ausgangsrechnung / Kunde"), new(InvoiceKind.Credit, "Eingangsrechnung / Lieferant")];
+    public IReadOnlyList<InvoiceKindChoice> Kinds { get; } = [new(InvoiceKind.Outgoing, "Ausgangsrechnung / Kunde"), new(InvoiceKind.Incoming, "Eingangsrechnung / Lieferant")];
     public IReadOnlyList<InvoiceNatureChoice> Natures { get; } =
     [
         new(InvoiceNature.Invoice, "Rechnung"),
-        new(InvoiceNature.KaufmaennischeGutschrift, "Rechnungskorrektur (kaufmännische Gutschrift)")
+        new(InvoiceNature.Credit, "Rechnungskorrektur (kaufmännische Gutschrift)")
     ];
     public IReadOnlyList<InvoiceActionChoice> Actions { get; } = [new(InvoiceAction.Payment,"Zahlung / Erstattung"), new(InvoiceAction.Discount,"Bereits gebuchtes Skonto"), new(InvoiceAction.CreditOffset,"Rechnungskorrektur verrechnen")];
-    public IReadOnlyList<CategoryChoice> Categories { get; } = [new(TaxCategory.Ust,"Umsatzsteuer"),new(TaxCategory.Vorsteuer,"Vorsteuer"),new(TaxCategory.Steuerfrei,"Steuerfrei"),new(TaxCategory.NichtSteuerbar,"Nicht steuerbar")];
+    public IReadOnlyList<CategoryChoice> Categories { get; } = [new(TaxCategory.OutputVat,"Umsatzsteuer"),new(TaxCategory.InputVat,"Vorsteuer"),new(TaxCategory.Exempt,"Steuerfrei"),new(TaxCategory.OutsideScope,"Nicht steuerbar")];
     public IReadOnlyList<string> Filters { get; } = ["Alle", "Offen", "Überfällig", "Ausgeglichen", "Erfassung aufgehoben"];
     public InvoicesViewModel(InvoiceService service, Desktop.Services.IUserInteraction interaction, Func<Func<Task>, string, Task> run, Func<bool> ready)
     {
@@ -209,7 +210,7 @@ public sealed class InvoicesViewModel : ObservableObject
         var invoice = current.Invoice;
         var p = invoice.Partner;
         var state = current.Voided ? "Erfassung aufgehoben" : current.Remaining == 0 ? "Ausgeglichen" : "Offen";
-        return $"{(invoice.Kind == InvoiceKind.Debit ? "Ausgang" : "Eingang")} · {(invoice.Nature == InvoiceNature.KaufmaennischeGutschrift ? "Rechnungskorrektur" : "Rechnung")} {invoice.Number} · Erfassungsfassung {invoice.RecordVersion}\n" +
+        return $"{(invoice.Kind == InvoiceKind.Outgoing ? "Ausgang" : "Eingang")} · {(invoice.Nature == InvoiceNature.Credit ? "Rechnungskorrektur" : "Rechnung")} {invoice.Number} · Erfassungsfassung {invoice.RecordVersion}\n" +
             $"Beleg {invoice.InvoiceDate:dd.MM.yyyy} · Buchung {invoice.BookingDate:dd.MM.yyyy} · Fällig {invoice.DueDate:dd.MM.yyyy}\n" +
             $"{p.Number} · Stammdatenversion {p.Version} · {p.Profile.Name}\n{p.Profile.Street} · {p.Profile.PostalCode} {p.Profile.City} · {p.Profile.Country}\n" +
             $"Leistung: {invoice.ServiceDescription}\nNetto {invoice.Net:N2} · Steuer {invoice.Tax:N2} · Brutto {invoice.Gross:N2} EUR\nAktueller Rest einschließlich späterer Vorgänge: {current.Remaining:N2} EUR · {state}\n" +
@@ -351,7 +352,7 @@ public sealed class InvoicesViewModel : ObservableObject
         try
         {
             Partner = null; Partners.Clear();
-            foreach (var p in data.Partners.Partners.Where(x => x.IsActive && (Kind == InvoiceKind.Debit ? Domain.Partners.PartnerRole.Customer : Domain.Partners.PartnerRole.Supplier) == x.Role))
+            foreach (var p in data.Partners.Partners.Where(x => x.IsActive && (Kind == InvoiceKind.Outgoing ? Domain.Partners.PartnerRole.Customer : Domain.Partners.PartnerRole.Supplier) == x.Role))
             {
                 var account = data.Partners.PersonalAccounts.FirstOrDefault(x => x.PartnerId == p.Id && x.IsActive);
                 // Partners without an active personal account are not offered.
@@ -368,7 +369,7 @@ public sealed class InvoicesViewModel : ObservableObject
             Credit = null; Credits.Clear();
             // Offers only corrections that refer to the selected invoice, are not voided and still
             // have a remaining amount.
-            foreach (var c in data.Invoices.Where(x => SelectedInvoice is not null && x.Nature == InvoiceNature.KaufmaennischeGutschrift && x.OriginalInvoiceId == SelectedInvoice.Id && InvoiceRules.Project(x, data.Events, DateOnly.MaxValue) is { Voided: false } item && item.Remaining > 0))
+            foreach (var c in data.Invoices.Where(x => SelectedInvoice is not null && x.Nature == InvoiceNature.Credit && x.OriginalInvoiceId == SelectedInvoice.Id && InvoiceRules.Project(x, data.Events, DateOnly.MaxValue) is { Voided: false } item && item.Remaining > 0))
                 Credits.Add(new(c, $"{c.Number} · Rest {InvoiceRules.Project(c, data.Events, DateOnly.MaxValue).Remaining:N2} EUR"));
         }
         finally { filling = old; }
@@ -417,8 +418,8 @@ public sealed class InvoicesViewModel : ObservableObject
     }
     private static string ActionLabel(InvoiceAction action) => action switch
     {
-        InvoiceAction.Registration => "Erfasst", InvoiceAction.Payment => "Zahlung", InvoiceAction.Discount => "Skonto", InvoiceAction.CreditOffset => "Korrekturverrechnung",
-        InvoiceAction.AllocationUndo => "Zuordnung aufgehoben", InvoiceAction.Void => "Erfassung aufgehoben", _ => "Unbekannt"
+        InvoiceAction.Registered => "Erfasst", InvoiceAction.Payment => "Zahlung", InvoiceAction.Discount => "Skonto", InvoiceAction.CreditOffset => "Korrekturverrechnung",
+        InvoiceAction.Undo => "Zuordnung aufgehoben", InvoiceAction.Void => "Erfassung aufgehoben", _ => "Unbekannt"
     };
     private void ResetInvoice()
     {
@@ -428,7 +429,7 @@ public sealed class InvoicesViewModel : ObservableObject
             Lines.Clear(); Number = ServiceDescription = ReviewNote = ""; InvoiceDate = DueDate = Today();
             // invoiceDirty is reset inside filling. Kind set here does not rebuild partners, hence
             // the explicit call below.
-            Kind = InvoiceKind.Debit; Nature = InvoiceNature.Invoice; Partner = null; InvoiceJournal = null; Document = Documents.FirstOrDefault(); Original = Originals.FirstOrDefault(); ClearLine(); invoiceDirty = false;
+            Kind = InvoiceKind.Outgoing; Nature = InvoiceNature.Invoice; Partner = null; InvoiceJournal = null; Document = Documents.FirstOrDefault(); Original = Originals.FirstOrDefault(); ClearLine(); invoiceDirty = false;
         }
         finally { filling = false; }
         UpdatePartnerChoices();
@@ -462,7 +463,7 @@ public sealed class InvoicesViewModel : ObservableObject
             var p = Partner!.Partner;
             // A correction reference is only sent for corrections. A value left in Original for a
             // regular invoice is ignored.
-            var request = new InvoiceDraft(p.Id, p.Version, Kind, Nature, Number, Date(InvoiceDate), Date(DueDate), ServiceDescription, ReviewNote, InvoiceJournal!.Journal.Id, Document?.Id, Nature == InvoiceNature.KaufmaennischeGutschrift ? Original?.Invoice?.Id : null, Lines.ToArray());
+            var request = new InvoiceDraft(p.Id, p.Version, Kind, Nature, Number, Date(InvoiceDate), Date(DueDate), ServiceDescription, ReviewNote, InvoiceJournal!.Journal.Id, Document?.Id, Nature == InvoiceNature.Credit ? Original?.Invoice?.Id : null, Lines.ToArray());
             var id = await Task.Run(() => service.RegisterAsync(company!.Id, data.Revision, request));
             await SavedAsync("Rechnung und Historie atomar gespeichert.", id); SelectedSection = 0;
         }, "Rechnung erfasst; vorhandene Buchung verknüpft.");

@@ -17,13 +17,13 @@ public sealed record OpenItemRow(OpenItem Item)
     public string Number => Item.Invoice.Number;
     public string Partner => Item.Invoice.Partner.Profile.Name;
     /// <summary>
-    /// Only Receivable shows as "Ausgang"; every other kind shows as "Eingang".
+    /// Only Outgoing shows as "Ausgang"; every other kind shows as "Eingang".
     /// </summary>
-    public string Kind => Item.Invoice.Kind == InvoiceKind.Receivable ? "Ausgang" : "Eingang";
+    public string Kind => Item.Invoice.Kind == InvoiceKind.Outgoing ? "Ausgang" : "Eingang";
     /// <summary>
-    /// Only CreditNote shows as "Korrektur"; any other nature shows as "Rechnung".
+    /// Only Credit shows as "Korrektur"; any other nature shows as "Rechnung".
     /// </summary>
-    public string Nature => Item.Invoice.Nature == InvoiceNature.CreditNote ? "Korrektur" : "Rechnung";
+    public string Nature => Item.Invoice.Nature == InvoiceNature.Credit ? "Korrektur" : "Rechnung";
     public DateOnly InvoiceDate => Item.Invoice.InvoiceDate;
     public DateOnly BookingDate => Item.Invoice.BookingDate;
     public DateOnly DueDate => Item.Invoice.DueDate;

@@ -44,10 +44,10 @@ public sealed class ReceiptBatchRow : ObservableObject
         ReceiptBatchState.Duplicate => "Doppelt im Stapel",
         ReceiptBatchState.Failed => "Fehler – prüfen",
         ReceiptBatchState.Cancelled => "Abgebrochen",
-        ReceiptBatchState.DraftUnsaved => "Entwurf ungespeichert",
+        ReceiptBatchState.Transferred => "Entwurf ungespeichert",
         ReceiptBatchState.DraftSaved => "Entwurf gespeichert",
-        ReceiptBatchState.Posted => "Rechnung erfasst",
-        ReceiptBatchState.Accepted => "Mehrere Erfassungen",
+        ReceiptBatchState.Completed => "Rechnung erfasst",
+        ReceiptBatchState.Conflict => "Mehrere Erfassungen",
         _ => "Ausgeblendet / später"
     };
 
@@ -92,7 +92,7 @@ public sealed class ReceiptBatchRow : ObservableObject
         or ReceiptBatchState.Failed
         or ReceiptBatchState.Cancelled
         or ReceiptBatchState.DraftSaved
-        or ReceiptBatchState.Accepted;
+        or ReceiptBatchState.Conflict;
 
     internal ReceiptBatchItem Work => new(Id, FilePath, DocumentId, AlreadyExists);
 
@@ -117,9 +117,9 @@ public sealed class ReceiptBatchRow : ObservableObject
     {
         Receipt = value;
         DocumentId = value.DocumentId;
-        // An unsaved draft stays DraftUnsaved after a new reading, so the pending draft is not
+        // An unsaved draft stays Transferred after a new reading, so the pending draft is not
         // hidden behind Ready.
-        if (State is not ReceiptBatchState.DraftUnsaved)
+        if (State is not ReceiptBatchState.Transferred)
         {
             State = ReceiptBatchState.Ready;
         }

@@ -20,9 +20,9 @@ public sealed class StartupViewModel : ObservableObject
     /// The order here is the order the choices are offered in.
     /// </summary>
     public IReadOnlyList<LedgerModeChoice> Modes { get; } = [
-        new(LedgerOpenMode.Local, "Vorhandene .ledger-Datei öffnen"),
-        new(LedgerOpenMode.New, "Neue Datei anlegen"),
-        new(LedgerOpenMode.Legacy, "Bisherige .db-Datei verschlüsselt übernehmen")];
+        new(LedgerOpenMode.OpenExisting, "Vorhandene .ledger-Datei öffnen"),
+        new(LedgerOpenMode.CreateNew, "Neue Datei anlegen"),
+        new(LedgerOpenMode.ConvertLegacyDatabase, "Bisherige .db-Datei verschlüsselt übernehmen")];
 
     private string ledgerPath;
     private string legacyPath;
@@ -41,13 +41,13 @@ public sealed class StartupViewModel : ObservableObject
         {
             // Local picks an existing file; New and Legacy pick a save target, suggesting
             // "Buchhaltung.ledger".
-            string? path = Mode == LedgerOpenMode.Local ? dialogs.OpenLedger() : dialogs.SaveLedger("Buchhaltung.ledger");
+            string? path = Mode == LedgerOpenMode.OpenExisting ? dialogs.OpenLedger() : dialogs.SaveLedger("Buchhaltung.ledger");
             if (path != null) LedgerPath = path;
             return Task.CompletedTask;
         }, () => !IsBusy);
         BrowseKeyCommand = new(() =>
         {
-            string? path = Mode == LedgerOpenMode.Local ? dialogs.OpenKey() : dialogs.SaveKey();
+            string? path = Mode == LedgerOpenMode.OpenExisting ? dialogs.OpenKey() : dialogs.SaveKey();
             if (path != null) KeyFilePath = path;
             return Task.CompletedTask;
         }, () => !IsBusy);
@@ -60,7 +60,7 @@ public sealed class StartupViewModel : ObservableObject
         // A key path is required unless the mode is Local or a plain New file was chosen. Legacy
         // always needs one because EncryptFile is always true outside New.
         OpenCommand = new(OpenAsync, () => !IsBusy && LedgerPath.Trim().Length > 0
-            && (Mode == LedgerOpenMode.Local || !EncryptFile || KeyFilePath.Trim().Length > 0)
+            && (Mode == LedgerOpenMode.OpenExisting || !EncryptFile || KeyFilePath.Trim().Length > 0)
             && (!IsLegacy || LegacyPath.Trim().Length > 0));
     }
     public LedgerOpenMode Mode
@@ -83,7 +83,7 @@ public sealed class StartupViewModel : ObservableObject
             Changed(nameof(Notice));
         }
     }
-    public bool CanChooseProtection => Mode == LedgerOpenMode.New;
+    public bool CanChooseProtection => Mode == LedgerOpenMode.CreateNew;
     public bool EncryptFile
     {
         // Only New may pick a plain file; every other mode always reports encrypted.
@@ -112,8 +112,8 @@ public sealed class StartupViewModel : ObservableObject
             if (value) EncryptFile = false;
         }
     }
-    public bool CanUseKey => Mode == LedgerOpenMode.Local || EncryptFile;
-    public bool IsLegacy => Mode == LedgerOpenMode.Legacy;
+    public bool CanUseKey => Mode == LedgerOpenMode.OpenExisting || EncryptFile;
+    public bool IsLegacy => Mode == LedgerOpenMode.ConvertLegacyDatabase;
     public string LedgerPath { get => ledgerPath; set => Set(ref ledgerPath, value); }
     public string KeyFilePath { get => keyFilePath; set => Set(ref keyFilePath, value); }
     public string LegacyPath { get => legacyPath; set => Set(ref legacyPath, value); }
@@ -121,14 +121,14 @@ public sealed class StartupViewModel : ObservableObject
     public bool IsBusy { get => busy; private set { if (Set(ref busy, value)) Changed(nameof(IsReady)); } }
     public bool IsReady => !IsBusy;
     public string Error { get => error; private set => Set(ref error, value); }
-    public string KeyLabel => Mode == LedgerOpenMode.Local
+    public string KeyLabel => Mode == LedgerOpenMode.OpenExisting
         ? "Schlüsseldatei (leer = auf diesem PC hinterlegter Schlüssel)"
         : "Neue Schlüsseldatei speichern als";
     public string Notice => IsLegacy
         ? "Die bisherige .db-Datei bleibt unverändert und unverschlüsselt erhalten. Eine neue verschlüsselte .ledger-Datei und ein neuer Schlüssel werden erzeugt. Alte GDesk-Instanzen vorher schließen."
-        : Mode == LedgerOpenMode.New && !EncryptFile
+        : Mode == LedgerOpenMode.CreateNew && !EncryptFile
             ? "Achtung: Datei, Belege und Sicherungen sind unverschlüsselt und ohne Schlüssel lesbar. Es wird keine Key-Datei angelegt."
-            : Mode == LedgerOpenMode.New
+            : Mode == LedgerOpenMode.CreateNew
                 ? "Eine verschlüsselte Datenbank und ein zufälliger Schlüssel werden angelegt (empfohlen). Vorhandene Dateien werden nicht überschrieben."
                 : "Der Dateischutz wird automatisch erkannt. Verschlüsselte Dateien benötigen die passende Key-Datei oder den optional gespeicherten Windows-Schlüssel; bei unverschlüsselten Dateien die Schlüsselauswahl leer lassen. Vor dem Öffnen entsteht eine geprüfte Sicherung mit demselben Dateischutz.";
     public ILocalLedgerSession? OpenedSession { get; private set; }

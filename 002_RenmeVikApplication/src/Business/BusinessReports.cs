@@ -137,9 +137,9 @@ public static class BusinessReports
                 {
                     var invoice = data.Invoices.Invoices.Single(x => x.Id == allocation.InvoiceId);
                     var payment = data.Invoices.Journal.Single(x => x.Journal.Id == invoice.JournalEntryId);
-                    // Dunning documents are ignored. More than one other document for the invoice
-                    // throws.
-                    var document = data.Documents.SingleOrDefault(x => x.InvoiceId == invoice.Id && x.Kind != SalesKind.Dunning);
+                    // Dunning letters are not sales documents. More than one document for the
+                    // invoice throws.
+                    var document = data.Documents.SingleOrDefault(x => x.InvoiceId == invoice.Id);
                     // With no sales document, the invoice's own booking lines other than the
                     // personal account make up the components.
                     var invoiceComponents = document is null
