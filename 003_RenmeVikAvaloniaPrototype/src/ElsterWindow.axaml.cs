@@ -135,9 +135,11 @@ public partial class ElsterWindow : Window
         var profile = snapshot.Profiles.LastOrDefault()
             ?? throw new RenmeVik.Domain.DomainValidationException("Zuerst die Voraussetzungen dokumentieren.");
         // Preparation needs the on-screen prerequisites to equal the last saved profile, so the
-        // handover never rests on unsaved input.
-        if (ProfileDraft() != new ElsterProfileDraft(profile.ManufacturerId, profile.RegistrationConfirmed, profile.TermsReviewed,
+        // handover never rests on unsaved input. The package is compared by folder and manifest
+        // hash, since each load reads its file list anew.
+        if (ProfileDraft() with { Package = profile.Package } != new ElsterProfileDraft(profile.ManufacturerId, profile.RegistrationConfirmed, profile.TermsReviewed,
             profile.SourceNote, profile.Package)
+            || (package?.Root, package?.Fingerprint) != (profile.Package?.Root, profile.Package?.Fingerprint)
             || (!string.IsNullOrWhiteSpace(PackagePath.Text) && package is null))
             throw new RenmeVik.Domain.DomainValidationException("Geänderte Voraussetzungen zuerst speichern.");
         if (VatReports.SelectedItem is not FormChoice<RenmeVik.Application.Vat.VatReportInfo> report)
