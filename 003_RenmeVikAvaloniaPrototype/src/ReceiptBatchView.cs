@@ -244,7 +244,8 @@ public partial class ReceiptBatchView : UserControl
         // processed.
         var processed = entries.Where(row => row.State is ReceiptBatchState.Ready or ReceiptBatchState.Completed)
             .Select(row => row.Work.DocumentId).OfType<Guid>().ToArray();
-        var batch = new ReceiptBatchService(documents, new ReceiptRecognitionService(documents, new BatchTextEngine()));
+        var batch = new ReceiptBatchService(documents, new ReceiptRecognitionService(documents, new BatchTextEngine()),
+            (item, ct) => documents.ImportAsync(company, item.FilePath, null, ct));
         var progress = new ReceiptBatchProgressWindow();
         try
         {
