@@ -72,10 +72,10 @@ public partial class InvoiceAssuranceWindow : LedgerOperationWindow
         RecipientChecked.IsChecked = current && existing!.RecipientChecked;
         AccountsChecked.IsChecked = current && existing!.AccountsChecked;
         var personal = catalog.Invoices.Partners.PersonalAccounts.Select(link => link.AccountId).ToHashSet();
-        // Only active expense or asset accounts qualify, minus those linked as personal partner
-        // accounts.
+        // Only active liability accounts qualify, as InvoicePreflight requires for deferred VAT,
+        // minus those linked as personal partner accounts.
         var accounts = catalog.Invoices.Accounts.Where(account => account.IsActive &&
-                account.Type is AccountType.Expense or AccountType.Asset && !personal.Contains(account.Id))
+                account.Type == AccountType.Liability && !personal.Contains(account.Id))
             .Select(account => new FormChoice<Guid?>(account.Id, $"{account.Number} · {account.Name}"))
             .Prepend(new FormChoice<Guid?>(null, "Kein separates Konto gewählt")).ToArray();
         DeferredAccount.ItemsSource = accounts;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -8,11 +9,17 @@ using RenmeVik.AvaloniaPrototype;
 namespace RenmeVik.Tests.Avalonia;
 
 /// <summary>
-/// One headless Avalonia session for the class (Avalonia's platform state is per process), with HOME and the XDG
-/// folders pointed at a temporary folder so the program's settings file never touches the user's.
+/// One headless Avalonia session for all Avalonia tests (Avalonia's platform state is per process; a second session
+/// hangs the run), with HOME and the XDG folders pointed at a temporary folder so the program's settings file never
+/// touches the user's. It draws with Skia like the program (UsePlatformDetect picks Skia), which the OCR job needs to
+/// render a page.
 /// </summary>
 public sealed class HeadlessProgram : IDisposable
 {
+    public const string Name = "Avalonia program";
+    public static global::Avalonia.AppBuilder BuildAvaloniaApp() => global::Avalonia.AppBuilder.Configure<PrototypeApp>()
+        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
     private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
     private readonly Dictionary<string, string?> previous = [];
     public string Folder { get; } = Directory.CreateTempSubdirectory("renmevik-avalonia-").FullName;
@@ -25,7 +32,7 @@ public sealed class HeadlessProgram : IDisposable
             previous[name] = Environment.GetEnvironmentVariable(name);
             Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Folder, name)).FullName);
         }
-        Session = HeadlessUnitTestSession.StartNew(typeof(PrototypeApp));
+        Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessProgram));
     }
 
     public void Dispose()
@@ -36,12 +43,16 @@ public sealed class HeadlessProgram : IDisposable
     }
 }
 
-public class StartTests(HeadlessProgram program) : IClassFixture<HeadlessProgram>
+[CollectionDefinition(HeadlessProgram.Name)]
+public sealed class HeadlessProgramCollection : ICollectionFixture<HeadlessProgram>;
+
+[Collection(HeadlessProgram.Name)]
+public class StartTests(HeadlessProgram program)
 {
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Lets the dispatcher run (the window's file work runs on the thread pool) until the condition holds.</summary>
-    private static async Task WaitUntil(Func<bool> done, Func<string> state)
+    internal static async Task WaitUntil(Func<bool> done, Func<string> state)
     {
         for (var waited = 0; !done(); waited += 20)
         {
