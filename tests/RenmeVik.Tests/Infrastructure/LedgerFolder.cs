@@ -1,3 +1,4 @@
+using RenmeVik.Application.Bookings;
 using RenmeVik.Application.DataFiles;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Infrastructure.DataFiles;
@@ -9,9 +10,14 @@ namespace RenmeVik.Tests.Infrastructure;
 public abstract class LedgerFolder : IDisposable
 {
     private readonly List<IDisposable> sessions = [];
+    protected const string Actor = "MelteVio Avalonia";
     protected string Folder { get; } = Directory.CreateTempSubdirectory("renmevik-tests-").FullName;
     // Only explicit key files and RememberKey=false are used, so the key store never reaches libsecret.
     protected LedgerFileManager Files { get; } = new(new LinuxLedgerKeyStore());
+
+    /// <summary>The booking service as MainWindow builds it.</summary>
+    protected static BookingService Bookings(LocalLedgerDatabase database) => new(
+        new SqliteAccountCatalog(database), new SqliteBookingPeriodGate(database), new SqliteJournalStore(database, Actor));
 
     protected string PathOf(string name) => Path.Combine(Folder, name);
 

@@ -17,10 +17,6 @@ namespace RenmeVik.Tests.Infrastructure;
 /// <summary>Each store family against a real ledger file, with the services built as the programs build them.</summary>
 public class LedgerStoreTests : LedgerFolder
 {
-    private const string Actor = "MelteVio Avalonia";
-
-    private static BookingService Bookings(LocalLedgerDatabase database) => new(
-        new SqliteAccountCatalog(database), new SqliteBookingPeriodGate(database), new SqliteJournalStore(database, Actor));
 
     /// <summary>A company with the year 2026, open periods January and February and the accounts bank, revenue and VAT.</summary>
     private static async Task<(WorkspaceService Workspace, Guid Company, Dictionary<string, Guid> Accounts, IReadOnlyList<PeriodInfo> Periods)> SetUpAsync(LocalLedgerDatabase database)

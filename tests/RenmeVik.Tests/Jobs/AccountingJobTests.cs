@@ -41,10 +41,6 @@ namespace RenmeVik.Tests.Jobs;
 /// </summary>
 public class AccountingJobTests : LedgerFolder
 {
-    private const string Actor = "MelteVio Avalonia";
-
-    private static BookingService Bookings(LocalLedgerDatabase database) => new(
-        new SqliteAccountCatalog(database), new SqliteBookingPeriodGate(database), new SqliteJournalStore(database, Actor));
 
     /// <summary>A company with the year 2026 in monthly periods and a small chart.</summary>
     private static async Task<(Guid Company, Dictionary<string, Guid> Accounts)> CompanyAsync(LocalLedgerDatabase database)

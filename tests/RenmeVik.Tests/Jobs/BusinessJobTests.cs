@@ -31,7 +31,6 @@ namespace RenmeVik.Tests.Jobs;
 /// </summary>
 public class BusinessJobTests : LedgerFolder
 {
-    private const string Actor = "MelteVio Avalonia";
     private static readonly DateOnly YearStart = new(2026, 1, 1), YearEnd = new(2026, 12, 31);
 
     /// <summary>
@@ -63,9 +62,6 @@ public class BusinessJobTests : LedgerFolder
     private static CompanyProfile Profile() => new(1, YearStart, "Muster GmbH", "Hauptstraße 1", "10115", "Berlin", "DE",
         CompanyLegalForm.GmbH, "Berlin", "AG Charlottenburg", "HRB 12345", "Erika Muster", "1234567890123", "DE123456789", "info@muster.example",
         "DE89370400440532013000", "Muster GmbH", "Zahlbar innerhalb von 14 Tagen.", CompanyVatStatus.Regular, ProfitMethod.Balance, "Handelsregisterauszug");
-
-    private static BookingService Bookings(LocalLedgerDatabase database) => new(
-        new SqliteAccountCatalog(database), new SqliteBookingPeriodGate(database), new SqliteJournalStore(database, Actor));
 
     /// <summary>A posted sale to the customer, registered as an outgoing invoice over 119.00 EUR due on 24.01.2026, as the invoice list does it.</summary>
     private static async Task<Guid> OpenInvoiceAsync(LocalLedgerDatabase database, Guid company, Guid customer, Dictionary<string, Guid> accounts)
