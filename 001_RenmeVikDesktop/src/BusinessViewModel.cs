@@ -24,8 +24,8 @@ private Task ExportCashBookAsync(){PreviewCash();return ExportTableAsync(new("Ka
   public ObservableCollection<Article> ArticleResults{get;}=[];
   public ObservableCollection<BusinessChoice> FilterPartners{get;}=[];
   public ObservableCollection<BusinessChoice> TermsCustomers{get;}=[];
-  public IReadOnlyList<BusinessEnumChoice<int>> FilterKinds{get;}=[new(0,"Alle Arten"),new(1,"Angebote"),new(2,"Aufträge"),new(3,"Lieferscheine"),new(4,"Rechnungen"),new(5,"Abschlagsrechnungen"),new(6,"Schlussrechnungen"),new(7,"Eingangsrechnungen"),new(8,"Mahnungen")];
-  public IReadOnlyList<BusinessEnumChoice<int>> FilterStates{get;}=[new(0,"Alle Status"),new(1,"Entwurf"),new(2,"Zu prüfen"),new(3,"Gebucht"),new(4,"Storniert"),new(5,"Korrektur vorgemerkt")];
+  public IReadOnlyList<BusinessEnumChoice<int>> FilterKinds{get;}=[new(0,"Alle Arten"),new(1,"Angebote"),new(2,"Aufträge"),new(3,"Lieferscheine"),new(4,"Rechnungen"),new(5,"Abschlagsrechnungen"),new(6,"Schlussrechnungen"),new(7,"Eingangsrechnungen")];
+  public IReadOnlyList<BusinessEnumChoice<int>> FilterStates{get;}=[new(0,"Alle Status"),new(1,"Entwurf"),new(2,"Ausgestellt"),new(3,"Storniert")];
   public string DocumentQuery{get=>documentQuery;set{if(Set(ref documentQuery,value))RefreshDocumentResults();}}
   public int DocumentKindFilter{get=>filterKind;set{if(Set(ref filterKind,value))RefreshDocumentResults();}}
   public int DocumentStateFilter{get=>filterState;set{if(Set(ref filterState,value))RefreshDocumentResults();}}

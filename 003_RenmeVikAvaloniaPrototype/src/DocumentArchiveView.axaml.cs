@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using RenmeVik.Application.Documents;
@@ -339,11 +340,12 @@ public partial class DocumentArchiveView : UserControl
     }
 
     /// <summary>
-    /// Throws when the view is not attached to a top-level window, because then no file picker is
-    /// available.
+    /// While another tab is selected the view is not in the visual tree; its tab still belongs to
+    /// the main window, whose file picker is used then. Throws when the view belongs to no window.
     /// </summary>
     private IStorageProvider GetStorageProvider() =>
-        TopLevel.GetTopLevel(this)?.StorageProvider ?? throw new ArgumentException("Die Dateiauswahl ist nicht verfügbar.");
+        (TopLevel.GetTopLevel(this) ?? this.FindLogicalAncestorOfType<TopLevel>())?.StorageProvider
+        ?? throw new ArgumentException("Die Dateiauswahl ist nicht verfügbar.");
 
     /// <summary>
     /// TryGetLocalPath yields null for items without a local file path, and such items are

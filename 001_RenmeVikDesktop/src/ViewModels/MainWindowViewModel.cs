@@ -208,7 +208,8 @@ public sealed class MainWindowViewModel : ObservableObject
         EInvoices = new(eInvoices, eInvoiceDialogs, interaction,
             (action, success) => RunAsync(action, success), () => IsReady);
         Banking = new(banking, bankDialogs, interaction,
-            (action, success) => RunAsync(action, success), () => IsReady && !Invoices.HasChanges);
+            (action, success) => RunAsync(action, success), () => IsReady && !Invoices.HasChanges,
+            () => _ = Invoices.LoadAsync());
         Vat = new(vat, vatDialogs, interaction,
             (action, success) => RunAsync(action, success), () => IsReady);
         Elster = new(elster, elsterDialogs, interaction,
@@ -266,6 +267,7 @@ public sealed class MainWindowViewModel : ObservableObject
                 await EInvoices.LoadAsync();
                 await Banking.LoadAsync();
                 await Vat.LoadAsync();
+                await Elster.LoadAsync();
                 await Assets.LoadAsync();
                 await Dunning.LoadAsync();
                 await Business.LoadAsync();
@@ -360,7 +362,7 @@ public sealed class MainWindowViewModel : ObservableObject
             if (value == 13 && !IsBusy) _ = RunAsync(EInvoices.EnsureLoadedAsync, "E-Rechnungsarchiv geladen.");
             if (value == 18 && !IsBusy) _ = RunAsync(Dunning.EnsureLoadedAsync, "Mahnstand geladen.");
             if (value == 17 && !IsBusy) _ = RunAsync(Assets.EnsureLoadedAsync, "Anlagen geladen.");
-            if (value == 15 && !IsBusy) _ = RunAsync(Vat.EnsureLoadedAsync, "UStVA-Vorbereitung geladen.");
+            if (value == 15 && !IsBusy) _ = RunAsync(async () => { await Vat.EnsureLoadedAsync(); await Elster.EnsureLoadedAsync(); }, "UStVA-Vorbereitung geladen.");
             if (value == 14 && !IsBusy) _ = RunAsync(Banking.EnsureLoadedAsync, "Lokale Bankdaten geladen.");
         }
     }
@@ -667,6 +669,7 @@ public sealed class MainWindowViewModel : ObservableObject
         if (SelectedTab == 18 && company is not null && !Dunning.HasChanges) await Dunning.LoadAsync();
         if (SelectedTab == 17 && company is not null && !Assets.HasChanges) await Assets.LoadAsync();
         if (SelectedTab == 15 && company is not null && !Vat.HasChanges) await Vat.LoadAsync();
+        if (SelectedTab == 15 && company is not null && !Elster.HasChanges) await Elster.LoadAsync();
         if (SelectedTab == 14 && company is not null && !Banking.HasChanges) await Banking.LoadAsync();
     }
 

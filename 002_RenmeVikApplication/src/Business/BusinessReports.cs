@@ -38,7 +38,7 @@ public static class BusinessReports
             // before being counted as inflow or outflow.
             var liquid = entries.Select(x => x.Journal.Lines.Where(l => data.Finance.LiquidAccounts.Contains(l.AccountId)).Sum(l => l.Debit - l.Credit)).ToArray();
             decimal Sum(AccountType type, bool debit) => entries.SelectMany(x => x.Journal.Lines).Where(x => data.Invoices.Accounts.Single(c => c.Id == x.AccountId).Type == type).Sum(x => debit ? x.Debit - x.Credit : x.Credit - x.Debit);
-            monthly.Add(new(month, liquid.Where(x => x > 0).Sum(), -liquid.Where(x => x < 0).Sum(), Sum(AccountType.Expense, false), Sum(AccountType.Revenue, true)));
+            monthly.Add(new(month, liquid.Where(x => x > 0).Sum(), -liquid.Where(x => x < 0).Sum(), Sum(AccountType.Revenue, false), Sum(AccountType.Expense, true)));
         }
 
         // Voided invoices and invoices not yet booked count toward neither open receivables nor

@@ -128,6 +128,7 @@ public static class BusinessPdf
         null => "",
         decimal amount => amount.ToString(header == "Menge" || header == "Preis netto" ? "0.######" : "N2", de),
         DateOnly date => date.ToString("dd.MM.yyyy"),
+        bool flag => flag ? "Ja" : "Nein",
         _ => value.ToString() ?? ""
     };
 }

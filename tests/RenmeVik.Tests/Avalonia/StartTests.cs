@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
@@ -12,13 +13,13 @@ namespace RenmeVik.Tests.Avalonia;
 /// One headless Avalonia session for all Avalonia tests (Avalonia's platform state is per process; a second session
 /// hangs the run), with HOME and the XDG folders pointed at a temporary folder so the program's settings file never
 /// touches the user's. It draws with Skia like the program (UsePlatformDetect picks Skia), which the OCR job needs to
-/// render a page.
+/// render a page. The headless platform has no file picker of its own, so the windows get Avalonia's managed one.
 /// </summary>
 public sealed class HeadlessProgram : IDisposable
 {
     public const string Name = "Avalonia program";
     public static global::Avalonia.AppBuilder BuildAvaloniaApp() => global::Avalonia.AppBuilder.Configure<PrototypeApp>()
-        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseManagedSystemDialogs();
 
     private static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
     private readonly Dictionary<string, string?> previous = [];

@@ -320,6 +320,12 @@ public class AccountingJobTests : LedgerFolder
         var lines = (await File.ReadAllTextAsync(path)).Split("\r\n");
         Assert.Equal(["\"Summen- und Saldenliste\"", "\"Muster GmbH\"", "\"01.03.2026 bis 31.03.2026\"", ""], lines[..4]);
         Assert.Equal("\"1200\";\"Bank\";Ja;10000,00;0,00;119,00;50,00;10069,00;0,00", lines[6]);
+
+        // The same table as PDF, as the export panel's PDF choice writes it; its text is read back with pdftotext (poppler-utils).
+        await File.WriteAllBytesAsync(PathOf("Summen-und-Saldenliste.pdf"), BusinessPdf.Render(table));
+        using var pdftotext = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", ["-layout", PathOf("Summen-und-Saldenliste.pdf"), "-"]) { RedirectStandardOutput = true })!;
+        var text = await pdftotext.StandardOutput.ReadToEndAsync();
+        Assert.Matches(@"1200\s+Bank\s+Ja\s+10\.000,00\s+0,00\s+119,00\s+50,00\s+10\.069,00\s+0,00", text);
     }
 
     [Fact]

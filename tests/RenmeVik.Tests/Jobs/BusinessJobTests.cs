@@ -240,20 +240,32 @@ public class BusinessJobTests : LedgerFolder
     }
 
     [Fact]
-    public async Task MonthIsCheckedAgainstTheBankBalanceAndClosed()
+    public async Task FinanceOverviewShowsEachMonthAndTheMonthIsCheckedAgainstItsClosingBalancesAndClosed()
     {
         var session = await CreatePlainAsync();
         var (company, _, accounts) = await CompanyAsync(session.Database);
         var business = new BusinessService(new SqliteBusinessStore(session.Database, "SelbenixDesk Avalonia"));
         var workspace = new WorkspaceService(new SqliteWorkspaceStore(session.Database));
+        await workspace.AddAccountAsync(company, "4930", "Bürobedarf", AccountType.Expense);
+        var office = (await workspace.LoadAsync(company)).Accounts.Single(x => x.Number == "4930").Id;
         // A small business keeps no VAT return to review before closing.
         await business.SaveAsync(await business.LoadAsync(company), company, "company-profile", Profile() with { VatStatus = CompanyVatStatus.SmallBusiness });
-        await business.SaveAsync(await business.LoadAsync(company), company, "finance", new FinanceSettings([accounts["1200"]], []));
+        await business.SaveAsync(await business.LoadAsync(company), company, "finance", new FinanceSettings([accounts["1200"], accounts["1000"]], [accounts["1000"]]));
         await Bookings(session.Database).PostAsync(new(company, new(2026, 1, 12), "BA-1", "Einlage Verkauf", [new(accounts["1200"], 100m, 0m), new(accounts["8400"], 0m, 100m)]));
+        // February moves money into the cash box and pays for paper from it.
+        await Bookings(session.Database).PostAsync(new(company, new(2026, 2, 3), "BA-2", "Bargeld", [new(accounts["1000"], 50m, 0m), new(accounts["1200"], 0m, 50m)]));
+        await Bookings(session.Database).PostAsync(new(company, new(2026, 2, 4), "KB-1", "Papier", [new(office, 20m, 0m), new(accounts["1000"], 0m, 20m)]));
 
-        var request = new ClosingRequest(new(2026, 1, 1), new(2026, 1, 31), false, [new(accounts["1200"], 100m, "Kontoauszug 1/2026")], true, true, false, false, true, "Monatsabschluss Januar");
+        // The finance overview: receipts, payments, revenue and expense of each month.
+        var months = BusinessReports.Finance(await business.LoadAsync(company), 2026, new(2026, 12, 31)).Months;
+        Assert.Equal([new FinanceMonth(1, 100m, 0m, 100m, 0m), new FinanceMonth(2, 0m, 20m, 0m, 20m)], months.Take(2));
+
+        // January closes against the balances of 31 January; the later bookings and cash days play no part.
+        var request = new ClosingRequest(new(2026, 1, 1), new(2026, 1, 31), false, [new(accounts["1200"], 100m, "Kontoauszug 1/2026"), new(accounts["1000"], 0m, "Kassenzählung")],
+            true, true, false, false, true, "Monatsabschluss Januar");
         var report = await business.PreviewClosingAsync(company, request);
         Assert.True(report.CanClose, string.Join("\n", report.Findings.Select(x => x.Message)));
+        Assert.Equal([100m, 0m], report.Balances.Select(x => x.Balance));
         var receipt = await business.CompleteClosingAsync(await business.LoadAsync(company), request, report.Fingerprint);
 
         Assert.Equal(receipt.Id, Assert.Single((await business.LoadAsync(company)).Latest<ClosingReceipt>("closing")).Id);
