@@ -8,7 +8,6 @@
 // whose public half is 001_RenmeVikDesktop/update-public-key.pem). HTTPS uses a certificate for
 // updates.example that is made at start and written out as PEM, for the run to trust.
 using System.Diagnostics;
-using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;

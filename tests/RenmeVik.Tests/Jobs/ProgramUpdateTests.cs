@@ -17,6 +17,8 @@ namespace RenmeVik.Tests.Jobs;
 /// </summary>
 public class ProgramUpdateTests : LedgerFolder
 {
+    private readonly List<IAsyncDisposable> feeds = [];
+
     private async Task<HttpUpdateSource> SourceAsync(string package, string signingKey)
     {
         var certificatePath = PathOf(Guid.NewGuid().ToString("N") + ".pem");
@@ -39,8 +41,6 @@ public class ProgramUpdateTests : LedgerFolder
                 (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == 0 && presented?.GetRawCertData().SequenceEqual(certificate.RawData) == true }
         });
     }
-
-    private readonly List<IAsyncDisposable> feeds = [];
 
     [Fact]
     public async Task NewerPackageIsOfferedDownloadedAndVerifiedAndAFeedSignedWithAnotherKeyIsRefused()
