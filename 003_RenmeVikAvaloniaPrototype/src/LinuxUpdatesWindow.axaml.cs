@@ -159,7 +159,7 @@ public partial class LinuxUpdatesWindow : Window
                 ? $"Update {package.Version} · SHA-256 stimmt überein."
                 : $"Update {package.Version} · SHA-256 und RPM-Signatur geprüft.";
             InstallActions.IsVisible = true;
-        });
+        }, UpdateStatus);
 
     private async void CopyCommand(object? sender, RoutedEventArgs e) =>
         await RunAsync(async () =>
