@@ -85,9 +85,8 @@ public sealed partial class BusinessViewModel : ObservableObject
         SaveTimingCommand = Cmd(async () =>
         {
             var journal = PaymentJournalId ?? throw new DomainValidationException("Zahlungsbuchung wählen.");
-            // Timing entries are looked up by EntityId alone, unlike reviews, which are matched on
-            // their content.
-            var existing = Data.Events.Where(x => x.Kind == "euer-timing").LastOrDefault(x => x.EntityId == journal);
+            var existing = Data.Events.Where(x => x.Kind == "euer-timing")
+                .LastOrDefault(x => JsonSerializer.Deserialize<EuerTiming>(x.Json) is { } v && v.JournalId == journal);
             // An empty due date is stored as the default date value instead of being parsed.
             await Save(existing?.EntityId ?? Guid.NewGuid(), "euer-timing", new EuerTiming(
                 journal, Integer(TimingYear), TimingDueDate.Length == 0 ? default : Date(TimingDueDate),
