@@ -12,6 +12,7 @@ public sealed class FinancialStatementsViewModel : ObservableObject
     private Application.Workspace.CompanyInfo? company;
     private FinancialStatementsResult? result;
     private string from = "", until = "";
+    private int generation;
     public ObservableCollection<StatementSummaryLine> BalanceTotals { get; } = [];
     public ObservableCollection<StatementSummaryLine> ProfitTotals { get; } = [];
     public FinancialStatementsViewModel(FinancialStatementsService service, Func<Func<Task>, string, Task> run,
@@ -79,7 +80,10 @@ public sealed class FinancialStatementsViewModel : ObservableObject
         // The id and dates are captured before Task.Run, so the background call never reads
         // view-model state that may change meanwhile.
         Guid companyId = company.Id; DateOnly? start = ParseDate(From), end = ParseDate(Until);
-        result = await Task.Run(() => service.GetAsync(companyId, start, end));
+        int current = generation;
+        FinancialStatementsResult loaded = await Task.Run(() => service.GetAsync(companyId, start, end));
+        if (current != generation) return;
+        result = loaded;
         BalanceTotals.Add(new("Summe Aktiva", result.Assets.Total));
         BalanceTotals.Add(new("Eigenkapital aus Kontensalden", result.Equity.Total));
         BalanceTotals.Add(new("Passivkonten ohne Eigenkapital", result.Liabilities.Total));
@@ -103,7 +107,7 @@ public sealed class FinancialStatementsViewModel : ObservableObject
     /// <summary>
     /// Result, both total lists and the dependent captions are always reset together.
     /// </summary>
-    private void Invalidate() { result = null; BalanceTotals.Clear(); ProfitTotals.Clear(); NotifyResult(); }
+    private void Invalidate() { result = null; generation++; BalanceTotals.Clear(); ProfitTotals.Clear(); NotifyResult(); }
     private void NotifyResult() { Changed(nameof(Result)); Changed(nameof(HasResult)); Changed(nameof(BalanceCaption)); Changed(nameof(ProfitCaption));
         Changed(nameof(Status)); Changed(nameof(NegativeStatus)); Export?.Refresh(); }
 }
