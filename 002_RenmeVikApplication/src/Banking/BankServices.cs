@@ -105,6 +105,7 @@ public sealed class BankService
         var fileName = Path.GetFileNameWithoutExtension(path)
             + ".ldbank";
         var statement = parser.Parse(fileName, bytes);
+        statement.Validate();
         var catalog = await store.LoadAsync(company, ct);
         var duplicates = new List<string>();
         foreach (var movement in statement.Movements)
