@@ -134,7 +134,8 @@ public sealed class ZugferdInvoiceService
             var ui = options.Lines[index];
             // Only an exact "N. description" line followed by a newline gets the quantity text;
             // without that exact text the line is left unchanged.
-            details = details.Replace($"{index + 1}. {invoice.Lines[index].Description}\n", $"{index + 1}. {invoice.Lines[index].Description}\nMenge: {ui.Quantity.ToString("0.######", culture)} {ui.UnitCode} · Einzelpreis netto: {ui.UnitPrice.ToString("0.00####", culture)} EUR\n", StringComparison.Ordinal);
+            var lineText = $"{index + 1}. {invoice.Lines[index].Description}\nMenge: {ui.Quantity.ToString("0.######", culture)} {ui.UnitCode} · Einzelpreis netto: {ui.UnitPrice.ToString("0.00####", culture)} EUR\n";
+            details = System.Text.RegularExpressions.Regex.Replace(details, "^" + System.Text.RegularExpressions.Regex.Escape($"{index + 1}. {invoice.Lines[index].Description}\n"), _ => lineText, System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
         fields["Rechnungsdaten"] = "Leistungs-/Lieferdatum: " + options.ServiceDate.ToString("dd.MM.yyyy", culture) + (options.ServiceUntil.HasValue ? " bis " + options.ServiceUntil.Value.ToString("dd.MM.yyyy", culture) : "") + (options.CustomerOrderNumber.Length > 0 ? "\nBestellnummer des Kunden: " + options.CustomerOrderNumber : "") + (options.SellerIdentifier.Length > 0 ? "\nAbsenderkennung: " + options.SellerIdentifier : "") + (options.BuyerReference.Length > 0 ? "\nKäuferreferenz: " + options.BuyerReference : "") + "\n\n" + details;
         fields["Zahlungshinweis"] = string.Join("\n", new[] { document.PaymentInstructions, "Zahlungsart: " + PaymentLabel(options.PaymentCode), options.PaymentCode == "58" ? "IBAN: " + iban + "\nKontoinhaber: " + options.AccountName : "" }.Where(x => x.Length > 0));
