@@ -231,6 +231,7 @@ public partial class ChartConfigurationView : UserControl
             // the preview is dropped.
             SetPreview(null);
             await reloadAccounts!();
+            await RefreshHistoryAsync(current, selected.Id);
             // Must follow SetPreview, which always switches back to the preview tab.
             Results.SelectedIndex = 1;
             report!($"Kontenplan für {selected.Name} übernommen.");
