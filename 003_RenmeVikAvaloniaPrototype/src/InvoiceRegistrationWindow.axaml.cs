@@ -104,8 +104,17 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         if (SourceStatus is null) return;
         RenmeVik.Domain.Partners.BusinessPartner? partner =
             (Partner.SelectedItem as FormChoice<RenmeVik.Domain.Partners.BusinessPartner>)?.Value;
-        var personalAccount = catalog.Partners.PersonalAccounts
-            .FirstOrDefault(account => account.PartnerId == partner?.Id);
+        RenmeVik.Domain.Partners.PartnerRole role = Direction == InvoiceKind.Outgoing
+            ? RenmeVik.Domain.Partners.PartnerRole.Customer
+            : RenmeVik.Domain.Partners.PartnerRole.Supplier;
+        // The account comes from the same join that built the partner list, so each listing maps
+        // to its own active account.
+        var personalAccount = catalog.Partners.Partners
+            .Where(item => item.IsActive && item.Role == role)
+            .Join(catalog.Partners.PersonalAccounts.Where(account => account.IsActive),
+                item => item.Id, account => account.PartnerId,
+                (item, account) => account)
+            .ElementAtOrDefault(Partner.SelectedIndex);
         // Outgoing invoice is debit on the personal account, outgoing correction is credit,
         // incoming invoice is credit, and incoming correction is debit.
         bool debit = (Direction == InvoiceKind.Outgoing)
