@@ -82,6 +82,8 @@ public partial class MainWindow : Window {
     }
 
     private async void ReopenLastLedger(object? sender, EventArgs e) {
+        if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 && !System.Runtime.Intrinsics.X86.Sse41.IsSupported)
+            return;
         string? path = LedgerPath.Text?.Trim(), key = KeyPath.Text?.Trim();
         // On Linux a missing or mistyped path falls back to the last opened ledger. The key is
         // cleared, so the open relies on the key remembered for that file.
