@@ -64,7 +64,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
   saved=saved with{Number=number,Recipient=saved.AlternateRecipient.Length>0?saved.AlternateRecipient:string.Join("\n",new[]{partner.Profile.Name,partner.Profile.Contact,partner.Profile.Street,$"{partner.Profile.PostalCode} {partner.Profile.City}".Trim(),partner.Profile.Country,VatIdentity.Line(partner.Profile.VatId)}.Where(x=>!string.IsNullOrWhiteSpace(x)))};
   List<SalesDocument> advances=[];foreach(var id in saved.Advances??[])
   {
-   var advance=data.Documents.SingleOrDefault(d=>d.Id==id)??throw new DomainValidationException("Ausgestellten Abschlag desselben Kunden auswählen.");
+   var advance=data.Documents.SingleOrDefault(d=>d.Id==id&&d.InvoiceId.HasValue&&d.PartnerId==partner.Id)??throw new DomainValidationException("Ausgestellten Abschlag desselben Kunden auswählen.");
    var projection=InvoiceRules.Project(data.Invoices.Invoices.Single(x=>x.Id==advance.InvoiceId),data.Invoices.Events,DateOnly.MaxValue);
    // An advance counts only if it is paid in full with no discount or offset, paid no later than
    // this document's date, and not already netted by a posted final invoice.
