@@ -88,7 +88,7 @@ public async Task WriteNewAsync(string path,ReadOnlyMemory<byte>template,IReadOn
         if(entry.FullName=="[Content_Types].xml")foreach(var x in doc.Descendants().Attributes("ContentType"))x.Value=x.Value.Replace("wordprocessingml.template.main+xml","wordprocessingml.document.main+xml",StringComparison.Ordinal);
         if(entry.FullName=="META-INF/manifest.xml")foreach(var x in doc.Descendants().Attributes().Where(x=>x.Name.LocalName=="media-type"))x.Value=x.Value.Replace("application/vnd.oasis.opendocument.text-template","application/vnd.oasis.opendocument.text",StringComparison.Ordinal);
         foreach(var p in doc.Descendants().Where(x=>word?x.Name==Word+"p":x.Name==Text+"p"||x.Name==Text+"h").ToArray())Replace(p,fields,word,ref remainingText);
-        doc.Save(write);continue;
+        doc.Save(write,SaveOptions.DisableFormatting);continue;
        }
        await read.CopyToAsync(write,ct);
       }
