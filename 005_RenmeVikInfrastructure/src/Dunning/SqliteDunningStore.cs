@@ -167,6 +167,8 @@ public sealed class SqliteDunningStore : IDunningStore
     {
         await ReadAsync(db, company, DateOnly.FromDateTime(DateTime.Today), ct);
         await Find(db, company, attempt, 5, ct);
+        if (await db.DunningRecords.AsNoTracking().AnyAsync(x => x.CompanyId == company && x.RelatedId == attempt && (x.Kind == 6 || x.Kind == 7), ct))
+            throw new DomainValidationException("Für diesen Exportversuch ist bereits ein Ergebnis erfasst.");
         await Append(db, company, success ? 6 : 7, null, null, attempt, new(null, null, null, success
             ? "Lokale Dateiausgabe abgeschlossen; kein Versand." : "Lokale Dateiausgabe fehlgeschlagen/abgebrochen; Ziel prüfen.", null), 0, ct); return true;
     }, ct);
