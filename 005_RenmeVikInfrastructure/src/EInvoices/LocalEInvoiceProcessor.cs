@@ -47,9 +47,10 @@ public sealed class LocalEInvoiceProcessor:IEInvoiceProcessor
     var mustang=await engine.RunAsync("zugferd",content,ct);
     var pdfReport=ReadEngineXml(mustang.Report).Root;
     bool pdfValid=pdfReport?.Element("pdf")?.Elements("summary").LastOrDefault()?.Attribute("status")?.Value=="valid";
-    checks.Add(new("Mustang 2.26.0 / veraPDF – PDF/A-3 und ZUGFeRD-Metadaten",true,pdfValid,System.Text.Encoding.UTF8.GetString(mustang.Report)));
+    checks.Add(new("Mustang 2.26.0 / veraPDF – PDF/A-3 und ZUGFeRD-Metadaten",mustang.Completed,mustang.Completed && pdfValid,System.Text.Encoding.UTF8.GetString(mustang.Report)));
     // XRechnung in a PDF skips this check because the XRechnung run below validates its XML.
-    if(!xrechnung) checks.Add(new("Mustang 2.26.0 – CII Schema/Schematron",true,mustang.Accepted,System.Text.Encoding.UTF8.GetString(mustang.Report)));
+    if(!xrechnung) checks.Add(new("Mustang 2.26.0 – CII Schema/Schematron",mustang.Completed,mustang.Completed && mustang.Accepted,System.Text.Encoding.UTF8.GetString(mustang.Report)));
+    if(!mustang.Completed) return Fail(EInvoiceStatus.ToolError,"Prüfwerkzeug konnte die Prüfung nicht vollständig abschließen. Keine positive oder fachlich negative Validierung.");
    }
      // Runs for plain XML of either profile and for XRechnung inside a PDF; ZUGFeRD PDFs were
      // already schema-checked by the Mustang run above.
