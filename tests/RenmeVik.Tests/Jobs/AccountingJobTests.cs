@@ -131,6 +131,12 @@ public class AccountingJobTests : LedgerFolder
         await bank.ImportAsync(await bank.PreviewMappedAsync(company, accounts["1200"], csv, profile));
         var again = await bank.PreviewMappedAsync(company, accounts["1200"], csv, profile);
         Assert.Equal(["SPK-1", "SPK-2"], again.DuplicateReferences);
+        // An amount in the other number format and a file that repeats a reference are refused in the preview.
+        foreach (var rows in new[] { "22.01.2026;2,500.00;Kunde AG;RE-2026-2;SPK-4\r\n", "22.01.2026;5,00;A;B;SPK-5\r\n23.01.2026;6,00;A;B;SPK-5\r\n" })
+        {
+            await File.WriteAllTextAsync(csv, "Buchungstag;Betrag;Name;Verwendungszweck;Referenz\r\n" + rows);
+            await Assert.ThrowsAsync<RenmeVik.Domain.DomainValidationException>(() => bank.PreviewMappedAsync(company, accounts["1200"], csv, profile));
+        }
         await bank.ImportAsync(await bank.PreviewAsync(company, accounts["1200"], camt));
         var catalog = await bank.LoadAsync(company);
         Assert.Equal([("SPK-1", 119m), ("SPK-2", -12.5m), ("SPK-3", 50m)], catalog.Entries.Select(x => (x.Movement.Reference, x.Movement.Amount)));
