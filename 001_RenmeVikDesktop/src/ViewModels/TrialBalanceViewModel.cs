@@ -18,6 +18,7 @@ public sealed class TrialBalanceViewModel : ObservableObject
     private CompanyInfo? company;
     private TrialBalanceResult? result;
     private bool hideEmpty;
+    private int generation;
     private string from = "", until = "", search = "";
 
     public TrialBalanceViewModel(TrialBalanceService service,
@@ -89,7 +90,9 @@ public sealed class TrialBalanceViewModel : ObservableObject
         // Copied so the background call uses the company selected at start.
         Guid companyId = company.Id;
         DateOnly? start = ParseOptionalDate(From), end = ParseOptionalDate(Until);
+        int current = generation;
         TrialBalanceResult loaded = await Task.Run(() => service.GetAsync(companyId, start, end));
+        if (current != generation) return;
         result = loaded;
         // Invalidate emptied Totals, so it holds this single totals line.
         Totals.Add(result.Totals);
@@ -107,7 +110,7 @@ public sealed class TrialBalanceViewModel : ObservableObject
         : throw new DomainValidationException("Bitte Auswertungsdaten im Format TT.MM.JJJJ eingeben.");
     private void Invalidate()
     {
-        result = null; Rows.Clear(); Totals.Clear();
+        result = null; generation++; Rows.Clear(); Totals.Clear();
         Changed(nameof(HasResult)); Changed(nameof(Status)); Changed(nameof(PeriodCaption)); Changed(nameof(BalanceStatus)); Export?.Refresh();
     }
     private void Filter()
