@@ -302,7 +302,8 @@ public sealed class InvoicesViewModel : ObservableObject
         // FillCatalog runs before ResetInvoice so that Document and Original default to the
         // placeholder entries of the fresh catalog. Sender identity is only reloaded when the
         // document panel has no unsaved input.
-        try { data = await Task.Run(() => service.LoadAsync(company.Id)); FillCatalog(); ResetInvoice(); ResetAllocation(); ApplyView(); if (DocumentOutput is not null && !DocumentOutput.HasChanges) await DocumentOutput.LoadSenderIdentityAsync(); }
+        var requested = company.Id;
+        try { var loaded = await Task.Run(() => service.LoadAsync(requested)); if (company?.Id != requested) return; data = loaded; FillCatalog(); ResetInvoice(); ResetAllocation(); ApplyView(); if (DocumentOutput is not null && !DocumentOutput.HasChanges) await DocumentOutput.LoadSenderIdentityAsync(); }
         catch { ClearData(); ResetInvoice(); ResetAllocation(); throw; }
     }
     private void ClearData()
