@@ -119,6 +119,15 @@ public class BusinessJobTests : LedgerFolder
         var journal = (await new WorkspaceService(new SqliteWorkspaceStore(session.Database)).LoadAsync(company)).Journal;
         Assert.Equal([("ST-RE-2026-000007", 119m), ("RE-2026-000007", 119m)], journal.Select(x => (x.DocumentNumber, x.Total)));
         Assert.Equal([("10000", 119m, 0m), ("8400", 0m, 100m), ("1776", 0m, 19m)], journal[1].Lines.Select(x => (x.AccountNumber, x.Debit, x.Credit)));
+
+        // A final invoice nets only an issued advance of the same customer, never a draft.
+        var open = Draft(data, accounts, new(2026, 3, 6));
+        await business.SaveAsync(data, open.Id, "document", open);
+        data = await business.LoadAsync(company);
+        var final = Draft(data, accounts, new(2026, 3, 6)) with { Kind = SalesKind.FinalInvoice, Advances = [open.Id] };
+        await business.SaveAsync(data, final.Id, "document", final);
+        var refused = await Assert.ThrowsAsync<RenmeVik.Domain.DomainValidationException>(async () => await business.IssueAsync(await business.LoadAsync(company), final.Id, true));
+        Assert.Equal("Ausgestellten Abschlag desselben Kunden auswählen.", refused.Message);
     }
 
     [Fact]
