@@ -5,7 +5,7 @@
 //   GET /updates/<FileName>         the package
 // The release names the package's own version (read with dpkg-deb), its size and SHA-256; the
 // payload is signed with RSA-PSS/SHA-256 by the stand-in's private key (update-private-key.pem,
-// whose public half is 001_RenmeVikDesktop/update-public-key.pem). HTTPS uses a certificate for
+// whose public half is RenmeVik.Desktop/update-public-key.pem). HTTPS uses a certificate for
 // updates.example that is made at start and written out as PEM, for the run to trust.
 using System.Diagnostics;
 using System.Security.Cryptography;
