@@ -313,18 +313,18 @@ public partial class BankView : UserControl
         var item = choice.Value;
         // Only a match that is still active can be undone.
         UndoButton.IsEnabled = activeMatches.Any(row => row.Id == item.Id);
-        var invoice = catalog.Invoices.Journal.FirstOrDefault(
+        var journalEntry = catalog.Invoices.Journal.FirstOrDefault(
             row => row.Journal.Id == item.JournalId);
         var payment = catalog.Invoices.Events.FirstOrDefault(row => row.Id == item.PaymentId);
-        var openItem = catalog.Invoices.Invoices.FirstOrDefault(
+        var invoice = catalog.Invoices.Invoices.FirstOrDefault(
             row => row.Id == payment?.InvoiceId);
         var previous = catalog.History.FirstOrDefault(row => row.Id == item.ReversesId);
         HistoryDetails.Text = string.Join("\n", new[]
         {
             item.Note,
-            invoice?.Label,
-            openItem is null ? null : (item.CreatedPayment ? "Erzeugte OP-Zahlung" : "Vorhandene OP-Zahlung")
-                + " · " + openItem.Number,
+            journalEntry?.Label,
+            invoice is null ? null : (item.CreatedPayment ? "Erzeugte OP-Zahlung" : "Vorhandene OP-Zahlung")
+                + " · " + invoice.Number,
             previous is null ? null : $"Abgleich vom {previous.Date:dd.MM.yyyy}"
                 + $" · {BankListRow.Money(previous.Amount)}",
             $"{item.TimestampUtc.ToLocalTime():dd.MM.yyyy HH:mm} · {item.Actor}"

@@ -374,12 +374,12 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
             return;
         try
         {
-            var issue = RequiredDate(DocumentDate.Text, "Dokumentdatum");
+            var documentDate = RequiredDate(DocumentDate.Text, "Dokumentdatum");
             // The review is dated by the service end when it is given, otherwise by the service
             // start.
-            var service = OptionalDate(ServiceUntil.Text, "Leistungsende") ??
+            var serviceEnd = OptionalDate(ServiceUntil.Text, "Leistungsende") ??
                 RequiredDate(ServiceDate.Text, "Leistungsdatum");
-            var selected = await new InvoiceAssuranceWindow(catalog, DocumentKind, issue, service,
+            var selected = await new InvoiceAssuranceWindow(catalog, DocumentKind, documentDate, serviceEnd,
                 assurance).ShowDialog<InvoiceAssurance?>(this);
             if (selected != null)
                 assurance = selected;

@@ -156,8 +156,8 @@ public partial class BusinessView : UserControl
         // match is used; otherwise the draft gets Guid.Empty and version 0 as partner.
         var supplier = data.Invoices.Partners.Partners.Where(row => row.IsActive && row.Role == PartnerRole.Supplier && (source.Supplier.VatId is not null ? row.Profile.VatId == source.Supplier.VatId : row.Profile.Name.Equals(source.Supplier.Name, StringComparison.CurrentCultureIgnoreCase))).Take(2).ToArray();
         var partner = supplier.Length == 1 ? supplier[0] : null;
-        var recipient = string.Join("\n", new[] { source.Supplier.Name, source.Supplier.Street, $"{source.Supplier.PostalCode} {source.Supplier.City}".Trim(), source.Supplier.Country, VatIdentity.Line(source.Supplier.VatId) }.Where(value => !string.IsNullOrWhiteSpace(value)));
-        var document = new SalesDocument(Guid.NewGuid(), SalesKind.Incoming, DocumentState.Draft, source.Number, partner?.Id ?? Guid.Empty, partner?.Version ?? 0, source.Date, source.DueDate, source.ServiceDate ?? default, "Übernahme E-Rechnung " + source.Number, recipient, "", "", source.Lines, null, null, detail.Info.DocumentId, null, null, "", null, "", null, null, null, "", source.CustomerOrderNumber, source.ServiceUntil, null, null, "", "", "");
+        var sender = string.Join("\n", new[] { source.Supplier.Name, source.Supplier.Street, $"{source.Supplier.PostalCode} {source.Supplier.City}".Trim(), source.Supplier.Country, VatIdentity.Line(source.Supplier.VatId) }.Where(value => !string.IsNullOrWhiteSpace(value)));
+        var document = new SalesDocument(Guid.NewGuid(), SalesKind.Incoming, DocumentState.Draft, source.Number, partner?.Id ?? Guid.Empty, partner?.Version ?? 0, source.Date, source.DueDate, source.ServiceDate ?? default, "Übernahme E-Rechnung " + source.Number, sender, "", "", source.Lines, null, null, detail.Info.DocumentId, null, null, "", null, "", null, null, null, "", source.CustomerOrderNumber, source.ServiceUntil, null, null, "", "", "");
         await EditDocumentAsync(document, source.Notes);
     }
 
@@ -178,8 +178,8 @@ public partial class BusinessView : UserControl
         var document = new SalesDocument(Guid.NewGuid(), SalesKind.Incoming, DocumentState.Draft, fields.Number?.Trim() ?? "", partner?.Id ?? Guid.Empty, partner?.Version ?? 0, ReadDate(fields.Date), ReadDate(reading?.Value("due")), ReadDate(reading?.Value("from")), "Belegerfassung " + file.FileName, supplierName ?? "", "", "", [], null, null, id, null, null, "", null, "", null, null, null, "", reading?.Value("order") ?? "", serviceDate == default ? null : serviceDate, null, null, "", "", "");
         // Shows the recognised net, tax and gross totals when available, otherwise the amount
         // suggestion or "offen".
-        var by = reading is null ? "Betragsvorschlag " + (fields.Amount ?? "offen") : $"Netto {reading.Value("net")} · Steuer {reading.Value("tax")} · Brutto {reading.Value("gross")}\n{reading.TotalsStatus}";
-        await EditDocumentAsync(document, $"{file.FileName} · SHA-256 {file.Sha256}\n{by}\nLieferant, Termine, Beträge und Positionen am Original prüfen. Für denselben Beleg nur einen Buchungsweg verwenden.");
+        var amountSummary = reading is null ? "Betragsvorschlag " + (fields.Amount ?? "offen") : $"Netto {reading.Value("net")} · Steuer {reading.Value("tax")} · Brutto {reading.Value("gross")}\n{reading.TotalsStatus}";
+        await EditDocumentAsync(document, $"{file.FileName} · SHA-256 {file.Sha256}\n{amountSummary}\nLieferant, Termine, Beträge und Positionen am Original prüfen. Für denselben Beleg nur einen Buchungsweg verwenden.");
     }
 
     private async Task<bool> OpenExistingReceiptAsync(BusinessCatalog data, Guid id)
@@ -295,8 +295,8 @@ public partial class BusinessView : UserControl
     private async void ShowCancellation(object? sender, RoutedEventArgs e) => await run(async () =>
     {
         if (Selected is not { State: DocumentState.Cancelled } document || TopLevel.GetTopLevel(this) is not Window owner) return;
-        var document2 = ReadCancellation(document.Id);
-        await new DocumentPreviewWindow(CancellationName(document), "application/pdf", document2.Pdf).ShowDialog(owner);
+        var cancellation = ReadCancellation(document.Id);
+        await new DocumentPreviewWindow(CancellationName(document), "application/pdf", cancellation.Pdf).ShowDialog(owner);
     });
     private async void ExportCancellation(object? sender, RoutedEventArgs e) => await run(async () =>
     {

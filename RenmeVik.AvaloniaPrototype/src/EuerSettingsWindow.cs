@@ -153,10 +153,10 @@ public partial class EuerSettingsWindow : LedgerOperationWindow
                 var journal = Selected<Guid>(PaymentJournal, "Zahlungsbuchung");
                 // The history fingerprint is captured at save time so SelectPayment can later
                 // detect changes.
-                var choice = new EuerPaymentReview(journal, year, Selected<bool>(PaymentBasis, "Auswertungsgrundlage"),
+                var review = new EuerPaymentReview(journal, year, Selected<bool>(PaymentBasis, "Auswertungsgrundlage"),
                     EuerHistory.Fingerprint(data, journal), Input(PaymentNote));
                 var id = Existing<EuerPaymentReview>(data, "euer-payment-review", row => row.JournalId == journal && row.Year == year);
-                await Task.Run(() => current.SaveAsync(data, id, "euer-payment-review", choice));
+                await Task.Run(() => current.SaveAsync(data, id, "euer-payment-review", review));
             }
             return true;
         });

@@ -227,8 +227,8 @@ public partial class InvoicesView : UserControl
                 return;
             }
 
-            var companyProfile = new BusinessService(new SqliteBusinessStore(db, "MelteVio Avalonia"));
-            var data = await Task.Run(() => companyProfile.LoadAsync(selected.Id));
+            var business = new BusinessService(new SqliteBusinessStore(db, "MelteVio Avalonia"));
+            var data = await Task.Run(() => business.LoadAsync(selected.Id));
             // The company profile valid on the invoice date is used, so the document shows the
             // sender data of that time.
             var profile = data.ProfileOn(item.Invoice.InvoiceDate);

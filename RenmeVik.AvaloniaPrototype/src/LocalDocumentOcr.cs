@@ -62,7 +62,7 @@ internal static class LocalDocumentOcr
                 }
 
                 token.ThrowIfCancellationRequested();
-                var textBytes = await RunTesseractAsync([
+                var ocrText = await RunTesseractAsync([
                         "stdin",
                         "stdout",
                         "-l", "deu+eng",
@@ -76,7 +76,7 @@ internal static class LocalDocumentOcr
                     token);
                 // Control characters are dropped except tab and line breaks. The character limit
                 // applies to the filtered, trimmed text.
-                var rawText = new string(textBytes.Where(
+                var rawText = new string(ocrText.Where(
                     c => !char.IsControl(c) || c is '\t' or '\n' or '\r').ToArray()).Trim();
                 if (rawText.Length > MaximumTextCharacters)
                     throw new ReceiptRecognitionException("Der erkannte Text überschreitet die Seitengrenze.");

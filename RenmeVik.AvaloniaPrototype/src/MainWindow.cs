@@ -273,11 +273,11 @@ public partial class MainWindow
                 "Mandant und aktive Konten des Anlagenvorschlags müssen unter Buchen verfügbar sein.");
         // True when no batch draft is open, the form holds manual input, and the user does not
         // confirm replacing it; the proposal is then not applied.
-        var replaceManualDraft = activeBatchDraft == null && HasBookingDraft()
+        var keepManualDraft = activeBatchDraft == null && HasBookingDraft()
                                  && !await new ConfirmActionWindow("Buchungsentwurf ersetzen",
                                      "Soll der manuell begonnene Buchungsentwurf durch den Anlagenvorschlag ersetzt werden?",
                                      "Entwurf ersetzen").ShowDialog<bool>(this);
-        if (replaceManualDraft) return false;
+        if (keepManualDraft) return false;
         // Must run before ClearBooking, which sets activeBatchDraft to null; otherwise the edits
         // of the open batch draft would be lost.
         await SaveActiveDraftAsync();

@@ -118,8 +118,8 @@ public partial class ReceiptBatchView : UserControl
         }
         // The save comes before SetReady, so a failing save leaves the row as it was. The version
         // is null when no encrypted store exists.
-        var caseId = await SaveNewDraftAsync(companyId, document.Id, fields);
-        row.SetReady(fields, caseId, receipt);
+        var savedVersion = await SaveNewDraftAsync(companyId, document.Id, fields);
+        row.SetReady(fields, savedVersion, receipt);
         // A reused row is already in the list and must not be added twice.
         if (!entries.Contains(row)) entries.Add(row);
         Rows.SelectedItem = row;

@@ -45,7 +45,7 @@ public partial class App
     private LocalFailureDiagnostics? diagnostics;
     private UnexpectedFailureHandler? failureHandler;
     private ILocalLedgerSession? activeSession;
-    private Application.Documents.IDocumentTemplates? documentTemplates;
+    private Application.Documents.IDocumentTemplates? dunningTemplates;
     private Application.Documents.IDocumentTemplates? invoiceTemplates;
 
     public App()
@@ -148,7 +148,7 @@ public partial class App
             // Created only after consent. Failures before this point find no diagnostics and are
             // not written.
             diagnostics = new LocalFailureDiagnostics(preferences);
-            documentTemplates = new LocalDocumentTemplates(
+            dunningTemplates = new LocalDocumentTemplates(
                 preferences,
                 Path.Combine(AppContext.BaseDirectory, "DocumentTemplates"),
                 Application.Documents.DocumentTemplatePurpose.Dunning);
@@ -336,12 +336,12 @@ public partial class App
                         $"Diese abgeschlossene technische Updatesicherung endgültig entfernen?\n\n{item.Versions} · {item.Size}\n\nDie Wiederherstellung des alten Programmstands aus dieser Sicherung ist danach nicht mehr möglich. Buchhaltungsdateien, Datensicherungen, Schlüssel, Einstellungen und eigene Vorlagen werden nicht bereinigt.",
                         "Alte Updatesicherung bereinigen", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK));
             model.ConfigureExports(new ReportExportActions(new LocalTableExportFiles()));
-            if (documentTemplates is not null)
+            if (dunningTemplates is not null)
             {
                 model.SettingsHelp.ConfigureDocumentTemplates(
-                    new DocumentTemplatesViewModel(documentTemplates, new DocumentTemplateDialogs(), () => model.IsReady, "Mahnungen"),
+                    new DocumentTemplatesViewModel(dunningTemplates, new DocumentTemplateDialogs(), () => model.IsReady, "Mahnungen"),
                     new DocumentTemplatesViewModel(invoiceTemplates!, new DocumentTemplateDialogs(), () => model.IsReady, "Rechnungen"));
-                model.Dunning.ConfigureDocumentTemplates(documentTemplates);
+                model.Dunning.ConfigureDocumentTemplates(dunningTemplates);
                 model.ConfigureInvoiceDocuments(
                     new RenmeVik.Application.Invoices.InvoiceDocumentService(
                         new RenmeVik.Application.Invoices.InvoiceService(new SqliteInvoiceStore(database, actor)),
