@@ -44,7 +44,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
 
         if (d.InvoiceId.HasValue)
         {
-            await new SqliteInvoiceStore(bfo, Actor, time).VoidIntoAsync(db, data.Invoices, d.InvoiceId.Value, date, reason, ct);
+            await new SqliteInvoiceStore(contextFactory, Actor, time).VoidIntoAsync(db, data.Invoices, d.InvoiceId.Value, date, reason, ct);
         }
 
         Guid? journal = null;

@@ -37,7 +37,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         return ( balance, entries.Length, Convert.ToHexString( proof ) );
     }
     public async Task<ClosingReport> PreviewClosingAsync( Guid company, ClosingRequest request, CancellationToken ct = default ) {
-        await using var db = await bfo.CreateDbContextAsync( ct );
+        await using var db = await contextFactory.CreateDbContextAsync( ct );
         await db.Database.OpenConnectionAsync( ct );
         // Opens a deferred SQLite transaction, so the preview reads one consistent state.
         await using var tx = ( (SqliteConnection)db.Database.GetDbConnection() ).BeginTransaction( true );
@@ -157,14 +157,14 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         var evidence = $"Ausgestellte Rechnung {d.Number}, Steuerdatum {assurance.TaxDate:dd.MM.yyyy}, Sollversteuerung";
         var rows = source.Lines.Where( x => codes.ContainsKey( x.AccountId ) ).Select( x => new VatAssignment( x.Position, codes[x.AccountId], assurance.TaxDate, x.Credit - x.Debit, null, evidence ) ).ToArray();
         var year = assurance.TaxDate.Year;
-        var review = await new SqliteVatStore( bfo, Actor ).SaveReviewIntoAsync( db, company, year, journal, vat.ReviewHistory.LastOrDefault( x => x.JournalId == journal && x.Year == year )?.Version ?? 0, policy.Version, false, "Automatisch aus der ausgestellten Rechnung " + d.Number, rows, ct );
+        var review = await new SqliteVatStore( contextFactory, Actor ).SaveReviewIntoAsync( db, company, year, journal, vat.ReviewHistory.LastOrDefault( x => x.JournalId == journal && x.Year == year )?.Version ?? 0, policy.Version, false, "Automatisch aus der ausgestellten Rechnung " + d.Number, rows, ct );
         await AppendAsync( db, await ReadAsync( db, company, ct ), d.Id, "tax-review-link", new AutoTaxReview( journal, review.Version, year ), ct );
     }
     public SqliteBusinessStore( IDbContextFactory<LedgerDbContext> factory, string actor, TimeProvider? clock = null, ILocalEInvoiceEngine? invoiceEngine = null ) {
-        bfo = factory;
-        bfp = actor;
-        bfq = invoiceEngine;
+        contextFactory = factory;
+        actorName = actor;
+        eInvoiceEngine = invoiceEngine;
         time = clock ?? TimeProvider.System;
     }
-    string Actor => BusinessRules.Text( bfp, 200, "Akteur", false );
+    string Actor => BusinessRules.Text( actorName, 200, "Akteur", false );
 }

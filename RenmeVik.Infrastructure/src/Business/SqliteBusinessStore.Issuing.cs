@@ -136,7 +136,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
    // the grouping above.
    if(advances.SelectMany(x=>x.Lines).Any(x=>saved.Lines.All(y=>y.Category!=x.Category||y.RateBasisPoints!=x.RateBasisPoints||y.TaxAccountId!=x.TaxAccountId)))throw new DomainValidationException("Steuergruppe eines Abschlags fehlt in der Schlussrechnung.");
    journal=await PostIntoAsync(db,company,saved.EffectivePostingDate,number,saved.Description,lines,Actor,token,saved.OriginalDocumentId,null);
-   if(gross>0)sales=await new RenmeVik.Infrastructure.Invoices.SqliteInvoiceStore(bfo,Actor,time).RegisterIntoAsync(db,company,await RenmeVik.Infrastructure.Invoices.SqliteInvoiceStore.ReadAsync(db,company,token),new InvoiceDraft(partner.Id,partner.Version,received?InvoiceKind.Incoming:InvoiceKind.Outgoing,InvoiceNature.Invoice,number,saved.Date,saved.DueDate,saved.Description,saved.ReviewNote,journal.Value,saved.OriginalDocumentId,null,invoiceLines),token);
+   if(gross>0)sales=await new RenmeVik.Infrastructure.Invoices.SqliteInvoiceStore(contextFactory,Actor,time).RegisterIntoAsync(db,company,await RenmeVik.Infrastructure.Invoices.SqliteInvoiceStore.ReadAsync(db,company,token),new InvoiceDraft(partner.Id,partner.Version,received?InvoiceKind.Incoming:InvoiceKind.Outgoing,InvoiceNature.Invoice,number,saved.Date,saved.DueDate,saved.Description,saved.ReviewNote,journal.Value,saved.OriginalDocumentId,null,invoiceLines),token);
   }
   saved=saved with{State=DocumentState.Issued,JournalId=journal,InvoiceId=sales};
   saved=saved with{Pdf=BusinessPdf.RenderDocument(saved,advances)};

@@ -16,7 +16,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
 {
     public async Task<BusinessCatalog> LoadAsync(Guid company, CancellationToken ct = default)
     {
-        await using var db = await bfo.CreateDbContextAsync(ct);
+        await using var db = await contextFactory.CreateDbContextAsync(ct);
         await db.Database.OpenConnectionAsync(ct);
         // One transaction covers the invoice, event and tax reads, so all three come from the same
         // database state.

@@ -16,7 +16,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
     {
         // Eine einzige serialisierte Transaktion (`BEGIN IMMEDIATE`) umfasst die Prüfung des
         // erwarteten Datenstands, die Änderung und die Speicherung.
-        await using var db = await bfo.CreateDbContextAsync(ct);
+        await using var db = await contextFactory.CreateDbContextAsync(ct);
         // The connection stays open so the context and the raw transaction share it throughout.
         await db.Database.OpenConnectionAsync(ct);
         await using SqliteTransaction transaction = ((SqliteConnection)db.Database.GetDbConnection()).BeginTransaction();

@@ -53,7 +53,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         var paid = advances.Sum(x => x.Gross);
         var type = d.Kind is SalesKind.Advance ? 386 : 380;
         byte[] xml = ZugferdXml.Create(zugferdData, paid, type, advances);
-        var engine = bfq ?? new LocalEInvoiceEngine();
+        var engine = eInvoiceEngine ?? new LocalEInvoiceEngine();
         // The XML is validated before it is embedded. Any failure throws before a PDF is produced.
         var signature = await engine.RunAsync("zugferd", xml, ct);
         if (!signature.Completed || !signature.Accepted)

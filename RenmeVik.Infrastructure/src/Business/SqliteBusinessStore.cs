@@ -18,9 +18,9 @@ namespace RenmeVik.Infrastructure.Business;
 
 public sealed partial class SqliteBusinessStore : IBusinessStore
 {
-    private IDbContextFactory<LedgerDbContext> bfo;
-    private string bfp;
-    private ILocalEInvoiceEngine? bfq;
+    private IDbContextFactory<LedgerDbContext> contextFactory;
+    private string actorName;
+    private ILocalEInvoiceEngine? eInvoiceEngine;
     private readonly TimeProvider time;
     internal async Task SyncAdvanceAsync(LedgerDbContext db, Guid company, Guid invoiceId, DateOnly date, CancellationToken ct)
     {
@@ -62,7 +62,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
     }
     public async Task<byte[]> AuditPackageAsync(Guid company, CancellationToken ct = default)
     {
-        await using var db = await bfo.CreateDbContextAsync(ct);
+        await using var db = await contextFactory.CreateDbContextAsync(ct);
         await db.Database.OpenConnectionAsync(ct);
         // Every read below runs in this one transaction, so tables, originals, documents and
         // revision all come from the same state.

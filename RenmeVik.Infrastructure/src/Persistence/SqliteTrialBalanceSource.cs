@@ -13,28 +13,28 @@ namespace RenmeVik.Infrastructure.Persistence;
 /// </summary>
 public sealed class SqliteTrialBalanceSource : ITrialBalanceSource
 {
-    private readonly IDbContextFactory<LedgerDbContext> _bdb;
-    public SqliteTrialBalanceSource(IDbContextFactory<LedgerDbContext> factory) => _bdb = factory;
+    private readonly IDbContextFactory<LedgerDbContext> _factory;
+    public SqliteTrialBalanceSource(IDbContextFactory<LedgerDbContext> factory) => _factory = factory;
 
     public async Task<TrialBalanceData> LoadAsync(Guid companyId, DateOnly? until, CancellationToken ct)
     {
-        await using LedgerDbContext bench = await _bdb.CreateDbContextAsync(ct);
+        await using LedgerDbContext db = await _factory.CreateDbContextAsync(ct);
         // Opened by hand so the connection and the transaction on it stay alive across all queries
         // below.
-        await bench.Database.OpenConnectionAsync(ct);
+        await db.Database.OpenConnectionAsync(ct);
 
         // A deferred transaction takes no write lock. Its snapshot begins at the first read, so
         // the company check, accounts and postings all see one database state.
-        await using Microsoft.Data.Sqlite.SqliteTransaction snap = ((Microsoft.Data.Sqlite.SqliteConnection)bench.Database.GetDbConnection()).BeginTransaction(deferred: true);
+        await using Microsoft.Data.Sqlite.SqliteTransaction snapshot = ((Microsoft.Data.Sqlite.SqliteConnection)db.Database.GetDbConnection()).BeginTransaction(deferred: true);
         // Makes EF Core run its commands inside the SQLite transaction.
-        await using IDbContextTransaction? efTransaction = await bench.Database.UseTransactionAsync(snap, ct);
+        await using IDbContextTransaction? efTransaction = await db.Database.UseTransactionAsync(snapshot, ct);
 
-        if (!await bench.Companies.AnyAsync(x => x.Id == companyId, ct))
+        if (!await db.Companies.AnyAsync(x => x.Id == companyId, ct))
             throw new Domain.DomainValidationException("Der ausgewählte Mandant existiert nicht.");
 
-        List<AccountRow> accountRows = await bench.Accounts.AsNoTracking().Where(x => x.CompanyId == companyId).ToListAsync(ct);
+        List<AccountRow> accountRows = await db.Accounts.AsNoTracking().Where(x => x.CompanyId == companyId).ToListAsync(ct);
         // Matching on CompanyId too means a line only joins an entry of the same company.
-        var entryScope = bench.JournalEntries.AsNoTracking().Join(bench.JournalLines.AsNoTracking(),
+        var entryScope = db.JournalEntries.AsNoTracking().Join(db.JournalLines.AsNoTracking(),
             entry => new { JournalEntryId = entry.Id, entry.CompanyId },
             line => new { line.JournalEntryId, line.CompanyId },
             (entry, line) => new { entry, line })
@@ -50,7 +50,7 @@ public sealed class SqliteTrialBalanceSource : ITrialBalanceSource
             })
             .ToListAsync(ct);
 
-        await snap.CommitAsync(ct);
+        await snapshot.CommitAsync(ct);
 
         Account[] accounts = accountRows.Select(x => new Account(x.Id, x.CompanyId, x.Number, x.Name, (AccountType)x.Type, x.IsActive)).ToArray();
         TrialBalancePosting[] postings = postingRows.Select(x => new TrialBalancePosting(
