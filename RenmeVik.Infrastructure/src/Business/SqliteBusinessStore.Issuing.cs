@@ -97,14 +97,14 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
      if(!received&&saved.Assurance?.DeferredTaxAccount is {} deferred)
      {
       var account=line.TaxAccountId!.Value;
-      var invoice=advances.SelectMany(x=>x.Lines).Where(x=>x.TaxAccountId==account).Sum(x=>x.Tax);
-      var all=saved.Lines.Where(x=>x.TaxAccountId==account).Sum(x=>x.Tax);
+      var advanceTax=advances.SelectMany(x=>x.Lines).Where(x=>x.TaxAccountId==account).Sum(x=>x.Tax);
+      var accountTax=saved.Lines.Where(x=>x.TaxAccountId==account).Sum(x=>x.Tax);
       var prior=documentTax.GetValueOrDefault(account);
       // Cumulative rounding makes the releases for one tax account add up to exactly the rounded
       // advance tax. With 10.00 advance tax over three lines of 10.00 each, the releases are 3.33,
       // 3.34 and 3.33, which sum to 10.00. The divisor cannot be zero here, because this line
       // itself carries positive tax on that account.
-      var release=BusinessRules.Round(invoice*(prior+line.Tax)/all)-BusinessRules.Round(invoice*prior/all);
+      var release=BusinessRules.Round(advanceTax*(prior+line.Tax)/accountTax)-BusinessRules.Round(advanceTax*prior/accountTax);
       documentTax[account]=prior+line.Tax;
       if(release>0)lines.Add(new JournalLine(account,0,release));
       // Any tax on this line that is not covered by the advances goes to the deferred tax account

@@ -55,10 +55,10 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         byte[] xml = ZugferdXml.Create(zugferdData, paid, type, advances);
         var engine = eInvoiceEngine ?? new LocalEInvoiceEngine();
         // The XML is validated before it is embedded. Any failure throws before a PDF is produced.
-        var signature = await engine.RunAsync("zugferd", xml, ct);
-        if (!signature.Completed || !signature.Accepted)
+        var validation = await engine.RunAsync("zugferd", xml, ct);
+        if (!validation.Completed || !validation.Accepted)
             throw new InvalidDataException(
-                $"Strukturierte Rechnungsprüfung fehlgeschlagen; Nummer und Buchung wurden nicht übernommen.\n{System.Text.Encoding.UTF8.GetString(signature.Report)}");
+                $"Strukturierte Rechnungsprüfung fehlgeschlagen; Nummer und Buchung wurden nicht übernommen.\n{System.Text.Encoding.UTF8.GetString(validation.Report)}");
         byte[] original = d.Pdf;
         // The engine's combine input is a 4-byte big-endian PDF length, then the PDF, then the
         // XML. A 1000-byte PDF with 200 bytes of XML gives 1204 bytes, with the XML starting at
