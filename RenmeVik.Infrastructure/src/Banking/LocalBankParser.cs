@@ -116,16 +116,16 @@ public sealed class LocalBankParser : IBankParser
 
     private static BankStatement Camt(byte[] bytes)
     {
-        using var resolver = new MemoryStream(bytes, false);
+        using var stream = new MemoryStream(bytes, false);
         // A first streaming pass caps node count, depth and attribute count and rejects processing
         // instructions before any tree is built, so oversized or deeply nested XML never reaches
         // XDocument.
-        using (var r = XmlReader.Create(resolver, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaximumBytes, IgnoreComments = true }))
+        using (var r = XmlReader.Create(stream, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaximumBytes, IgnoreComments = true }))
         { int n = 0; while (r.Read()) { if (++n > 200_000 || r.Depth > 64 || r.AttributeCount > 100 || r.NodeType == XmlNodeType.ProcessingInstruction) throw new DomainValidationException("XML-Struktur nicht sicher unterstützt."); } }
         // The first reader consumed the stream. CloseInput defaults to false, so the stream stays
         // open and only needs rewinding for the second pass.
-        resolver.Position = 0;
-        using var reader = XmlReader.Create(resolver, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaximumBytes });
+        stream.Position = 0;
+        using var reader = XmlReader.Create(stream, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaximumBytes });
         var doc = XDocument.Load(reader);
         XNamespace ns = "urn:iso:std:iso:20022:tech:xsd:camt.053.001.08";
         if (doc.Root?.Name != ns + "Document" || doc.Root.Elements().Count() != 1) throw new DomainValidationException("Nur camt.053.001.08 ohne Fremdumschlag unterstützt.");

@@ -128,19 +128,19 @@ public sealed class SqliteReceiptBatchStore : IReceiptBatchStore, IReceiptBatchI
         var state=new StoredReceiptBatch(0,Array.Empty<StoredReceiptBatchItem>());var previous="";
         var originals=new Dictionary<Guid,(string Hash,string Name)>();
         await using(var docs=Command(connection,tx,"SELECT Id,Sha256,FileName FROM Documents WHERE CompanyId=$c",("$c",company)))await using(var reader=await docs.ExecuteReaderAsync(ct))while(await reader.ReadAsync(ct))originals.Add(Guid.Parse(reader.GetString(0)),(reader.GetString(1),reader.GetString(2)));
-        await using(var docs=Command(connection,tx,"SELECT Revision,Kind,Payload,PreviousHash,Hash,Timestamp,Actor FROM ReceiptBatchEvents WHERE CompanyId=$c ORDER BY Revision",("$c",company)))
-        await using(var reader=await docs.ExecuteReaderAsync(ct))while(await reader.ReadAsync(ct))
+        await using(var events=Command(connection,tx,"SELECT Revision,Kind,Payload,PreviousHash,Hash,Timestamp,Actor FROM ReceiptBatchEvents WHERE CompanyId=$c ORDER BY Revision",("$c",company)))
+        await using(var reader=await events.ExecuteReaderAsync(ct))while(await reader.ReadAsync(ct))
         {
-            var revision=reader.GetInt64(0);var raw=reader.GetString(1);var payload=reader.GetString(2);var old=reader.GetString(3);var hash=reader.GetString(4);var time=reader.GetString(5);var actor=reader.GetString(6);
+            var revision=reader.GetInt64(0);var kind=reader.GetString(1);var payload=reader.GetString(2);var previousHash=reader.GetString(3);var hash=reader.GetString(4);var time=reader.GetString(5);var actor=reader.GetString(6);
             // Every row must continue the chain. Revisions must run 1, 2, 3 without gaps, and
             // PreviousHash must equal the prior row's Hash, which is empty for the first. The
             // stored hash must also recompute, the timestamp must be round-trip UTC, and the actor
             // must be 1 to 200 characters.
-            if(revision!=state.Revision+1||old!=previous||Encoding.UTF8.GetByteCount(payload)>16777216||hash!=Hash(company,revision,raw,payload,old,time,actor)||!DateTimeOffset.TryParseExact(time,"O",CultureInfo.InvariantCulture,DateTimeStyles.None,out var parsedTime)||parsedTime.Offset!=TimeSpan.Zero||actor.Length is<1 or>200)throw new InvalidDataException("Stapelereignisse oder Hashkette beschädigt.");
+            if(revision!=state.Revision+1||previousHash!=previous||Encoding.UTF8.GetByteCount(payload)>16777216||hash!=Hash(company,revision,kind,payload,previousHash,time,actor)||!DateTimeOffset.TryParseExact(time,"O",CultureInfo.InvariantCulture,DateTimeStyles.None,out var parsedTime)||parsedTime.Offset!=TimeSpan.Zero||actor.Length is<1 or>200)throw new InvalidDataException("Stapelereignisse oder Hashkette beschädigt.");
             try
             {
                 var change=JsonSerializer.Deserialize<ReceiptBatchChange>(payload,Json)??throw new InvalidDataException("Stapelereignis fehlt.");
-                if(change.Kind!=raw)throw new InvalidDataException("Stapelereignis passt nicht zum Typ.");
+                if(change.Kind!=kind)throw new InvalidDataException("Stapelereignis passt nicht zum Typ.");
                 state=StoredReceiptBatchRules.Apply(company,state,change,true);
                 // Links are checked against the document table after every event, not just the
                 // final one, so an earlier event that pointed at a mismatched original still

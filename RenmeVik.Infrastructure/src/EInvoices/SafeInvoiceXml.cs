@@ -46,11 +46,11 @@ public static class SafeInvoiceXml
  public static EInvoiceReading?Project(byte[] bytes)=>Project(bytes,"\r\n");
  internal static EInvoiceReading?Project(byte[] bytes,string lineEnding)
  {
-  // Only the UBL roots set supported. A CII root falls through to the CII mapping, and any other
+  // Only the UBL roots set ubl. A CII root falls through to the CII mapping, and any other
   // root yields null.
-  var document=Read(bytes);var root=document.Root!;var supported=root.Name==Ubl+"Invoice"||root.Name==Credit+"CreditNote";if(!supported&&root.Name!=Cii+"CrossIndustryInvoice")return null;
+  var document=Read(bytes);var root=document.Root!;var ubl=root.Name==Ubl+"Invoice"||root.Name==Credit+"CreditNote";if(!ubl&&root.Name!=Cii+"CrossIndustryInvoice")return null;
   StringBuilder fields=new();Add("Vollständige Felder aus der strukturierten XML; Binäranhänge werden nicht geöffnet.");foreach(var declaration in root.Attributes().Where(x=>x.IsNamespaceDeclaration))Add($"Namensraum {declaration.Name.LocalName}: {declaration.Value}");Walk(root,"",1);var formatted=FormatXml(document,lineEnding);
-  if(supported)
+  if(ubl)
   {
    var total=root.Element(Cac+"LegalMonetaryTotal");var lines=root.Elements(Cac+(root.Name==Credit+"CreditNote"?"CreditNoteLine":"InvoiceLine")).Select(x=>new EInvoiceLine(Text(x.Element(Cbc+"ID")),Text(x.Element(Cac+"Item")?.Element(Cbc+"Name"))+" "+Text(x.Element(Cac+"Item")?.Element(Cbc+"Description")),Dec(x.Element(Cbc+"InvoicedQuantity")??x.Element(Cbc+"CreditedQuantity")),(string?)(x.Element(Cbc+"InvoicedQuantity")??x.Element(Cbc+"CreditedQuantity"))?.Attribute("unitCode")??"",Dec(x.Element(Cbc+"LineExtensionAmount")))).ToArray();
    // The tax amount comes from the first TaxTotal whose currencyID equals the document currency.
