@@ -9,7 +9,7 @@ namespace RenmeVik.Infrastructure.DataFiles;
 internal sealed class LinuxSecretService
 {
     private const string EncryptedSession = "dh-ietf1024-sha256-aes128-cbc-pkcs7", ApplicationId = "org.fabrikam.LedgerKey.v1", PathAttribute = "ledger-path-sha256";
-    private const string SecretNative = "libsecret-1.so.0", GlNative = "libglib-2.0.so.0", GioNative = "libgio-2.0.so.0", ObjectNative = "libgobject-2.0.so.0";
+    private const string SecretNative = "libsecret-1.so.0", GlibNative = "libglib-2.0.so.0", GioNative = "libgio-2.0.so.0", ObjectNative = "libgobject-2.0.so.0";
     /// <summary>
     /// These values are passed straight to native calls and must equal libsecret's
     /// SecretServiceFlags and SecretSearchFlags bits.
@@ -184,20 +184,20 @@ internal sealed class LinuxSecretService
     [DllImport(GioNative, EntryPoint = "g_cancellable_new")] private static extern nint g_cancellable_new();
     [DllImport(GioNative, EntryPoint = "g_cancellable_cancel")] private static extern void g_cancellable_cancel(nint cancellable);
     [DllImport(ObjectNative, EntryPoint = "g_object_unref")] private static extern void g_object_unref(nint instance);
-    [DllImport(GlNative, EntryPoint = "g_error_free")] private static extern void g_error_free(nint error);
-    [DllImport(GlNative, EntryPoint = "g_hash_table_new_full")] private static extern nint g_hash_table_new_full(nint hash, nint equality, nint destroyKey, nint destroyValue);
-    [DllImport(GlNative, EntryPoint = "g_hash_table_insert")] private static extern int g_hash_table_insert(nint table, nint key, nint value);
-    [DllImport(GlNative, EntryPoint = "g_hash_table_lookup")] private static extern nint g_hash_table_lookup(nint table, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
-    [DllImport(GlNative, EntryPoint = "g_hash_table_unref")] private static extern void g_hash_table_unref(nint table);
-    [DllImport(GlNative, EntryPoint = "g_list_free_full")] private static extern void g_list_free_full(nint list, nint free);
-    [DllImport(GlNative, EntryPoint = "g_strdup")] private static extern nint g_strdup([MarshalAs(UnmanagedType.LPUTF8Str)] string value);
+    [DllImport(GlibNative, EntryPoint = "g_error_free")] private static extern void g_error_free(nint error);
+    [DllImport(GlibNative, EntryPoint = "g_hash_table_new_full")] private static extern nint g_hash_table_new_full(nint hash, nint equality, nint destroyKey, nint destroyValue);
+    [DllImport(GlibNative, EntryPoint = "g_hash_table_insert")] private static extern int g_hash_table_insert(nint table, nint key, nint value);
+    [DllImport(GlibNative, EntryPoint = "g_hash_table_lookup")] private static extern nint g_hash_table_lookup(nint table, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
+    [DllImport(GlibNative, EntryPoint = "g_hash_table_unref")] private static extern void g_hash_table_unref(nint table);
+    [DllImport(GlibNative, EntryPoint = "g_list_free_full")] private static extern void g_list_free_full(nint list, nint free);
+    [DllImport(GlibNative, EntryPoint = "g_strdup")] private static extern nint g_strdup([MarshalAs(UnmanagedType.LPUTF8Str)] string value);
     private sealed record GlibFunctions(nint StringHash, nint StringEqual, nint Free, nint UnrefObject);
     /// <summary>
     /// Function pointers are resolved once, and the loaded libraries are never freed here.
     /// </summary>
     private static readonly Lazy<GlibFunctions> Glib = new(static () =>
     {
-        nint gl = NativeLibrary.Load(GlNative), gobject = NativeLibrary.Load(ObjectNative);
-        return new GlibFunctions(NativeLibrary.GetExport(gl, "g_str_hash"), NativeLibrary.GetExport(gl, "g_str_equal"), NativeLibrary.GetExport(gl, "g_free"), NativeLibrary.GetExport(gobject, "g_object_unref"));
+        nint glib = NativeLibrary.Load(GlibNative), gobject = NativeLibrary.Load(ObjectNative);
+        return new GlibFunctions(NativeLibrary.GetExport(glib, "g_str_hash"), NativeLibrary.GetExport(glib, "g_str_equal"), NativeLibrary.GetExport(glib, "g_free"), NativeLibrary.GetExport(gobject, "g_object_unref"));
     });
 }

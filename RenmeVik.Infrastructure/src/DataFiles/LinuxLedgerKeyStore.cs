@@ -6,7 +6,6 @@ using System.Text.Json;
 using RenmeVik.Application.DataFiles;
 using RenmeVik.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
-using SYSC = System.Security.Cryptography.SHA256;
 
 namespace RenmeVik.Infrastructure.DataFiles;
 
@@ -276,7 +275,7 @@ public sealed class LinuxLedgerKeyStore(string? activeFile = null) : ILocalKeySt
     /// through this value.
     /// </summary>
     private static string HashPath(string path) =>
-        Convert.ToHexString(SYSC.HashData(Encoding.UTF8.GetBytes(path)));
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path)));
     private static string DefaultName(string path)
     {
         // Control characters are dropped, then the name is cut to 100 characters and trimmed. For
