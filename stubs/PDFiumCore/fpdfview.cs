@@ -1,5 +1,5 @@
 // Stand-in for the PDFiumCore binding, which no package registry serves. It declares only what
-// 003's DocumentPreviewRenderer calls: the `fpdfview` static calls and the three handle types,
+// the Avalonia program's DocumentPreviewRenderer calls: the `fpdfview` static calls and the three handle types,
 // over the native PDFium library "pdfium" (libpdfium.so from the NuGet package
 // bblanchon.PDFium.Linux). Written from the callers and PDFium's C interface (fpdfview.h).
 using System.Runtime.InteropServices;

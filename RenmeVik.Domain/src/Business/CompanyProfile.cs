@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RenmeVik.Domain.Business;
 
 /// <summary>
-/// Versioned record of the business sender identity (ADR 11).
+/// Versioned record of the business sender identity.
 /// </summary>
 public sealed record CompanyProfile(
     int Version,

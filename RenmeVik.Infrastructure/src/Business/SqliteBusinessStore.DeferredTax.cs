@@ -91,12 +91,12 @@ public sealed partial class SqliteBusinessStore : IBusinessStore {
         var item = d.InvoiceId.HasValue ? InvoiceRules.Project( data.Invoices.Invoices.Single( x => x.Id == d.InvoiceId ), data.Invoices.Events, DateOnly.MaxValue ) : null;
         var advances = ( d.Advances ?? Array.Empty<Guid>() ).Select( id => data.Documents.Single( x => x.Id == id ) ).ToArray();
         var buckets = SettlementBuckets( data, d );
-        // Under IstVersteuerung only the paid share of each bucket is due, for example a bucket of
+        // Under Ist-Versteuerung only the paid share of each bucket is due, for example a bucket of
         // 190 with 595 paid on 1190 gross gives 95. Other methods take the full bucket. With no
         // invoice, paid counts as 0, so the target is 0.
         var target = buckets.Select( x => assurance.Method != TaxationMethod.Received ? x.Item2 : BusinessRules.Round( x.Item2 * ( item?.Paid ?? 0m ) / ( item?.Invoice.Gross ?? 1m ) ) ).ToArray();
         var previous = data.Latest<TaxSettlement>( "tax-settlement" ).SingleOrDefault( x => x.DocumentId == d.Id );
-        // Under SollMethode the tax date applies. It must not be in the future, and it is never
+        // Under Soll-Versteuerung the tax date applies. It must not be in the future, and it is never
         // earlier than the document's posting date.
         if ( assurance.Method == TaxationMethod.Agreed ) {
             date = assurance.TaxDate;
