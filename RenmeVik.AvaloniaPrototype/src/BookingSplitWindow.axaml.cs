@@ -72,7 +72,7 @@ public partial class BookingSplitWindow : Window
     private void RowChanged(object? sender, PropertyChangedEventArgs e) => UpdateTotals();
     private void AddLine(object? sender, RoutedEventArgs e)
     {
-        if (rows.Count >= 100) return;
+        if (rows.Count >= OcrBookingDraft.MaximumSplitLines) return;
         AddRow(new OcrBookingDraftLine(null, null, null));
         UpdateTotals();
     }
@@ -98,8 +98,7 @@ public partial class BookingSplitWindow : Window
     private void Cancel(object? sender, RoutedEventArgs e) => Close();
     private void UpdateTotals()
     {
-        // Keep this 100-line limit in step with AddLine.
-        AddButton.IsEnabled = rows.Count < 100;
+        AddButton.IsEnabled = rows.Count < OcrBookingDraft.MaximumSplitLines;
         try
         {
             var debit = rows.Sum(row => ReadAmount(row.Debit));

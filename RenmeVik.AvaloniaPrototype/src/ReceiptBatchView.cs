@@ -219,7 +219,7 @@ public partial class ReceiptBatchView : UserControl
     private void RequireRoom(int count)
     {
         // The limit of 25 counts all rows, finished ones included.
-        if (entries.Count + count > 25)
+        if (entries.Count + count > ReceiptBatchService.MaximumFiles)
             throw new DomainValidationException(
                 "Der Stapel fasst 25 Einträge. Weniger Dateien wählen oder erledigte Einträge entfernen.");
     }

@@ -25,7 +25,7 @@ public static class StoredReceiptBatchRules
             case "add":
                 // An empty add is rejected, and the batch never exceeds 25 items, so 20 existing
                 // plus 6 new fails.
-                if (change.Items is null || change.Items.Count == 0 || items.Count + change.Items.Count > 25) throw new DomainValidationException("Gespeicherter Stapel überschreitet 25 Dateien.");
+                if (change.Items is null || change.Items.Count == 0 || items.Count + change.Items.Count > ReceiptBatchService.MaximumFiles) throw new DomainValidationException("Gespeicherter Stapel überschreitet 25 Dateien.");
                 foreach (var row in change.Items)
                 {
                     // Numbers must continue the sequence, so a batch of 3 accepts rows numbered 4,

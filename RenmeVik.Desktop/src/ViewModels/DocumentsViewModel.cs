@@ -133,7 +133,7 @@ public sealed class DocumentsViewModel : ObservableObject
 		return paths.Count == 0 ? Task.CompletedTask : run(async () =>
 		{
 			// The limit covers rows already listed: with 20 rows, choosing 6 files is rejected.
-			if (paths.Count > 25 - BatchItems.Count)
+			if (paths.Count > ReceiptBatchService.MaximumFiles - BatchItems.Count)
 				throw new DomainValidationException("Höchstens 25 Dateien je Stapelliste. Vorhandene Liste zuerst fertig prüfen und leeren oder weniger Dateien wählen.");
 			if (paths.Any(string.IsNullOrWhiteSpace))
 				throw new DomainValidationException("Gültige lokale Belegdateien auswählen.");

@@ -127,7 +127,7 @@ public sealed class LocalBankFiles : IBankFiles
         path = RenmeVik.Infrastructure.DataFiles.LocalFilePaths.Normalize(path);
         await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // 10 MiB is 10,485,760 bytes, which also keeps the checked int cast in range.
-        if (file.Length is < 1 or > 10 * 1024 * 1024) throw new RenmeVik.Domain.DomainValidationException("Bankdatei muss 1 Byte bis 10 MiB groß sein.");
+        if (file.Length is < 1 or > LocalBankParser.MaximumBytes) throw new RenmeVik.Domain.DomainValidationException("Bankdatei muss 1 Byte bis 10 MiB groß sein.");
         var bytes = new byte[checked((int)file.Length)];
         await file.ReadExactlyAsync(bytes, ct).ConfigureAwait(false);
         // Length is read again here, so a file that grew during the read is rejected.

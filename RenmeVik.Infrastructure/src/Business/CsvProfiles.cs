@@ -28,12 +28,12 @@ public static class FlexibleBankCsv
     }
     public static byte[] Wrap(string name, CsvProfile profile, byte[] bytes)
     {
-        if (bytes.Length is < 1 or > 10_485_760) throw new DomainValidationException("CSV muss 1 Byte bis 10 MiB groß sein.");
+        if (bytes.Length is < 1 or > Banking.LocalBankParser.MaximumBytes) throw new DomainValidationException("CSV muss 1 Byte bis 10 MiB groß sein.");
         // Parsing up front means a file that cannot be imported is never stored.
         Parse(profile, bytes);
         var out_ = JsonSerializer.SerializeToUtf8Bytes(new Source(Path.GetFileName(name), profile, bytes));
         // The original is stored base64 inside JSON, so a file near the limit can still fail here.
-        if (out_.Length > 10_485_760) throw new DomainValidationException("Original und CSV-Profil überschreiten zusammen 10 MiB. Datei in kleinere Auszüge aufteilen.");
+        if (out_.Length > Banking.LocalBankParser.MaximumBytes) throw new DomainValidationException("Original und CSV-Profil überschreiten zusammen 10 MiB. Datei in kleinere Auszüge aufteilen.");
         return out_;
     }
     public static Source Unwrap(byte[] bytes) => JsonSerializer.Deserialize<Source>(bytes) ?? throw new DomainValidationException("CSV-Original und Importprofil fehlen.");

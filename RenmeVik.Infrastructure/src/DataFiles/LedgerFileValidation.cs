@@ -31,7 +31,7 @@ internal static class LedgerFileValidation
         if (database.PlainLedgerAllowed)
         {
             command.CommandText = "PRAGMA application_id";
-            if (Convert.ToInt32(await command.ExecuteScalarAsync(ct)) != 0x4C445350)
+            if (Convert.ToInt32(await command.ExecuteScalarAsync(ct)) != LedgerFileProtection.PlainApplicationId)
                 throw new InvalidDataException("Diese unverschlüsselte Datei wurde nicht als GDesk-Datei angelegt. Bisherige .db-Dateien ausdrücklich übernehmen.");
         }
 

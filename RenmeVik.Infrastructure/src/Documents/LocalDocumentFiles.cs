@@ -19,7 +19,7 @@ public sealed class LocalDocumentFiles : IDocumentFiles
         var length = file.Length;
         // Accepted range is 1 to 20,971,520 bytes. The upper bound also keeps the int cast below
         // in range.
-        if (length is <= 0 or > 20 * 1024 * 1024)
+        if (length is <= 0 or > RenmeVik.Domain.Documents.OriginalDocument.MaximumBytes)
         {
             throw new DomainValidationException(
                 "Belege müssen zwischen 1 Byte und 20 MiB groß sein.");

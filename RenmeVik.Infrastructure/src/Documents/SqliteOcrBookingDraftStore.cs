@@ -81,7 +81,7 @@ public sealed class SqliteOcrBookingDraftStore(LocalLedgerDatabase database) {
             fields.CreditId == Guid.Empty ||
             TooLong(fields.Date, 10) || TooLong(fields.Number, 100) ||
             TooLong(fields.Description, 500) || TooLong(fields.Amount, 24) ||
-            fields.SplitLines is { Count: < 2 or > 100 } ||
+            fields.SplitLines is { Count: < 2 or > OcrBookingDraft.MaximumSplitLines } ||
             fields.SplitLines?.Any(line => line.AccountId == Guid.Empty ||
                 TooLong(line.Debit, 24) || TooLong(line.Credit, 24)) == true)
             throw new DomainValidationException("Der OCR-Buchungsentwurf enthält ungültige Angaben.");

@@ -16,8 +16,7 @@ public sealed class LocalEInvoiceProcessor:IEInvoiceProcessor
  public LocalEInvoiceProcessor(ILocalEInvoiceEngine engine)=>this.engine=engine;
  public async Task<EInvoiceAssessment> InspectAsync(string name,byte[] content,CancellationToken ct)
  {
-  // 20971520 bytes is 20 × 1024 × 1024, so 20 MiB.
-  if(content.Length is 0 or >20971520) throw new DomainValidationException("Original muss zwischen 1 Byte und 20 MiB groß sein.");
+  if(content.Length is 0 or >RenmeVik.Domain.Documents.OriginalDocument.MaximumBytes) throw new DomainValidationException("Original muss zwischen 1 Byte und 20 MiB groß sein.");
   bool pdf=content.AsSpan().StartsWith("%PDF-"u8);
   // For PDFs xml stays empty until extraction succeeds, so an early result records an empty XML
   // hash.
