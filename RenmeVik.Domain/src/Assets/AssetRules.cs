@@ -67,12 +67,11 @@ public static class AssetRules
  }
  public static AssetProjection Project(AssetDefinition a,IReadOnlyList<AssetChange> history,DateOnly asOf)
  {
-  // accumulated is the planned figure and retain the actually linked one. Status precedence runs:
-  // voided, not acquired, retired, not in use, fully depreciated, active.
-  if(asOf==default)throw new DomainValidationException("Gültigen Auswertungsstichtag eingeben.");var plan=Plan(a,history);var links=ActiveDepreciations(history).Where(x=>x.Date<=asOf).ToArray();var retirement=Retirement(history);var retired=retirement is not null&&retirement.Date<=asOf;var voided=Voided(history);var acquired=a.Acquired<=asOf;var accumulated=plan.Where(x=>x.Date<=asOf).LastOrDefault()?.Accumulated??0m;var retain=links.Sum(x=>x.Amount);var status=voided?"Erfassung aufgehoben":!acquired?"Noch nicht angeschafft":retired?"Abgegangen":asOf<a.InUse?"Noch nicht in Nutzung":accumulated==a.Cost-a.Residual?"Planmäßig abgeschrieben":"Aktiv";
+  // Status precedence runs: voided, not acquired, retired, not in use, fully depreciated, active.
+  if(asOf==default)throw new DomainValidationException("Gültigen Auswertungsstichtag eingeben.");var plan=Plan(a,history);var links=ActiveDepreciations(history).Where(x=>x.Date<=asOf).ToArray();var retirement=Retirement(history);var retired=retirement is not null&&retirement.Date<=asOf;var voided=Voided(history);var acquired=a.Acquired<=asOf;var planned=plan.Where(x=>x.Date<=asOf).LastOrDefault()?.Accumulated??0m;var assigned=links.Sum(x=>x.Amount);var status=voided?"Erfassung aufgehoben":!acquired?"Noch nicht angeschafft":retired?"Abgegangen":asOf<a.InUse?"Noch nicht in Nutzung":planned==a.Cost-a.Residual?"Planmäßig abgeschrieben":"Aktiv";
   // The newest Metadata profile replaces the original. Both book values are zero when not
   // acquired, retired or voided. The yearly sums cover the calendar year of asOf.
-  var profile=history.LastOrDefault(x=>x.Action==AssetAction.Metadata)?.Profile??a.Profile;return new(a,profile,status,asOf,accumulated,retain,!acquired||retired||voided?0:a.Cost-accumulated,!acquired||retired||voided?0:a.Cost-retain,voided?0:plan.Where(x=>x.Date<=asOf&&x.Date.Year==asOf.Year).Sum(x=>x.Amount),links.Where(x=>x.Date.Year==asOf.Year).Sum(x=>x.Amount),retirement,plan);
+  var profile=history.LastOrDefault(x=>x.Action==AssetAction.Metadata)?.Profile??a.Profile;return new(a,profile,status,asOf,planned,assigned,!acquired||retired||voided?0:a.Cost-planned,!acquired||retired||voided?0:a.Cost-assigned,voided?0:plan.Where(x=>x.Date<=asOf&&x.Date.Year==asOf.Year).Sum(x=>x.Amount),links.Where(x=>x.Date.Year==asOf.Year).Sum(x=>x.Amount),retirement,plan);
  }
  public static void MatchJournal(AssetDefinition a,AssetJournal journal,DateOnly date,decimal amount,Guid debitAccount,bool historical=false){
   // The journal must be an original with exactly two lines: a debit on debitAccount and a credit

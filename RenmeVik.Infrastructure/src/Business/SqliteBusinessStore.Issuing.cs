@@ -24,7 +24,7 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
   DateOnly postingDate=DateOnly.FromDateTime(time.GetLocalNow().DateTime);InvoicePreflight.Require(data,saved,postingDate);if(saved.Kind==SalesKind.Incoming&&saved.Assurance?.ReceivedOn>postingDate)throw new DomainValidationException("Ein tatsächlicher Rechnungseingang darf nicht in der Zukunft liegen.");
   // The tax company version follows the document date for advances and the service end for
   // all other kinds. It falls back to the profile at the document date.
-  var arguments=data.ProfileOn(saved.Date);if(saved.Kind!=SalesKind.Incoming)saved=saved with{Sender=arguments.Sender};if(saved.Assurance is{} assurance)saved=saved with{Assurance=assurance with{Method=data.Tax.Configuration.Periods.SingleOrDefault(p=>p.From<=saved.Date&&saved.Date<=p.Until)?.Method,TaxCompanyVersion=data.ProfileOn(saved.Kind==SalesKind.Advance?saved.Date:saved.ServiceEnd)?.Version??arguments.Version}};
+  var profile=data.ProfileOn(saved.Date);if(saved.Kind!=SalesKind.Incoming)saved=saved with{Sender=profile.Sender};if(saved.Assurance is{} assurance)saved=saved with{Assurance=assurance with{Method=data.Tax.Configuration.Periods.SingleOrDefault(p=>p.From<=saved.Date&&saved.Date<=p.Until)?.Method,TaxCompanyVersion=data.ProfileOn(saved.Kind==SalesKind.Advance?saved.Date:saved.ServiceEnd)?.Version??profile.Version}};
   if(string.IsNullOrWhiteSpace(partner.Profile.Street)||string.IsNullOrWhiteSpace(partner.Profile.PostalCode)||string.IsNullOrWhiteSpace(partner.Profile.City)||string.IsNullOrWhiteSpace(partner.Profile.Country))throw new DomainValidationException("Vollständige Empfängeranschrift beim Kunden/Lieferanten ergänzen.");
   if(saved.OriginalDocumentId.HasValue&&await db.EInvoiceReceipts.AsNoTracking().SingleOrDefaultAsync(x=>x.CompanyId==company&&x.DocumentId==saved.OriginalDocumentId.Value,token) is {} receipt)
   {
@@ -72,9 +72,9 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
    advances.Add(advance);
   }
   if(saved.Kind==SalesKind.FinalInvoice&&advances.Count==0)throw new DomainValidationException("Schlussrechnung: mindestens einen bezahlten Abschlag ausdrücklich auswählen.");
-  if(saved.Terms is {Template:{Length:>0}} terms)saved=saved with{PaymentText=PaymentTermRules.Render(terms,number,saved.Gross-advances.Sum(x=>x.Gross),saved.DueDate,arguments.Iban,partner.Profile.Name,arguments.LegalName)};
+  if(saved.Terms is {Template:{Length:>0}} terms)saved=saved with{PaymentText=PaymentTermRules.Render(terms,number,saved.Gross-advances.Sum(x=>x.Gross),saved.DueDate,profile.Iban,partner.Profile.Name,profile.LegalName)};
   var netDue=saved.Gross-advances.Sum(x=>x.Gross);
-  if(data.PaymentQr.Enabled&&PaymentQrRules.Supports(saved.Kind)&&netDue>0)saved=saved with{PaymentQr=PaymentQrRules.Create(arguments.AccountHolder,arguments.Iban,data.PaymentQr.Bic,netDue,number)};
+  if(data.PaymentQr.Enabled&&PaymentQrRules.Supports(saved.Kind)&&netDue>0)saved=saved with{PaymentQr=PaymentQrRules.Create(profile.AccountHolder,profile.Iban,data.PaymentQr.Bic,netDue,number)};
   Guid? journal=null,sales=null;
   if(saved.Kind is SalesKind.Invoice or SalesKind.Advance or SalesKind.FinalInvoice or SalesKind.Incoming)
   {

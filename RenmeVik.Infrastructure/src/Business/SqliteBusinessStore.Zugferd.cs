@@ -35,20 +35,20 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
             d.Lines.Select(l => new InvoiceLine(l.Description, l.Net, l.Tax, l.Category, l.RateBasisPoints, l.TaxNote)), 1, null);
         // This narrows the catalog to just this invoice with no events, so Prepare sees only the
         // document being issued.
-        var xi = data.Invoices with
+        var invoiceCatalog = data.Invoices with
         {
             Invoices = [invoice],
             Events = []
         };
         var options = new InvoiceDocumentOptions(profile.LegalName, profile.Address, profile.Contact, d.PaymentText,
             profile.LegalDetails, profile.VatId);
-        var zo = new ZugferdOptions(profile.Street, profile.PostalCode, profile.City, "DE", profile.TaxNumber,
+        var zugferdOptions = new ZugferdOptions(profile.Street, profile.PostalCode, profile.City, "DE", profile.TaxNumber,
             AssuranceRules.Country(partner.Profile.Country), d.ServiceDate, profile.Iban.Length > 0 ? "58" : "1",
             profile.Iban, profile.AccountHolder, "", d.Lines.Select(l =>
                 new ZugferdLineOptions(l.Quantity, AssuranceRules.Unit(l.Unit), l.Price)).ToArray(),
             profile.RegisterNumber.Length > 0 ? profile.RegisterNumber : profile.TaxNumber,
             d.CustomerOrderNumber, d.ServiceUntil, d.PublicNote);
-        var zugferdData = ZugferdInvoiceService.Prepare(xi, data.CompanyId, invoice.Id, options, zo);
+        var zugferdData = ZugferdInvoiceService.Prepare(invoiceCatalog, data.CompanyId, invoice.Id, options, zugferdOptions);
         // With no advances this is zero.
         var paid = advances.Sum(x => x.Gross);
         var type = d.Kind is SalesKind.Advance ? 386 : 380;
@@ -67,23 +67,23 @@ public sealed partial class SqliteBusinessStore : IBusinessStore
         BinaryPrimitives.WriteInt32BigEndian(payload, original.Length);
         original.CopyTo(payload, 4);
         xml.CopyTo(payload, 4 + original.Length);
-        var done = await engine.RunAsync("combine", payload, ct);
-        if (!done.Completed || !done.Accepted) throw new InvalidDataException("ZUGFeRD-Verbindung fehlgeschlagen; keine Ausstellung.");
+        var combined = await engine.RunAsync("combine", payload, ct);
+        if (!combined.Completed || !combined.Accepted) throw new InvalidDataException("ZUGFeRD-Verbindung fehlgeschlagen; keine Ausstellung.");
         // The XML is pulled back out of the combined PDF and must match byte for byte, so the
         // embedded copy is exactly the one that was validated.
-        var extracted = await engine.RunAsync("extract", done.Report, ct);
+        var extracted = await engine.RunAsync("extract", combined.Report, ct);
         if (!extracted.Completed || !xml.AsSpan().SequenceEqual(extracted.Xml))
             throw new InvalidDataException("Eingebettete XML weicht vom geprüften Stand ab.");
-        var a = await new LocalEInvoiceProcessor(engine).InspectAsync("Rechnung.pdf", done.Report, ct);
-        if (a.Status is not EInvoiceStatus.Passed)
-            throw new InvalidDataException($"Enddokument hat die vollständige technische Prüfung nicht bestanden.\n{string.Join("\n", a.Checks.Select(x => x.Report))}");
+        var assessment = await new LocalEInvoiceProcessor(engine).InspectAsync("Rechnung.pdf", combined.Report, ct);
+        if (assessment.Status is not EInvoiceStatus.Passed)
+            throw new InvalidDataException($"Enddokument hat die vollständige technische Prüfung nicht bestanden.\n{string.Join("\n", assessment.Checks.Select(x => x.Report))}");
         // Returns a new record. The input document is not modified here.
         return d with
         {
-            Pdf = done.Report,
+            Pdf = combined.Report,
             EInvoiceXml = xml,
             TechnicalReport =
-                $"{engine.Rules}\nXML bytegleich eingebettet; PDF/A und EN16931 geprüft.\n{string.Join("\n", a.Checks.Select(x => x.Report))}"
+                $"{engine.Rules}\nXML bytegleich eingebettet; PDF/A und EN16931 geprüft.\n{string.Join("\n", assessment.Checks.Select(x => x.Report))}"
         };
     }
 }

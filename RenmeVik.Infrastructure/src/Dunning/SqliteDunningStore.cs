@@ -256,11 +256,11 @@ public sealed class SqliteDunningStore : IDunningStore
                     var events = inv.Events.Where(x => x.Sequence <= item.InvoiceRevision).ToArray();
                     if (!events.Select(x => x.Id).SequenceEqual(item.EventIds) || item.InvoiceRevision != (events.LastOrDefault()?.Sequence ?? 0))
                         throw new InvalidDataException("Mahn-OP-Quellstand fehlt.");
-                    var budget = inv with { Events = events, Revision = item.InvoiceRevision };
+                    var catalogAtIssue = inv with { Events = events, Revision = item.InvoiceRevision };
                     // Recipient, active flags and journal reversal may legitimately change after
                     // issue, so the stored values are copied over before comparing. A recipient
                     // version newer than the current partner is rejected.
-                    if (!Equal(BuildItems(budget, input.Request.Date).Single(x => x.InvoiceId == item.InvoiceId) with { Recipient = item.Recipient, ActivePartner = item.ActivePartner, ActiveAccount = item.ActiveAccount, JournalReversed = item.JournalReversed }, item)
+                    if (!Equal(BuildItems(catalogAtIssue, input.Request.Date).Single(x => x.InvoiceId == item.InvoiceId) with { Recipient = item.Recipient, ActivePartner = item.ActivePartner, ActiveAccount = item.ActiveAccount, JournalReversed = item.JournalReversed }, item)
                         || item.Recipient.Version > inv.Partners.Partners.Single(x => x.Id == item.PartnerId).Version)
                         throw new InvalidDataException("Mahndokument widerspricht seinem OP-Nachweis.");
                     // Repetition is recomputed from earlier, non-voided documents for the same

@@ -312,7 +312,7 @@ public sealed class SqliteVatStore : IVatStore
                 row.Sha256 != Seal(row)) throw new InvalidDataException("UStVA-Prüfkette beschädigt.");
             hash = row.Sha256;
             var policy = Policy(revisions.Single(x => x.Id == row.TaxRevisionId));
-            var acts = amountRows.Where(x => x.RecordId == row.Id).ToArray();
+            var recordAmounts = amountRows.Where(x => x.RecordId == row.Id).ToArray();
             if (row.Kind == 1)
             {
                 var s = Decode<VatSettings>(row);
@@ -321,7 +321,7 @@ public sealed class SqliteVatStore : IVatStore
                 if (s.Id != row.Id || s.Version != (prior?.Version ?? 0) + 1 || s.Version != row.Version ||
                     s.PolicyVersion != policy.Version || !policy.Approved ||
                     row.SubjectId != SettingsSubject(rows[0].CompanyId, s.Year) || row.PayableCents != 0 ||
-                    acts.Length != 0 || (reports.Any(x => x.Year == s.Year) && prior?.Frequency != s.Frequency))
+                    recordAmounts.Length != 0 || (reports.Any(x => x.Year == s.Year) && prior?.Frequency != s.Frequency))
                     throw new InvalidDataException("UStVA-Einstellungshistorie beschädigt.");
                 settings.Add(s);
             }
@@ -334,16 +334,16 @@ public sealed class SqliteVatStore : IVatStore
                     r.Version != (reviews.LastOrDefault(x => x.JournalId == r.JournalId)?.Version ?? 0) + 1 ||
                     r.Version != row.Version || r.PolicyVersion != policy.Version ||
                     row.PayableCents != 0 || r.Excluded != (r.Assignments.Count == 0) ||
-                    acts.Length != r.Assignments.Count) throw new InvalidDataException("UStVA-Prüfhistorie beschädigt.");
+                    recordAmounts.Length != r.Assignments.Count) throw new InvalidDataException("UStVA-Prüfhistorie beschädigt.");
                 var journal = journals.Single(x => x.Id == r.JournalId);
                 var form = VatForm.ForYear(r.Year);
-                for (var i = 0; i < acts.Length; i++)
+                for (var i = 0; i < recordAmounts.Length; i++)
                 {
-                    var a = r.Assignments[i]; var row2 = acts[i];
+                    var a = r.Assignments[i]; var amountRow = recordAmounts[i];
                     form.Field(a.Code); VatCalculator.Money(a.Amount); VatCalculator.Text(a.Evidence, 1000);
-                    if (row2.Position != i || row2.JournalId != r.JournalId || row2.SourcePosition != a.SourcePosition ||
-                        row2.Code != a.Code || row2.TaxDate != a.TaxDate || a.TaxDate.Year != r.Year ||
-                        MoneyCents.ToDecimal(row2.AmountCents) != a.Amount || row2.PaymentJournalId != a.PaymentJournalId ||
+                    if (amountRow.Position != i || amountRow.JournalId != r.JournalId || amountRow.SourcePosition != a.SourcePosition ||
+                        amountRow.Code != a.Code || amountRow.TaxDate != a.TaxDate || a.TaxDate.Year != r.Year ||
+                        MoneyCents.ToDecimal(amountRow.AmountCents) != a.Amount || amountRow.PaymentJournalId != a.PaymentJournalId ||
                         !journal.Lines.Any(x => x.Position == a.SourcePosition))
                         throw new InvalidDataException("UStVA-Centzuordnungen beschädigt.");
                 }
@@ -364,7 +364,7 @@ public sealed class SqliteVatStore : IVatStore
                 if (row.SubjectId != PeriodSubject(result.Year, result.Frequency, result.PeriodCode) ||
                     row.Version != (previous?.Version ?? 0) + 1 ||
                     p.Input.CompanyId != company || !Equal(p.Input.Policy, policy) || !Equal(result, p.Result) ||
-                    MoneyCents.ToDecimal(row.PayableCents) != result.Payable || acts.Length != 0 ||
+                    MoneyCents.ToDecimal(row.PayableCents) != result.Payable || recordAmounts.Length != 0 ||
                     (result.Warnings.Count > 0 && !p.WarningsConfirmed) ||
                     !settings.Any(x => Equal(x, p.Input.Settings)) ||
                     p.Input.Reviews.Any(r => reviews.All(x => !Equal(x, r))))
@@ -394,12 +394,12 @@ public sealed class SqliteVatStore : IVatStore
             }
             else throw new InvalidDataException("Unbekannter UStVA-Ereignistyp.");
         }
-        var policy0 = revisions.LastOrDefault();
-        var ws = new VatWorkspace(company, mandant, journals, policy0 == null ? null : Policy(policy0),
+        var latestRevision = revisions.LastOrDefault();
+        var workspace = new VatWorkspace(company, mandant, journals, latestRevision == null ? null : Policy(latestRevision),
             settings, reviews, payments, reports, "");
         // Reports are left out of the fingerprint because SaveReportAsync checks the previous
         // report id separately. Policy here is the latest revision, whether approved or not.
-        return ws with { Fingerprint = Hash(Bytes(new { company, mandant, journals, Policy = ws.Policy, settings, reviews, payments })) };
+        return workspace with { Fingerprint = Hash(Bytes(new { company, mandant, journals, Policy = workspace.Policy, settings, reviews, payments })) };
     }
 
     private async Task<T> Transaction<T>(bool write, Func<LedgerDbContext, Task<T>> action, CancellationToken ct)
