@@ -78,10 +78,10 @@ public sealed class ZugferdInvoiceService
         for (var index = 0; index < invoice.Lines.Count; index++)
         {
             var line = invoice.Lines[index];
-            var ui = options.Lines[index];
+            var lineOptions = options.Lines[index];
             // Example: quantity 3 at 0.335 gives 1.005, which rounds away from zero to 1.01; the
             // stored net must equal exactly that.
-            if (ui.Quantity <= 0 || ui.Quantity > 1_000_000_000 || ui.Quantity != decimal.Round(ui.Quantity, 6) || ui.UnitPrice <= 0 || ui.UnitPrice > 1_000_000_000_000 || ui.UnitPrice != decimal.Round(ui.UnitPrice, 6) || !Array.Exists(supportedUnits, x => x == ui.UnitCode) || decimal.Round(ui.Quantity * ui.UnitPrice, 2, MidpointRounding.AwayFromZero) != line.Net) throw new DomainValidationException($"Position {index + 1}: positive Menge/Einzelpreis mit höchstens sechs Nachkommastellen und unterstützte Einheit laut Original eingeben; gerundetes Produkt muss dem gespeicherten Nettobetrag entsprechen.");
+            if (lineOptions.Quantity <= 0 || lineOptions.Quantity > 1_000_000_000 || lineOptions.Quantity != decimal.Round(lineOptions.Quantity, 6) || lineOptions.UnitPrice <= 0 || lineOptions.UnitPrice > 1_000_000_000_000 || lineOptions.UnitPrice != decimal.Round(lineOptions.UnitPrice, 6) || !Array.Exists(supportedUnits, x => x == lineOptions.UnitCode) || decimal.Round(lineOptions.Quantity * lineOptions.UnitPrice, 2, MidpointRounding.AwayFromZero) != line.Net) throw new DomainValidationException($"Position {index + 1}: positive Menge/Einzelpreis mit höchstens sechs Nachkommastellen und unterstützte Einheit laut Original eingeben; gerundetes Produkt muss dem gespeicherten Nettobetrag entsprechen.");
             switch (line.Category)
             {
                 case TaxCategory.OutputVat: break;
@@ -131,10 +131,10 @@ public sealed class ZugferdInvoiceService
         var details = fields["Rechnungsdaten"];
         for (var index = 0; index < invoice.Lines.Count; index++)
         {
-            var ui = options.Lines[index];
+            var lineOptions = options.Lines[index];
             // Only an exact "N. description" line followed by a newline gets the quantity text;
             // without that exact text the line is left unchanged.
-            var lineText = $"{index + 1}. {invoice.Lines[index].Description}\nMenge: {ui.Quantity.ToString("0.######", culture)} {ui.UnitCode} · Einzelpreis netto: {ui.UnitPrice.ToString("0.00####", culture)} EUR\n";
+            var lineText = $"{index + 1}. {invoice.Lines[index].Description}\nMenge: {lineOptions.Quantity.ToString("0.######", culture)} {lineOptions.UnitCode} · Einzelpreis netto: {lineOptions.UnitPrice.ToString("0.00####", culture)} EUR\n";
             details = System.Text.RegularExpressions.Regex.Replace(details, "^" + System.Text.RegularExpressions.Regex.Escape($"{index + 1}. {invoice.Lines[index].Description}\n"), _ => lineText, System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
         fields["Rechnungsdaten"] = "Leistungs-/Lieferdatum: " + options.ServiceDate.ToString("dd.MM.yyyy", culture) + (options.ServiceUntil.HasValue ? " bis " + options.ServiceUntil.Value.ToString("dd.MM.yyyy", culture) : "") + (options.CustomerOrderNumber.Length > 0 ? "\nBestellnummer des Kunden: " + options.CustomerOrderNumber : "") + (options.SellerIdentifier.Length > 0 ? "\nAbsenderkennung: " + options.SellerIdentifier : "") + (options.BuyerReference.Length > 0 ? "\nKäuferreferenz: " + options.BuyerReference : "") + "\n\n" + details;

@@ -37,25 +37,25 @@ public sealed class LocalSkr03Files : ISkr03Files {
    foreach(var expected in number%2==1?new[]{19500,19500+24000}:new[]{16800,16800+24000}){
     // For SKR04 the column sits 650 units further right from page 7 onward, and on page 6 only in
     // the right column.
-    var safe_expected=expected+("SKR04"==framework&&(number>=7||(number==6&&expected>30000))?650:0);
+    var columnX=expected+("SKR04"==framework&&(number>=7||(number==6&&expected>30000))?650:0);
     // Die Kontenspalte richtet sich nach dem Median der Ziffernpositionen nahe der erwarteten x-Position.
-    var digit_x=glyphs.Where(x=>x.X>=safe_expected-150&&x.X<safe_expected+350&&x.Text.Length>0&&char.IsDigit(x.Text[0])).Select(x=>x.X).Order().ToArray();
+    var digitXs=glyphs.Where(x=>x.X>=columnX-150&&x.X<columnX+350&&x.Text.Length>0&&char.IsDigit(x.Text[0])).Select(x=>x.X).Order().ToArray();
     // If no digits lie near the expected position, the expected position itself is used.
-    var start=digit_x.Length==0?safe_expected:digit_x[digit_x.Length/2];
-    var barcode_x=glyphs.Where(x=>x.X>=start-2300&&x.X<start+16700&&x.Y>10000&&x.Y<77000).ToArray();
-    Skr03Account? previous=null;int previous_y=0;
+    var start=digitXs.Length==0?columnX:digitXs[digitXs.Length/2];
+    var columnGlyphs=glyphs.Where(x=>x.X>=start-2300&&x.X<start+16700&&x.Y>10000&&x.Y<77000).ToArray();
+    Skr03Account? previous=null;int previousY=0;
     // Rows are Y positions rounded to the nearest 50 units. For example, Y 10030 and 10060 both
     // fall into bucket 201.
-    foreach(var row in barcode_x.GroupBy(x=>(x.Y+25)/50).OrderBy(x=>x.Key)){var ordered=row.OrderBy(x=>x.X).ToArray();
+    foreach(var row in columnGlyphs.GroupBy(x=>(x.Y+25)/50).OrderBy(x=>x.Key)){var ordered=row.OrderBy(x=>x.X).ToArray();
      // In word mode, a gap of more than 100 units between one glyph's end and the next glyph's
      // start inserts one space.
      string Part(int from,int to,bool words=true){var text=new StringBuilder();Glyph?p=null;foreach(var x in ordered.Where(x=>x.X>=from&&x.X<to)){if(words&&p is not null&&x.X-p.X-p.Width>100&&text.Length>0&&!char.IsWhiteSpace(text[^1]))text.Append(' ');text.Append(x.Text);p=x;}return text.ToString().Trim();}
-     var number_text=Part(start-150,start+1600,false).Replace(" ","");var name=Part(start+1600,start+16700);var marks=Part(start-2300,start-150,false).Replace(" ","");
+     var numberText=Part(start-150,start+1600,false).Replace(" ","");var name=Part(start+1600,start+16700);var marks=Part(start-2300,start-150,false).Replace(" ","");
      var range=Regex.Match(Part(start-800,start+3500,false),@"^[-–]\s*([0-9]{1,4})(?![0-9])",RegexOptions.CultureInvariant);
-     if((number_text.Length>0||name.Length>0)){
+     if((numberText.Length>0||name.Length>0)){
      // A dash line less than 1100 units below an account closes that account's range instead of
      // starting a new account.
-     if(range.Success&&previous is not null&&ordered[0].Y-previous_y<1100){
+     if(range.Success&&previous is not null&&ordered[0].Y-previousY<1100){
       var higher=range.Groups[1].Value;var tail=ordered.Where(x=>x.X>=start-150&&x.Text.Any(char.IsDigit)).Take(higher.Length).Last();
       name=Part(Math.Max(start+1600,tail.X+tail.Width+20),start+16700);
       // The short upper bound replaces the last digits of the start number: 1200 with "9" gives
@@ -63,19 +63,19 @@ public sealed class LocalSkr03Files : ISkr03Files {
       var end=string.Concat(previous.Number.AsSpan(0,4-higher.Length),higher);
       if(string.CompareOrdinal(end,previous.Number)<0)throw new InvalidDataException("Ungültiger SKR03-Kontenbereich.");
       previous=previous with{RangeEnd=end};
-      if(name.Length>0&&!previous.Reserved)previous=previous with{Name=previous.Name.EndsWith('\u00AD')?previous.Name[..^1]+name:previous.Name+" "+name};accounts[^1]=previous;previous_y=ordered[0].Y;continue;
+      if(name.Length>0&&!previous.Reserved)previous=previous with{Name=previous.Name.EndsWith('\u00AD')?previous.Name[..^1]+name:previous.Name+" "+name};accounts[^1]=previous;previousY=ordered[0].Y;continue;
      }
      // A new account needs exactly four digits other than 0000. The mark column must hold no
      // digits or hyphens and must not be M, V or start with KU. The name must not begin with a
      // dash and a digit.
-     if(Regex.IsMatch(number_text,@"^[0-9]{4}$",RegexOptions.CultureInvariant)&&number_text!="0000"&&!marks.StartsWith("KU",StringComparison.Ordinal)&&marks!="M"&&marks!="V"&&!marks.Any(char.IsDigit)&&!marks.Contains('-')&&!Regex.IsMatch(name,@"^[-–]\s*[0-9]",RegexOptions.CultureInvariant)){
-      bool block=marks=="R";previous=new(number_text,name.Length==0&&block?"R-Konto – siehe Original":name,marks,number,block,null);accounts.Add(previous);previous_y=ordered[0].Y;continue;
+     if(Regex.IsMatch(numberText,@"^[0-9]{4}$",RegexOptions.CultureInvariant)&&numberText!="0000"&&!marks.StartsWith("KU",StringComparison.Ordinal)&&marks!="M"&&marks!="V"&&!marks.Any(char.IsDigit)&&!marks.Contains('-')&&!Regex.IsMatch(name,@"^[-–]\s*[0-9]",RegexOptions.CultureInvariant)){
+      bool reserved=marks=="R";previous=new(numberText,name.Length==0&&reserved?"R-Konto – siehe Original":name,marks,number,reserved,null);accounts.Add(previous);previousY=ordered[0].Y;continue;
      }
      // Continuation text must lie less than 1050 units below the previous row. Reserved accounts
      // keep their placeholder name.
-     if(previous is not null&&!previous.Reserved&&number_text.Length==0&&name.Length>0&&ordered[0].Y-previous_y<1050){
-      var first_text_x=ordered.Where(x=>x.X>=start+1600).Select(x=>(int?)x.X).FirstOrDefault();
-      if(first_text_x is {} text_x&&text_x<start+2400){previous=previous with{Name=previous.Name.EndsWith('\u0002')||previous.Name.EndsWith('\u00AD')?previous.Name[..^1]+name:previous.Name+" "+name};accounts[^1]=previous;previous_y=ordered[0].Y;}
+     if(previous is not null&&!previous.Reserved&&numberText.Length==0&&name.Length>0&&ordered[0].Y-previousY<1050){
+      var firstTextX=ordered.Where(x=>x.X>=start+1600).Select(x=>(int?)x.X).FirstOrDefault();
+      if(firstTextX is {} textX&&textX<start+2400){previous=previous with{Name=previous.Name.EndsWith('\u0002')||previous.Name.EndsWith('\u00AD')?previous.Name[..^1]+name:previous.Name+" "+name};accounts[^1]=previous;previousY=ordered[0].Y;}
      }}
     }
    }
