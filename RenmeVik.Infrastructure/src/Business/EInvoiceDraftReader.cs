@@ -26,11 +26,11 @@ public static class EInvoiceDraftReader
         var profile=new PartnerProfile(name,"",ubl?string.Join(" ",new[]{Find(address,"StreetName"),Find(address,"AdditionalStreetName"),Find(address,"BuildingNumber")}.Where(x=>x.Length>0)):Find(address,"LineOne"),Find(address,ubl?"PostalZone":"PostcodeCode"),Find(address,"CityName"),ubl?Find(Child(address,"Country"),"IdentificationCode"):Find(address,"CountryID"),"","",vatId);
         // When no due date is given, it defaults to the issue date.
         var issue=ParseDate(r.IssueDate);var dueText=ubl?Child(root,"DueDate")?.Value:root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="DueDateDateTime")?.Descendants().FirstOrDefault(x=>x.Name.LocalName=="DateTimeString")?.Value;var due=string.IsNullOrWhiteSpace(dueText)?issue:ParseDate(dueText);
-        var settlement=ubl?Child(root,"InvoicePeriod"):Child(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ApplicableHeaderTradeSettlement"),"BillingSpecifiedPeriod");
-        var st=Find(settlement,ubl?"StartDate":"StartDateTime");var en=Find(settlement,ubl?"EndDate":"EndDateTime");var del=ubl?Find(Child(root,"Delivery"),"ActualDeliveryDate"):Find(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ActualDeliverySupplyChainEvent"),"OccurrenceDateTime");
+        var period=ubl?Child(root,"InvoicePeriod"):Child(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ApplicableHeaderTradeSettlement"),"BillingSpecifiedPeriod");
+        var start=Find(period,ubl?"StartDate":"StartDateTime");var end=Find(period,ubl?"EndDate":"EndDateTime");var delivery=ubl?Find(Child(root,"Delivery"),"ActualDeliveryDate"):Find(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="ActualDeliverySupplyChainEvent"),"OccurrenceDateTime");
         // The start falls back to the end date and then to the delivery date. An end is set only
         // when both start and end are given.
-        DateOnly? from=st.Length>0?ParseDate(st):en.Length>0?ParseDate(en):del.Length>0?ParseDate(del):null;DateOnly? to=st.Length>0&&en.Length>0?ParseDate(en):null;if(from is not null&&to is not null&&to<from)throw new DomainValidationException("Original enthält einen rückwärts laufenden Leistungszeitraum.");
+        DateOnly? from=start.Length>0?ParseDate(start):end.Length>0?ParseDate(end):delivery.Length>0?ParseDate(delivery):null;DateOnly? to=start.Length>0&&end.Length>0?ParseDate(end):null;if(from is not null&&to is not null&&to<from)throw new DomainValidationException("Original enthält einen rückwärts laufenden Leistungszeitraum.");
         var reference=ubl?Find(Child(root,"OrderReference"),"ID"):Find(root.Descendants().FirstOrDefault(x=>x.Name.LocalName=="BuyerOrderReferencedDocument"),"IssuerAssignedID");
         // For UBL only direct children count. For CII, line items are collected at any depth.
         var itemNodes=ubl?root.Elements().Where(x=>x.Name.LocalName=="InvoiceLine"):root.Descendants().Where(x=>x.Name.LocalName=="IncludedSupplyChainTradeLineItem");
@@ -62,15 +62,15 @@ public static class EInvoiceDraftReader
             // This guard also keeps the divisions below nonzero. Zero lines are skipped and
             // negative ones rejected, so a non-empty group has a positive item sum.
             if(parts.Length==0||group.Basis<=0)throw new DomainValidationException("Positionen und Steuergruppen lassen sich nicht eindeutig zuordnen.");
-            decimal rnet=0,rtax=0;distributed|=groupItemNet!=group.Basis;
+            decimal assignedNet=0,assignedTax=0;distributed|=groupItemNet!=group.Basis;
             // The last line of each group takes the remainder, so line nets and taxes add up
             // exactly to the group's Basis and Tax. With cent rounding, basis 100.00 and item nets
             // 30 and 60 (sum 90) become 33.33 and 66.67. Tax 19.00 then splits into 6.33 and
             // 12.67.
-            for(int i=0;i<parts.Length;i++){var p=parts[i];decimal net=i==parts.Length-1?group.Basis-rnet:BusinessRules.Round(p.Net*group.Basis/groupItemNet);decimal tax=i==parts.Length-1?group.Tax-rtax:BusinessRules.Round(net*group.Tax/group.Basis);rnet+=net;rtax+=tax;
-            TaxCategory fres=group.Category=="E"?TaxCategory.Exempt:group.Category=="O"?TaxCategory.OutsideScope:TaxCategory.InputVat;
+            for(int i=0;i<parts.Length;i++){var p=parts[i];decimal net=i==parts.Length-1?group.Basis-assignedNet:BusinessRules.Round(p.Net*group.Basis/groupItemNet);decimal tax=i==parts.Length-1?group.Tax-assignedTax:BusinessRules.Round(net*group.Tax/group.Basis);assignedNet+=net;assignedTax+=tax;
+            TaxCategory category=group.Category=="E"?TaxCategory.Exempt:group.Category=="O"?TaxCategory.OutsideScope:TaxCategory.InputVat;
             var note=$"XML-Original: Steuerkategorie {group.Category}, Satz {group.Rate/100m:0.##} %, Positionsnetto {p.Net:0.00}."+(groupItemNet!=group.Basis?" Kopfzu-/abschläge proportional der Steuergruppe zugeordnet.":"");
-            lines.Add(new SalesLine(p.Name,p.Qty,p.Unit,decimal.Round(p.Net/p.Qty,6,MidpointRounding.AwayFromZero),group.Rate,fres,note,Guid.Empty,null,null,net,tax));}}
+            lines.Add(new SalesLine(p.Name,p.Qty,p.Unit,decimal.Round(p.Net/p.Qty,6,MidpointRounding.AwayFromZero),group.Rate,category,note,Guid.Empty,null,null,net,tax));}}
         // A line whose rate and category match no group is left out of the lines list, and the
         // sums then differ, so it ends up here. A payable amount that differs from gross, such as
         // after a prepayment, is also rejected.
