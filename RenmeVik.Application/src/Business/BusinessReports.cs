@@ -83,8 +83,8 @@ public static class BusinessReports
             }
             movements.Add((e.Date, e.Sequence, i.Number, label + " · " + e.Note, value));
             // A credit settlement also moves the partner's credit invoice, with the opposite sign.
-            if (e.Action == InvoiceAction.CreditOffset && e.CreditInvoiceId is { } crid && invoices.TryGetValue(crid, out var cd))
-                movements.Add((e.Date, e.Sequence, cd.Number, "Gutschriftverrechnung", (cd.IsDebit ? -1m : 1m) * e.Amount));
+            if (e.Action == InvoiceAction.CreditOffset && e.CreditInvoiceId is { } creditId && invoices.TryGetValue(creditId, out var creditInvoice))
+                movements.Add((e.Date, e.Sequence, creditInvoice.Number, "Gutschriftverrechnung", (creditInvoice.IsDebit ? -1m : 1m) * e.Amount));
         }
         // Everything before the start date folds into the opening balance. Events after the end
         // date were already excluded.

@@ -10,9 +10,9 @@ public static class EuerHistory
  public static IReadOnlyList<InvoiceEvent> Basis(
   BusinessCatalog data,Guid journal,int year,DateOnly paymentDate,out String unresolved)
  {
-  var normalCut=new DateOnly(year,12,31);
+  var yearEnd=new DateOnly(year,12,31);
   // A payment dated after 31 December moves the cutoff to that date.
-  var cutoff=paymentDate>normalCut?paymentDate:normalCut;
+  var cutoff=paymentDate>yearEnd?paymentDate:yearEnd;
   var active=InvoiceRules.Active(data.Invoices.Events,cutoff);
   var related=active.Where(x=>x.JournalEntryId==journal&&InvoiceRules.IsAllocation(x.Action)).Select(x=>x.InvoiceId).ToHashSet();
   var ids=active.Where(x=>related.Contains(x.InvoiceId)&&InvoiceRules.IsAllocation(x.Action)).Select(x=>x.Id).ToHashSet();

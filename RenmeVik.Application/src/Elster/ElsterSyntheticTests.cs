@@ -64,13 +64,13 @@ public static class ElsterSyntheticTests
         var company = Guid.Parse("00000000-0000-0000-0000-000000000001");
         var journal = Guid.Parse("00000000-0000-0000-0000-000000000002");
         var negative = scenario == "Negative Korrektur";
-        var preInput = scenario == "Vorsteuerüberschuss";
+        var inputTaxSurplus = scenario == "Vorsteuerüberschuss";
         var net = scenario == "Rundungsabweichung" ? 100.99m : 100m;
-        var tax = preInput || scenario == "Rundungsabweichung" ? 19.19m : 19m;
+        var tax = inputTaxSurplus || scenario == "Rundungsabweichung" ? 19.19m : 19m;
         var gross = net + tax;
         // The input-tax surplus and the negative correction post net and tax as debits. The lines
         // always balance, since gross equals net plus tax.
-        var debit = preInput || negative;
+        var debit = inputTaxSurplus || negative;
         // This date falls inside the October to December 2026 period that the quarter scenario
         // checks.
         var date = new DateOnly(2026, 10, 2);
@@ -85,7 +85,7 @@ public static class ElsterSyntheticTests
         };
         // The surplus assigns only the tax line, to 66. Otherwise base and tax go to 81 and T81,
         // negated for the negative correction.
-        var assignments = preInput
+        var assignments = inputTaxSurplus
             ? new[] { new VatAssignment(2, "66", date, tax, null, "SYNTHETISCHER Vorsteuerbeleg") }
             : new[]
             {
