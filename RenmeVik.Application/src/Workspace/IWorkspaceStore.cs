@@ -4,7 +4,7 @@ using RenmeVik.Domain.Periods;
 namespace RenmeVik.Application.Workspace;
 
 /// <summary>
-/// Port del aggregato di workspace (anagrafiche-base della contabilità): qui solo il contratto.
+/// Port of the workspace aggregate (the ledger's base master data); only the contract lives here.
 /// </summary>
 public interface IWorkspaceStore
 {

@@ -1,9 +1,9 @@
 namespace RenmeVik.Domain.Assets;
 
-/// <summary>Rad u amortizacionom nalogu.</summary>
+/// <summary>A line of a journal entry that an asset is matched against.</summary>
 public sealed record AssetJournalLine(int Position, Guid AccountId, decimal Debit, decimal Credit);
 
-/// <summary>Amortizacioni nalog, čisti podatak.</summary>
+/// <summary>A journal entry as asset matching sees it, plain data.</summary>
 public sealed record AssetJournal(
     Guid Id,
     Guid CompanyId,

@@ -1,6 +1,6 @@
 namespace RenmeVik.Domain.Assets;
 
-/// <summary>Jedan mjesečni red amortizacije.</summary>
+/// <summary>One monthly depreciation row.</summary>
 public sealed record AssetMonth(
     DateOnly Date,
     decimal Amount,
@@ -8,7 +8,7 @@ public sealed record AssetMonth(
     decimal PlannedBookValue,
     Guid? MatchedJournalId);
 
-/// <summary>Projekcija sredstva na ASOF: plan, evidentirano, tekuća i godišnja tabla.</summary>
+/// <summary>An asset as of a date: plan, recorded depreciation, current and yearly table.</summary>
 public sealed record AssetProjection(
     AssetDefinition Asset,
     AssetProfile Profile,

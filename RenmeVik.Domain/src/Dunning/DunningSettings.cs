@@ -4,12 +4,12 @@ using System.Text.Json.Serialization;
 
 namespace RenmeVik.Domain.Dunning;
 
-/// <summary>Egy felszólítási grade (1..3) sablonja.</summary>
+/// <summary>The template of one dunning grade (1..3).</summary>
 public sealed record DunningTemplate(int Stage, string Title, string Body, int MinimumOverdueDays);
 
 /// <summary>
-/// A cég felszólítási beállítása: feladó-adatok, fizetési instrukciók, 1..3 grade-
-/// sablon, megjegyzés és opcionális adószám.
+/// A company's dunning settings: sender data, payment instructions, templates for grades 1..3,
+/// a note and an optional tax number.
 /// </summary>
 public sealed record DunningSettings(
     string Sender,
@@ -21,7 +21,7 @@ public sealed record DunningSettings(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? VatId = null);
 
 /// <summary>
-/// Felszólítás-tiltás: cég- vagy számla-szinten; lejárattal vagy anélkül.
+/// A dunning block on company or invoice level, with or without an end date.
 /// </summary>
 public sealed record DunningBlock(
     Guid PartnerId,

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Mail;
-using System.Net.Security;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

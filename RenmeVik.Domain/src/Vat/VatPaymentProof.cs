@@ -1,6 +1,4 @@
 using System;
-using System.Net.Mail;
-using System.Net.Security;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,3 @@
-using System.Net.Mail;
-using System.Net.Security;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
