@@ -78,14 +78,14 @@ public partial class BankView : UserControl
 
     internal async Task ActivateAsync()
     {
-        if (service is not { } current || profiles is not { } master || company is not { } owner) return;
+        if (service is not { } current || profiles is not { } business || company is not { } selected) return;
         // These selections are read before the reload replaces the lists, so the same account,
         // movement and profile can be reselected afterwards.
         var accountId = SelectedAccount?.Value.Id;
         var selection = Selected?.Entry.Id;
         var profileId = SelectedProfile?.Id;
-        var data = await Task.Run(() => current.LoadAsync(owner.Id));
-        var profileData = await Task.Run(() => master.LoadAsync(owner.Id));
+        var data = await Task.Run(() => current.LoadAsync(selected.Id));
+        var profileData = await Task.Run(() => business.LoadAsync(selected.Id));
         catalog = data;
         profileCatalog = profileData;
         activeMatches = BankRules.Active(data.History);
@@ -194,9 +194,9 @@ public partial class BankView : UserControl
                 FileTypeFilter = [profile is null ? BankFiles : CsvFiles]
             });
             // Only the first picked file is used, and it is disposed when the lambda ends.
-            using var stream = files.FirstOrDefault();
-            if (stream is null) return;
-            var path = stream.TryGetLocalPath() ?? throw new DomainValidationException(
+            using var file = files.FirstOrDefault();
+            if (file is null) return;
+            var path = file.TryGetLocalPath() ?? throw new DomainValidationException(
                 "Bitte eine lokale Bankdatei auswählen.");
             // The values are copied to locals so the thread-pool lambda does not read fields or
             // the ComboBox off the UI thread.

@@ -414,7 +414,7 @@ public partial class BusinessDocumentWindow : LedgerOperationWindow
         RequiredDate(ServiceDate.Text, "Leistungsdatum"),
         Text(DescriptionInput), Text(SenderInput), Text(PaymentText), Text(ReviewNote),
         lines.Select(line => line.Value).ToArray(), sourceId, SelectedAdvances().Select(document => document.Id).ToArray(),
-        DocumentKind == SalesKind.Incoming ? (Guid?)(OriginalDocument.SelectedItem as FormChoice<Guid?>)?.Value : null,
+        DocumentKind == SalesKind.Incoming ? (OriginalDocument.SelectedItem as FormChoice<Guid?>)?.Value : null,
         null, null, "", null, "", OptionalDate(PostingDate.Text, "Buchungsdatum"),
         IsFiscal(DocumentKind) ? assurance : null, null, "", Text(OrderNumber),
         OptionalDate(ServiceUntil.Text, "Leistungsende"), terms, null,

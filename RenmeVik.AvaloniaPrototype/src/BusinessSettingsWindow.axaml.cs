@@ -136,8 +136,8 @@ public partial class BusinessSettingsWindow : LedgerOperationWindow
                         year, Integer(NextNumber.Text, "nächste Nummer"));
                     // Reusing the found entity id makes a save replace that series instead of
                     // adding a second one for the same kind and year.
-                    var existing = LocateSeries(year).id ?? Guid.NewGuid();
-                    await Task.Run(() => service.SaveAsync(catalog, existing, "series", series));
+                    var seriesId = LocateSeries(year).id ?? Guid.NewGuid();
+                    await Task.Run(() => service.SaveAsync(catalog, seriesId, "series", series));
                     break;
             }
             return true;

@@ -6,13 +6,13 @@ namespace RenmeVik.AvaloniaPrototype;
 public sealed class DatevMappingInput
 {
     private readonly Action changed;
-    private string value;
+    private string target;
 
     public DatevMappingInput(DatevAccount account, string target, Action changed)
     {
         this.changed = changed;
         // Writes the field directly, so the initial target is never reported as a change.
-        value = target;
+        this.target = target;
         Account = account;
     }
 
@@ -22,13 +22,13 @@ public sealed class DatevMappingInput
 
     public string Target
     {
-        get => value;
+        get => target;
         set
         {
             // Reassigning an identical target string is not reported.
-            if (this.value == value)
+            if (target == value)
                 return;
-            this.value = value;
+            target = value;
             changed();
         }
     }

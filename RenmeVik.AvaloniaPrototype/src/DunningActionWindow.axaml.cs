@@ -64,14 +64,14 @@ public partial class DunningActionWindow : LedgerOperationWindow
                     data.Revision, voidable.Id, note));
             else if (item is { } selected)
             {
-                bool on = Blocked.IsChecked == true;
+                bool blocked = Blocked.IsChecked == true;
                 // Index 0 is "Rechnung" and blocks this invoice only; "Kunde" passes a null
                 // invoice so the block covers the whole partner.
                 Guid? invoice = Scope.SelectedIndex == 0 ? selected.InvoiceId : null;
                 // An end date is read only when setting a block; lifting one always saves no date.
-                DateOnly? until = on
+                DateOnly? until = blocked
                     ? OptionalDate(Until.Text, "Sperrende") : null;
-                DunningBlock block = new(selected.PartnerId, invoice, on, until, note);
+                DunningBlock block = new(selected.PartnerId, invoice, blocked, until, note);
                 await Task.Run(() => current.SaveBlockAsync(data.CompanyId,
                     data.Revision, block));
             }

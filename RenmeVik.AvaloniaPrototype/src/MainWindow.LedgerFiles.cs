@@ -344,14 +344,14 @@ public partial class MainWindow : Window
         SelectWorkspaceTab(defaultTab);
         await ActivateSelectedTabAsync();
         var encryption = session.IsEncrypted ? "Verschlüsselte" : "Unverschlüsselte";
-        var verb = request.Mode switch
+        var message = request.Mode switch
         {
             LedgerOpenMode.CreateNew => encryption + " Buchhaltung angelegt.",
             LedgerOpenMode.ConvertLegacyDatabase =>
                 "Bisherige .db-Datei in eine neue verschlüsselte Buchhaltung übernommen.",
             _ => encryption + " Buchhaltung geöffnet · " + Path.GetFileName(request.LedgerPath)
         };
-        SetStatus(verb);
+        SetStatus(message);
         // The last used path is stored only on Linux and only when it has changed.
         if (OperatingSystem.IsLinux() && preferences.LastLedgerPath != session.FilePath)
         {

@@ -27,11 +27,9 @@ public partial class MainWindow : Window
     /// </summary>
     async void AssignOriginalToJournal(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await RunAsync(async () =>
     {
-        Guid original;
         if (Journal.SelectedItem is not JournalInfo entry || await ChooseArchivedOriginalAsync("Zuordnen") is not Guid id)
             return;
-        original = id;
-        await AssignOriginalAsync(entry, original);
+        await AssignOriginalAsync(entry, id);
     });
     /// <summary>
     /// Imports a source document directly as an additional original of the selected booking.

@@ -201,15 +201,15 @@ public partial class ReportsView : UserControl
             int year = ReadYear();
             var cutoff = LedgerOperationWindow.RequiredDate(Cutoff.Text, "OP-Stichtag");
             var data = await ReadBusinessAsync(db, selected);
-            FinanceReport report = await Task.Run(() => BusinessReports.Finance(data, year, cutoff));
+            FinanceReport finance = await Task.Run(() => BusinessReports.Finance(data, year, cutoff));
             string subtitle = $"{year} · OP-Stichtag {cutoff:dd.MM.yyyy} · EUR\n" +
-                              $"Forderungen {report.Receivables:N2} · Verbindlichkeiten {report.Payables:N2} · fällige Verbindlichkeiten {report.DuePayables:N2}";
+                              $"Forderungen {finance.Receivables:N2} · Verbindlichkeiten {finance.Payables:N2} · fällige Verbindlichkeiten {finance.DuePayables:N2}";
             string? warning = data.Finance.LiquidAccounts.Count == 0
                 ? "Für Ein- und Auszahlungen zuerst die betrieblichen Bank- und Kassenkonten festlegen."
                 : null;
             await new ReportOutputWindow(new("Finanzübersicht", selected.Name, subtitle,
                 ["Monat", "Einzahlungen", "Auszahlungen", "Erträge", "Aufwendungen", "Ergebnis"],
-                report.Months.Select(month => (IReadOnlyList<object>)[month.Month, month.Receipts, month.Payments, month.Revenue, month.Expense, month.Result]).ToArray()),
+                finance.Months.Select(month => (IReadOnlyList<object>)[month.Month, month.Receipts, month.Payments, month.Revenue, month.Expense, month.Result]).ToArray()),
                 $"Finanzuebersicht-{year}", warning).ShowDialog(owner);
         });
     }
@@ -221,19 +221,19 @@ public partial class ReportsView : UserControl
             if (database is not { } db || company is not { } selected || TopLevel.GetTopLevel(this) is not Window owner) return;
             int year = ReadYear();
             var data = await ReadBusinessAsync(db, selected);
-            var report = await Task.Run(() => BusinessReports.Euer(data, year, selected.Name));
+            var euer = await Task.Run(() => BusinessReports.Euer(data, year, selected.Name));
             // While open assignments remain, only the list of issues is shown and the report
             // itself is withheld. Both use the same export file name.
-            if (report.Unassigned.Count > 0)
+            if (euer.Unassigned.Count > 0)
             {
                 var issues = new ExportTable("EÜR · offene Prüfpunkte", selected.Name,
-                    $"{year} · {report.Unassigned.Count} offene Zuordnungen",
-                    ["Prüfpunkt"], report.Unassigned.Select(issue => (IReadOnlyList<object>)[issue]).ToArray());
+                    $"{year} · {euer.Unassigned.Count} offene Zuordnungen",
+                    ["Prüfpunkt"], euer.Unassigned.Select(issue => (IReadOnlyList<object>)[issue]).ToArray());
                 await new ReportOutputWindow(issues, $"EUER-{year}", "Für den EÜR-Export zuerst die offenen Zuordnungen klären.")
                     .ShowDialog(owner);
                 return;
             }
-            await new ReportOutputWindow(report.Table, $"EUER-{year}").ShowDialog(owner);
+            await new ReportOutputWindow(euer.Table, $"EUER-{year}").ShowDialog(owner);
         });
     }
 

@@ -20,8 +20,7 @@ public sealed partial class BusinessViewModel : ObservableObject
         var keptIds = ids.ToArray();
         var chosenDocument = SelectedDocument?.Id; var chosenArticle = SelectedArticle?.Id; var chosenBooking = SelectedBookingTemplate?.Id;
         var chosenRecurring = SelectedRecurring?.Id; var chosenClose = SelectedCashClose?.Id; var chosenProfile = SelectedCsvProfile?.Id;
-        var b = await service.LoadAsync(company.Id);
-        data = b; filling = true;
+        data = await service.LoadAsync(company.Id); filling = true;
         // Selections are captured by Id above because Replace swaps in fresh instances. They are
         // resolved again after every list is refilled.
         Replace(Documents, Data.Documents.OrderByDescending(x => x.Date));
