@@ -81,19 +81,27 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         // before Partner exists.
         if (Partner is null) return;
 
+        Partner.ItemsSource = ListedPartners()
+            .Select(listed => new FormChoice<RenmeVik.Domain.Partners.BusinessPartner>(
+                listed.Partner, $"{listed.Partner.Number} · {listed.Partner.Profile.Name} · Konto {listed.Account.Number}"))
+            .ToArray();
+        UpdateSources();
+    }
+
+    /// <summary>
+    /// Partners without an active personal account drop out of the join. A partner with two
+    /// active accounts is listed twice, once with each account.
+    /// </summary>
+    private IEnumerable<(RenmeVik.Domain.Partners.BusinessPartner Partner, PersonalAccountInfo Account)> ListedPartners()
+    {
         RenmeVik.Domain.Partners.PartnerRole role = Direction == InvoiceKind.Outgoing
             ? RenmeVik.Domain.Partners.PartnerRole.Customer
             : RenmeVik.Domain.Partners.PartnerRole.Supplier;
-        // Partners without an active personal account drop out of the join. A partner with two
-        // active accounts is listed twice.
-        Partner.ItemsSource = catalog.Partners.Partners
+        return catalog.Partners.Partners
             .Where(partner => partner.IsActive && partner.Role == role)
             .Join(catalog.Partners.PersonalAccounts.Where(account => account.IsActive),
                 partner => partner.Id, account => account.PartnerId,
-                (partner, account) => new FormChoice<RenmeVik.Domain.Partners.BusinessPartner>(
-                    partner, $"{partner.Number} · {partner.Profile.Name} · Konto {account.Number}"))
-            .ToArray();
-        UpdateSources();
+                (partner, account) => (partner, account));
     }
 
     private void ChangeSource(object? sender, SelectionChangedEventArgs e)
@@ -104,17 +112,9 @@ public partial class InvoiceRegistrationWindow : LedgerOperationWindow
         if (SourceStatus is null) return;
         RenmeVik.Domain.Partners.BusinessPartner? partner =
             (Partner.SelectedItem as FormChoice<RenmeVik.Domain.Partners.BusinessPartner>)?.Value;
-        RenmeVik.Domain.Partners.PartnerRole role = Direction == InvoiceKind.Outgoing
-            ? RenmeVik.Domain.Partners.PartnerRole.Customer
-            : RenmeVik.Domain.Partners.PartnerRole.Supplier;
         // The account comes from the same join that built the partner list, so each listing maps
         // to its own active account.
-        var personalAccount = catalog.Partners.Partners
-            .Where(item => item.IsActive && item.Role == role)
-            .Join(catalog.Partners.PersonalAccounts.Where(account => account.IsActive),
-                item => item.Id, account => account.PartnerId,
-                (item, account) => account)
-            .ElementAtOrDefault(Partner.SelectedIndex);
+        var personalAccount = ListedPartners().ElementAtOrDefault(Partner.SelectedIndex).Account;
         // Outgoing invoice is debit on the personal account, outgoing correction is credit,
         // incoming invoice is credit, and incoming correction is debit.
         bool debit = (Direction == InvoiceKind.Outgoing)
