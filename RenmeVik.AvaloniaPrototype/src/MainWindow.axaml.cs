@@ -75,14 +75,17 @@ public partial class MainWindow : Window {
         Closing += CloseWindow;
         Closed += (_, _) => session?.Dispose();
         // Opening is blocked entirely on Linux x64 CPUs without SSE4.1.
-        if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 && !System.Runtime.Intrinsics.X86.Sse41.IsSupported) {
+        if (CipherUnsupported) {
             OpenPane.IsEnabled = false;
             SetStatus("Die mitgelieferte Verschlüsselungsbibliothek benötigt unter Linux x64 SSE4.1.");
         }
     }
 
+    private static bool CipherUnsupported =>
+        OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 && !System.Runtime.Intrinsics.X86.Sse41.IsSupported;
+
     private async void ReopenLastLedger(object? sender, EventArgs e) {
-        if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 && !System.Runtime.Intrinsics.X86.Sse41.IsSupported)
+        if (CipherUnsupported)
             return;
         string? path = LedgerPath.Text?.Trim(), key = KeyPath.Text?.Trim();
         // On Linux a missing or mistyped path falls back to the last opened ledger. The key is
