@@ -1,3 +1,4 @@
+using System.Text.Json;
 using RenmeVik.Application.Business;
 using RenmeVik.Domain;
 using RenmeVik.Domain.Business;
@@ -8,10 +9,10 @@ public sealed partial class BusinessViewModel : ObservableObject
 {
     private async Task SaveSeriesAsync()
     {
-        // Takes the latest event per series entity and reuses the id of the first whose payload
-        // mentions this kind, so saving updates that series instead of adding a second one;
-        // otherwise a new id is used.
-        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => x.Json.Contains(Kind.ToString(), StringComparison.Ordinal));
+        // Takes the latest event per series entity and reuses the id of the series of this kind
+        // and year, so saving updates that series instead of adding a second one; otherwise a new
+        // id is used.
+        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => JsonSerializer.Deserialize<NumberSeries>(x.Json) is { } s && s.Kind == Kind && s.Year == Integer(Year));
         await Save(current?.EntityId ?? Guid.NewGuid(), "series", new NumberSeries(Kind, SeriesPrefix, Integer(Year), Integer(SeriesNext)));
     }
 

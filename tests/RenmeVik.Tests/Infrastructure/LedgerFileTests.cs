@@ -1,5 +1,8 @@
 using System.Text;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using RenmeVik.Application.DataFiles;
 using RenmeVik.Application.Workspace;
 using RenmeVik.Infrastructure.DataFiles;
@@ -90,5 +93,21 @@ public class LedgerFileTests : LedgerFolder
         Assert.True(converted.IsEncrypted);
         Assert.Equal(["Alt GmbH"], await CompanyNamesAsync(converted.Database));
         AssertEncrypted(PathOf("neu.ledger"), "Alt GmbH");
+    }
+
+    [Fact]
+    public async Task RollingBackTheAssetRegisterLeavesTheAccountsWritable()
+    {
+        await using var connection = new SqliteConnection("Data Source=:memory:;Pooling=False");
+        await connection.OpenAsync();
+        await using var context = new LedgerDbContext(new DbContextOptionsBuilder<LedgerDbContext>().UseSqlite(connection).Options);
+        var migrator = context.Database.GetService<IMigrator>();
+        await migrator.MigrateAsync();
+        await migrator.MigrateAsync("20261022170000_LocalElsterPreparation");
+
+        await using var command = connection.CreateCommand();
+        command.CommandText = "UPDATE Accounts SET Type=1 WHERE Id=$id";
+        command.Parameters.AddWithValue("$id", Guid.NewGuid());
+        Assert.Equal(0, await command.ExecuteNonQueryAsync());
     }
 }

@@ -64,4 +64,17 @@ public class ProgramUpdateTests : LedgerFolder
         Assert.Equal("Die Update-Signatur ist ungültig.", refused.Message);
         foreach (var feed in feeds) await feed.DisposeAsync();
     }
+
+    [Fact]
+    public async Task InstalledFilesAreVerifiedFromABaseDirectoryWithItsTrailingSeparatorBelowALinkedFolder()
+    {
+        Directory.CreateDirectory(PathOf("real/app"));
+        Directory.CreateSymbolicLink(PathOf("link"), PathOf("real"));
+        File.WriteAllText(PathOf("real/app/RenmeVik.Desktop.exe"), "program");
+        var manifest = new ProgramManifest("1.0.0", "win-x64", true,
+            [new("RenmeVik.Desktop.exe", 7, Convert.ToHexString(SHA256.HashData("program"u8)))]);
+
+        // The application base directory ends with a separator; folders above it are not checked.
+        await IncrementalUpdatePlan.VerifyFilesAsync(PathOf("link/app") + Path.DirectorySeparatorChar, manifest);
+    }
 }

@@ -203,10 +203,13 @@ public partial class LocalAssetRegister : Migration
     }
 
     /// <summary>
-    /// Rolling back drops both tables, deleting every stored asset and its recorded events.
+    /// Rolling back drops both tables, deleting every stored asset and its recorded events. The
+    /// guards on other tables go first, as dropping the tables leaves them in place.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql("DROP TRIGGER AssetJournal_ReversalGuard;\nDROP TRIGGER AssetAccount_Type;\nDROP TRIGGER AssetAccount_NoPersonal;");
+
         migrationBuilder.DropTable(
             name: "AssetEvents");
 
