@@ -12,8 +12,9 @@ public sealed partial class BusinessViewModel : ObservableObject
         // Takes the latest event per series entity and reuses the id of the series of this kind
         // and year, so saving updates that series instead of adding a second one; otherwise a new
         // id is used.
-        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => JsonSerializer.Deserialize<NumberSeries>(x.Json) is { } s && s.Kind == Kind && s.Year == Integer(Year));
-        await Save(current?.EntityId ?? Guid.NewGuid(), "series", new NumberSeries(Kind, SeriesPrefix, Integer(Year), Integer(SeriesNext)));
+        var series = new NumberSeries(Kind, SeriesPrefix, Integer(Year), Integer(SeriesNext));
+        var current = Data.Events.Where(x => x.Kind == "series").GroupBy(x => x.EntityId).Select(x => x.Last()).FirstOrDefault(x => JsonSerializer.Deserialize<NumberSeries>(x.Json) is { } s && s.Kind == series.Kind && s.Year == series.Year);
+        await Save(current?.EntityId ?? Guid.NewGuid(), "series", series);
     }
 
     private async Task CreateRecurringAsync()
